@@ -1,0 +1,43 @@
+using System.IO;
+using Melmevo.AutoUpdate.Domain;
+
+namespace CircuitToolsV3.Implementations.Classes.AutoUpdate;
+
+internal static class AutoUpdateProducts
+{
+    public const string CircuitToolsProgramDataFolder = "Circuit Tools V3";
+    public const string CircuitDatabaseProgramDataFolder = "Start Finish DataBase";
+
+    private const string CircuitToolsCatalogueUrl = "http://updates.example/Updates/CTV3/Catalogue.xml";
+    private const string CircuitDatabaseCatalogueUrl = "http://updates.example/Updates/Circuit Database/CircuitDatabaseCatalogue.xml";
+
+    public static ProductDefinition CircuitTools()
+    {
+        return new ProductDefinition(
+            productCode: "CTV3",
+            programDataFolder: CircuitToolsProgramDataFolder,
+            catalogueUrl: new Uri(CircuitToolsCatalogueUrl),
+            applicationFolder: new DirectoryInfo(AppContext.BaseDirectory),
+            dataFolder: null,
+            downloadFolder: new DirectoryInfo(GetProgramDataPath(CircuitToolsProgramDataFolder)));
+    }
+
+    public static ProductDefinition CircuitDatabase()
+    {
+        return new ProductDefinition(
+            productCode: "CircuitDatabase",
+            programDataFolder: "Circuit Database",
+            catalogueUrl: new Uri(CircuitDatabaseCatalogueUrl),
+            applicationFolder: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)),
+            dataFolder: null,
+            downloadFolder: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)));
+    }
+
+    private static string GetProgramDataPath(string subFolder)
+    {
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "Melmevo",
+            subFolder);
+    }
+}

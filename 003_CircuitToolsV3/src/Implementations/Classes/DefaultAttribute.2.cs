@@ -1,0 +1,3 @@
+namespace CircuitToolsV3.Implementations.Classes;
+
+public class DefaultAttribute : Attribute { }

@@ -1,0 +1,9 @@
+namespace CircuitToolsV3.Implementations.Enums;
+
+public enum GpuVendor
+{
+    None,
+    Nvidia,
+    Amd,
+    Intel
+}

@@ -1,0 +1,13 @@
+namespace CircuitToolsV3.Implementations.Enums;
+
+public enum PlayerState
+{
+    Initialising,
+    Paused,
+    Playing,
+    Stopped,
+    Ended,
+    AwaitingRestart,
+    ChangingMedia,
+    Undefined
+}

@@ -1,0 +1,7 @@
+namespace CircuitToolsV3.Implementations.Enums;
+
+public enum SpeedChecks
+{
+    Minimum,
+    Maximum
+}

@@ -1,0 +1,8 @@
+namespace CircuitToolsV3.Implementations.Enums;
+
+public enum StopState
+{
+    Stop,
+    LastPosition,
+    StartPosition,
+}

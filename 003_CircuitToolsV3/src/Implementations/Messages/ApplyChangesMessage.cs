@@ -1,0 +1,8 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class ApplyChangesMessage {
+    private ApplyChangesMessage() {
+    }
+
+    public static ApplyChangesMessage Create() => new();
+}

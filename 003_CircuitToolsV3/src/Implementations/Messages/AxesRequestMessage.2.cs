@@ -1,0 +1,13 @@
+using Melmevo.Charts;
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class AxesRequestMessage : RequestMessage<(Axis, Axis)>
+{
+
+    public static AxesRequestMessage Create()
+    {
+        return new AxesRequestMessage();
+    }
+}

@@ -1,0 +1,11 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class BareSignalMessage
+{
+    private BareSignalMessage() { }
+
+    public static BareSignalMessage Create()
+    {
+        return new();
+    }
+}

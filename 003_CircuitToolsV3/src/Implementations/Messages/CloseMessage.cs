@@ -1,0 +1,13 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class CloseMessage
+{
+    private CloseMessage()
+    {
+    }
+
+    public static CloseMessage Create()
+    {
+        return new CloseMessage();
+    }
+}

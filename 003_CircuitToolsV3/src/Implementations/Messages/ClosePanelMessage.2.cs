@@ -1,0 +1,14 @@
+namespace CircuitToolsV3.Implementations.Messages
+{
+    public class ClosePanelMessage
+    {
+        private ClosePanelMessage()
+        {
+        }
+
+        public static ClosePanelMessage Create()
+        {
+            return new ClosePanelMessage();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class CloseRequestMessage {
+    private CloseRequestMessage() {
+    }
+
+    public static CloseRequestMessage Create() => new();
+}

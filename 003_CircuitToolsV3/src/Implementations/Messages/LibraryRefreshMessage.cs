@@ -1,0 +1,8 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class LibraryRefreshMessage {
+    private LibraryRefreshMessage() {
+    }
+
+    public static LibraryRefreshMessage Create() => new();
+}

@@ -1,0 +1,14 @@
+namespace CircuitToolsV3.Implementations.Messages
+{
+    public class NotifyOnlyMessage
+    {
+        private NotifyOnlyMessage()
+        {
+        }
+
+        public static NotifyOnlyMessage Create()
+        {
+            return new NotifyOnlyMessage();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class NotifySignalMessage
+{
+    private NotifySignalMessage() { }
+
+    public static NotifySignalMessage Create()
+    {
+        return new();
+    }
+}

@@ -1,0 +1,11 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class PlainSignalMessage
+{
+    private PlainSignalMessage() { }
+
+    public static PlainSignalMessage Create()
+    {
+        return new();
+    }
+}

@@ -1,0 +1,11 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class RefreshSignalMessage
+{
+    private RefreshSignalMessage() { }
+
+    public static RefreshSignalMessage Create()
+    {
+        return new();
+    }
+}

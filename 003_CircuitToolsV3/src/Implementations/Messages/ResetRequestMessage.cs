@@ -1,0 +1,5 @@
+namespace CircuitToolsV3.Implementations.Messages;
+
+public class ResetRequestMessage {
+    public static ResetRequestMessage Create() => new();
+}

@@ -1,0 +1,15 @@
+namespace CircuitToolsV3.Interfaces.Classes;
+
+public enum CommandType
+{
+    Play,
+    Pause,
+    Stop,
+    Seek,
+    NextFrame,
+    Mute,
+    Rate,
+    MediaChanged,
+    DisplayText,
+    Scale
+}

@@ -1,0 +1,6 @@
+namespace CircuitToolsV3.Interfaces.Classes;
+
+public interface ISectorGenerator
+{
+    void ForAllSessions();
+}

@@ -1,0 +1,8 @@
+namespace CircuitToolsV3.Interfaces;
+
+public interface IFontSize
+{
+    double FontSize { get; set; }
+
+    double FontSizeLarge { get; set; }       // Text size for Titles, Headings etc.
+}

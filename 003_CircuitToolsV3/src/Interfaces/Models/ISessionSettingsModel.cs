@@ -1,0 +1,17 @@
+/*
+ * Remembers per-file settings: path, circuit and friendly names, an optional start/finish, sector
+ * markers as strings, and sort descriptions.
+ */
+using System.ComponentModel;
+
+namespace CircuitToolsV3.Interfaces.Models;
+
+public interface ISessionSettingsModel 
+{
+    string Path { get; set; }
+    string CircuitName { get; set; }
+    string FriendlyName { get; set; }
+    string? StartFinish { get; set; }
+    List<string>? SectorMarkers { get; set; }
+    List<SortDescription> SortDescriptions { get; set; }
+}

@@ -1,0 +1,15 @@
+/*
+ * Reads session information from a data-file section into a view model and saves it back to a
+ * named data file. It also handles g7Ndwbegonswq messages.
+ */
+using CircuitTools;
+using CircuitToolsV3.Implementations.Messages;
+using CommunityToolkit.Mvvm.Messaging;
+using Melmevo.FileRoutines.MelmevoDataFile.File;
+
+namespace CircuitToolsV3.Interfaces.Services;
+public interface ICustomVboOpenDialogueService : IInitializeService, IRecipient<g7Ndwbegonswq>
+{
+    void ReadSessionInformation(SessionInformationViewModel data, Section sessionDataSection);
+    void SaveSessionInformation(string vboFileName, SessionInformationViewModel sessionInformation);
+}

@@ -1,0 +1,9 @@
+namespace CircuitToolsV3.Interfaces.Services;
+
+/// <summary>
+/// Must be initialized from constructor
+/// </summary>
+public interface IInitializeService
+{
+    void Initialize();
+}
