@@ -1,0 +1,34 @@
+// A replacement written for this project: the outside data-source library cannot be had.
+namespace Melmevo.DataSource
+{
+    /// <summary>
+    /// What a split point (a gate across the track) is used for. The names are also the element names
+    /// of the circuit database's split entries (read case-insensitively).
+    /// </summary>
+    public enum SplitType
+    {
+        None,
+        StartFinish,
+        Finish,
+        Start,
+        StartFinishStartOnly,
+        StartFinishLine,
+        StartFinishSeparate,
+        FinishLine,
+        AutoStartFinish,
+        CircuitStartFinish,
+        StartLoop,
+        Split,
+        Split1,
+        CircuitSplit,
+        UserDefined,
+        Auto,
+        SectorStart,
+        SectorFinish,
+        FastestSectorStart,
+        Entrance,
+        Exit,
+        NL1,
+        Trigger,
+    }
+}
