@@ -83,6 +83,7 @@ public sealed class UpdateService : IUpdateService
             }
             catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
+                // Not the caller's cancellation: HttpClient's timeout.
                 throw Fail(progress, null, new AutoUpdateError.CatalogueUnreachable(uri, ex));
             }
             catch (CatalogueParseException ex)
