@@ -9,6 +9,6 @@ namespace VBoxHdLite.EepromModelConverter
     {
         SettingsModel CreateDomain(SettingsConfigurationStruct dataStruct, SoftwareMetadataEeprom softwareMetadata, ICanDomainToViewModelMapper mapper);
         
-        (SettingsConfigurationStruct dataStruct, SoftwareMetadataEeprom softwareMetadata) CreateEeproms(SettingsModel domain);
+        (SettingsConfigurationStruct Structure, SoftwareMetadataEeprom SoftwareMetadata) CreateEeproms(SettingsModel domain);
     }
 }
