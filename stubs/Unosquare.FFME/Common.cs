@@ -1,0 +1,42 @@
+// Plain stand-in written for this project: the media element's state, options and event data.
+namespace Unosquare.FFME.Common;
+
+public enum MediaPlaybackState
+{
+    Close,
+    Play,
+    Pause,
+    Stop,
+    Manual,
+}
+
+public class MediaOptions
+{
+    /// <summary>Decoder settings by name, as passed to the decoder.</summary>
+    public Dictionary<string, string> DecoderParams { get; } = new();
+
+    public string VideoFilter { get; set; } = string.Empty;
+}
+
+public class MediaOpeningEventArgs : EventArgs
+{
+    public MediaOpeningEventArgs(MediaOptions options)
+    {
+        Options = options;
+    }
+
+    public MediaOptions Options { get; }
+}
+
+public class MediaStateChangedEventArgs : EventArgs
+{
+    public MediaStateChangedEventArgs(MediaPlaybackState oldMediaState, MediaPlaybackState mediaState)
+    {
+        OldMediaState = oldMediaState;
+        MediaState = mediaState;
+    }
+
+    public MediaPlaybackState OldMediaState { get; }
+
+    public MediaPlaybackState MediaState { get; }
+}
