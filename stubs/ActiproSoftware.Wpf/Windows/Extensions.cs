@@ -9,4 +9,19 @@ public static class CollectionExtensions
         foreach (var item in items)
             collection.Add(item);
     }
+
+    /// <summary>Removes every item that matches, from the end backwards; returns how many were removed.</summary>
+    public static int RemoveAll<T>(this IList<T> list, Predicate<T> match)
+    {
+        int removed = 0;
+        for (int i = list.Count - 1; i >= 0; i--)
+        {
+            if (match(list[i]))
+            {
+                list.RemoveAt(i);
+                removed++;
+            }
+        }
+        return removed;
+    }
 }
