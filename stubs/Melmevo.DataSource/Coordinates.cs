@@ -15,7 +15,7 @@ namespace Melmevo.DataSource
 
         public static implicit operator double(LatitudeMinutes value) => value.minutes;
 
-        public static explicit operator LatitudeMinutes(double minutes) => new LatitudeMinutes(minutes);
+        public static implicit operator LatitudeMinutes(double minutes) => new LatitudeMinutes(minutes);
 
         public double ToDouble() => this.minutes;
 
@@ -35,7 +35,8 @@ namespace Melmevo.DataSource
     }
 
     /// <summary>
-    /// A longitude in minutes of arc (degrees × 60), west positive, as in the data files.
+    /// A longitude in minutes of arc (degrees × 60), east positive. (Data files write longitudes
+    /// west positive; they are turned round when a file is read.)
     /// </summary>
     public readonly struct LongitudeMinutes : IEquatable<LongitudeMinutes>
     {
@@ -45,7 +46,7 @@ namespace Melmevo.DataSource
 
         public static implicit operator double(LongitudeMinutes value) => value.minutes;
 
-        public static explicit operator LongitudeMinutes(double minutes) => new LongitudeMinutes(minutes);
+        public static implicit operator LongitudeMinutes(double minutes) => new LongitudeMinutes(minutes);
 
         public double ToDouble() => this.minutes;
 
@@ -58,8 +59,8 @@ namespace Melmevo.DataSource
 
         public override int GetHashCode() => this.minutes.GetHashCode();
 
-        /// <summary>Degrees and decimal minutes with the hemisphere, e.g. 7.5 → "0°7.50000'W".</summary>
-        public string ToString(IFormatProvider provider) => AngleText.Format(this.minutes, 'W', 'E', provider);
+        /// <summary>Degrees and decimal minutes with the hemisphere, e.g. -7.5 → "0°7.50000'W".</summary>
+        public string ToString(IFormatProvider provider) => AngleText.Format(this.minutes, 'E', 'W', provider);
 
         public override string ToString() => this.ToString(CultureInfo.CurrentCulture);
     }

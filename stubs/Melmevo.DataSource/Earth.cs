@@ -10,8 +10,8 @@ namespace Melmevo.DataSource
     public readonly record struct GatePoint(double East, double North);
 
     /// <summary>
-    /// WGS-84 ellipsoid sums shared by the data-source types. Longitudes in minutes are west positive
-    /// (as in the data files); in radians they are east positive.
+    /// WGS-84 ellipsoid sums shared by the data-source types. Latitudes are north positive and
+    /// longitudes east positive, in minutes or radians.
     /// </summary>
     public static class Earth
     {
@@ -31,8 +31,8 @@ namespace Melmevo.DataSource
         /// <summary>Latitude in radians from latitude minutes.</summary>
         public static double LatitudeRadians(double latitudeMinutes) => MinutesToRadians(latitudeMinutes);
 
-        /// <summary>East-positive longitude in radians from west-positive longitude minutes.</summary>
-        public static double LongitudeRadians(double longitudeMinutes) => -MinutesToRadians(longitudeMinutes);
+        /// <summary>Longitude in radians from longitude minutes.</summary>
+        public static double LongitudeRadians(double longitudeMinutes) => MinutesToRadians(longitudeMinutes);
 
         /// <summary>Radius of curvature in the prime vertical at a latitude (radians).</summary>
         public static double PrimeVerticalRadius(double latitude)

@@ -13,7 +13,7 @@ namespace Melmevo.DataSource
     /// position, square to the direction of travel, from <see cref="GateStartPoint"/> (left of the
     /// driver) to <see cref="GateEndPoint"/> (right).
     /// </summary>
-    public class SplitPoint
+    public class SplitPoint : ISplitDefinition
     {
         public SplitPoint()
         {

@@ -18,17 +18,18 @@ namespace Melmevo.DataSource
         AutoStartFinish,
         CircuitStartFinish,
         StartLoop,
+        /// <summary>A gate inside the lap (sector line); the names below are the same kind.</summary>
         Split,
-        Split1,
-        CircuitSplit,
-        UserDefined,
+        Split1 = Split,
+        CircuitSplit = Split,
+        UserDefined = Split,
+        NL1 = Split,
+        Trigger = Split,
         Auto,
         SectorStart,
         SectorFinish,
         FastestSectorStart,
         Entrance,
         Exit,
-        NL1,
-        Trigger,
     }
 }
