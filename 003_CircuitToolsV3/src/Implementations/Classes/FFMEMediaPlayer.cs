@@ -315,7 +315,7 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
   /// </summary>
   /// <param name="text">The message to display.</param>
   /// <param name="parameters">Parameters for the message, these could be used to highlight text for example.</param>
-  protected override void SetDisplayText(string text, params (object key, object value)[] parameters)
+  protected override void SetDisplayText(string text, params (object Parameter, object Value)[] parameters)
   {
     // The comment above explains why this does nothing.
   }

@@ -19,20 +19,3 @@ public class VideoPlayerViewModelMessage : ValueChangedMessage<IVideoPlayerViewM
     }
     #endregion
 }
-
-[ExcludeFromCodeCoverage]
-public class VideoPlayerMessage : ValueChangedMessage<IVideoPlayerViewModel>
-{
-    #region Public Methods
-
-    private VideoPlayerMessage(IVideoPlayerViewModel value) 
-       : base(value)
-    {
-    }
-
-    public static VideoPlayerMessage Create(IVideoPlayerViewModel iVideoPlayerViewModel)
-    {
-        return new VideoPlayerMessage(iVideoPlayerViewModel);
-    }
-    #endregion
-}

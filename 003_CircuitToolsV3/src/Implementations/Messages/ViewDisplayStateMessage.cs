@@ -3,18 +3,18 @@ using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace CircuitToolsV3.Implementations.Messages;
 
-public class ViewDisplayStateMessage : ValueChangedMessage<(Views view, bool? displayState, bool fullscreen)>
+public class ViewDisplayStateMessage : ValueChangedMessage<(Enums.Views view, bool? displayState, bool fullscreen)>
 {
-    public static ViewDisplayStateMessage Create(Views view, bool? displayState)
+    public static ViewDisplayStateMessage Create(Enums.Views view, bool? displayState)
     {
         return new((view, displayState, false));
     }
-    public static ViewDisplayStateMessage Create(Views view, bool? displayState, bool fullscreen)
+    public static ViewDisplayStateMessage Create(Enums.Views view, bool? displayState, bool fullscreen)
     {
         return new((view, displayState, fullscreen));
     }
 
-    private ViewDisplayStateMessage((Views view, bool? displayState, bool fullscreen) value) : base(value)
+    private ViewDisplayStateMessage((Enums.Views view, bool? displayState, bool fullscreen) value) : base(value)
     {
         
     }

@@ -3,13 +3,13 @@ using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace CircuitToolsV3.Implementations.Messages;
 
-public class ViewFullScreenMessage : ValueChangedMessage<(Views view, bool fullscreen)>
+public class ViewFullScreenMessage : ValueChangedMessage<(Enums.Views view, bool fullscreen)>
 {
-    private ViewFullScreenMessage((Views view, bool fullscreen) value) : base(value)
+    private ViewFullScreenMessage((Enums.Views view, bool fullscreen) value) : base(value)
     {
     }
 
-    public static ViewFullScreenMessage Create(Views view, bool fullScreen)
+    public static ViewFullScreenMessage Create(Enums.Views view, bool fullScreen)
     {
         return new((view, fullScreen));
     }

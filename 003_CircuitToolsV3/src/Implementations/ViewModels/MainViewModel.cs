@@ -85,8 +85,8 @@ namespace CircuitToolsV3.Implementations.ViewModels
 			}
 		}
 		public Dictionary<string, bool> ViewState { get; set; } = new Dictionary<string, bool>();
-		private Dictionary<Views, bool> preFullScreenViewStateBackingField = new Dictionary<Views, bool>();
-		public Dictionary<Views, bool> PreFullScreenViewState
+		private Dictionary<Enums.Views, bool> preFullScreenViewStateBackingField = new Dictionary<Enums.Views, bool>();
+		public Dictionary<Enums.Views, bool> PreFullScreenViewState
 		{
 			get => preFullScreenViewStateBackingField;
 			set
@@ -181,8 +181,8 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				UpdateProgressVisibility();
 			}
 		}
-		private Views lastViewBackingField = Views.Reset;
-		public Views LastView
+		private Enums.Views lastViewBackingField = Enums.Views.Reset;
+		public Enums.Views LastView
 		{
 			get => lastViewBackingField;
 			set
@@ -190,8 +190,8 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				SetProperty(ref lastViewBackingField, value);
 			}
 		}
-		private Views currentViewBackingField = Views.Reset;
-		public Views CurrentView
+		private Enums.Views currentViewBackingField = Enums.Views.Reset;
+		public Enums.Views CurrentView
 		{
 			get => currentViewBackingField;
 			set

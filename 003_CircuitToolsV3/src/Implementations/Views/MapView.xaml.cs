@@ -17,7 +17,7 @@ using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Implementations.Views;
 
-public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Messages.g7Ndwbegonsxi>
+public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Messages.ThemeChangedMessage>
 {
     /// <summary>
     /// These commands define no input gestures and are bound to their handlers in the XAML. The
@@ -90,7 +90,7 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
     /// InvokeAsync moves the update onto the UI thread, since the background brush may only be
     /// changed there, whatever thread sent the message.
     /// </summary>
-    public void Receive(CircuitToolsV3.Implementations.Messages.g7Ndwbegonsxi message) =>
+    public void Receive(CircuitToolsV3.Implementations.Messages.ThemeChangedMessage message) =>
         Dispatcher.InvokeAsync(UpdateMapControlBackground);
 
     private void DataContext_OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -114,7 +114,7 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
         }
 
         if (DataContext is CircuitToolsV3.Interfaces.ViewModels.IMapViewModel {
-                MapProvider: CircuitToolsV3.Interfaces.Enums.MapProvider.GMap
+                MapProvider: CircuitToolsV3.Implementations.Enums.MapProviderType.None
             })
         {
             // When the provider is GMap, the ChartBackground resource is used if it can be found
@@ -185,7 +185,7 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswm.g7Ndwpvlykacv());
+            CircuitToolsV3.Implementations.Messages.NullableBoolChangedMessage.Create());
     }
 
     private void ExecutedSetCustomStartFinishCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
@@ -195,29 +195,29 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
         // separateFinish and defaults flags: false/false here, true/false for separate finish,
         // false/true for defaults.
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswv.g7Ndwpvlykacv(separateFinish: false, defaults: false));
+            CircuitToolsV3.Implementations.Messages.SplitPointMessage.Create(isSeparateFinish: false, reset: false));
     }
 
     private void ExecutedSetSeparateFinishCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswv.g7Ndwpvlykacv(separateFinish: true, defaults: false));
+            CircuitToolsV3.Implementations.Messages.SplitPointMessage.Create(isSeparateFinish: true, reset: false));
     }
 
     private void ExecutedDefaultStartFinishCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswv.g7Ndwpvlykacv(separateFinish: false, defaults: true));
+            CircuitToolsV3.Implementations.Messages.SplitPointMessage.Create(isSeparateFinish: false, reset: true));
     }
 
     private void ExecutedEditSectorsCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.BeginEdit));
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.BeginEdit));
     }
 
     private void ExecutedAddSectorSplitCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
@@ -229,8 +229,8 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
 
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.AddSplit,
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.AddSplit,
                 graph.CursorValue));
     }
 
@@ -243,8 +243,8 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
 
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.RemoveSplit,
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.RemoveSplit,
                 graph.CursorValue));
     }
 
@@ -252,56 +252,56 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.ClearSplits));
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.ClearSplits));
     }
 
     private void ExecutedLoadSectorSplitsCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.Load));
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.Load));
     }
 
     private void ExecutedCancelEditingSectorsCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.Cancel));
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.Cancel));
     }
 
     private void ExecutedConfirmEditingSectorsCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonsun.g7Ndwschpnnrj.Confirm));
+            CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.Create(
+                CircuitToolsV3.Implementations.Messages.SplitEditCommandMessage.SplitEditCommandType.Confirm));
     }
 
     private void ExecutedMarkPitLaneEntranceCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwanclpowu.Entrance));
+            CircuitToolsV3.Implementations.Messages.RegionChangeMessage.Create(
+                CircuitToolsV3.Implementations.Messages.RegionChangeMessage.RegionChangeType.Entrance));
     }
 
     private void ExecutedMarkPitLaneExitCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwanclpowu.Exit));
+            CircuitToolsV3.Implementations.Messages.RegionChangeMessage.Create(
+                CircuitToolsV3.Implementations.Messages.RegionChangeMessage.RegionChangeType.Exit));
     }
 
     private void ExecutedClearPitLaneCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
     {
         executedRoutedEventArgs.Handled = true;
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-            CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwpvlykacv(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswx.g7Ndwanclpowu.Reset));
+            CircuitToolsV3.Implementations.Messages.RegionChangeMessage.Create(
+                CircuitToolsV3.Implementations.Messages.RegionChangeMessage.RegionChangeType.Reset));
     }
 
     private void ExecutedSelectPreviousSectorCommand(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
@@ -319,9 +319,9 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
         {
             // Change to previous sector
             CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwpvlykacv(
+                CircuitToolsV3.Implementations.Messages.SectorClearMessage.Create(
                     map.SelectedSector.Value - 1,
-                    CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwslroqcfc.Map));
+                    CircuitToolsV3.Implementations.Messages.SectorClearMessage.DisplaySource.Map));
         }
     }
 
@@ -339,9 +339,9 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
         {
             // Change to next sector
             CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwpvlykacv(
+                CircuitToolsV3.Implementations.Messages.SectorClearMessage.Create(
                     map.SelectedSector.Value + 1,
-                    CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwslroqcfc.Map));
+                    CircuitToolsV3.Implementations.Messages.SectorClearMessage.DisplaySource.Map));
         }
     }
 
@@ -360,9 +360,9 @@ public partial class MapView : IRecipient<CircuitToolsV3.Implementations.Message
         {
             // Clear sector selection
             CircuitToolsV3.Interfaces.Classes.IServiceHelper.Send(
-                CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwpvlykacv(
+                CircuitToolsV3.Implementations.Messages.SectorClearMessage.Create(
                     map.SelectedSector.Value,
-                    CircuitToolsV3.Implementations.Messages.g7Ndwbegonswn.g7Ndwslroqcfc.Map));
+                    CircuitToolsV3.Implementations.Messages.SectorClearMessage.DisplaySource.Map));
         }
     }
 

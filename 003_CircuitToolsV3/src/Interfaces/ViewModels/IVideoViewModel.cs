@@ -50,7 +50,7 @@ namespace CircuitToolsV3.Interfaces.ViewModels
         /// System.Timers.Timer raises Elapsed on a thread-pool thread, so handlers that touch WPF
         /// objects must go through the dispatcher.
         /// </summary>
-        Timer PlaybackTimer { get; set; }
+        System.Timers.Timer PlaybackTimer { get; set; }
         bool VideoDisplayTextEnabled { get; set; }
         bool IsPlaying { get; set; }
     }
