@@ -269,7 +269,7 @@ namespace CircuitToolsV3
             services.AddSingleton<IVboAnalyser, VboAnalyser>();
 
             // Melmevo map library configuration
-            services.AddSingleton<IMapModel>(x => new Melmevo.MapsLibrary.Model.MapModel() { TileAccessCacheLocation = CircuitToolsV3.Implementations.Classes.Locations.MapCacheDirectoryPath });
+            services.AddSingleton<IMapModel>(x => new Melmevo.MapsLibrary.Model.MapModel() { TileAccessCacheLocation = CircuitToolsV3.Implementations.Classes.AppPaths.MapCacheDirectoryPath });
             services.AddSingleton<Melmevo.MapsLibrary.Service.IApplicationService, Melmevo.MapsLibrary.Win.Service.SimpleWpfApplicationService>();
             services.AddSingleton<Melmevo.MapsLibrary.Service.INetworkService, Melmevo.MapsLibrary.Service.NetworkService>();
             services.AddSingleton<Melmevo.MapsLibrary.Service.IMapUIService, Melmevo.MapsLibrary.Win.Service.GMapNETMapUIService>();
@@ -313,7 +313,7 @@ namespace CircuitToolsV3
             var logger = RLLogger.GetLogger();
             logger.AddProvider(new ExceptionSerialization());
             // The log file is kept across runs, and its size is capped at 100 MB.
-            logger.Initialize(Locations.LogFilePath, clearLogFileOnInitialization: false, maxLogFileSizeMB: 100);
+            logger.Initialize(AppPaths.LogFilePath, clearLogFileOnInitialization: false, maxLogFileSizeMB: 100);
             logger.LogUnhandledExceptions();
             logger.AddSimpleFilters("<OnLogInternal>", "System.XmlSerializers", "No MediaPlayer is set, aborting...");
         }

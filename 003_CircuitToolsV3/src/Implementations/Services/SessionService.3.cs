@@ -320,7 +320,7 @@ public partial class SessionService : ServiceBase, ISessionService
 		SetZeroBasedAviZap(ref iParsedData);
 		FilterSpikeZaps(ref iParsedData);
 		FilterSyncZapWhenCommentsMentionSync(ref iParsedData);
-		new HdLiteMetadataMapper(new FileSystem()).enhanceParsedData(ref iParsedData);
+		new HdLiteMetadataMapper(new FileSystem()).ApplyCanSignalMetadata(ref iParsedData);
 		return GetChannelData(ref iParsedData);
 	}
 

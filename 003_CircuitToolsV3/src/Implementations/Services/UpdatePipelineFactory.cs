@@ -29,18 +29,18 @@ namespace CircuitToolsV3.Implementations.Services
             // The container is built only when the field is null, so only the first call pays the
             // setup cost.
             return circuitToolsDialogService ??= CreateDialogService(
-                UpdateProducts.CircuitTools(),
+                AutoUpdateProducts.CircuitTools(),
                 "Circuit Tools V3",
-                new CircuitToolsInventoryScanner(),
+                new Ct3FileVersionScanner(),
                 useRestartingLauncher: true);
         }
 
         public IUpdateDialogService GetCircuitDatabaseDialogService()
         {
             return circuitDatabaseDialogService ??= CreateDialogService(
-                UpdateProducts.CircuitDatabase(),
+                AutoAutoUpdateProducts.CircuitDatabase(),
                 "Start Finish DataBase",
-                new CircuitDatabaseInventoryScanner(),
+                new CircuitDatabaseVersionScanner(),
                 useRestartingLauncher: false);
         }
 
@@ -53,8 +53,8 @@ namespace CircuitToolsV3.Implementations.Services
             services.AddMelmevoAutoUpdate(product);
             services.AddMelmevoAutoUpdateWpf();
             services.UseLegacyCustomCatalogueOverride(customUpdateUrlFolderName);
-            services.AddSingleton<IUsageReporter, UpdateUsageReporter>();
-            services.AddLogging(builder => builder.AddProvider(new UpdateLoggerProvider()));
+            services.AddSingleton<IUsageReporter, SoftwareUsageReporter>();
+            services.AddLogging(builder => builder.AddProvider(new RLLoggerProvider()));
 
             // Walking backwards keeps RemoveAt from shifting entries not yet visited. Only the
             // entry-assembly scanner registration is dropped, and any other scanner registrations
@@ -84,7 +84,7 @@ namespace CircuitToolsV3.Implementations.Services
                     }
                 }
 
-                services.AddSingleton<IMsiLauncher, RestartingMsiLauncher>();
+                services.AddSingleton<IMsiLauncher, Ct3RestartingMsiLauncher>();
             }
 
             return services.BuildServiceProvider().GetRequiredService<IUpdateDialogService>();

@@ -1,11 +1,11 @@
 /*
- * Checks for updates on request, and also handles g7Ndwbegonsuf messages and an Initialize call.
+ * Checks for updates on request, and also handles UserInitiatedChangeMessage messages and an Initialize call.
  */
 using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IAutoUpdateService : IInitializeService, IRecipient<g7Ndwbegonsuf>
+public interface IAutoUpdateService : IInitializeService, IRecipient<UserInitiatedChangeMessage>
 {
     Task<bool> CheckForUpdatesAsync(bool userInitiated);
 }

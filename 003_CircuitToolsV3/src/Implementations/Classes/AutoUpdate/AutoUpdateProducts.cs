@@ -14,23 +14,23 @@ internal static class AutoUpdateProducts
     public static ProductDefinition CircuitTools()
     {
         return new ProductDefinition(
-            productCode: "CTV3",
-            programDataFolder: CircuitToolsProgramDataFolder,
-            catalogueUrl: new Uri(CircuitToolsCatalogueUrl),
-            applicationFolder: new DirectoryInfo(AppContext.BaseDirectory),
-            dataFolder: null,
-            downloadFolder: new DirectoryInfo(GetProgramDataPath(CircuitToolsProgramDataFolder)));
+            Id: "CTV3",
+            DisplayName: CircuitToolsProgramDataFolder,
+            CatalogueUri: new Uri(CircuitToolsCatalogueUrl),
+            InstallDirectory: new DirectoryInfo(AppContext.BaseDirectory),
+            PluginDirectory: null,
+            StateDirectory: new DirectoryInfo(GetProgramDataPath(CircuitToolsProgramDataFolder)));
     }
 
     public static ProductDefinition CircuitDatabase()
     {
         return new ProductDefinition(
-            productCode: "CircuitDatabase",
-            programDataFolder: "Circuit Database",
-            catalogueUrl: new Uri(CircuitDatabaseCatalogueUrl),
-            applicationFolder: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)),
-            dataFolder: null,
-            downloadFolder: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)));
+            Id: "CircuitDatabase",
+            DisplayName: "Circuit Database",
+            CatalogueUri: new Uri(CircuitDatabaseCatalogueUrl),
+            InstallDirectory: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)),
+            PluginDirectory: null,
+            StateDirectory: new DirectoryInfo(GetProgramDataPath(CircuitDatabaseProgramDataFolder)));
     }
 
     private static string GetProgramDataPath(string subFolder)
