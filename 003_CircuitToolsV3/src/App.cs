@@ -101,7 +101,7 @@ namespace CircuitToolsV3
 
             // Broadcast startup culture so all view models can resolve the correct
             // language when the UI is first initialised.
-            IServiceHelper.Send(new CultureChangedMessage(IServiceHelper.GetService<IGeneralSettingsModel>().Culture));
+            IServiceHelper.Send(UiCultureChangedMessage.Create(IServiceHelper.GetService<IGeneralSettingsModel>().Culture));
 
             sw.Stop();
             RLLogger.GetLogger().LogShortMessage($"[Startup] App constructor completed in {sw.ElapsedMilliseconds}ms");
@@ -157,7 +157,7 @@ namespace CircuitToolsV3
                 {
                     // The whole argument array is sent unchanged, so several files given at launch
                     // arrive in one message.
-                    IServiceHelper.Send(new VboRequestMessage(e.Args));
+                    IServiceHelper.Send(FileOpenRequestMessage.Create(e.Args));
                 }
             }
             catch (Exception ex)

@@ -1,6 +1,6 @@
 /*
  * Holds a column visibility value that starts from the ShowVmaxColumn setting and is replaced by
- * each ShowHideVmaxColumnMessage received through the weak messenger. Every instance, including
+ * each VisibilityChangedMessage received through the weak messenger. Every instance, including
  * Freezable clones, registers itself on construction and unregisters when finalized.
  */
 using CircuitToolsV3.Implementations.Messages;
@@ -11,7 +11,7 @@ using System.Windows;
 
 namespace CircuitToolsV3.Implementations.Classes;
 
-public class BindingProxy : Freezable, IRecipient<ShowHideVmaxColumnMessage>
+public class BindingProxy : Freezable, IRecipient<VisibilityChangedMessage>
 {
     protected override Freezable CreateInstanceCore() => new BindingProxy() { Value = BoolToVisibility() };
 
@@ -26,7 +26,7 @@ public class BindingProxy : Freezable, IRecipient<ShowHideVmaxColumnMessage>
     /// <summary>
     /// Takes message.Value as given, overwriting the value derived from the setting.
     /// </summary>
-    public void Receive(ShowHideVmaxColumnMessage message) => Value = message.Value;
+    public void Receive(VisibilityChangedMessage message) => Value = message.Value;
 
     public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
         nameof(Value), typeof(object), typeof(BindingProxy), new PropertyMetadata(Visibility.Collapsed));

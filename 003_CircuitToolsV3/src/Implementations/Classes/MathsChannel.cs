@@ -60,7 +60,7 @@ public partial class MathsChannel : ObservableObject, IExpressionBuilderChannelI
                 // still notified, but no refresh message is sent.
                 if (!SuppressShowOnGraphRefresh)
                 {
-                    IServiceHelper.Send(RefreshChartChannelsMessage.Create(value, false));
+                    IServiceHelper.Send(CheckStateChangedMessage.Create(value, false));
                 }
             }
         }

@@ -99,7 +99,7 @@
                       FirstOrDefault(s => string.Equals(s.Key, sourceFilename, StringComparison.OrdinalIgnoreCase)
                       );
                   if(currentSessionSessionViewModel != null)
-                      IServiceHelper.Send(new MessageOpenSession(currentSessionSessionViewModel));
+                      IServiceHelper.Send(SessionViewModelChangedMessage.Create(currentSessionSessionViewModel));
               } else {
                   IServiceHelper.GetService<IFileOpenAndTransferViewModel>().RenameVisibility = Visibility.Visible;
               }

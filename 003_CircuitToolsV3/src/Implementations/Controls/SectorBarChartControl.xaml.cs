@@ -41,11 +41,11 @@ using Image = System.Windows.Controls.Image;
 
 namespace CircuitToolsV3.Implementations.Controls;
 
-public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
-                                             IRecipient<ResetAxisDisplayRangeMessage>,
-                                             IRecipient<ChartShortcutKeyPressedMessage>,
+public partial class SectorBarChartControl : IRecipient<AxesRequestMessage>,
+                                             IRecipient<ToggleSignalMessage>,
+                                             IRecipient<KeyPressMessage>,
                                              IRecipient<PreserveZoomOnDataChangeChangedMessage>,
-                                             IRecipient<ReferenceLapChangedMessage>
+                                             IRecipient<LapKeyChangedMessage>
 {
     #region Constructors
 
@@ -160,7 +160,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
     /// </summary>
     public double DetailedLegendPositionX { get { return (double)GetValue(DetailedLegendPositionXProperty); } set { SetValue(DetailedLegendPositionXProperty, value); } }
     public Brush DetailedLegendBackground { get { return (Brush)GetValue(DetailedLegendBackgroundProperty); } set { SetValue(DetailedLegendBackgroundProperty, value); } }
-    public void Receive(ChartShortcutKeyPressedMessage message) => HandleChartShortcutKeyPressed(message);
+    public void Receive(KeyPressMessage message) => HandleChartShortcutKeyPressed(message);
 
     public void Receive(PreserveZoomOnDataChangeChangedMessage message) => ApplyPreserveZoomOnDataChange(message);
 
@@ -189,7 +189,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
         WeakReferenceMessenger.Default.UnregisterAll(this);
     }
 
-    private void HandleChartShortcutKeyPressed(ChartShortcutKeyPressedMessage message)
+    private void HandleChartShortcutKeyPressed(KeyPressMessage message)
     {
         object? routedCommand;
 
@@ -229,7 +229,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
         }
     }
 
-    public void Receive(ResetAxisDisplayRangeMessage message)
+    public void Receive(ToggleSignalMessage message)
     {
         IGraphViewModel? viewModel = DataContext as IGraphViewModel;
         if (viewModel is null)
@@ -252,7 +252,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
         ChartControl.GetXAxisControl().DisplayedRange = viewModel.CurrentChartRange;
     }
 
-    public void Receive(RequestXAndYAxis message)
+    public void Receive(AxesRequestMessage message)
     {
         Axis yAxis = ChartControl.GetYAxisControl();
         Axis xAxis = ChartControl.GetXAxisControl();
@@ -266,7 +266,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
         ChartControl.PreserveZoomOnDataChange = message.Value;
     }
 
-    public void Receive(ReferenceLapChangedMessage message)
+    public void Receive(LapKeyChangedMessage message)
     {
         // A null or empty reference key is ignored.
         if (string.IsNullOrEmpty(message.Value))
@@ -306,7 +306,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
 
         // The item index is shifted by one before sending, so the bar at index 0 moves the marker
         // to position 1.
-        IServiceHelper.Send(MarkerPositionChangedMessage.Create(resultItem.Index + 1, MarkerPositionChangedMessage.MarkerPositionChangeType.Chart));
+        IServiceHelper.Send(SectorClearMessage.Create(resultItem.Index + 1, SectorClearMessage.DisplaySource.Chart));
     }
 
     private void OnCursorBeingChangedByLeftRightArrow(object? sender, EventArgs e)
@@ -358,7 +358,7 @@ public partial class SectorBarChartControl : IRecipient<RequestXAndYAxis>,
         // The show message is sent only when the legend is hidden, so a click while it is visible
         // just hides it through ShowHideLegend.
         if (IServiceHelper.GetService<IGraphViewModel>().IsDetailedLegendVisible == false)
-            IServiceHelper.Send(ShowDetailedLegendMessage.Create(legendIndex));
+            IServiceHelper.Send(SelectedIndexMessage.Create(legendIndex));
 
         // Handling the event stops the chart's own legend-click behaviour from also running.
         ShowHideLegend(frameworkElement);

@@ -139,7 +139,7 @@ namespace CircuitToolsV3.Implementations.Controls
             // The three start/finish handlers differ only in the two flags they send: (false,
             // false) here, (true, false) for the separate finish command and (false, true) for the
             // reset command.
-            IServiceHelper.Send(new MessageSetStartFinish(false, false));
+            IServiceHelper.Send(SplitPointMessage.Create(false, false));
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace CircuitToolsV3.Implementations.Controls
         {
             executedRoutedEventArgs.Handled = true;
             // Same message as the custom start/finish handler, with the first flag set instead.
-            IServiceHelper.Send(new MessageSetStartFinish(true, false));
+            IServiceHelper.Send(SplitPointMessage.Create(true, false));
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace CircuitToolsV3.Implementations.Controls
         {
             executedRoutedEventArgs.Handled = true;
             // Same message with only the second flag set.
-            IServiceHelper.Send(new MessageSetStartFinish(false, true));
+            IServiceHelper.Send(SplitPointMessage.Create(false, true));
         }
 
         private void MarkPitLaneEntranceCommand_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -171,7 +171,7 @@ namespace CircuitToolsV3.Implementations.Controls
             e.Handled = true;
             // The entrance, exit and clear handlers send the same message type and differ only in
             // the PitlaneThing value: Entrance, Exit or Reset.
-            IServiceHelper.Send(new MessageMarkPitlane(MessageMarkPitlane.PitlaneThing.Entrance));
+            IServiceHelper.Send(RegionChangeMessage.Create(RegionChangeMessage.RegionChangeType.Entrance));
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace CircuitToolsV3.Implementations.Controls
         private void MarkPitLaneExitCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             e.Handled = true;
-            IServiceHelper.Send(new MessageMarkPitlane(MessageMarkPitlane.PitlaneThing.Exit));
+            IServiceHelper.Send(RegionChangeMessage.Create(RegionChangeMessage.RegionChangeType.Exit));
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace CircuitToolsV3.Implementations.Controls
         private void ClearPitLaneCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             e.Handled = true;
-            IServiceHelper.Send(new MessageMarkPitlane(MessageMarkPitlane.PitlaneThing.Reset));
+            IServiceHelper.Send(RegionChangeMessage.Create(RegionChangeMessage.RegionChangeType.Reset));
         }
 
         private void ExportPitLaneCommand_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -213,7 +213,7 @@ namespace CircuitToolsV3.Implementations.Controls
             }
 
             // Only the chosen path travels in the message; this handler writes no file itself.
-            IServiceHelper.Send(new MessagePitLaneActions(saveFileDialog.FileName));
+            IServiceHelper.Send(LoadFileMessage.Create(saveFileDialog.FileName));
         }
 
 
@@ -268,13 +268,13 @@ namespace CircuitToolsV3.Implementations.Controls
             // mode update like any other mode.
             if (x == SectorGenerationMode.UserDefined && IServiceHelper.GetService<IMapViewModel>().EditedSectorSplits.Count == 0)
             {
-                IServiceHelper.Send(new MessageBeginEndSectorEdit(MessageBeginEndSectorEdit.Edit.BeginEdit));
+                IServiceHelper.Send(SplitEditCommandMessage.Create(SplitEditCommandMessage.SplitEditCommandType.BeginEdit));
                 return;
             }
 
             // Every other mode, and UserDefined with at least one edited split, is announced as a
             // mode update.
-            IServiceHelper.Send(new MessageSectorModeUpdate(x));
+            IServiceHelper.Send(SectorGenerationModeMessage.Create(x));
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace CircuitToolsV3.Implementations.Controls
             // goes out, so the button shows the expected new state at once. The next CanExecute
             // query re-reads SectorHighlighting and corrects the display if it differs.
             item.IsChecked = !generalSettingsModel.SectorHighlighting;
-            IServiceHelper.Send(new MessageSectorModeToggle());
+            IServiceHelper.Send(NullableBoolChangedMessage.Create());
         }
 
         /// <summary>
@@ -359,25 +359,25 @@ namespace CircuitToolsV3.Implementations.Controls
             // The parameter is compared to Save, Load and Clear ignoring case. A null parameter or
             // any other string leaves command null, so nothing is sent. A parameter that is not a
             // string makes the cast throw.
-            MessageBeginEndSectorEdit.Edit? command = null;
+            SplitEditCommandMessage.SplitEditCommandType? command = null;
 
             if (string.Equals((string)executedRoutedEventArgs.Parameter, "Save", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                command = MessageBeginEndSectorEdit.Edit.Save;
+                command = SplitEditCommandMessage.SplitEditCommandType.Save;
             }
             else if (string.Equals((string)executedRoutedEventArgs.Parameter, "Load", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                command = MessageBeginEndSectorEdit.Edit.Load;
+                command = SplitEditCommandMessage.SplitEditCommandType.Load;
             }
             else if (string.Equals((string)executedRoutedEventArgs.Parameter, "Clear", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                command = MessageBeginEndSectorEdit.Edit.Clear;
+                command = SplitEditCommandMessage.SplitEditCommandType.Clear;
             }
 
             // BeginEdit is never chosen here; it is sent only by the sector mode handler.
             if (command.HasValue)
             {
-                IServiceHelper.Send(new MessageBeginEndSectorEdit(command.Value));
+                IServiceHelper.Send(SplitEditCommandMessage.Create(command.Value));
             }
         }
 

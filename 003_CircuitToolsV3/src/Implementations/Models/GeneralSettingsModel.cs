@@ -180,7 +180,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// The flag is sent as a Visibility: true sends Visible and false sends Collapsed.
 				// It is sent only when the stored value changes.
-				var message = ShowVMaxColumnChangedEvent.Request(value ? Visibility.Visible : Visibility.Collapsed);
+				var message = VisibilityChangedMessage.Create(value ? Visibility.Visible : Visibility.Collapsed);
 				IServiceHelper.Send(message);
 			}
 		}
@@ -196,7 +196,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			if (set)
 			{
 				// The message carries no value, only the fact that the line style changed.
-				var message = GraphLineStyleChangedEvent.Request();
+				var message = ApplyChangesMessage.Create();
 				IServiceHelper.Send(message);
 			}
 		}
@@ -246,7 +246,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// The new on/off value travels with the message, and the message is sent only when
 				// it differs from the stored one.
-				var message = SectorHighlightingChangedEvent.Request(value);
+				var message = NullableBoolChangedMessage.Create(value);
 				IServiceHelper.Send(message);
 			}
 		}
@@ -379,7 +379,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// ThemeChangedEvent carries no value and is sent only when the theme actually
 				// changes.
-				var message = ThemeChangedEvent.Request();
+				var message = ThemeChangedMessage.Create();
 				IServiceHelper.Send(message);
 			}
 		}

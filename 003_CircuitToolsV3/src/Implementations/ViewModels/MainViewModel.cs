@@ -316,7 +316,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				if (generalSettingsModel.CornerLabelDisplay != value)
 				{
 					generalSettingsModel.CornerLabelDisplay = value;
-					IServiceHelper.Send(GeneralSettingChangedMessage.CreateInstance());
+					IServiceHelper.Send(ToggleRequestMessage.Create());
 					OnPropertyChanged(nameof(CornerLabelDisplay));
 					// This only raises a notification in the map view model; that model's setter
 					// calls back OnCornerLabelDisplayChanged here, which also only notifies, so

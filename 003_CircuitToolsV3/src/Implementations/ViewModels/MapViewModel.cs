@@ -65,7 +65,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 		private void MapLoaded(object sender, EventArgs eventArgs)
 		{
 			// Sends true on the first load and false afterwards.
-			IServiceHelper.Send(GenerateLapDataMessage.CreateInstance(initialLoad));
+			IServiceHelper.Send(FlagChangedMessage.Create(initialLoad));
 			initialLoad = false;
 			UpdateMapVisibility();
 		}
@@ -139,7 +139,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				if (iGeneralSettingsModel.SectorHighlighting != value) 
 				{
 					iGeneralSettingsModel.SectorHighlighting = value;
-					IServiceHelper.Send(GeneralSettingChangedMessage.CreateInstance());
+					IServiceHelper.Send(ToggleRequestMessage.Create());
 				}
 				OnPropertyChanged(nameof(SectorHighlighting));
 			}
@@ -158,7 +158,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				if (iGeneralSettingsModel.CornerLabelDisplay != value)
 				{
 					iGeneralSettingsModel.CornerLabelDisplay = value;
-					IServiceHelper.Send(GeneralSettingChangedMessage.CreateInstance());
+					IServiceHelper.Send(ToggleRequestMessage.Create());
 					// Keeps the main window's corner label selector in step; this only raises a
 					// notification there.
 					IServiceHelper.GetService<IMainViewModel>().OnCornerLabelDisplayChanged(); 
@@ -178,7 +178,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				if (iGeneralSettingsModel.SectorColourPalette != value)
 				{
 					iGeneralSettingsModel.SectorColourPalette = value;
-					IServiceHelper.Send(GeneralSettingChangedMessage.CreateInstance());
+					IServiceHelper.Send(ToggleRequestMessage.Create());
 				}
 				OnPropertyChanged(nameof(SectorColourPalette));
 			}
@@ -195,7 +195,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				if (iGeneralSettingsModel.MapProvider != value)
 				{
 					iGeneralSettingsModel.MapProvider = value;
-					IServiceHelper.Send(GeneralSettingChangedMessage.CreateInstance());
+					IServiceHelper.Send(ToggleRequestMessage.Create());
 				}
 				OnPropertyChanged(nameof(MapProvider));
 			}

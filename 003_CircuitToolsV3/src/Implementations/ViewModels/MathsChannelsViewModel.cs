@@ -137,14 +137,14 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				// the new item is a maths channel; clearing the selection to null sends nothing.
 				if (SetProperty(ref selectedItemBackingField, value) && value?.IsMathsChannel == true)
 				{
-					IServiceHelper.Send(LibraryChannelSelectedMessage.CreateInstance(value));
+					IServiceHelper.Send(LibraryChannelSelectedMessage.Create(value));
 				}
 				// Sent on every assignment, even when the same item is set again, as long as the
 				// item is an internal maths channel with a value. One item can pass both checks
 				// and send both messages.
 				if (value != null && value.IsInternalMathsChannel && value.InternalMathsChannel.HasValue)
 				{
-					IServiceHelper.Send(InternalMathsChannelSelectedMessage.CreateInstance(value.InternalMathsChannel.Value));
+					IServiceHelper.Send(KeyValueMessage.Create(value.InternalMathsChannel.Value));
 				}
 			}
 		}

@@ -168,7 +168,7 @@ public class SettingsViewModel : ObservableRecipient, Interfaces.ViewModels.ISet
                 this.IsRestartRecommended = true;
             }
             // Notify changes.
-            IServiceHelper.Send(CultureChangedMessage.CreateMessage(value));
+            IServiceHelper.Send(UiCultureChangedMessage.Create(value));
         }
     }
     public Enums.FontSize ApplicationFontSize
@@ -183,7 +183,7 @@ public class SettingsViewModel : ObservableRecipient, Interfaces.ViewModels.ISet
             // member values changes the sizes applied.
             this.FontSize = (int)value;
             // Notify changes.
-            IServiceHelper.Send(FontSizeChangedMessage.CreateMessage());
+            IServiceHelper.Send(FontSizeChangedMessage.Create());
             // Needed because FontSize and FontSizeLarge live on the main view model; without these
             // calls bindings to them here would keep showing the old sizes.
             OnPropertyChanged(nameof(FontSize));

@@ -357,7 +357,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                     {
                         // Waits 100 ms after the pause before sending the restart message.
                         await Task.Delay(100);
-                        IServiceHelper.Send(RestartTimerMessage.Create("VideoPlayerViewModel", true));
+                        IServiceHelper.Send(SyncTokenMessage.Create("VideoPlayerViewModel", true));
                     }
                 }
             }

@@ -2,7 +2,7 @@
  * Runs a window that plays several videos side by side. It holds the list of player view models,
  * the chosen playback speed and the play and stop button images, and it runs a background loop
  * that sets the pace of frame refreshes. The constructor builds the speed list, loads the images,
- * registers for RefreshPlayersMessage and starts the loop, and the finalizer undoes each of these.
+ * registers for ThemeChangedMessage and starts the loop, and the finalizer undoes each of these.
  * Each pass of the loop copies the player list, asks each media player whether it needs a frame
  * update, runs the chosen updates on the dispatcher, then compares each player's state with
  * IsPlaying and sends one pause message when they disagree. The loop and the finalizer share
@@ -40,7 +40,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
     /// <summary>
     /// The view model for the video window.
     /// </summary>
-    public class VideoViewModel : ObservableObject, IVideoViewModel, IRecipient<RefreshPlayersMessage>
+    public class VideoViewModel : ObservableObject, IVideoViewModel, IRecipient<ThemeChangedMessage>
     {
         // Auto-frame-update task and its cancellation token.
         #region fields
@@ -128,7 +128,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 
             // The weak messenger holds no strong reference to this instance, so registration alone
             // does not keep it alive; Receive handles each message.
-            WeakReferenceMessenger.Default.Register<RefreshPlayersMessage>(this);
+            WeakReferenceMessenger.Default.Register<ThemeChangedMessage>(this);
 
             // Queued at Loaded priority, so the images are loaded again once the dispatcher has
             // done its higher-priority work; with no Application, as outside a WPF app, this is
@@ -146,7 +146,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         {
             // Teardown mirrors the constructor: unregister the message, detach the collection
             // handler, then cancel the loop.
-            WeakReferenceMessenger.Default.Unregister<RefreshPlayersMessage>(this);
+            WeakReferenceMessenger.Default.Unregister<ThemeChangedMessage>(this);
             this.Players.CollectionChanged -= this.HandlePlayersCollectionChanged;
             if (this._autoFrameUpdateCts != null)
             {
@@ -174,7 +174,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         }
 
         /// <inheritdoc />
-        public void Receive(RefreshPlayersMessage message) => Application.Current?.Dispatcher.InvokeAsync(this.UpdatePlayerImages);
+        public void Receive(ThemeChangedMessage message) => Application.Current?.Dispatcher.InvokeAsync(this.UpdatePlayerImages);
 
         /// <summary>
         /// Reloads the button images and applies them to the current play and stop states.
@@ -182,7 +182,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         private void UpdatePlayerImages()
         {
             // Runs on the dispatcher, either deferred from the constructor or once per
-            // RefreshPlayersMessage, so the images follow the current theme resources.
+            // ThemeChangedMessage, so the images follow the current theme resources.
             this.LoadButtonImages();
             // While playing, the button offers pause, so it shows the Pause image; otherwise it
             // shows Play.
@@ -242,7 +242,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                 SetProperty(ref this.playbackSpeedBackingField, value);
                 // Sends the speed as a float on every set, even when SetProperty found the value
                 // unchanged, so listeners are told again when the same speed is picked again.
-                IServiceHelper.Send(PlayBackSpeedChangedMessage.Create(Convert.ToSingle(value.Value)));
+                IServiceHelper.Send(PlaybackRateChangedMessage.Create(Convert.ToSingle(value.Value)));
             }
         }
 
@@ -510,7 +510,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                                 $"pausing all (isPlaying={this.IsPlaying}): {string.Join(" | ", mismatchedPlayers.Select(p => $"{DebugLogger.PlayerId(p.Key)} state={p.State} time={p.MediaPlayer?.Time}ms endTime={p.EndTimeMilliseconds}ms combinedCurrent={p.CombinedCurrentTimeMilliseconds}ms combinedEnd={p.CombinedEndTimeMilliseconds}ms"))}");
                             // One pause broadcast covers all players, however many disagreed;
                             // IsPlaying itself is not changed here.
-                            IServiceHelper.Send(PlayerSetMessage.Create(PlayerState.Paused));
+                            IServiceHelper.Send(PlayerStateChangeMessage.Create(PlayerState.Paused));
                         }
                     }
 

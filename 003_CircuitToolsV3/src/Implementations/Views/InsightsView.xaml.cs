@@ -2,7 +2,7 @@
  * Coordinates a corner-by-corner analysis window with the application's shared graph cursor and
  * lap selection. Picking a corner sets shouldSyncCursor, and the view model's CurrentEvent change
  * then moves the graph cursor to that event. Cursor moves made elsewhere arrive as
- * GraphChangedMessage and snap the current corner to the nearest braking event. Chart drags set
+ * SyncTokenMessage and snap the current corner to the nearest braking event. Chart drags set
  * the cursor locally and broadcast through a throttle, tagging each message "CoachMode" and
  * raising isSyncingCursor so the window ignores its own echo. Lap, unit and settings changes queue
  * one insights regeneration on the dispatcher, and notes are committed to the session on focus
@@ -33,8 +33,8 @@ using Melmevo.DataSource;
 namespace CircuitToolsV3.Implementations.Views;
 
 /// <summary>Window for analysing braking events from lap data.</summary>
-public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
-    IRecipient<SessionsChangedMessage>, IRecipient<UnitsChangedMessage>, IRecipient<SettingsChangedMessage>
+public partial class InsightsView : Window, IRecipient<SyncTokenMessage>,
+    IRecipient<SessionsChangedMessage>, IRecipient<UnitsChangedMessage>, IRecipient<SettingsVisibilityMessage>
 {
     /// <summary>
     /// Static routed commands, so OnPreviewKeyDown can run them against this window; their
@@ -120,7 +120,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
     /// </summary>
     private DispatcherTimer cursorSyncTimer;
     /// <summary>
-    /// True when the cursor moved since the last broadcast and a GraphChangedMessage is still owed.
+    /// True when the cursor moved since the last broadcast and a SyncTokenMessage is still owed.
     /// </summary>
     private bool hasPendingCursorSync;
 
@@ -181,7 +181,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
     private void OnLoaded_InitialCursorSetup(object sender, RoutedEventArgs e)
     {
         // Request a paused player state while insights are open.
-        IServiceHelper.Send(VisibilityMessage.Create(PlayerState.Paused));
+        IServiceHelper.Send(PlayerStateChangeMessage.Create(PlayerState.Paused));
 
         // Each insight-open moves the cursor to the selected event.
         shouldSyncCursor = true;
@@ -226,7 +226,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
             vm.PropertyChanged -= OnCurrentEventChanged;
         }
 
-        // Unregistering stops GraphChangedMessage and the other messages from reaching a closed
+        // Unregistering stops SyncTokenMessage and the other messages from reaching a closed
         // window.
         WeakReferenceMessenger.Default.UnregisterAll(this);
         StateChanged -= OnStateChanged_SuppressNativeMaximize;
@@ -320,7 +320,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
                 return;
         }
 
-        // Cursor navigation keys are broadcast as KeyShortcutMessage so the main view can handle them.
+        // Cursor navigation keys are broadcast as KeyPressMessage so the main view can handle them.
         if (!IsKeyShortcutTriggering(key))
         {
             return;
@@ -328,7 +328,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
 
         // The current modifiers go with the key, so the main view can tell, for example,
         // Shift+Right from Right.
-        IServiceHelper.Send(KeyShortcutMessage.Create(key, Keyboard.Modifiers));
+        IServiceHelper.Send(KeyPressMessage.Create(key, Keyboard.Modifiers));
         e.Handled = true;
     }
 
@@ -486,7 +486,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
     }
 
     /// <summary>Follows graph cursor changes made elsewhere by updating the current corner and map cursors.</summary>
-    public void Receive(GraphChangedMessage msg)
+    public void Receive(SyncTokenMessage msg)
     {
         // Ignore changes raised by this window
         if (isSyncingCursor || msg.Token == "CoachMode")
@@ -530,7 +530,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
     }
 
     /// <summary>Regenerates insights when settings change.</summary>
-    public void Receive(SettingsChangedMessage msg)
+    public void Receive(SettingsVisibilityMessage msg)
     {
         Dispatcher.InvokeAsync(() => RegenerateInsightsForSelectedLap());
     }
@@ -731,11 +731,11 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
         double relativeTime = iGraphViewModel.ElapsedTimeToCursorValue(refLapModel, startElapsedSeconds);
 
         // The flag is raised before both the cursor assignment and the broadcast, so any
-        // GraphChangedMessage reaching this window meanwhile is ignored.
+        // SyncTokenMessage reaching this window meanwhile is ignored.
         isSyncingCursor = true;
         iGraphViewModel.CursorValue = relativeTime;
         // Token marks the change as raised by this window
-        IServiceHelper.Send(GraphChangedMessage.Create("CoachMode"));
+        IServiceHelper.Send(SyncTokenMessage.Create("CoachMode"));
 
         UpdateMapCursorHighlights();
 
@@ -1613,7 +1613,7 @@ public partial class InsightsView : Window, IRecipient<GraphChangedMessage>,
 
         try
         {
-            IServiceHelper.Send(GraphChangedMessage.Create("CoachMode"));
+            IServiceHelper.Send(SyncTokenMessage.Create("CoachMode"));
         }
         finally
         {

@@ -77,12 +77,12 @@ namespace CircuitToolsV3.Implementations.Views
                 {
                     // Sent only for closes that did not come from OK or Cancel. OK sends its own
                     // CloseSender first, so the message never goes out twice.
-                    IServiceHelper.Send(CloseSender.Create());
+                    IServiceHelper.Send(CloseMathsChannelsView.Create());
                 }
             }
 
             // Used by the OpenChannelTransformChannel in the InitialiseService to determine if we need to load a temporary channel.
-            IServiceHelper.Send(ChannelTransformClosed.Create(System.Windows.Forms.DialogResult.OK));
+            IServiceHelper.Send(DialogResultMessage.Create(System.Windows.Forms.DialogResult.OK));
 
             // After closing, the window receives no further messages and drops its Closing
             // subscription.
@@ -97,7 +97,7 @@ namespace CircuitToolsV3.Implementations.Views
         /// <param name="executedRoutedEventArgs"></param>
         private void OnAddNewCommandExecuted(object? sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
         {
-            IServiceHelper.Send(AddNewChannelMessage.Create());
+            IServiceHelper.Send(AddMathsChannel.Create());
             executedRoutedEventArgs.Handled = true;
 
             // Runs at Input priority, after queued data-binding and render work, so the name box
@@ -135,7 +135,7 @@ namespace CircuitToolsV3.Implementations.Views
                 }
 
                 // Send a message to remove the selected channel from the library.
-                IServiceHelper.Send(RemoveFromLibraryMessage.Create(mathsChannelViewModel.SelectedItem));
+                IServiceHelper.Send(DeleteMathsChannel.Create(mathsChannelViewModel.SelectedItem));
                 // The selection is cleared after the removal message is sent, so the view model no
                 // longer points at the removed channel.
                 mathsChannelViewModel.SelectedItem = null!;
@@ -155,7 +155,7 @@ namespace CircuitToolsV3.Implementations.Views
             // reads this flag there.
             this.closeHandled = true;
 
-            IServiceHelper.Send(CloseSender.Create());
+            IServiceHelper.Send(CloseMathsChannelsView.Create());
             e.Handled = true;
 
             this.Close();
@@ -174,7 +174,7 @@ namespace CircuitToolsV3.Implementations.Views
                 return;
             }
 
-            IServiceHelper.Send(CommitChannelChanges.Create());
+            IServiceHelper.Send(CommitMathsChannel.Create());
             e.Handled = true;
         }
 
@@ -206,7 +206,7 @@ namespace CircuitToolsV3.Implementations.Views
             // Setting the flag stops OnWindowClosing from sending a CloseSender for this close.
             this.closeHandled = true;
 
-            IServiceHelper.Send(CommitChannelChanges.Create());
+            IServiceHelper.Send(CommitMathsChannel.Create());
             e.Handled = true;
 
             this.Close();
@@ -248,7 +248,7 @@ namespace CircuitToolsV3.Implementations.Views
             {
                 // Each channel gets its own removal message, so its handler runs once per channel
                 // in the section.
-                IServiceHelper.Send(RemoveFromLibraryMessage.Create(channel));
+                IServiceHelper.Send(DeleteMathsChannel.Create(channel));
             }
             channelsList.Clear();
             // This empties every child of the section, including any children that are not
@@ -272,7 +272,7 @@ namespace CircuitToolsV3.Implementations.Views
             }
 
             // Every edit to the name, including each keystroke, sends the full current text.
-            IServiceHelper.Send(TrimStartMessage.Create(textbox.Text));
+            IServiceHelper.Send(TextMessage.Create(textbox.Text));
         }
 
         /// <summary>

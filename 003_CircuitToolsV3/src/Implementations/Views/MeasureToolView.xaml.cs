@@ -145,7 +145,7 @@ namespace CircuitToolsV3.Implementations.Views
         {
             this.isClosing = true;
             // Sent on every close path, including closes requested by the view model.
-            WeakReferenceMessenger.Default.Send(MeasurementResultsSelectedMessage.Create(MeasurementResultsSelectedMessage.UpdateState.End));
+            WeakReferenceMessenger.Default.Send(CursorUpdateMessage.Create(CursorUpdateMessage.UpdateState.End));
         }
 
         private void OnDataGridLayoutUpdated(object? sender, EventArgs e)

@@ -42,7 +42,7 @@ public partial class SettingsView : Window
 
     private void MainControl_Closed(object? sender, EventArgs e)
     {
-        IServiceHelper.Send(new RequestCanPopInformationBoxMessage(false));
+        IServiceHelper.Send(SettingsVisibilityMessage.Create(false));
 
         if (DataContext is ISettingsViewModel viewModel && viewModel.IsRestartRecommended)
         {

@@ -81,7 +81,7 @@ public partial class VideoView
             return;
         }
 
-        IServiceHelper.Send(new UpdateAudioLanguageMessage(ivmVideoPlayerViewModel, videoView));
+        IServiceHelper.Send(VideoPlayerMessage.Create(ivmVideoPlayerViewModel, videoView));
     }
 
     [SuppressMessage("ReSharper", "UnusedParameter.Local")]
@@ -163,7 +163,7 @@ public partial class VideoView
                 
                 // The video is paused through the service before the full-screen dialog takes
                 // over.
-                await IServiceHelper.GetService<IVideoService>().HandleChangePlayerState(new ChangePlayerStateMessage(Enums.PlayerState.Paused));
+                await IServiceHelper.GetService<IVideoService>().HandleChangePlayerState(PlayerStateChangeMessage.Create(Enums.PlayerState.Paused));
 
                 // Resetting the time means a third quick click starts a new pair instead of
                 // counting as another double click.
@@ -206,7 +206,7 @@ public partial class VideoView
                     }
 
                     // The session is identified by its index in the session list.
-                    IServiceHelper.Send(new GenerateIdealLapMessage(IServiceHelper.GetService<ISessionsModel>().SessionModels.IndexOf(sessionModel)));
+                    IServiceHelper.Send(SessionSelectedMessage.Create(IServiceHelper.GetService<ISessionsModel>().SessionModels.IndexOf(sessionModel)));
                     return;
                 }
 
@@ -216,17 +216,17 @@ public partial class VideoView
                     && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Equals(Constants.IdealPlaceholderPath, StringComparison.InvariantCulture)
                     && IsMultiLapAutoGenerationOff())
                 {
-                    IServiceHelper.Send(new GenerateIdealLapMessage());
+                    IServiceHelper.Send(SessionSelectedMessage.Create(null));
                     return;
                 }
 
                 Enums.PlayerState newPlayState = ivmVideoPlayerViewModel.State == Enums.PlayerState.Playing ? Enums.PlayerState.Paused : Enums.PlayerState.Playing;
 
-                IServiceHelper.Send(new ChangePlayerStateMessage(newPlayState));
+                IServiceHelper.Send(PlayerStateChangeMessage.Create(newPlayState));
 
                 if (newPlayState == Enums.PlayerState.Paused)
                 {
-                    IServiceHelper.Send(new HideMessageForEmptyPlaceholdersMessage(nameof(VideoView), true));
+                    IServiceHelper.Send(SyncTokenMessage.Create(nameof(VideoView), true));
                 }
             }
         }
@@ -262,7 +262,7 @@ public partial class VideoView
                 contextMenu.IsOpen = false;
             }
             
-            IServiceHelper.Send(new SetDefaultUIStateMessage(Enums.Views.Video, true));
+            IServiceHelper.Send(ViewFullScreenMessage.Create(Enums.Views.Video, true));
             await Task.Delay(100);
 
             System.Windows.Application.Current.MainWindow?.Focus();
@@ -290,6 +290,6 @@ public partial class VideoView
             return;
         }
 
-        IServiceHelper.Send(new OpenExportWindowMessage(playerKey!, filePath));
+        IServiceHelper.Send(OpenExportWindowMessage.Create(playerKey!, filePath));
     }
 }

@@ -19,7 +19,7 @@ namespace CircuitToolsV3.Implementations.Views
     /// <summary>
     /// Interaction logic for ReportsView.xaml
     /// </summary>
-    public partial class ReportsView : Window, IRecipient<MessageGraphRef>
+    public partial class ReportsView : Window, IRecipient<ChartRequestMessage>
     {
         public static readonly RoutedCommand GenerateReportCommand = new RoutedCommand();
 
@@ -28,18 +28,18 @@ namespace CircuitToolsV3.Implementations.Views
             this.InitializeComponent();
             this.DataContext = IServiceHelper.GetService<IReportsViewModel>();
             // RegisterAll subscribes every IRecipient interface this window implements, here only
-            // MessageGraphRef; Window_Closing undoes it.
+            // ChartRequestMessage; Window_Closing undoes it.
             WeakReferenceMessenger.Default.RegisterAll(this);
         }
 
-        public void Receive(MessageGraphRef message)
+        public void Receive(ChartRequestMessage message)
         {
             message.Reply(ReportGraph);
         }
 
         private void GenerateCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            IServiceHelper.Send(MessageReport.Create());
+            IServiceHelper.Send(ReportSetupFinishedMessage.Create());
             e.Handled = true;
         }
 
@@ -48,7 +48,7 @@ namespace CircuitToolsV3.Implementations.Views
             // The flag is set before the request is sent, so the first report is asked for with
             // settings already marked ready.
             IServiceHelper.GetService<IReportSettingsViewModel>().IsInitialized = true;
-            IServiceHelper.Send(MessageReport.Create());
+            IServiceHelper.Send(ReportSetupFinishedMessage.Create());
             e.Handled = true;
         }
 
@@ -63,17 +63,17 @@ namespace CircuitToolsV3.Implementations.Views
         private void ReportGraph_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // Sent with no label visibility, while enter and leave pass Always and Auto.
-            IServiceHelper.Send(MessageChartMouseMove.Create());
+            IServiceHelper.Send(LabelVisibilityMessage.Create());
         }
 
         private void ReportGraph_MouseEnter(object sender, MouseEventArgs e)
         {
-            IServiceHelper.Send(MessageChartMouseMove.Create(LabelVisibility.Always));
+            IServiceHelper.Send(LabelVisibilityMessage.Create(LabelVisibility.Always));
         }
 
         private void ReportGraph_MouseLeave(object sender, MouseEventArgs e)
         {
-            IServiceHelper.Send(MessageChartMouseMove.Create(LabelVisibility.Auto));
+            IServiceHelper.Send(LabelVisibilityMessage.Create(LabelVisibility.Auto));
         }
     }
 }
