@@ -55,19 +55,19 @@ namespace CircuitToolsV3.Implementations.Controls
             // A Tag that does not name a Views member throws in Enum.Parse, before ViewState or
             // any message changes.
             var PaneKey = (string)src.Tag;
-            var selectedPaneKey = (Views)Enum.Parse(typeof(Views), PaneKey);
+            var selectedPaneKey = (Enums.Views)Enum.Parse(typeof(Enums.Views), PaneKey);
             // The new state is the opposite of the current one: true gives false, and false or
             // null gives true.
             var isChecked = commandParameter.IsChecked != true;
             var model = DataContext as IMainViewModel;
             if (model != null)
                 model.ViewState[PaneKey] = isChecked;
-            IServiceHelper.Send<ViewMessage>(ViewMessage.Message(selectedPaneKey, isChecked));
+            IServiceHelper.Send(ViewDisplayStateMessage.Create(selectedPaneKey, isChecked));
         }
                 
         private void ResetView_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            IServiceHelper.Send<ViewMessage>(ViewMessage.Message(Views.Reset, false));
+            IServiceHelper.Send(ViewDisplayStateMessage.Create(Enums.Views.Reset, false));
         }
 
         private void user_Loaded(object sender, RoutedEventArgs e)

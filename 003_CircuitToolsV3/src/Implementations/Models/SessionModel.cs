@@ -51,7 +51,7 @@ namespace CircuitToolsV3.Implementations.Models
         /// </summary>
         private List<(int SessionIndex, int LapNumber)> idealLapSourcesBackingField = new List<(int SessionIndex, int LapNumber)>();
 
-        public List<(int SessionIndex, int LapNumber)> IdealLapSources
+        public List<(int, int)> IdealLapSources
         {
             get => idealLapSourcesBackingField;
             set => SetProperty(ref idealLapSourcesBackingField, value);

@@ -31,7 +31,7 @@ namespace CircuitToolsV3.Implementations.Models
         private List<System.Windows.Point> userDefinedCircuitLayoutSamplesBackingField;
         public List<System.Windows.Point> UserDefinedCircuitLayoutSamples { get => userDefinedCircuitLayoutSamplesBackingField; set => SetProperty(ref userDefinedCircuitLayoutSamplesBackingField, value); }
         private List<(int SessionIndex, int LapNumber)> idealLapSourcesBackingField = new List<(int SessionIndex, int LapNumber)>();
-        public List<(int SessionIndex, int LapNumber)> IdealLapSources { get => idealLapSourcesBackingField; set => SetProperty(ref idealLapSourcesBackingField, value); }
+        public List<(int sessionIndex, int lapIndex)> IdealLapSources { get => idealLapSourcesBackingField; set => SetProperty(ref idealLapSourcesBackingField, value); }
 
         private ILapModel idealLapModelBackingField;
         public ILapModel IdealLapModel { get => idealLapModelBackingField; set => SetProperty(ref idealLapModelBackingField, value); }

@@ -274,8 +274,25 @@ public class FileOpenAndTransferViewModel : ObservableObject, IFileOpenAndTransf
     public bool IsTransferring
     {
         get => isTransferringBackingField;
-        set => SetProperty(ref isTransferringBackingField, value);
+        set { SetProperty(ref isTransferringBackingField, value); OnPropertyChanged(nameof(CanTransfer)); }
     }
+
+    private bool isResolvingCircuitNameBackingField;
+
+    // While the circuit name for the session folder is still being looked up, the transfer waits.
+    public bool IsResolvingCircuitName
+    {
+        get => isResolvingCircuitNameBackingField;
+        set
+        {
+            if (SetProperty(ref isResolvingCircuitNameBackingField, value))
+            {
+                OnPropertyChanged(nameof(CanTransfer));
+            }
+        }
+    }
+
+    public bool CanTransfer => !IsResolvingCircuitName && !IsTransferring;
 
     public FileCopy FileCopyInstance
     {

@@ -191,6 +191,10 @@ public class GraphViewModel : ObservableRecipient, IGraphViewModel
         set => SetProperty(ref yAxisBackingField, value);
     }
     /// <summary>
+    /// True while the cursor is being moved one video frame on, so handlers of the cursor change can tell.
+    /// </summary>
+    public bool IsFrameAdvancing { get; set; }
+    /// <summary>
     /// Key of session that current reference lap belongs to (used for sector header labels)
     /// </summary>
     public string SectorBarSourceLapKey

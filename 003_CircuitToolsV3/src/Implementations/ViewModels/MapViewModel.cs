@@ -37,7 +37,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 		public List<(ILapModel, ILapViewModel)> LapModels { get; set; } = new List<(ILapModel, ILapViewModel)>();
 		private BindingList<IMapDataViewModel> lapDataBackingField = new BindingList<IMapDataViewModel>();
 		public List<MapDataPoint> StartFinish { get; set; } = new List<MapDataPoint>();
-		public Dictionary<int, (int start, int end)> SectorIndexes { get; set; } = new();
+		public Dictionary<int, (int startIndex, int endIndex)> SectorIndexes { get; set; } = new();
 		/// <summary>
 		/// Looked up from the settings view model on every read; not cached.
 		/// </summary>
