@@ -6,9 +6,9 @@ namespace CircuitToolsV3.Implementations.Messages
     /// <summary>
     /// Represents a message indicating a change in the selected UI language value.
     /// </summary>
-    public class UiLanguageChangedMessage : ValueChangedMessage<UiLanguage>
+    public class UiLanguageChangedMessage : ValueChangedMessage<UiCulture>
     {
-        private UiLanguageChangedMessage(UiLanguage language)
+        private UiLanguageChangedMessage(UiCulture language)
             : base(language)
         {
         }
@@ -18,7 +18,7 @@ namespace CircuitToolsV3.Implementations.Messages
         /// </summary>
         /// <param name="language">The desired UI language to indicate the desired language has changed to.</param>
         /// <returns>A new <see cref="UiLanguageChangedMessage"/> instance indicating the language has changed value.</returns>
-        public static UiLanguageChangedMessage Create(UiLanguage language)
+        public static UiLanguageChangedMessage Create(UiCulture language)
         {
             return new UiLanguageChangedMessage(language);
         }
