@@ -23,7 +23,7 @@ using Infralution.Localization.Wpf;
 
 namespace CircuitToolsV3.Implementations.Services
 {
-    public class LocalizationService : INotifyPropertyChanged, IInitializeService, IRecipient<CultureChangedMessage>
+    public class LocalizationService : INotifyPropertyChanged, IInitializeService, IRecipient<UiCultureChangedMessage>
     {
         #region Variables
 
@@ -71,12 +71,12 @@ namespace CircuitToolsV3.Implementations.Services
         #endregion
         #region Event Handlers
 
-        public void Receive(CultureChangedMessage message)
+        public void Receive(UiCultureChangedMessage message)
         {
             OnReceiveCultureChangedMessage(message);
         }
 
-        private void OnReceiveCultureChangedMessage(CultureChangedMessage message)
+        private void OnReceiveCultureChangedMessage(UiCultureChangedMessage message)
         {
             // The enum value is used as an index, e.g. a value of 1 selects Cultures[1]; an index
             // outside the array throws.

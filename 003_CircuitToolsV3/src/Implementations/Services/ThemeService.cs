@@ -24,7 +24,7 @@ namespace CircuitToolsV3.Implementations.Services
     /// The two nullable fields hold the dictionaries this service added itself, so the next switch
     /// can remove exactly those instances.
     /// </summary>
-    public class ThemeService : ServiceBase, IThemeService, IInitializeService, IRecipient<IThemeChangedMessage>
+    public class ThemeService : ServiceBase, IThemeService, IInitializeService, IRecipient<ThemeChangedMessage>
     {
         private readonly IGeneralSettingsModel generalSettingsModel;
         private const string ThemeDictionaryPath = "Implementations/Resources/Themes/";
@@ -57,7 +57,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// The message content is ignored and the theme is re-read from the settings model, so the
         /// setting must be updated before the message is sent.
         /// </summary>
-        public void Receive(IThemeChangedMessage message)
+        public void Receive(ThemeChangedMessage message)
         {
             this.ApplyTheme(this.generalSettingsModel.Theme);
         }
