@@ -15,6 +15,6 @@ using System.Windows;
 
 namespace CircuitToolsV3.Implementations.Classes;
 
-internal partial class VboAnalyser : ObservableRecipient, IVboAnalyser, IInitializeService, IRecipient<OpenVboFile>
+internal partial class VboAnalyser : ObservableRecipient, IVboAnalyser, IInitializeService, IRecipient<FileOpenRequestMessage>
 {
 }
