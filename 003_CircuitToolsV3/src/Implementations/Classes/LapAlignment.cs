@@ -59,7 +59,7 @@ public class LapAlignment : ILapAlignment
 
         // The reference lap is reset with a sample count of zero. Each comparison lap below
         // instead gets one entry per sample, which AlignLapPair writes by index.
-        referenceLap.ResetAlignmentChannels(sampleCount: 0);
+        referenceLap.ResetAlignmentChannels(newSize: 0);
 
         foreach (var iLapModel in iLapModels)
         {

@@ -327,7 +327,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	/// timestamp, descending.
 	/// </summary>
 	[JsonProperty]
-	public string SortPropertyName { get; set; } = nameof(ISessionModel.TimestampString);
+	public string SortPropertyName { get; set; } = "TimestampString";
 
 	[JsonProperty]
 	public ListSortDirection SortDirection { get; set; } = ListSortDirection.Descending;

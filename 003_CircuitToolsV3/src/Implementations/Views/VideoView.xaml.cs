@@ -24,6 +24,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using LibVLCSharp.WPF;
 using Melmevo.Utilities;
 using MessageBox = System.Windows.MessageBox;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace CircuitToolsV3.Implementations.Views;
 
@@ -196,7 +197,7 @@ public partial class VideoView
                 // auto-generation switched off. When all hold, the click asks for that session's
                 // ideal lap instead of toggling playback.
                 if (ivmVideoPlayerViewModel.Key.EndsWithToken(@"|Ideal", StringComparison.InvariantCultureIgnoreCase)
-                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Contains(Constants.IdealPlaceholderPath, StringComparison.InvariantCulture)
+                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Contains(ChannelNameResolver.IdealPlaceholderPath, StringComparison.InvariantCulture)
                     && IsIdealLapAutoGenerationOff())
                 {
                     ISessionModel? sessionModel = IServiceHelper.GetService<ISessionService>().GetSessionModelAndLapModelMatchingKey(ivmVideoPlayerViewModel.Key).Item1;
@@ -213,7 +214,7 @@ public partial class VideoView
                 // The multi-lap placeholder needs the path to equal the placeholder exactly, and
                 // it needs at least two sessions.
                 if (ivmVideoPlayerViewModel.Key.EndsWithToken(@"|Multi", StringComparison.InvariantCultureIgnoreCase)
-                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Equals(Constants.IdealPlaceholderPath, StringComparison.InvariantCulture)
+                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Equals(ChannelNameResolver.IdealPlaceholderPath, StringComparison.InvariantCulture)
                     && IsMultiLapAutoGenerationOff())
                 {
                     IServiceHelper.Send(SessionSelectedMessage.Create(null));
@@ -238,18 +239,18 @@ public partial class VideoView
     }
 
     /// <summary>
-    /// True only when auto-generation is disabled, session mode is Auto and at least one session
+    /// True only when auto-generation is disabled, session mode is Laps and at least one session
     /// exists.
     /// </summary>
     private static bool IsIdealLapAutoGenerationOff() => !IServiceHelper.GetService<IGeneralSettingsModel>().AutogenerateIdealLap &&
-                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Auto &&
+                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Laps &&
                                                          IServiceHelper.GetService<ISessionsModel>().SessionModels.Count > 0;
 
     /// <summary>
     /// Same as the ideal check, but it requires at least two sessions.
     /// </summary>
     private static bool IsMultiLapAutoGenerationOff() => !IServiceHelper.GetService<IGeneralSettingsModel>().AutogenerateIdealLap &&
-                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Auto &&
+                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Laps &&
                                                          IServiceHelper.GetService<ISessionsModel>().SessionModels.Count > 1;
 
     private async void FullScreen_OnExecuted(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
