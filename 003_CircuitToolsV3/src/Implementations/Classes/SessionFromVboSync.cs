@@ -43,7 +43,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
     /// Files are loaded one at a time, and each awaited load finishes before the next starts.
     /// Failures are added to the message's own FailureMessages list instead of being thrown.
     /// </summary>
-    public async Task AddSessions(LoadVboMessage loadVboMessage)
+    public async Task AddSessions(FileOpenRequestMessage loadVboMessage)
     {
         // Sectors, splits, gate width and graph mode are reset only when no session is loaded yet.
         // Adding files to an existing set keeps those values.
@@ -65,7 +65,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
 
         // The "file X of Y" prefix appears only when more than one file is loaded. The splash
         // maximum is set to StepsPerFile times the file count, for example 24 for three files.
-        IServiceHelper.Send(StartSplashStatusMessage.Create(
+        IServiceHelper.Send(ProgressStartMessage.Create(
             (filenames.Length > 1 ? string.Format(Resources.FileXOfY, 1, filenames.Length) : string.Empty) + Resources.LoadingSession, StepsPerFile *
                                                                                                                                           filenames
                                                                                                                                               .Length));
@@ -87,7 +87,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
         }
         finally
         {
-            IServiceHelper.Send(ResetSplashStatusMessage.Create());
+            IServiceHelper.Send(PlainSignalMessage.Create());
         }
     }
 
@@ -106,7 +106,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
 
             // A file whose name matches a loaded session is skipped before any state is changed. A
             // newly resolved failure message is returned.
-            if (iSessionsModel.SessionModels.Any(s => s.Filename == filename))
+            if (iSessionsModel.SessionModels.Any(s => s.Key == filename))
             {
                 return IServiceHelper.GetService<IFailureMessage>();
             }
@@ -117,10 +117,10 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             var savedSessionMode = iGeneralSettingsModel.SessionMode;
             // Laps mode is forced for the rest of the load. The mode saved just above is sent back
             // only when the session is incompatible.
-            IServiceHelper.Send(SetSessionModeMessage.Create(SessionMode.Laps));
+            IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.Laps));
 
             // Step 1
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.LoadingVbo, baseStep + 1));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.LoadingVbo, baseStep + 1));
 
             var data = iDataService.Get(filename, out var failureMessage);
             if (failureMessage.Nature != FailureType.None)
@@ -129,7 +129,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             }
 
             // Step 2
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.ParsingVbo, baseStep + 2));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.ParsingVbo, baseStep + 2));
 
             var (sessionModel, circuitModels) = iSessionService.CreateSessionModel(data);
 
@@ -145,13 +145,13 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             if (circuitModels.Count != 0)
             {
                 // Step 3
-                IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.CheckingForSessionSettings, baseStep + 3));
+                IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.CheckingForSessionSettings, baseStep + 3));
 
                 // The check fills failureMessage when it fails. The loaded mode is restored before
                 // that message is returned.
                 if (!iSessionService.SessionCompatibleWithExisting(sessionModel.DisplayName, circuitModels, out failureMessage))
                 {
-                    IServiceHelper.Send(SetSessionModeMessage.Create(savedSessionMode));
+                    IServiceHelper.Send(SessionModeChangedMessage.Create(savedSessionMode));
                     return failureMessage;
                 }
 
@@ -208,12 +208,12 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 {
                     log = "Unknown";
                 }
-                IServiceHelper.Send(UpdateSessionAndCircuitDetailsMessage.Create(circuitModel.Name, log));
+                IServiceHelper.Send(CircuitVboxTypeMessage.Create(circuitModel.Name, log));
             }
 
             // Step 4
             IServiceHelper.Send(
-                ChangeSplashStatusMessage.Create(fileNumberStr + Resources.GeneratingLaps, baseStep + 4));
+                ProgressUpdateMessage.Create(fileNumberStr + Resources.GeneratingLaps, baseStep + 4));
 
             // The noValidGps result decides, below, whether the fallback runs and which failure
             // type is reported.
@@ -272,7 +272,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 }
             }
 
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.InspectingVideo, baseStep + 5));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.InspectingVideo, baseStep + 5));
 
             iVideoService.ObtainVideoInformation(sessionModel);
 
@@ -286,9 +286,9 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 videoFilenames = sessionModel.WholeSessionModel.VideoFilenames.Distinct().ToArray();
             }
 
-            IServiceHelper.Send(UpdateSessionVideoSyncMessage.Create(sessionKey, videoFilenames));
+            IServiceHelper.Send(PathAndFilesMessage.Create(sessionKey, videoFilenames));
 
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.GeneratingWholeSession, baseStep + 6));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.GeneratingWholeSession, baseStep + 6));
 
             // The whole-session lap model is created here only when laps exist.
             if (sessionModel.LapModels.Any())
@@ -307,7 +307,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             if (!sessionModel.LapModels.Any() && sessionModel.WholeSessionModel != null)
             {
                 iGeneralSettingsModel.SessionMode = SessionMode.All;
-                IServiceHelper.Send(SetSessionModeMessage.Create(SessionMode.All));
+                IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.All));
 
                 // After adding a new session, check whether there are any lap models in any of
                 // the session models. If not, then clear the start finish details.
@@ -333,7 +333,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
 
             iSessionService.SelectFastestLap(sessionViewModel);
 
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.UpdatingLaps, baseStep + 7));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.UpdatingLaps, baseStep + 7));
 
             // The reference lap is cleared before sectors and lap deltas are recomputed across all
             // sessions, not just this one.
@@ -342,7 +342,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             IServiceHelper.GetService<ISectorGenerator>().ForAllSessions();
             iSessionService.UpdateLapDeltasForSessionView();
 
-            var aspectRatioValues = iSessionsModel.SessionModels.SelectMany(s => s.AspectRatios).ToList();
+            var aspectRatioValues = iSessionsModel.SessionModels.SelectMany(s => (s.VideoFileInfo ?? []).Select(v => v.Ratio)).ToList();
             if (aspectRatioValues.Count != 0)
             {
                 // Uses the widest aspect ratio of all loaded sessions. For example, 1.33 and 1.78
@@ -350,7 +350,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 iVideoService.SetAspectRatio(aspectRatioValues.Max());
             }
 
-            IServiceHelper.Send(ChangeSplashStatusMessage.Create(fileNumberStr + Resources.UpdatingGraph, baseStep + 8));
+            IServiceHelper.Send(ProgressUpdateMessage.Create(fileNumberStr + Resources.UpdatingGraph, baseStep + 8));
 
             // Order matters here: the available channels must exist before saved selections are
             // applied, and defaults are chosen last.
@@ -372,7 +372,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                     int? sessionModelIndex = iSessionsModel.SessionModels.IndexOf(sessionModel);
                     iVideoService.CreateIdealLapVideo(sessionModelIndex);
 
-                    iVideoService.CreateIdealLapVideo();
+                    iVideoService.CreateIdealLapVideo(null);
                 }
             }
 
@@ -386,7 +386,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 session.LapModels is List<ILapModel> laps && laps.Count == 0 && iSessionsModel.StartFinish == null && failureMessage.Nature == FailureType.None)
             {
                 iGeneralSettingsModel.SessionMode = SessionMode.All;
-                IServiceHelper.Send(SetSessionModeMessage.Create(SessionMode.All));
+                IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.All));
 
                 failureMessage = IServiceHelper.GetService<IFailureMessage>();
                 failureMessage.Populate(sessionModel.Key, FailureType.CircuitNotRecognised);

@@ -51,13 +51,13 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	}
 
 	[JsonProperty]
-	public SectorColourPalette SectorColourPalette { get; set; } = SectorColourPalette.Vscode;
+	public SectorColourPalette SectorColourPalette { get; set; } = SectorColourPalette.Vibrant;
 
 	[JsonProperty]
-	public SectorTimeFormat SectorTimeFormat { get; set; } = SectorTimeFormat.Gains;
+	public SectorTimeFormat SectorTimeFormat { get; set; } = SectorTimeFormat.SectorToSector;
 
 	[JsonProperty]
-	public SectorGenerationMode SectorGenerationMode { get; set; } = SectorGenerationMode.AutogenerateSplits;
+	public SectorGenerationMode SectorGenerationMode { get; set; } = SectorGenerationMode.Equal;
 
 	[JsonProperty]
 	public GraphMode GraphMode { get; set; } = GraphMode.Distance;
@@ -118,10 +118,10 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	public bool InsightsShowFrictionCircle { get; set; } = true;
 
 	[JsonProperty]
-	public FrictionCircleCursorStyle FrictionCircleCursorStyle { get; set; } = FrictionCircleCursorStyle.Bar;
+	public FrictionCircleCursorStyle FrictionCircleCursorStyle { get; set; } = FrictionCircleCursorStyle.SimpleBall;
 
 	[JsonProperty]
-	public SessionHullAlgorithm SessionHullAlgorithm { get; set; } = SessionHullAlgorithm.Grid;
+	public SessionHullAlgorithm SessionHullAlgorithm { get; set; } = SessionHullAlgorithm.GridConcavity;
 
 	[JsonProperty]
 	public double SessionHullCellSize { get; set; } = 1.0;
@@ -130,7 +130,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	public int SessionHullDilateRadius { get; set; } = 0;
 
 	[JsonProperty]
-	public CornerLabelDisplay CornerLabelDisplay { get; set; } = CornerLabelDisplay.Off;
+	public CornerLabelDisplay CornerLabelDisplay { get; set; } = CornerLabelDisplay.None;
 
 	[JsonProperty]
 	public bool AutoPlayVideoPreview { get; set; } = true;
