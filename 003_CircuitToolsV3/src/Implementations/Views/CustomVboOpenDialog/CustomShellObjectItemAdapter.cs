@@ -248,7 +248,7 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
                     // Only queue for processing if we haven't already processed this file
                     if (listView.DefaultShellService is CustomShellService && !CustomShellService.DoesMetadataCacheContain(filePath))
                     {
-                        Processor.QueueItemForProcessing(filePath, item);
+                        Processor.EnqueueFile(filePath, item);
                     }
                 }
                 catch (Exception)
@@ -340,7 +340,7 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
         {
             // Affects every adapter at once, and the static constructor never runs again to
             // replace the processor.
-            Processor.Shutdown();
+            Processor.StopProcessing();
         }
     }
 }
