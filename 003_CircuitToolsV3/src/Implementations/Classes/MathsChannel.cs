@@ -31,6 +31,18 @@ public partial class MathsChannel : ObservableObject, IExpressionBuilderChannelI
     }
 
     /// <summary>
+    /// Builds a channel from its name, units, expression and type, as a new user channel or a
+    /// clone; the values are stored without marking the channel dirty.
+    /// </summary>
+    public MathsChannel(string channelName, string units, string expression, ChannelTypes channelType) : this()
+    {
+        channelNameBackingField = channelName;
+        unitsBackingField = units;
+        expressionBackingField = expression;
+        channelTypeBackingField = channelType;
+    }
+
+    /// <summary>
     /// Holds the clock ticks at creation as 16 hex digits; for example, 255 ticks would give
     /// 00000000000000FF. Every instance takes its own reading when it is built, and so does every
     /// clone.
