@@ -21,5 +21,17 @@ namespace CircuitToolsV3.Properties {
                 this["HardwareAccelerationEnabled"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(",")]
+        public string CSVReadSeparator {
+            get {
+                return ((string)(this["CSVReadSeparator"]));
+            }
+            set {
+                this["CSVReadSeparator"] = value;
+            }
+        }
     }
 }
