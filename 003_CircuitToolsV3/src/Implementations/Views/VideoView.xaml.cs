@@ -168,7 +168,7 @@ public partial class VideoView
                 // Resetting the time means a third quick click starts a new pair instead of
                 // counting as another double click.
                 _lastClickTime = DateTime.MinValue;
-                IFullScreenVideoPlayerViewModel fullScreenVideoPlayerViewModel = ivmVideoPlayerViewModel.ToFullScreenVideoPlayerViewModel();
+                IVideoPlayerViewModel fullScreenVideoPlayerViewModel = ivmVideoPlayerViewModel.ToFullScreenVideoPlayerViewModel();
                 if (DataContext is IVideoViewModel videoViewModel)
                 {
                     videoViewModel.FullScreenWindowVideoPlayer = fullScreenVideoPlayerViewModel;

@@ -1,0 +1,187 @@
+/*
+ * The main window. Its DataContext is IMainViewModel and the sessions pane's is ISessionsViewModel;
+ * the graph, video and map panes take their own view models. Menu commands only send the messages
+ * the services act on (open files, show or hide a pane, settings, reports, measure tool, update
+ * check) or open the about window. Window geometry and the view state are sent when the window
+ * closes, so the settings keep them.
+ */
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using ActiproSoftware.Windows.DocumentManagement;
+using CircuitToolsV3.Implementations.Messages;
+using CircuitToolsV3.Interfaces.Classes;
+using CircuitToolsV3.Interfaces.Models;
+using CircuitToolsV3.Interfaces.Services;
+using CircuitToolsV3.Interfaces.ViewModels;
+using Microsoft.Win32;
+
+namespace CircuitToolsV3.Implementations.Views;
+
+public partial class MainView : Window
+{
+    public MainView()
+    {
+        InitializeComponent();
+        DataContext = IServiceHelper.GetService<IMainViewModel>();
+        SessionsPane.DataContext = IServiceHelper.GetService<ISessionsViewModel>();
+        RestoreLayout(IServiceHelper.GetService<IGeneralSettingsModel>(), (IMainViewModel)DataContext);
+    }
+
+    /// <summary>
+    /// Puts the window back where it was last closed (when that was recorded) and shows the panes
+    /// that were shown then.
+    /// </summary>
+    private void RestoreLayout(IGeneralSettingsModel settings, IMainViewModel mainViewModel)
+    {
+        if (settings.LastWidth > 0 && settings.LastHeight > 0)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Top = settings.LastTop;
+            Left = settings.LastLeft;
+            Width = settings.LastWidth;
+            Height = settings.LastHeight;
+            WindowState = settings.LastWindowState == WindowState.Minimized ? WindowState.Normal : settings.LastWindowState;
+        }
+
+        if (settings.ViewState is { Length: 4 } viewState)
+        {
+            mainViewModel.DisplaySessionsView = viewState[0] == '1';
+            mainViewModel.DisplayVideoView = viewState[1] == '1';
+            mainViewModel.DisplayGraphView = viewState[2] == '1';
+            mainViewModel.DisplayMapView = viewState[3] == '1';
+        }
+    }
+
+    private void OnOpenExecuted(object sender, ExecutedRoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog
+        {
+            Filter = "VBO (*.vbo)|*.vbo",
+            Multiselect = true,
+        };
+        if (dialog.ShowDialog(this) == true)
+        {
+            OpenFiles(dialog.FileNames);
+        }
+    }
+
+    private void OnRecentFileClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { DataContext: DocumentReference document })
+        {
+            OpenFiles([document.Location.LocalPath]);
+        }
+
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Only data files (.vbo) are taken from what is dropped.
+    /// </summary>
+    private void OnDrop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+        {
+            var dataFiles = files.Where(f => string.Equals(Path.GetExtension(f), ".vbo", StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (dataFiles.Length > 0)
+            {
+                OpenFiles(dataFiles);
+            }
+        }
+    }
+
+    private static void OpenFiles(string[] files)
+    {
+        IServiceHelper.Send(FileOpenRequestMessage.Create(files));
+    }
+
+    private void OnExitClick(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>
+    /// The menu item's Tag names the pane (a member of Enums.Views); the handler of the message
+    /// toggles it, and Reset restores the default layout.
+    /// </summary>
+    private void OnTogglePaneClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string tag } && Enum.TryParse(tag, out Enums.Views view))
+        {
+            IServiceHelper.Send(ViewDisplayStateMessage.Create(view, null));
+        }
+    }
+
+    private void OnMeasureToolClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(CursorUpdateMessage.Create(CursorUpdateMessage.UpdateState.Start));
+    }
+
+    private void OnInsightsClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(RequestShow2dInsightsMessage.Create());
+    }
+
+    private void OnTrackReportClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(ShowReportTrackReportMessage.Create());
+    }
+
+    private void OnReportClick(object sender, RoutedEventArgs e)
+    {
+        switch ((sender as MenuItem)?.Tag as string)
+        {
+            case "Acceleration":
+                IServiceHelper.Send(ShowReportAccelerationAnalysisMessage.Create());
+                break;
+            case "Deceleration":
+                IServiceHelper.Send(ShowReportDecelerationAnalysisMessage.Create());
+                break;
+            case "Gforce":
+                IServiceHelper.Send(ShowReportGforceAnalysisMessage.Create());
+                break;
+            case "SpeedProfile":
+                IServiceHelper.Send(ShowReportSpeedProfileMessage.Create());
+                break;
+            case "Troubleshooting":
+                IServiceHelper.Send(ShowReportTroubleshootingMessage.Create());
+                break;
+        }
+    }
+
+    private void OnMathsChannelsClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(ShowMathsChannelsView.Create());
+    }
+
+    private void OnSettingsClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(SettingsVisibilityMessage.Create(true));
+    }
+
+    private void OnCheckForUpdatesClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(UserInitiatedChangeMessage.Create(true));
+    }
+
+    private void OnAboutClick(object sender, RoutedEventArgs e)
+    {
+        new AboutView { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>
+    /// The geometry kept is the normal (restored) one, so a maximised window comes back maximised
+    /// over its last normal bounds. The view state lists which panes are shown.
+    /// </summary>
+    private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        if (DataContext is not IMainViewModel mainViewModel)
+        {
+            return;
+        }
+
+        var bounds = RestoreBounds.IsEmpty ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+        // One character per pane in Sessions, Video, Graph, Map order, '1' for shown.
+        var viewState = string.Concat(new[] { mainViewModel.DisplaySessionsView, mainViewModel.DisplayVideoView, mainViewModel.DisplayGraphView, mainViewModel.DisplayMapView }.Select(shown => shown ? '1' : '0'));
+        IServiceHelper.Send(WindowLayoutMessage.Create(bounds.Top, bounds.Left, bounds.Width, bounds.Height, WindowState, IServiceHelper.GetService<IGeneralSettingsModel>().SerializedContainers, viewState));
+    }
+}
