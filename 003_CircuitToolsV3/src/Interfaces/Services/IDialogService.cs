@@ -1,10 +1,16 @@
 /*
  * Message boxes for errors and information. The contract is the one the device-settings library
- * (004, VBoxHdLite.IDialogService) declares; this program registers it under its own namespace.
+ * declares (004, VBoxHdLite.IDialogService), declared here again so the program does not depend on
+ * that library for one interface.
  */
+using System.Windows;
+
 namespace CircuitToolsV3.Interfaces.Services
 {
-    public interface IDialogService : VBoxHdLite.IDialogService
+    public interface IDialogService
     {
+        MessageBoxResult ShowError(string message, string title, MessageBoxButton buttonTypes = MessageBoxButton.OK);
+        MessageBoxResult ShowError(System.Exception error, string title, MessageBoxButton buttonTypes = MessageBoxButton.OK);
+        MessageBoxResult ShowMessage(string message, string title, MessageBoxButton buttonTypes = MessageBoxButton.OK, MessageBoxImage image = MessageBoxImage.None);
     }
 }
