@@ -101,7 +101,7 @@ namespace CircuitToolsV3
 
             // Broadcast startup culture so all view models can resolve the correct
             // language when the UI is first initialised.
-            IServiceHelper.Send(new CultureChangedMessage(IServiceHelper.GetService<IGeneralSettingsModel>().Culture));
+            IServiceHelper.Send(UiCultureChangedMessage.Create(IServiceHelper.GetService<IGeneralSettingsModel>().Culture));
 
             sw.Stop();
             RLLogger.GetLogger().LogShortMessage($"[Startup] App constructor completed in {sw.ElapsedMilliseconds}ms");
@@ -157,7 +157,7 @@ namespace CircuitToolsV3
                 {
                     // The whole argument array is sent unchanged, so several files given at launch
                     // arrive in one message.
-                    IServiceHelper.Send(new VboRequestMessage(e.Args));
+                    IServiceHelper.Send(FileOpenRequestMessage.Create(e.Args));
                 }
             }
             catch (Exception ex)
@@ -269,7 +269,7 @@ namespace CircuitToolsV3
             services.AddSingleton<IVboAnalyser, VboAnalyser>();
 
             // Melmevo map library configuration
-            services.AddSingleton<IMapModel>(x => new Melmevo.MapsLibrary.Model.MapModel() { TileAccessCacheLocation = CircuitToolsV3.Implementations.Classes.Locations.MapCacheDirectoryPath });
+            services.AddSingleton<IMapModel>(x => new Melmevo.MapsLibrary.Model.MapModel() { TileAccessCacheLocation = CircuitToolsV3.Implementations.Classes.AppPaths.MapCacheDirectoryPath });
             services.AddSingleton<Melmevo.MapsLibrary.Service.IApplicationService, Melmevo.MapsLibrary.Win.Service.SimpleWpfApplicationService>();
             services.AddSingleton<Melmevo.MapsLibrary.Service.INetworkService, Melmevo.MapsLibrary.Service.NetworkService>();
             services.AddSingleton<Melmevo.MapsLibrary.Service.IMapUIService, Melmevo.MapsLibrary.Win.Service.GMapNETMapUIService>();
@@ -313,7 +313,7 @@ namespace CircuitToolsV3
             var logger = RLLogger.GetLogger();
             logger.AddProvider(new ExceptionSerialization());
             // The log file is kept across runs, and its size is capped at 100 MB.
-            logger.Initialize(Locations.LogFilePath, clearLogFileOnInitialization: false, maxLogFileSizeMB: 100);
+            logger.Initialize(AppPaths.LogFilePath, clearLogFileOnInitialization: false, maxLogFileSizeMB: 100);
             logger.LogUnhandledExceptions();
             logger.AddSimpleFilters("<OnLogInternal>", "System.XmlSerializers", "No MediaPlayer is set, aborting...");
         }

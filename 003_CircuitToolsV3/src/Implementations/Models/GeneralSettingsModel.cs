@@ -51,13 +51,13 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	}
 
 	[JsonProperty]
-	public SectorColourPalette SectorColourPalette { get; set; } = SectorColourPalette.Vscode;
+	public SectorColourPalette SectorColourPalette { get; set; } = SectorColourPalette.Vibrant;
 
 	[JsonProperty]
-	public SectorTimeFormat SectorTimeFormat { get; set; } = SectorTimeFormat.Gains;
+	public SectorTimeFormat SectorTimeFormat { get; set; } = SectorTimeFormat.SectorToSector;
 
 	[JsonProperty]
-	public SectorGenerationMode SectorGenerationMode { get; set; } = SectorGenerationMode.AutogenerateSplits;
+	public SectorGenerationMode SectorGenerationMode { get; set; } = SectorGenerationMode.Equal;
 
 	[JsonProperty]
 	public GraphMode GraphMode { get; set; } = GraphMode.Distance;
@@ -118,10 +118,10 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	public bool InsightsShowFrictionCircle { get; set; } = true;
 
 	[JsonProperty]
-	public FrictionCircleCursorStyle FrictionCircleCursorStyle { get; set; } = FrictionCircleCursorStyle.Bar;
+	public FrictionCircleCursorStyle FrictionCircleCursorStyle { get; set; } = FrictionCircleCursorStyle.SimpleBall;
 
 	[JsonProperty]
-	public SessionHullAlgorithm SessionHullAlgorithm { get; set; } = SessionHullAlgorithm.Grid;
+	public SessionHullAlgorithm SessionHullAlgorithm { get; set; } = SessionHullAlgorithm.GridConcavity;
 
 	[JsonProperty]
 	public double SessionHullCellSize { get; set; } = 1.0;
@@ -130,7 +130,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	public int SessionHullDilateRadius { get; set; } = 0;
 
 	[JsonProperty]
-	public CornerLabelDisplay CornerLabelDisplay { get; set; } = CornerLabelDisplay.Off;
+	public CornerLabelDisplay CornerLabelDisplay { get; set; } = CornerLabelDisplay.None;
 
 	[JsonProperty]
 	public bool AutoPlayVideoPreview { get; set; } = true;
@@ -180,7 +180,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// The flag is sent as a Visibility: true sends Visible and false sends Collapsed.
 				// It is sent only when the stored value changes.
-				var message = ShowVMaxColumnChangedEvent.Request(value ? Visibility.Visible : Visibility.Collapsed);
+				var message = VisibilityChangedMessage.Create(value ? Visibility.Visible : Visibility.Collapsed);
 				IServiceHelper.Send(message);
 			}
 		}
@@ -196,7 +196,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			if (set)
 			{
 				// The message carries no value, only the fact that the line style changed.
-				var message = GraphLineStyleChangedEvent.Request();
+				var message = ApplyChangesMessage.Create();
 				IServiceHelper.Send(message);
 			}
 		}
@@ -246,7 +246,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// The new on/off value travels with the message, and the message is sent only when
 				// it differs from the stored one.
-				var message = SectorHighlightingChangedEvent.Request(value);
+				var message = NullableBoolChangedMessage.Create(value);
 				IServiceHelper.Send(message);
 			}
 		}
@@ -327,7 +327,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 	/// timestamp, descending.
 	/// </summary>
 	[JsonProperty]
-	public string SortPropertyName { get; set; } = nameof(ISessionModel.TimestampString);
+	public string SortPropertyName { get; set; } = "TimestampString";
 
 	[JsonProperty]
 	public ListSortDirection SortDirection { get; set; } = ListSortDirection.Descending;
@@ -379,7 +379,7 @@ public class GeneralSettingsModel : ObservableObject, IGeneralSettingsModel
 			{
 				// ThemeChangedEvent carries no value and is sent only when the theme actually
 				// changes.
-				var message = ThemeChangedEvent.Request();
+				var message = ThemeChangedMessage.Create();
 				IServiceHelper.Send(message);
 			}
 		}

@@ -24,6 +24,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using LibVLCSharp.WPF;
 using Melmevo.Utilities;
 using MessageBox = System.Windows.MessageBox;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace CircuitToolsV3.Implementations.Views;
 
@@ -81,7 +82,7 @@ public partial class VideoView
             return;
         }
 
-        IServiceHelper.Send(new UpdateAudioLanguageMessage(ivmVideoPlayerViewModel, videoView));
+        IServiceHelper.Send(VideoPlayerMessage.Create(ivmVideoPlayerViewModel, videoView));
     }
 
     [SuppressMessage("ReSharper", "UnusedParameter.Local")]
@@ -163,12 +164,12 @@ public partial class VideoView
                 
                 // The video is paused through the service before the full-screen dialog takes
                 // over.
-                await IServiceHelper.GetService<IVideoService>().HandleChangePlayerState(new ChangePlayerStateMessage(Enums.PlayerState.Paused));
+                await IServiceHelper.GetService<IVideoService>().HandleChangePlayerState(PlayerStateChangeMessage.Create(Enums.PlayerState.Paused));
 
                 // Resetting the time means a third quick click starts a new pair instead of
                 // counting as another double click.
                 _lastClickTime = DateTime.MinValue;
-                IFullScreenVideoPlayerViewModel fullScreenVideoPlayerViewModel = ivmVideoPlayerViewModel.ToFullScreenVideoPlayerViewModel();
+                IVideoPlayerViewModel fullScreenVideoPlayerViewModel = ivmVideoPlayerViewModel.ToFullScreenVideoPlayerViewModel();
                 if (DataContext is IVideoViewModel videoViewModel)
                 {
                     videoViewModel.FullScreenWindowVideoPlayer = fullScreenVideoPlayerViewModel;
@@ -196,7 +197,7 @@ public partial class VideoView
                 // auto-generation switched off. When all hold, the click asks for that session's
                 // ideal lap instead of toggling playback.
                 if (ivmVideoPlayerViewModel.Key.EndsWithToken(@"|Ideal", StringComparison.InvariantCultureIgnoreCase)
-                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Contains(Constants.IdealPlaceholderPath, StringComparison.InvariantCulture)
+                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Contains(ChannelNameResolver.IdealPlaceholderPath, StringComparison.InvariantCulture)
                     && IsIdealLapAutoGenerationOff())
                 {
                     ISessionModel? sessionModel = IServiceHelper.GetService<ISessionService>().GetSessionModelAndLapModelMatchingKey(ivmVideoPlayerViewModel.Key).Item1;
@@ -206,27 +207,27 @@ public partial class VideoView
                     }
 
                     // The session is identified by its index in the session list.
-                    IServiceHelper.Send(new GenerateIdealLapMessage(IServiceHelper.GetService<ISessionsModel>().SessionModels.IndexOf(sessionModel)));
+                    IServiceHelper.Send(SessionSelectedMessage.Create(IServiceHelper.GetService<ISessionsModel>().SessionModels.IndexOf(sessionModel)));
                     return;
                 }
 
                 // The multi-lap placeholder needs the path to equal the placeholder exactly, and
                 // it needs at least two sessions.
                 if (ivmVideoPlayerViewModel.Key.EndsWithToken(@"|Multi", StringComparison.InvariantCultureIgnoreCase)
-                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Equals(Constants.IdealPlaceholderPath, StringComparison.InvariantCulture)
+                    && ivmVideoPlayerViewModel.MediaFiles[ivmVideoPlayerViewModel.CurrentFile].Path.Equals(ChannelNameResolver.IdealPlaceholderPath, StringComparison.InvariantCulture)
                     && IsMultiLapAutoGenerationOff())
                 {
-                    IServiceHelper.Send(new GenerateIdealLapMessage());
+                    IServiceHelper.Send(SessionSelectedMessage.Create(null));
                     return;
                 }
 
                 Enums.PlayerState newPlayState = ivmVideoPlayerViewModel.State == Enums.PlayerState.Playing ? Enums.PlayerState.Paused : Enums.PlayerState.Playing;
 
-                IServiceHelper.Send(new ChangePlayerStateMessage(newPlayState));
+                IServiceHelper.Send(PlayerStateChangeMessage.Create(newPlayState));
 
                 if (newPlayState == Enums.PlayerState.Paused)
                 {
-                    IServiceHelper.Send(new HideMessageForEmptyPlaceholdersMessage(nameof(VideoView), true));
+                    IServiceHelper.Send(SyncTokenMessage.Create(nameof(VideoView), true));
                 }
             }
         }
@@ -238,18 +239,18 @@ public partial class VideoView
     }
 
     /// <summary>
-    /// True only when auto-generation is disabled, session mode is Auto and at least one session
+    /// True only when auto-generation is disabled, session mode is Laps and at least one session
     /// exists.
     /// </summary>
     private static bool IsIdealLapAutoGenerationOff() => !IServiceHelper.GetService<IGeneralSettingsModel>().AutogenerateIdealLap &&
-                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Auto &&
+                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Laps &&
                                                          IServiceHelper.GetService<ISessionsModel>().SessionModels.Count > 0;
 
     /// <summary>
     /// Same as the ideal check, but it requires at least two sessions.
     /// </summary>
     private static bool IsMultiLapAutoGenerationOff() => !IServiceHelper.GetService<IGeneralSettingsModel>().AutogenerateIdealLap &&
-                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Auto &&
+                                                         IServiceHelper.GetService<IGeneralSettingsModel>().SessionMode is Enums.SessionMode.Laps &&
                                                          IServiceHelper.GetService<ISessionsModel>().SessionModels.Count > 1;
 
     private async void FullScreen_OnExecuted(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
@@ -262,7 +263,7 @@ public partial class VideoView
                 contextMenu.IsOpen = false;
             }
             
-            IServiceHelper.Send(new SetDefaultUIStateMessage(Enums.Views.Video, true));
+            IServiceHelper.Send(ViewFullScreenMessage.Create(Enums.Views.Video, true));
             await Task.Delay(100);
 
             System.Windows.Application.Current.MainWindow?.Focus();
@@ -290,6 +291,6 @@ public partial class VideoView
             return;
         }
 
-        IServiceHelper.Send(new OpenExportWindowMessage(playerKey!, filePath));
+        IServiceHelper.Send(OpenExportWindowMessage.Create(playerKey!, filePath));
     }
 }
