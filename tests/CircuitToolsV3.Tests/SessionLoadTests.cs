@@ -56,7 +56,7 @@ namespace CircuitToolsV3.Tests
             double[] expected = [8.996, 8.054, 7.868];
             Assert.All(expected.Zip(laps.Time), p => Assert.Equal(p.First, p.Second, 0.02));
             Assert.All(laps.Distance, d => Assert.Equal(188.5, d, 0.5));
-            Assert.Equal(laps.EndIndex.Take(2), laps.StartIndex.Skip(1));
+            Assert.Equal(laps.EndIndex, laps.StartIndex.Skip(1));
         }
 
         [Fact]
