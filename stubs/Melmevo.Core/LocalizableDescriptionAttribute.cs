@@ -4,6 +4,7 @@ namespace Melmevo.Core
     using System;
     using System.Collections.Concurrent;
     using System.Globalization;
+    using System.Linq;
     using System.Reflection;
     using System.Resources;
 
@@ -56,14 +57,17 @@ namespace Melmevo.Core
     public static class EnumExtensions
     {
         /// <summary>
-        /// The member's <see cref="LocalizableDescriptionAttribute"/> text, or its name when it has
-        /// none (also for combined or undeclared values). With <paramref name="useCache"/> false the
-        /// text is looked up afresh.
+        /// The member's <see cref="LocalizableDescriptionAttribute"/> text (taken from any member
+        /// name of the same value that carries one), or its name when there is none (also for
+        /// combined or undeclared values). With <paramref name="useCache"/> false the text is looked
+        /// up afresh.
         /// </summary>
         public static string LocalisedString(this Enum value, bool useCache = true)
         {
-            var field = value.GetType().GetField(value.ToString());
-            var attribute = field?.GetCustomAttribute<LocalizableDescriptionAttribute>(false);
+            var attribute = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => Equals(f.GetValue(null), value))
+                .Select(f => f.GetCustomAttribute<LocalizableDescriptionAttribute>(false))
+                .FirstOrDefault(a => a != null);
             if (attribute == null)
             {
                 return value.ToString();
