@@ -22,6 +22,7 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Input
 
 namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
 {
+    using System.Windows.Input;
     using ActiproSoftware.Windows.Controls.Ribbon.Input;
 
     public class Button : System.Windows.Controls.Button
@@ -31,6 +32,16 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
 
         public static readonly DependencyProperty LabelProperty = DependencyProperty.Register(
             nameof(Label), typeof(string), typeof(Button), new PropertyMetadata(null, OnLabelChanged));
+
+        // Held here because CommandManager keeps only a weak reference to the handler.
+        private readonly EventHandler requerySuggested;
+
+        public Button()
+        {
+            requerySuggested = (_, _) => QueryCheckedState();
+            CommandManager.RequerySuggested += requerySuggested;
+            Loaded += (_, _) => QueryCheckedState();
+        }
 
         public bool? IsChecked
         {
@@ -49,6 +60,22 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Controls
             var button = (Button)d;
             if (button.Content == null || button.Content is string)
                 button.Content = e.NewValue;
+        }
+
+        /// <summary>
+        /// Whenever commands are re-queried, a checkable parameter is passed to CanExecute; a handler
+        /// that marks it handled sets the button's checked state.
+        /// </summary>
+        private void QueryCheckedState()
+        {
+            if (CommandParameter is not ICheckableCommandParameter parameter || Command is not RoutedCommand command)
+                return;
+
+            parameter.IsChecked = IsChecked;
+            parameter.Handled = false;
+            command.CanExecute(parameter, CommandTarget ?? this);
+            if (parameter.Handled)
+                IsChecked = parameter.IsChecked;
         }
 
         /// <summary>
