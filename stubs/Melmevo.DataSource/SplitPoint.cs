@@ -48,6 +48,18 @@ namespace Melmevo.DataSource
 
         public LongitudeMinutes LongitudeMinutesMinus10 { get; private set; }
 
+        /// <summary>
+        /// The gate's place in a circuit's definition: 1 for the start (start/finish) line, 2 for a
+        /// separate finish line, 0 for any other gate.
+        /// </summary>
+        public int PointNumber => this.Type switch
+        {
+            SplitType.StartFinish or SplitType.Start or SplitType.StartFinishStartOnly or SplitType.StartFinishLine
+                or SplitType.AutoStartFinish or SplitType.CircuitStartFinish or SplitType.StartLoop => 1,
+            SplitType.Finish or SplitType.FinishLine or SplitType.StartFinishSeparate => 2,
+            _ => 0,
+        };
+
         /// <summary>Gate width in metres.</summary>
         public double GateWidth { get; private set; }
 

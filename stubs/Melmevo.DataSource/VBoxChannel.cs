@@ -99,11 +99,15 @@ namespace Melmevo.DataSource
         [LocalizableDescription(nameof(ChannelNames.FileNumber), typeof(ChannelNames))]
         FileNumber = 1L << 10,
         [LocalizableDescription(nameof(ChannelNames.FileNumber), typeof(ChannelNames))]
+        AVIFileFrame = FileNumber,
+        [LocalizableDescription(nameof(ChannelNames.FileNumber), typeof(ChannelNames))]
         File_Number = FileNumber,
 
         /// <summary>Time into the video file, in milliseconds.</summary>
         [LocalizableDescription(nameof(ChannelNames.ElapsedTime), typeof(ChannelNames))]
         ElapsedTime = 1L << 11,
+        [LocalizableDescription(nameof(ChannelNames.ElapsedTime), typeof(ChannelNames))]
+        CombinedTime = ElapsedTime,
         [LocalizableDescription(nameof(ChannelNames.ElapsedTime), typeof(ChannelNames))]
         Time_Elapsed = ElapsedTime,
 
