@@ -60,26 +60,6 @@ namespace Melmevo.DataSource
         }
 
         /// <summary>
-        /// Latitude, longitude (radians, east positive) and height of an ECEF position (Bowring's
-        /// method followed by two refinements; millimetre accuracy near the earth's surface).
-        /// </summary>
-        public static (double Latitude, double Longitude, double Height) FromEcef(Ecef ecef)
-        {
-            var p = Math.Sqrt((ecef.X * ecef.X) + (ecef.Y * ecef.Y));
-            var longitude = Math.Atan2(ecef.Y, ecef.X);
-            var latitude = Math.Atan2(ecef.Z, p * (1.0 - EccentricitySquared));
-            var height = 0.0;
-            for (var i = 0; i < 5; i++)
-            {
-                var n = PrimeVerticalRadius(latitude);
-                height = p > 1e-9 ? (p / Math.Cos(latitude)) - n : Math.Abs(ecef.Z) - (n * (1.0 - EccentricitySquared));
-                latitude = Math.Atan2(ecef.Z, p * (1.0 - (EccentricitySquared * n / (n + height))));
-            }
-
-            return (latitude, longitude, height);
-        }
-
-        /// <summary>
         /// Metres east and north of a position on a plane that touches the ellipsoid along the
         /// reference latitude (radians): accurate to centimetres within a few kilometres of it.
         /// </summary>

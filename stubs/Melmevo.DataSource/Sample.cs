@@ -10,9 +10,6 @@ namespace Melmevo.DataSource
     {
         /// <summary>The value at the middle of the window, interpolated between its two nearest samples.</summary>
         Kinematic,
-
-        /// <summary>The mean of the window.</summary>
-        Mean,
     }
 
     /// <summary>How windows are laid out when down-sampling.</summary>
@@ -20,9 +17,6 @@ namespace Melmevo.DataSource
     {
         /// <summary>Windows follow the samples' UTC times, so gaps in the data stay gaps.</summary>
         Dynamic,
-
-        /// <summary>Every n-th group of samples, n being the ratio of the rates.</summary>
-        Fixed,
     }
 
     /// <summary>The standard channels of one sample, each with its value.</summary>
@@ -60,12 +54,11 @@ namespace Melmevo.DataSource
         public CanChannels CanChannels { get; }
 
         /// <summary>
-        /// Lowers the rate of a run of samples to <paramref name="targetRateHz"/>. In the dynamic mode
-        /// the UTC channel decides which samples share an output window (one window per 1/rate
-        /// seconds); in the fixed mode every group of n samples does, n being the source rate (from
-        /// the first two UTC times) over the target rate. Each channel of an output sample is
-        /// combined from the window's samples by <paramref name="averagingType"/>; the UTC channel of
-        /// an output sample is the window's time.
+        /// Lowers the rate of a run of samples to <paramref name="targetRateHz"/>: the UTC channel
+        /// decides which samples share an output window (one window per 1/rate seconds, so gaps in
+        /// the data stay gaps). Each channel of an output sample is the value at the middle of its
+        /// window, interpolated between the two samples around it; the UTC channel of an output
+        /// sample is the window's time.
         /// </summary>
         public static IEnumerable<Sample> DownSample(IEnumerable<Sample> samples, int targetRateHz, AveragingType averagingType, DownsamplingMode samplingMode = DownsamplingMode.Dynamic)
         {
@@ -77,44 +70,29 @@ namespace Melmevo.DataSource
 
             var period = 1.0 / targetRateHz;
             var times = list.Select(s => Utc(s)).ToList();
-            var windows = new List<(double Time, List<int> Members)>();
-            if (samplingMode == DownsamplingMode.Fixed)
-            {
-                var sourcePeriod = list.Count > 1 ? Math.Abs(times[1] - times[0]) : period;
-                var step = Math.Max(1, (int)Math.Round(period / Math.Max(sourcePeriod, 1e-9)));
-                for (var i = 0; i < list.Count; i += step)
-                {
-                    windows.Add((times[i], Enumerable.Range(i, Math.Min(step, list.Count - i)).ToList()));
-                }
-            }
-            else
-            {
-                var start = times[0];
-                foreach (var group in Enumerable.Range(0, list.Count).GroupBy(i => (long)Math.Floor(((times[i] - start) / period) + 1e-9)))
-                {
-                    windows.Add((start + (group.Key * period), group.ToList()));
-                }
-            }
-
-            return windows.Select(w => Combine(list, times, w.Time, w.Members, averagingType)).ToList();
+            var start = times[0];
+            return Enumerable.Range(0, list.Count)
+                .GroupBy(i => (long)Math.Floor(((times[i] - start) / period) + 1e-9))
+                .Select(window => Combine(list, times, start + (window.Key * period), window.ToList()))
+                .ToList();
         }
 
         private static double Utc(Sample sample) =>
             sample.StandardChannels.Channels.Find(c => c.StandardChannel == VBoxChannel.UtcTime)?.Value ?? 0.0;
 
-        private static Sample Combine(List<Sample> samples, List<double> times, double windowTime, List<int> members, AveragingType averagingType)
+        private static Sample Combine(List<Sample> samples, List<double> times, double windowTime, List<int> members)
         {
             var first = samples[members[0]];
             var standard = new StandardChannels();
-            standard.Channels.AddRange(first.StandardChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, averagingType, s => s.StandardChannels.Channels)));
+            standard.Channels.AddRange(first.StandardChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, s => s.StandardChannels.Channels)));
             var calculated = new CalculatedChannels();
-            calculated.Channels.AddRange(first.CalculatedChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, averagingType, s => s.CalculatedChannels.Channels)));
+            calculated.Channels.AddRange(first.CalculatedChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, s => s.CalculatedChannels.Channels)));
             var can = new CanChannels();
-            can.Channels.AddRange(first.CanChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, averagingType, s => s.CanChannels.Channels)));
+            can.Channels.AddRange(first.CanChannels.Channels.Select(c => CombineChannel(c, samples, times, windowTime, members, s => s.CanChannels.Channels)));
             return new Sample(standard, calculated, can);
         }
 
-        private static MelmevoChannel CombineChannel(MelmevoChannel channel, List<Sample> samples, List<double> times, double windowTime, List<int> members, AveragingType averagingType, Func<Sample, List<MelmevoChannel>> set)
+        private static MelmevoChannel CombineChannel(MelmevoChannel channel, List<Sample> samples, List<double> times, double windowTime, List<int> members, Func<Sample, List<MelmevoChannel>> set)
         {
             var result = channel.Clone();
             if (channel.StandardChannel == VBoxChannel.UtcTime)
@@ -124,13 +102,6 @@ namespace Melmevo.DataSource
             }
 
             double ValueAt(int index) => set(samples[index]).Find(c => c.Equals(channel))?.Value ?? 0.0;
-            if (averagingType == AveragingType.Mean || members.Count == 1)
-            {
-                result.Value = members.Average(ValueAt);
-                return result;
-            }
-
-            // Kinematic: the value at the window's middle time, between the two samples around it.
             var middle = (times[members[0]] + times[members[^1]]) / 2.0;
             var after = members.FirstOrDefault(i => times[i] >= middle, members[^1]);
             var before = members.LastOrDefault(i => times[i] <= middle, members[0]);

@@ -51,7 +51,6 @@ namespace Melmevo.DataSource
     /// <summary>Lowest satellite counts that give a usable position.</summary>
     public static class Satellites
     {
-        public const int Three = 3;
         public const int Four = 4;
     }
 

@@ -2,11 +2,5 @@
 namespace Melmevo.Maths
 {
     /// <summary>A closed interval of numbers from <see cref="Min"/> to <see cref="Max"/>.</summary>
-    public readonly record struct Range(double Min, double Max)
-    {
-        public double Width => this.Max - this.Min;
-
-        /// <summary>True when the value lies between Min and Max, both included.</summary>
-        public bool Contains(double value) => value >= this.Min && value <= this.Max;
-    }
+    public readonly record struct Range(double Min, double Max);
 }

@@ -47,9 +47,6 @@ namespace Melmevo.MathsChannel
 
         public string Expression { get; }
 
-        /// <summary>The names of the variables the expression uses, in order of first use.</summary>
-        public IReadOnlyList<string> Variables => this.root == null ? Array.Empty<string>() : this.root.Variables().Distinct(this.nameComparer).ToList();
-
         /// <summary>The value of the expression (a boxed double) for the given variable values.</summary>
         public object Evaluate(Dictionary<string, double> variableValues)
         {
@@ -65,8 +62,6 @@ namespace Melmevo.MathsChannel
         private abstract class Node
         {
             public abstract double Evaluate(Dictionary<string, double> values);
-
-            public virtual IEnumerable<string> Variables() => Enumerable.Empty<string>();
         }
 
         private sealed class NumberNode : Node
@@ -86,8 +81,6 @@ namespace Melmevo.MathsChannel
 
             public override double Evaluate(Dictionary<string, double> values) =>
                 values.TryGetValue(this.name, out var value) ? value : throw new KeyNotFoundException($"No value was given for '{this.name}'.");
-
-            public override IEnumerable<string> Variables() => new[] { this.name };
         }
 
         private sealed class UnaryNode : Node
@@ -111,8 +104,6 @@ namespace Melmevo.MathsChannel
                     _ => value,
                 };
             }
-
-            public override IEnumerable<string> Variables() => this.operand.Variables();
         }
 
         private sealed class BinaryNode : Node
@@ -161,8 +152,6 @@ namespace Melmevo.MathsChannel
                     _ => throw new InvalidOperationException($"Unknown operator '{this.op}'."),
                 };
             }
-
-            public override IEnumerable<string> Variables() => this.left.Variables().Concat(this.right.Variables());
         }
 
         private sealed class ConditionalNode : Node
@@ -180,9 +169,6 @@ namespace Melmevo.MathsChannel
 
             public override double Evaluate(Dictionary<string, double> values) =>
                 this.condition.Evaluate(values) != 0.0 ? this.whenTrue.Evaluate(values) : this.whenFalse.Evaluate(values);
-
-            public override IEnumerable<string> Variables() =>
-                this.condition.Variables().Concat(this.whenTrue.Variables()).Concat(this.whenFalse.Variables());
         }
 
         private sealed class FunctionNode : Node
@@ -256,8 +242,6 @@ namespace Melmevo.MathsChannel
 
                 return this.body(this.arguments.Select(a => a.Evaluate(values)).ToArray());
             }
-
-            public override IEnumerable<string> Variables() => this.arguments.SelectMany(a => a.Variables());
 
             public override string ToString() => this.name;
         }

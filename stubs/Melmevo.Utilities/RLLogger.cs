@@ -30,9 +30,6 @@ namespace Melmevo.Utilities
         {
         }
 
-        /// <summary>Path of the file the log is written to.</summary>
-        public string LogFilePath => this.logFilePath;
-
         public static RLLogger GetLogger() => Instance;
 
         public void Initialize(string logFilePath, bool clearLogFileOnInitialization = false, int maxLogFileSizeMB = 10)

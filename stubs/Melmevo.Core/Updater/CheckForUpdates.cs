@@ -16,8 +16,6 @@ namespace Melmevo.Core.Updater
         public CheckForUpdates(Product product, Assembly assembly, string applicationTitle)
         {
             this.ProductChecked = product;
-            this.Assembly = assembly;
-            this.ApplicationTitle = applicationTitle;
         }
 
         /// <summary>What an update check is for.</summary>
@@ -29,10 +27,6 @@ namespace Melmevo.Core.Updater
         }
 
         public Product ProductChecked { get; }
-
-        public Assembly Assembly { get; }
-
-        public string ApplicationTitle { get; }
 
         /// <summary>Checks the circuit database.</summary>
         public static Task<Result> CircuitDatabase() => new CheckForUpdates(Product.CircuitDatabase, null, null).GetAsync();
