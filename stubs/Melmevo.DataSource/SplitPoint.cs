@@ -129,8 +129,9 @@ namespace Melmevo.DataSource
         }
 
         /// <summary>
-        /// Places the gate ends for a width in metres. Without an earlier position the direction of
-        /// travel is taken as north (the gate runs west to east).
+        /// Places the gate ends for a width in metres. Without an earlier position (none given, the
+        /// same as the gate's, or 0, 0) the direction of travel is taken as north (the gate runs
+        /// west to east).
         /// </summary>
         internal void CalculateGate(double gateWidthMetres)
         {
@@ -141,7 +142,8 @@ namespace Melmevo.DataSource
             var east = centre.East - before.East;
             var north = centre.North - before.North;
             var length = Math.Sqrt((east * east) + (north * north));
-            this.Direction = length > 1e-6 ? new GatePoint(east / length, north / length) : new GatePoint(0.0, 1.0);
+            var hasEarlier = this.LatitudeMinutesMinus10 != 0.0 || this.LongitudeMinutesMinus10 != 0.0;
+            this.Direction = hasEarlier && length > 1e-6 ? new GatePoint(east / length, north / length) : new GatePoint(0.0, 1.0);
             this.Centre = centre;
 
             // Left of the direction of travel is the direction turned a quarter anticlockwise.
