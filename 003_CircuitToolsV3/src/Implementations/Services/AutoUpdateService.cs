@@ -29,7 +29,7 @@ namespace CircuitToolsV3.Implementations.Services
 	using System.Threading;
 	using CommunityToolkit.Mvvm.Messaging;
 
-	internal class AutoUpdateService : ServiceBase, IAutoUpdateService, IInitializeService, IRecipient<CheckForUpdatesMessage>
+	internal class AutoUpdateService : ServiceBase, IAutoUpdateService, IInitializeService, IRecipient<UserInitiatedChangeMessage>
 	{
 		private readonly IGeneralSettingsModel generalSettings = null;
 		private readonly IFileService fileService = null;
@@ -63,7 +63,7 @@ namespace CircuitToolsV3.Implementations.Services
 		/// message.Value is the userInitiated flag; because this is async void, the catch is the
 		/// last point where an error can be observed.
 		/// </summary>
-		public async void Receive(CheckForUpdatesMessage message)
+		public async void Receive(UserInitiatedChangeMessage message)
 		{
 			try
 			{

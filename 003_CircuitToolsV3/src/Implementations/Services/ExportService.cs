@@ -257,7 +257,7 @@ public class ExportService : ServiceBase, IExportService
         }
         
         // Send complete message to UI so exporting and resetting UI can take place
-        IServiceHelper.Send(ExportLapsComplete.Create("", 0, 0));
+        IServiceHelper.Send(ProgressStatusMessage.Create(string.Empty, 0, 0));
     }
 
     public void ExportAllLapsAndChannels()

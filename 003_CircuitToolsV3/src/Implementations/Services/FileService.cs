@@ -206,7 +206,7 @@ namespace CircuitToolsV3.Implementations.Services
         {
             // Request/response message: whoever handles it fills Response with every split
             // currently defined.
-            var getAllSplitsMessage = AllSplitsMessage.GetAllSplits();
+            var getAllSplitsMessage = SplitPointsRequestMessage.Create();
             IServiceHelper.Send(getAllSplitsMessage);
             // Nothing is saved when no handler answered, so there is no empty file to write.
             if (getAllSplitsMessage.HasReceivedResponse)
@@ -242,15 +242,15 @@ namespace CircuitToolsV3.Implementations.Services
             {
                 // In sector-editing mode the whole event args object is forwarded so the receiver
                 // can build sectors from the loaded points, and the split list is left unchanged.
-                IServiceHelper.Send(NumberOfSplitsToCreateMessage.Create(
-                    NumberOfSplitsToCreateMessage.ExecuteMessage.CreateSectors,
+                IServiceHelper.Send(SplitEditCommandMessage.Create(
+                    SplitEditCommandMessage.SplitEditCommandType.MapPinEditing,
                     null,
                     eventArgs));
                 return;
             }
 
             // Set the splits
-            IServiceHelper.Send(SetSplitsListMessage.Create(eventArgs.SplitPoints));
+            IServiceHelper.Send(SplitPointListMessage.Create(eventArgs.SplitPoints));
         }
 
         /// <inheritdoc />

@@ -1072,7 +1072,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                 _iGraphViewModel.SectorBarMargin = new Thickness(-adjustedMargin, 0, 0, 0);
 
-                if (_iGeneralSettingsModel.SessionMode == SessionMode.Single)
+                if (_iGeneralSettingsModel.SessionMode == SessionMode.Laps)
                 {
                     for (var index = 0; index < _iGraphViewModel.SectorBarItems.Count; index++)
                     {

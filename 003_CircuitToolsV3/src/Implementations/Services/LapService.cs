@@ -72,10 +72,10 @@ public class LapService : ServiceBase, ILapService
 	{
 		this.sessionsModel = iSessionsModel;
 		this.generalSettingsModel = iGeneralSettingsModel;
-		this.elapsedTimeChannel = LocalizationService.Instance[Constants.StringIdentifiers.ChannelName_ElapsedTime] ?? string.Empty;
-		this.distanceChannel = LocalizationService.Instance[Constants.StringIdentifiers.ChannelName_Distance] ?? string.Empty;
-		this.sectorNumberChannel = LocalizationService.Instance[Constants.StringIdentifiers.ChannelName_SectorNumber] ?? string.Empty;
-		this.sampleNumberChannel = LocalizationService.Instance[Constants.StringIdentifiers.ChannelName_SampleNumber] ?? string.Empty;
+		this.elapsedTimeChannel = LocalizationService.Instance["ChannelName_ElapsedTime"] ?? string.Empty;
+		this.distanceChannel = LocalizationService.Instance["ChannelName_Distance"] ?? string.Empty;
+		this.sectorNumberChannel = LocalizationService.Instance["ChannelName_SectorNumber"] ?? string.Empty;
+		this.sampleNumberChannel = LocalizationService.Instance["ChannelName_SampleNumber"] ?? string.Empty;
 	}
 
 	/// <summary>
@@ -124,7 +124,7 @@ public class LapService : ServiceBase, ILapService
 			// not merely because no circuit exists yet.
 			if (!suppressFailureNotification && (customLapCreated || noLapsDetected))
 			{
-				IServiceHelper.Send(ReportFailureMessage.Create(FailureType.NoLapsDetected));
+				IServiceHelper.Send(FailureTypeChangedMessage.Create(FailureType.NoLapsDetected));
 			}
 
 			this.CreateWholeSessionLapModel(iSessionModel, parsedData, out noValidGpsData);
@@ -134,7 +134,7 @@ public class LapService : ServiceBase, ILapService
 			// the no-laps failure.
 			if ((!suppressFailureNotification) && noValidGpsData)
 			{
-				IServiceHelper.Send(ReportFailureMessage.Create(FailureType.NoValidGpsData));
+				IServiceHelper.Send(FailureTypeChangedMessage.Create(FailureType.NoValidGpsData));
 			}
 		}
 
@@ -357,7 +357,7 @@ public class LapService : ServiceBase, ILapService
 		// is resolved against the data file's directory and replaced by the placeholder if it does
 		// not exist. The list is then padded with placeholders up to the largest FileIndex value;
 		// e.g. two files and a largest index of 4 add two placeholders.
-		string videoMissing = CircuitCreationHandler.PlaceholderVideoPath;
+		string videoMissing = ChannelNameResolver.PlaceholderVideoPath;
 
 		if (parsedData.Data.AviFiles is null)
 		{
@@ -638,7 +638,7 @@ public class LapService : ServiceBase, ILapService
 		// The ideal lap gets a single ideal placeholder video and takes its timing from the source
 		// session (session 0 when combining) before Recalculate runs. Maximum velocity is the
 		// highest Speed among the stitched samples.
-		string idealPlaceholderPath = CircuitCreationHandler.IdealPlaceholderPath;
+		string idealPlaceholderPath = ChannelNameResolver.IdealPlaceholderPath;
 		iLapModelIdeal.VideoFilenames = Enumerable.Repeat(idealPlaceholderPath, 1).ToList();
 		iLapModelIdeal.SampleInterval = this.sessionsModel.SessionModels[sourceSessionIndex ?? 0].SampleInterval;
 		iLapModelIdeal.SampleRate = this.sessionsModel.SessionModels[sourceSessionIndex ?? 0].SampleRate;

@@ -714,7 +714,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
     private void UpdatePrimaryLaps()
     {
         List<ILapViewModel?> selectedLaps = [];
-        if (_generalSettingsModel.SessionMode == SessionMode.Single)
+        if (_generalSettingsModel.SessionMode == SessionMode.Laps)
         {
             var lapViewModelMessage = LapListRequestMessage.Create();
             Messenger.Send(lapViewModelMessage);

@@ -75,7 +75,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             }
 
             IServiceHelper.Send(SessionModeChangedMessage.Create(sessionsViewModel.SessionViewModels
-                .SelectMany(x => x.LapViewModels).Any() ? SessionMode.Lap : SessionMode.All));
+                .SelectMany(x => x.LapViewModels).Any() ? SessionMode.Laps : SessionMode.All));
         }
         catch (Exception exception)
         {

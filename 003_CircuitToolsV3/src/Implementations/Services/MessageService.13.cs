@@ -342,12 +342,12 @@ public partial class MessageService : ServiceBase,
 
         if (!sessionIndex.HasValue)
         {
-            if (sessionsViewModel.SessionViewModels.Count > 1 && generalSettingsModel.SessionMode == SessionMode.IdealLap)
+            if (sessionsViewModel.SessionViewModels.Count > 1 && generalSettingsModel.SessionMode == SessionMode.Laps)
             {
                 videoService.CreateIdealLapVideo(null);
             }
         }
-        else if (sessionIndex > -1 && generalSettingsModel.SessionMode == SessionMode.IdealLap)
+        else if (sessionIndex > -1 && generalSettingsModel.SessionMode == SessionMode.Laps)
         {
             videoService.CreateIdealLapVideo(sessionIndex);
         }

@@ -145,11 +145,11 @@ namespace CircuitToolsV3.Implementations.Services
 		#region Handle Change Player State
 		public async void Receive(Messages.LapTimeEditMessage message)
 		{
-			await this.videoService.HandleChangePlayerState(Messages.PlayerStateChangedMessage.Create(Enums.PlayerState.Paused));
+			await this.videoService.HandleChangePlayerState(Messages.PlayerStateChangeMessage.Create(Enums.PlayerState.Paused));
 			try
 			{
 				var iLapViewModel = message.Value;
-				if (this.generalSettingsModel.SessionMode is Enums.SessionMode.Overall || iLapViewModel.Key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
+				if (this.generalSettingsModel.SessionMode is Enums.SessionMode.All || iLapViewModel.Key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
 				{
 					await UpdateLapSelectionAsync(iLapViewModel, message.NewTimeMilliseconds);
 				}
@@ -185,7 +185,7 @@ namespace CircuitToolsV3.Implementations.Services
 		{
 			if (this.videoViewModel.Players.Any(p => p.IsPlaying))
 			{
-				await this.videoService.HandleChangePlayerState(Messages.PlayerStateChangedMessage.Create(Enums.PlayerState.Paused));
+				await this.videoService.HandleChangePlayerState(Messages.PlayerStateChangeMessage.Create(Enums.PlayerState.Paused));
 			}
 			await ServiceBase.InvokeOnUiThreadAsync(() =>
 			{

@@ -91,7 +91,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             videoViewModel.Players.FirstOrDefault(p => string.Equals(p.Key, iLapViewModel.Key));
         if (playerViewModel?.MediaPlayer?.State == PlayerState.Playing)
         {
-            await videoService.HandleChangePlayerState(PlayerStateChangedMessage.Create(PlayerState.Paused));
+            await videoService.HandleChangePlayerState(PlayerStateChangeMessage.Create(PlayerState.Paused));
         }
 
         if (sessionService.GetLapModel(iLapViewModel.Key) is not { } lapModel)

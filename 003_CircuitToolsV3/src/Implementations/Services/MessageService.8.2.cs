@@ -124,7 +124,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             graphService.ApplyChannelSelectionFromSettings();
             graphService.UpdateGraphChannelSelectionState();
 
-            var sessionMode = sessionsViewModel.SessionViewModels.SelectMany(x => x.LapViewModels).Any(x => x.IsReferenceLap) ? SessionMode.SingleLap : SessionMode.All;
+            var sessionMode = sessionsViewModel.SessionViewModels.SelectMany(x => x.LapViewModels).Any(x => x.IsReferenceLap) ? SessionMode.Laps : SessionMode.All;
 
             generalSettingsModel.SessionMode = sessionMode;
 

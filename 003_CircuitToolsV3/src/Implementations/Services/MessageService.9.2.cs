@@ -101,7 +101,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         await mediaPlayer.OnInitialisedAsync(playerViewModel.IsFullScreenPlayer);
       }
 
-      IServiceHelper.Send(PlayerStateChangedMessage.Create(PlayerState.Paused));
+      IServiceHelper.Send(PlayerStateChangeMessage.Create(PlayerState.Paused));
     }
     catch (Exception ex)
     {
@@ -141,7 +141,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
       // This will trigger the calculation of the channel data & the recalculation of corners etc.  Pause the session player
       // so the user can see the result of this.
-      await this.videoService.HandleChangePlayerState(PlayerStateChangedMessage.Create(PlayerState.Paused));
+      await this.videoService.HandleChangePlayerState(PlayerStateChangeMessage.Create(PlayerState.Paused));
 
       this.videoService.RemoveSession(sessionToRemove.Key);
       this.graphService.RemoveSession(sessionToRemove.Key);

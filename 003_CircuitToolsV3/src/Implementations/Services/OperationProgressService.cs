@@ -21,7 +21,7 @@ using CommunityToolkit.Mvvm.Messaging;
 namespace CircuitToolsV3.Implementations.Services;
 
 public class OperationProgressService(IOperationProgressViewModel iOperationProgressViewModel) : ServiceBase, IOperationProgressService, IInitializeService,
-    IRecipient<OperationProgressInitialize>, IRecipient<OperationProgressUpdate>, IRecipient<OperationProgressComplete>
+    IRecipient<ProgressStartMessage>, IRecipient<ProgressUpdateMessage>, IRecipient<PlainSignalMessage>
 {
     private IOperationProgressViewModel operationProgressViewModel = iOperationProgressViewModel;
 
@@ -42,7 +42,7 @@ public class OperationProgressService(IOperationProgressViewModel iOperationProg
     /// <summary>
     /// This is called when an operation announces its start and its number of steps.
     /// </summary>
-    public void Receive(OperationProgressInitialize message)
+    public void Receive(ProgressStartMessage message)
     {
         var value = message.Value;
         // The message value is a pair of display text and total step count.
@@ -96,7 +96,7 @@ public class OperationProgressService(IOperationProgressViewModel iOperationProg
         }
     }
 
-    public void Receive(OperationProgressUpdate message)
+    public void Receive(ProgressUpdateMessage message)
     {
         var value = message.Value;
         var messageText = value.Item1;
@@ -139,7 +139,7 @@ public class OperationProgressService(IOperationProgressViewModel iOperationProg
         }
     }
 
-    public void Receive(OperationProgressComplete message)
+    public void Receive(PlainSignalMessage message)
     {
         DoFinalize();
     }

@@ -75,7 +75,7 @@ public class PreviewGeneratorService : ServiceBase, IPreviewGeneratorService
         var settings = IServiceHelper.GetService<IVideoGenerationSettings>();
         // The resolved settings object takes its converter path from the static
         // VideoGenerationSettings.FfmpegPath before the checks below.
-        settings.FfmpegPath = VideoGenerationSettings.FfmpegPath;
+        settings.FfmpegPath = ChannelNameResolver.FfmpegPath;
         if (settings.FfmpegPathNotFound || !Path.Exists(settings.FfmpegPath))
         {
             return string.Empty;

@@ -28,7 +28,7 @@ public partial class SessionService : ServiceBase, ISessionService
         // Ensure there are sectors before proceeding
         int sectorCount;
 
-        if (generalSettingsModel.SessionMode != SessionMode.Single)
+        if (generalSettingsModel.SessionMode != SessionMode.Laps)
         {
             // Once other sessions are imported that have more sectors, we should colour accordingly
             sectorCount = sessionsModel.SessionModels.Max(x => x.SectorTimes.Count) + 2;
@@ -389,7 +389,7 @@ public partial class SessionService : ServiceBase, ISessionService
         bool isIdeal = key.EndsWithToken("|Ideal", StringComparison.InvariantCultureIgnoreCase);
 
         return
-            generalSettingsModel.SessionMode != SessionMode.Single
+            generalSettingsModel.SessionMode != SessionMode.Laps
                 ? sessionsModel.SessionModels.FirstOrDefault(x => x.IdealLapModel == null && isIdeal || x.LapModels.Exists(y => y.Key == key))?.AviStartTimes ?? []
                 : sessionsModel.SessionModels.FirstOrDefault(sm => (sm.IdealLapModel == null && isIdeal || sm.LapModels.Exists(lap => lap.Key == key)))?.AviStartTimes ?? [];
     }

@@ -47,13 +47,13 @@ namespace CircuitToolsV3.Implementations.Services
     /// </summary>
     public class VideoService : ServiceBase, IVideoService, IInitializeService,
         IRecipient<PlayerStateChangeMessage>,
-        IRecipient<PlayerStateChanged>,
-        IRecipient<RequestPlaybackTime>,
-        IRecipient<RequestPlaybackRate>,
-        IRecipient<RequestPlaybackRateChange>,
-        IRecipient<ReadyToSynchMessage>,
-        IRecipient<ShowHideVideoMessage>,
-        IRecipient<MarqueeSettingChangedMessage>
+        IRecipient<PlayerStateChangedMessage2>,
+        IRecipient<UnitSignalMessage>,
+        IRecipient<PlaybackRateChangedMessage>,
+        IRecipient<IncrementOrDecrementMessage>,
+        IRecipient<SynchTimeChangedMessage>,
+        IRecipient<StateToggledMessage>,
+        IRecipient<SettingsValuesMessage>
     {
         #region Properties
 
@@ -111,14 +111,14 @@ namespace CircuitToolsV3.Implementations.Services
 
         #region Receive Methods
 
-        public void Receive(RequestPlaybackRateChange message)
+        public void Receive(IncrementOrDecrementMessage message)
         {
             // A negative value steps down the list of available speeds and a positive one steps
             // up; zero changes nothing.
             ChangePlaybackRate(message.Value);
         }
 
-        public void Receive(RequestPlaybackRate message)
+        public void Receive(PlaybackRateChangedMessage message)
         {
             SetPlaybackRate(message.Value);
         }
@@ -127,7 +127,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// Messaged to step every paused video forward by one frame
         /// </summary>
         /// <param name="message"></param>
-        public void Receive(RequestPlaybackTime message)
+        public void Receive(UnitSignalMessage message)
         {
             // Frame stepping only applies while paused, because during playback the timer owns the
             // position.
@@ -161,7 +161,7 @@ namespace CircuitToolsV3.Implementations.Services
             }
 
             // A single repaint is requested after all the players have been stepped.
-            Messenger.Send(RequestPaintFrame.CreateMessage());
+            Messenger.Send(BareSignalMessage.Create());
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// Messaged after the state of the videos has changed; updates the transport buttons,
         /// the stop positions and the graph cursor
         /// </summary>
-        public async void Receive(PlayerStateChanged message)
+        public async void Receive(PlayerStateChangedMessage2 message)
         {
             try
             {
@@ -301,7 +301,7 @@ namespace CircuitToolsV3.Implementations.Services
             }
         }
 
-        public void Receive(MarqueeSettingChangedMessage message)
+        public void Receive(SettingsValuesMessage message)
         {
             (Dictionary<string, string> perSessionText, bool showLapName) = message.Value;
             // The marquee shows if either the message or the general setting asks for it.
@@ -321,7 +321,7 @@ namespace CircuitToolsV3.Implementations.Services
             }
         }
 
-        public void Receive(ShowHideVideoMessage message)
+        public void Receive(StateToggledMessage message)
         {
             // The unlocked read lets most overlapping calls leave cheaply. The locked
             // check-and-set below decides which single caller goes ahead.
@@ -378,7 +378,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// <summary>
         /// Messaged after a SynchCompare To Reference Lap
         /// </summary>
-        public void Receive(ReadyToSynchMessage message)
+        public void Receive(SynchTimeChangedMessage message)
         {
             // The origin text only labels the log lines written during the synch.
             SynchCompareLapVideosToReferenceLap("ReadyToSynchMessage");
@@ -456,7 +456,7 @@ namespace CircuitToolsV3.Implementations.Services
             // duration in seconds times 1000, rounded by Convert.ToInt64, so 92.3456 s gives 92346
             // ms. The exception is a start of long.MinValue, in which case the end gets that same
             // value.
-            playerViewModel.EndTimeMilliseconds = (iGeneralSettingsModel.SessionMode == SessionMode.Lap) switch
+            playerViewModel.EndTimeMilliseconds = (iGeneralSettingsModel.SessionMode == SessionMode.Laps) switch
             {
                 true => (long)startAndEndSamples[^1].GetChannelValue(VBoxChannel.Time_Elapsed),
                 false => playerViewModel.StartTimeMilliseconds == long.MinValue
@@ -505,7 +505,7 @@ namespace CircuitToolsV3.Implementations.Services
                     // file once that file exists on disk. Its info replaces slot 0 of the
                     // session's file info, and the player is pinned to file 0.
                     string idealVideoFilename = GetExpectedVideoFilename(sessionModel, isIdeal);
-                    if (string.Equals(iLapModel.VideoFilenames[0], Constants.IdealPlaceholderPath) &&
+                    if (string.Equals(iLapModel.VideoFilenames[0], ChannelNameResolver.IdealPlaceholderPath) &&
                         File.Exists(idealVideoFilename))
                     {
                         iLapModel.VideoFilenames[0] = idealVideoFilename;
@@ -562,7 +562,7 @@ namespace CircuitToolsV3.Implementations.Services
 
             // The add runs on the UI thread and is not awaited, so the returned player may not be
             // in Players yet when the caller continues.
-            _ = ExecuteOnUIThreadAsync(() => { iVideoViewModel.Players.Add(playerViewModel); });
+            _ = InvokeOnUiThreadAsync(() => { iVideoViewModel.Players.Add(playerViewModel); });
 
             return playerViewModel;
         }
@@ -682,7 +682,7 @@ namespace CircuitToolsV3.Implementations.Services
                 await Task.Run(async () =>
                 {
                     // The media player is created on the UI thread
-                    await ExecuteOnUIThreadAsync(() =>
+                    await InvokeOnUiThreadAsync(() =>
                     {
                         try
                         {
@@ -732,7 +732,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                         await mediaPlayer.InitialiseAsync(iVideoPlayerViewModel);
                         // Listeners are notified only after the player has been initialised.
-                        Messenger.Send(MediaPlayerInstantiated.CreateMessage(iVideoPlayerViewModel));
+                        Messenger.Send(VideoPlayerChangedMessage.Create(iVideoPlayerViewModel));
                     }
                     catch (Exception ex)
                     {
@@ -935,7 +935,7 @@ namespace CircuitToolsV3.Implementations.Services
                         // The auto-pause goes through HandleChangePlayerState, which drops it if a
                         // state change is already in progress. Otherwise it pauses every player
                         // and stops this timer.
-                        await HandleChangePlayerState(PlayerStateChangeMessage.CreateMessage(PlayerState.Paused));
+                        await HandleChangePlayerState(PlayerStateChangeMessage.Create(PlayerState.Paused));
                     }
                 }
             }
@@ -1054,7 +1054,7 @@ namespace CircuitToolsV3.Implementations.Services
                 // exceptions send nothing.
                 if (stateChangeCompleted)
                 {
-                    IServiceHelper.Send(PlayerStateChanged.CreateMessage(requestedState));
+                    IServiceHelper.Send(PlayerStateChangedMessage2.Create(requestedState));
                 }
             }
         }
@@ -1066,7 +1066,7 @@ namespace CircuitToolsV3.Implementations.Services
         public async Task SetControllingPlayer(string lapKey)
         {
             // Before determining the primary Player, pause it
-            await HandleChangePlayerState(PlayerStateChangeMessage.CreateMessage(PlayerState.Paused));
+            await HandleChangePlayerState(PlayerStateChangeMessage.Create(PlayerState.Paused));
 
             // Keys are matched case-sensitively, and every other player has its flag cleared.
             List<IVideoPlayerViewModel> listPlayers = iVideoViewModel.Players.ToList();
@@ -1464,11 +1464,11 @@ namespace CircuitToolsV3.Implementations.Services
                     IVideoGenerationSettings iVideoGenerationSettings = IServiceHelper.GetService<IVideoGenerationSettings>();
 
                     iVideoGenerationSettings.SessionIndex = sourceSessionIndex;
-                    iVideoGenerationSettings.FfmpegPath = Constants.FfmpegPath;
+                    iVideoGenerationSettings.FfmpegPath = ChannelNameResolver.FfmpegPath;
                     iVideoGenerationSettings.SourceSessions = iSessionsModel;
                     // A null request uses the first session's file as the source path.
                     iVideoGenerationSettings.SourceVboPath = iSessionsModel.SessionModels[sourceSessionIndex.GetValueOrDefault()].Key;
-                    iVideoGenerationSettings.PlaceholderVideoPath = Constants.IdealPlaceholderPath;
+                    iVideoGenerationSettings.PlaceholderVideoPath = ChannelNameResolver.IdealPlaceholderPath;
 
                     // For each session, the distinct video files across all its laps, and their
                     // info, are added as one list per session in session order.
@@ -1520,7 +1520,7 @@ namespace CircuitToolsV3.Implementations.Services
                             if (idealPlayer != null)
                             {
                                 idealPlayer.MediaFiles = GetMediaMetadataForLap(iSessionModel.IdealLapModel, idealPlayer);
-                                IServiceHelper.Send(IdealLapVideoChanged.CreateMessage(idealPlayer));
+                                IServiceHelper.Send(VideoPlayerUpdateMessage.Create(idealPlayer));
                             }
                         }
                     }
@@ -1533,7 +1533,7 @@ namespace CircuitToolsV3.Implementations.Services
                         if (idealPlayer != null)
                         {
                             idealPlayer.MediaFiles = GetMediaMetadataForLap(iSessionsModel.IdealLapModel, idealPlayer);
-                            IServiceHelper.Send(IdealLapVideoChanged.CreateMessage(idealPlayer));
+                            IServiceHelper.Send(VideoPlayerUpdateMessage.Create(idealPlayer));
                         }
                     }
                 }
@@ -1611,7 +1611,7 @@ namespace CircuitToolsV3.Implementations.Services
                     // further on and clamped to the last sample. Dlerp then interpolates
                     // Time_Elapsed at that position, and the file comes from the sample index it
                     // returns.
-                    if (iGraphViewModel.GraphMode == GraphMode.Lap_Length)
+                    if (iGraphViewModel.GraphMode == GraphMode.Distance)
                     {
                         // Find this lap's sample position at the cursor distance and interpolate its elapsed time
                         double playerPositionAtDistance = Math.Min(iPlayerLapModel.FindPositionAtDistance(iGraphViewModel.CursorValue) + 1,

@@ -5,7 +5,7 @@ using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IAutoUpdateService : IInitializeService, IRecipient<g7Ndwbegonsuf>
+public interface IAutoUpdateService : IInitializeService
 {
     Task<bool> CheckForUpdatesAsync(bool userInitiated);
 }

@@ -16,5 +16,5 @@ public interface ICircuitService
     LapData GetLapData(ParsedData parsedData);
     LapData GetLapData(ParsedData parsedData, SplitPoint startFinish, SplitPoint finish);
     string GetCircuitDatabaseVersionString();
-    (string version, string minimumCircuitToolsVersion, string url) GetCircuitDatabaseVersion();
+    (string VersionNumber, string CreatedDate, string PopulatedCircuits) GetCircuitDatabaseVersion();
 }

@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Melmevo.FileRoutines.MelmevoDataFile.File;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface ICustomVboOpenDialogueService : IInitializeService, IRecipient<g7Ndwbegonswq>
+public interface ICustomVboOpenDialogueService : IInitializeService
 {
     void ReadSessionInformation(SessionInformationViewModel data, Section sessionDataSection);
     void SaveSessionInformation(string vboFileName, SessionInformationViewModel sessionInformation);

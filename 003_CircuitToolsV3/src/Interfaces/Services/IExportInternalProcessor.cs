@@ -9,7 +9,7 @@ namespace CircuitToolsV3.Interfaces.Services
     /// <summary>
     /// Exports lap data to files.
     /// </summary>
-    internal interface IExportInternalProcessor
+    internal interface IExportService
     {
         void ExportReferenceLap(string filename);
         void ExportLapVbos(ILapExportSettings iLapExportSettings);

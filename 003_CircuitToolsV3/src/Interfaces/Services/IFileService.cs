@@ -25,8 +25,8 @@ public interface IFileService
     ParsedData? LoadCirFile(string filename);
     void ExportSplits();
     void ImportSplits();
-    void ExportPitLane(string filename, string circuitName, List<(double latitude, double longitude)> data);
-    (List<MathsChannel> mathsChannels, bool channelsLoaded) LoadMathsChannels(bool channelsLoaded);
+    void ExportPitLane(string filename, string circuitName, List<(double Lat, double Lon)> data);
+    (List<MathsChannel> Channels, bool ChannelsLoaded) LoadMathsChannels(bool channelsLoaded);
     void SaveMathsChannels(List<MathsChannel> mathsChannels);
     void SaveChannelSettings();
     void LoadChannelSettings();

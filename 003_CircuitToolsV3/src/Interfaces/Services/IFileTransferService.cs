@@ -6,7 +6,7 @@ using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IFileTransferService : IInitializeService, IRecipient<g7Ndwbegonsxa>, IRecipient<g7Ndwbegonsxf>
+public interface IFileTransferService : IInitializeService
 {
     void BrowseForDestination();    
     void TransferFiles(bool removeSourceFiles = false);   

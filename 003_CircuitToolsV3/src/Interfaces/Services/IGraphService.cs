@@ -17,8 +17,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IGraphService : IInitializeService, IRecipient<g7Ndwbegonsui>, IRecipient<g7Ndwbegonsuv>, IRecipient<g7Ndwbegonsux>, IRecipient<g7Ndwbegonsuy>, 
-    IRecipient<g7Ndwbegonsvm>, IRecipient<g7Ndwbegonsvs>, IRecipient<g7Ndwbegonsxn>, IRecipient<ZoomLevelChangedMessage>
+public interface IGraphService : IInitializeService
 {
     void AddLapToGraph(ILapModel iLapModel);
     void RemoveLapFromGraph(string key);

@@ -13,8 +13,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Melmevo.DataSource;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IMapService : IInitializeService, IRecipient<g7Ndwbegonsui>, IRecipient<g7Ndwbegonsun>, IRecipient<g7Ndwbegonsuu>,
-    IRecipient<g7Ndwbegonsvi>, IRecipient<g7Ndwbegonsvs>, IRecipient<g7Ndwbegonsvw>, IRecipient<g7Ndwbegonsxb>
+public interface IMapService : IInitializeService
 {
     void AddLapToMap(ILapModel iLapModel, ILapViewModel iLapViewModel);
     void ClearMap(bool fullReset = true);

@@ -8,10 +8,7 @@ using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Interfaces.Services;
-public interface IMathsChannelService : IInitializeService, IRecipient<g7Ndwbegonstz>, IRecipient<g7Ndwbegonsua>, IRecipient<g7Ndwbegonswi>,
-     IRecipient<g7Ndwbegonsuj>, IRecipient<g7Ndwbegonsul>, IRecipient<g7Ndwbegonsus>, IRecipient<g7Ndwbegonsvb>,
-     IRecipient<g7Ndwbegonsvk>, IRecipient<g7Ndwbegonsvl>, IRecipient<g7Ndwbegonsvn>, IRecipient<g7Ndwbegonswb>,
-     IRecipient<g7Ndwbegonsxd>
+public interface IMathsChannelService : IInitializeService
 {
     void UpdateMathsChannelsOnGraphMenu(LibraryItemModel destination, bool displayCheckbox = true);
     (LibrarySectionModel librarySection, List<LibraryChannelModel> libraryChannels) UpdateMathsChannelSection(LibraryItemModel destination, bool displayCheckbox = true);

@@ -7,10 +7,7 @@ using CircuitToolsV3.Implementations.Messages;
 namespace CircuitToolsV3.Interfaces.Services
 {
     public interface IOperationProgressService :
-        IInitializeService,
-        CommunityToolkit.Mvvm.Messaging.IRecipient<OperationProgressInitialiseMessage>,
-        CommunityToolkit.Mvvm.Messaging.IRecipient<OperationProgressProgressMessage>,
-        CommunityToolkit.Mvvm.Messaging.IRecipient<OperationProgressFinaliseMessage>
+        IInitializeService
     {
         void DoInitialize(string messageText, int numberOfSteps);
         void DoProgress(string messageText, int currentStep);

@@ -6,7 +6,7 @@ namespace CircuitToolsV3.Interfaces.Services
     /// <summary>
     /// Configures the symbol cache.
     /// </summary>
-    internal interface ISymbolCacheInternalProcessor
+    internal interface ISymbolCacheService
     {
         void ConfigureSymbolCache(bool versionChanged);
     }

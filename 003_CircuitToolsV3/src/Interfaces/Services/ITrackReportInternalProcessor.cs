@@ -9,7 +9,7 @@ namespace CircuitToolsV3.Interfaces.Services
     /// Orchestrates the track report: show (open/focus), racing line recompute,
     /// commit corners to session. Keeps report logic out of TrackReport control.
     /// </summary>
-    internal interface ITrackReportInternalProcessor
+    internal interface ITrackReportService
     {
         /// <summary>
         /// Displays the track report in its own Shell tab for the given session.

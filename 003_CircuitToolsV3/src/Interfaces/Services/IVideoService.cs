@@ -19,15 +19,7 @@ namespace CircuitToolsV3.Interfaces.Services
     /// Provides video-related information to the consuming code
     /// </summary>
     public interface IVideoService :
-      IInitializeService,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<ChangePlayerStateMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<IdealLapVideoProgressMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<IdealLapVideoForwardsMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<IdealLapVideoCompleteMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<NudgeVideosTooltipMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<SelectedLapDisplayedTooltipMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<SyncVideosToSessionReferenceLapMessage>,
-      CommunityToolkit.Mvvm.Messaging.IRecipient<ToggleSpeedOverlayMessage>
+      IInitializeService
     {
         /// <summary>
         /// aviTimes holds each AVI segment's start time in milliseconds, the same shape that
@@ -54,7 +46,7 @@ namespace CircuitToolsV3.Interfaces.Services
         /// Awaitable counterpart to the void Receive method for the same message, for callers that
         /// need to wait until the state change is handled.
         /// </summary>
-        Task HandleChangePlayerState(ChangePlayerStateMessage message);
+        Task HandleChangePlayerState(PlayerStateChangeMessage message);
         /// <summary>
         /// The colours come from the selected lap view models passed in.
         /// </summary>
