@@ -7,6 +7,7 @@
  * when a file is missing, empty or unparseable. Writes go through WriteFile, which retries and
  * logs IO failures instead of throwing.
  */
+using System.IO;
 using System.Collections.Concurrent;
 using System.Drawing;
 using CircuitToolsV3.Implementations.Classes;

@@ -27,7 +27,7 @@ using ValueIs = Melmevo.Core.ValueIs;
 
 namespace CircuitToolsV3.Implementations.Services
 {
-    public class GraphService
+    public partial class GraphService
         : ServiceBase,
           IGraphService,
           IInitializeService,
@@ -108,7 +108,7 @@ namespace CircuitToolsV3.Implementations.Services
             Application.Current.Dispatcher.Invoke(() =>
             {
                 var channelItems = _iGraphViewModel.ChannelListRoot.GetChannels();
-                var channelsOnGraph = _iGraphViewModel.ChannelMetadata.Keys.Where(k => !channelItems.Any(c => string.Equals(c.Channel.Channel.Name, k.Channel.Name) && c.Channel.ChannelType == k.ChannelType)).ToList();
+                var channelsOnGraph = _iGraphViewModel.ChannelMetadata.Keys.Where(k => !channelItems.Any(c => string.Equals(c.Channel.Channel.Name, k.Channel.Name) && c.Channel.ChannelType == k.Type)).ToList();
                 foreach (var channel in channelsOnGraph)
                 {
                     _iGraphViewModel.ChannelMetadata.Remove(channel);
@@ -128,7 +128,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                 foreach (var channelKey in _iGraphViewModel.ChannelMetadata.Keys)
                 {
-                    var channelItem = channelItems.FirstOrDefault(c => string.Equals(c.Channel.Channel.Name, channelKey.Channel.Name) && c.Channel.ChannelType == channelKey.ChannelType);
+                    var channelItem = channelItems.FirstOrDefault(c => string.Equals(c.Channel.Channel.Name, channelKey.Channel.Name) && c.Channel.ChannelType == channelKey.Type);
 
                     if (channelItem != null)
                     {
@@ -168,7 +168,7 @@ namespace CircuitToolsV3.Implementations.Services
 
         public void AddChannelToGraph(MelmevoChannel melmevoChannel, ChannelTypes channelType)
         {
-            foreach (var (name, type) in _iGraphViewModel.ChannelMetadata.Keys.Select(k => (k.Channel.Name, k.ChannelType)).Distinct().ToList())
+            foreach (var (name, type) in _iGraphViewModel.ChannelMetadata.Keys.Select(k => (k.Channel.Name, k.Type)).Distinct().ToList())
             {
                 if (string.Equals(name, melmevoChannel.Name) && type == channelType)
                 {
@@ -198,7 +198,7 @@ namespace CircuitToolsV3.Implementations.Services
 
         public void RemoveChannelFromGraph(MelmevoChannel melmevoChannel, ChannelTypes channelType)
         {
-            foreach (var channel in _iGraphViewModel.ChannelMetadata.Keys.Where(k => k.Channel.Equals(melmevoChannel) && k.ChannelType == channelType).ToList())
+            foreach (var channel in _iGraphViewModel.ChannelMetadata.Keys.Where(k => k.Channel.Equals(melmevoChannel) && k.Type == channelType).ToList())
             {
                 _iGraphViewModel.ChannelMetadata.Remove(channel);
             }
@@ -403,7 +403,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     var newCollection = new List<IDataSeries>();
 
-                    if (_iGraphViewModel.ChannelMetadata.Keys.Select(k => k.ChannelType).Any(c => c == ChannelTypes.Maths))
+                    if (_iGraphViewModel.ChannelMetadata.Keys.Select(k => k.Type).Any(c => c == ChannelTypes.Maths))
                     {
                         IServiceHelper.GetService<IMathsChannelService>().UpdateMathsChannelsOnGraphMenu(_iGraphViewModel.ChannelListRoot, true);
                     }

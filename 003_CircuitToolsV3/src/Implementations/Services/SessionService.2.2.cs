@@ -1,3 +1,4 @@
+using System.IO;
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
@@ -418,7 +419,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     /// <param name="sessionKey">Key of the session.</param>
     /// <returns>Session Model matching the given key.</returns>
-    public (ISessionModel? sessionModel, ISessionViewModel? sessionViewModel) GetSessionModelAndSessionViewModelMatchingKey(string sessionKey)
+    public (ISessionModel?, ISessionViewModel?) GetSessionModelAndSessionViewModelMatchingKey(string sessionKey)
     {
         ISessionModel? sessionModel = sessionsModel.SessionModels.FirstOrDefault(s => s.Key == sessionKey);
         ISessionViewModel? sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.Key == sessionKey);

@@ -42,7 +42,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     /// <param name="lapKey">Key for Lap to search</param>
     /// <returns>Session and Lap model not null if results found, null otherwise</returns>
-    public (ISessionModel? sessionModel, ILapModel? lapModel) GetSessionModelAndLapModelMatchingKey(
+    public (ISessionModel?, ILapModel?) GetSessionModelAndLapModelMatchingKey(
         string? lapKey)
     {
         if (sessionsModel.SessionModels.Any() is not true)
@@ -95,7 +95,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     /// <param name="key">Lap Key to search for</param>
     /// <returns>View Model result</returns>
-    public (ISessionViewModel? sessionViewModel, ILapViewModel? lapViewModel)
+    public (ISessionViewModel?, ILapViewModel?)
         GetSessionViewModelAndLapViewModelMatchingKey(string key)
     {
         var session = sessionsViewModel.SessionViewModels.FirstOrDefault(x => string.Equals(x.Key, key)) ??
@@ -178,7 +178,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// Returns the Reference Lap Model and View Model if found
     /// </summary>
     /// <returns>Result (or default)</returns>
-    public (ILapModel? lapModel, ILapViewModel? lapViewModel) GetReferenceLapModelAndViewModel()
+    public (ILapModel?, ILapViewModel?) GetReferenceLapModelAndViewModel()
     {
         if (sessionsViewModel.SessionViewModels.Any() is not true)
         {
@@ -385,7 +385,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// together with those lap view models
     /// </summary>
     /// <returns>List of matching Lap Models for first return, and list of lap view models as second result</returns>
-    public (List<ILapModel> allLaps, List<ILapViewModel> validReferenceLaps) GetAllSelectedLapModelsAndLapViewModels()
+    public (List<ILapModel>, List<ILapViewModel>) GetAllSelectedLapModelsAndLapViewModels()
     {
         var viewModelLaps =
             sessionsViewModel.SessionViewModels.SelectMany(x => x.LapViewModels).Where(x => x.LapNumber > 0)

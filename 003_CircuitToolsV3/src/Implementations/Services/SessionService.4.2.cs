@@ -1,3 +1,4 @@
+using System.IO;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
@@ -24,7 +25,7 @@ namespace CircuitToolsV3.Implementations.Services
 		/// Helper function to get all selected ideal lap models and lap models.
 		/// </summary>
 		/// <returns>The selected ideal lap models and their lap view models.</returns>
-		public (List<ILapModel> AllSelectedIdealLapModelsAndLapModels, List<ILapViewModel> AllSelectedIdealLapModelsAndLapViewModels) GetAllSelectedIdealLapModelsAndIdealLapViewModels()
+		public (List<ILapModel>, List<ILapViewModel>) GetAllSelectedIdealLapModelsAndIdealLapViewModels()
         {
             List<ILapViewModel> allSelectedIdealLapModelsAndLapViewModels = sessionsViewModel.SessionViewModels
                 .Select(sessionViewModel => sessionViewModel.IdealLapViewModel)
@@ -48,20 +49,20 @@ namespace CircuitToolsV3.Implementations.Services
                 allSelectedIdealLapModelsAndLapViewModels);
 		}
 
-		public (List<ILapModel> AllLapModels, List<ILapViewModel> AllLapViewModels) GetAllLapModelsAndLapViewModels()
+		public (List<ILapModel>, List<ILapViewModel>) GetAllLapModelsAndLapViewModels()
         {
             List<ILapViewModel> allLapViewModels = sessionsViewModel.SessionViewModels.SelectMany(sessionViewModel => sessionViewModel.LapViewModels).ToList();
 			return (sessionsModel.SessionModels.SelectMany(sessionModel => sessionModel.LapModels).ToList(), allLapViewModels);
 		}
 
-        public (List<ILapModel> LapModels, List<ILapViewModel> LapViewModels) GetAllLapModelsAndLapViewModelsForSession(string sessionKey)
+        public (List<ILapModel>, List<ILapViewModel>) GetAllLapModelsAndLapViewModelsForSession(string sessionKey)
         {
             List<ILapModel> lapModels = sessionsModel.SessionModels.First(sessionModel => sessionModel.Key == sessionKey).LapModels.ToList();
             List<ILapViewModel> lapViewModels = sessionsViewModel.SessionViewModels.First(sessionViewModel => sessionViewModel.Key == sessionKey).LapViewModels.ToList();
             return (lapModels, lapViewModels);
         }
 
-        public (List<ILapModel> LapModels, List<ILapViewModel> LapViewModels) GetAllSelectedLapModelsAndLapViewModelsForSession(string sessionKey)
+        public (List<ILapModel>, List<ILapViewModel>) GetAllSelectedLapModelsAndLapViewModelsForSession(string sessionKey)
         {
             List<ILapViewModel> lapViewModels = sessionsViewModel.SessionViewModels.First(sessionViewModel => sessionViewModel.Key == sessionKey).LapViewModels.Where(l => l.IsSelected).ToList();
             List<string> keys = lapViewModels.Select(lapViewModel => lapViewModel.Key).ToList();
@@ -69,7 +70,7 @@ namespace CircuitToolsV3.Implementations.Services
             return (lapModels, lapViewModels);
         }
 
-        public (List<ILapModel> LapModels, List<ILapViewModel> LapViewModels) GetAllLapModelsAndLapViewModelsMatchingKeys(List<string> lapKeys)
+        public (List<ILapModel>, List<ILapViewModel>) GetAllLapModelsAndLapViewModelsMatchingKeys(List<string> lapKeys)
         {
             List<ILapViewModel> lapViewModels = sessionsViewModel.SessionViewModels.SelectMany(sessionViewModel => sessionViewModel.LapViewModels).Where(l => lapKeys.Contains(l.Key)).ToList();
             List<ILapModel> lapModels = sessionsModel.SessionModels.SelectMany(sessionModel => sessionModel.LapModels).Where(lapModel => lapKeys.Contains(lapModel.Key)).ToList();

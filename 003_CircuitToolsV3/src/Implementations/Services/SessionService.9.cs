@@ -3,7 +3,6 @@ using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.ViewModels;
 using CircuitToolsV3.Interfaces;
 using CircuitToolsV3.Interfaces.Classes;
-using CircuitToolsV3.Interfaces.IoC;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
@@ -15,7 +14,6 @@ using System.Windows;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Messages;
 using System.Windows.Media;
-using CircuitToolsV3.Implementations.Classes.LayoutComparison;
 
 namespace CircuitToolsV3.Implementations.Services;
 

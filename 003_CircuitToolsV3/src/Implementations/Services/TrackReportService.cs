@@ -9,6 +9,7 @@
  * through IServiceHelper and matched across sessions by their string Key, and
  * CommitCornersToSession writes edited corner cards back into the session's circuit notes.
  */
+using System.IO;
 namespace CircuitToolsV3.Implementations.Services
 {
     using CircuitToolsV3.Implementations.Classes;
