@@ -16,5 +16,18 @@ namespace CircuitToolsV3.Implementations.Services
             Debug.WriteLine(line);
             Console.WriteLine(line);
         }
+
+        /// <summary>
+        /// A key without its folder: "C:\data\run1.vbo|Lap3" becomes "run1.vbo|Lap3".
+        /// </summary>
+        public static string ShortKey(string? key)
+        {
+            if (string.IsNullOrEmpty(key))
+            {
+                return "-";
+            }
+            int separator = key.LastIndexOfAny(['\\', '/'], key.IndexOf('|') is var bar && bar >= 0 ? bar : key.Length - 1);
+            return separator >= 0 ? key[(separator + 1)..] : key;
+        }
     }
 }

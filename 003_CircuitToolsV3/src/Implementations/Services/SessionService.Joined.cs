@@ -6,6 +6,7 @@ using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Interfaces;
+using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Properties;
@@ -54,9 +55,21 @@ public partial class SessionService
         List<ISessionModel> sessionModels = new();
         // Sessions with a best lap are listed fastest first, and those returning -1 follow in
         // their original order.
-        sessionModels.AddRange(iSessionModels.Where(i => i.GetBestLapDuration() != -1).OrderBy(i => i.GetBestLapDuration()));
-        sessionModels.AddRange(iSessionModels.Where(i => i.GetBestLapDuration() == -1));
+        sessionModels.AddRange(iSessionModels.Where(i => GetBestLapDuration(i) != -1).OrderBy(i => GetBestLapDuration(i)));
+        sessionModels.AddRange(iSessionModels.Where(i => GetBestLapDuration(i) == -1));
         return sessionModels;
+    }
+
+    /// <summary>
+    /// Duration of the session's fastest finished lap, or -1 when it has none.
+    /// </summary>
+    private static double GetBestLapDuration(ISessionModel iSessionModel)
+    {
+        var durations = iSessionModel.LapModels
+            .Where(l => !l.IsUnfinishedLap && !l.IsWholeSession() && l.Duration > 0)
+            .Select(l => l.Duration)
+            .ToList();
+        return durations.Count > 0 ? durations.Min() : -1;
     }
 
     /// <summary>
