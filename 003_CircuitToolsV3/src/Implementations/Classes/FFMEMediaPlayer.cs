@@ -116,12 +116,12 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
   /// <summary>
   /// Handles buffering started event.
   /// </summary>
-  private void OnBufferingStarted(object? sender, EventArgs e) => OnBufferingProgressChanged(this.MediaPlayer.BufferingProgress);
+  private void OnBufferingStarted(object? sender, EventArgs e) => OnBuffering(this.MediaPlayer.BufferingProgress);
 
   /// <summary>
   /// Handles buffering ended event.
   /// </summary>
-  private void OnBufferingEnded(object? sender, EventArgs e) => OnBufferingProgressChanged(1);
+  private void OnBufferingEnded(object? sender, EventArgs e) => OnBuffering(1);
 
   /// <summary>
   /// Called when media is opening - configure hardware acceleration.
@@ -161,25 +161,25 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
     switch (e.MediaState)
     {
       case MediaPlaybackState.Play:
-        this.FastForwardRequested(CommandType.Play, publish: true);
+        this.OnCompleteCommand(CommandType.Play, true);
         break;
       case MediaPlaybackState.Pause:
       case MediaPlaybackState.Manual:
-        this.FastForwardRequested(CommandType.Pause, publish: true);
+        this.OnCompleteCommand(CommandType.Pause, true);
         break;
       case MediaPlaybackState.Stop:
-        this.FastForwardRequested(CommandType.Stop, publish: true);
+        this.OnCompleteCommand(CommandType.Stop, true);
         break;
     }
 
     // Listeners get a state-change notice for every FFME state change, including ones the switch
     // skips.
-    this.PlayerStateChanged();
+    this.OnStateChanged();
   }
 
   private void OnMediaEnded(object? sender, EventArgs e)
   {
-    this.MediaEnded();
+    this.OnEndReached();
   }
 
   /// <summary>
@@ -228,7 +228,7 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
   /// <param name="iVideoPlayerViewModel">The video player ViewModel that contains this video player control.</param>
   public async override Task InitialiseAsync(IVideoPlayerViewModel iVideoPlayerViewModel)
   {
-    await this.ChangeMedia();
+    await this.ApplyMediaChangeAsync();
   }
 
   public override bool ShouldAutoUpdateFrame(bool isControllingPlayer, int playerCount, SessionMode sessionMode, TimeSpan timeSinceLastSeek, TimeSpan timeSinceLastAutoUpdate)

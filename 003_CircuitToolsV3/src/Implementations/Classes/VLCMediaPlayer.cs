@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using CircuitToolsV3.CircuitTools.UserControls;
 using CircuitToolsV3.Implementations.Classes.MediaPlayers;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.ViewModels;
@@ -359,13 +358,13 @@ namespace CircuitToolsV3.Implementations.Classes
 
                     if (isStalled)
                     {
-                        RaisePlayerStallDetected();
+                        Restart();
                         return;
                     }
                 }
                 catch (Exception ex)
                 {
-                    LogPlayerEvent("STALL_MONITOR_ERROR", ex.Message);
+                    SetDisplayText("STALL_MONITOR_ERROR", ex.Message);
                 }
 
                 // Wait before next check, or stop monitoring
@@ -405,7 +404,7 @@ namespace CircuitToolsV3.Implementations.Classes
             if (vout == 0)
             {
                 VideoDiagnostics.Log("VLC.Stall", Media?.Key, $"verdict: VoutCount=0 during Playing -> restart");
-                LogPlayerEvent("STALL", "Playing but VoutCount=0; render surface detached, requesting restart");
+                SetDisplayText("STALL", "Playing but VoutCount=0; render surface detached, requesting restart");
                 return true;
             }
 
@@ -419,7 +418,7 @@ namespace CircuitToolsV3.Implementations.Classes
                 VideoDiagnostics.Log("VLC.Stall",
                     Media?.Key,
                     $"verdict: no TimeChanged in {silence.TotalMilliseconds:F0}ms during Playing -> restart");
-                LogPlayerEvent("STALL", $"Playing but no TimeChanged in {silence.TotalMilliseconds:F0}ms, requesting restart");
+                SetDisplayText("STALL", $"Playing but no TimeChanged in {silence.TotalMilliseconds:F0}ms, requesting restart");
                 return true;
             }
 
@@ -791,7 +790,7 @@ namespace CircuitToolsV3.Implementations.Classes
             // complete.
             _changeMediaTcs = null;
 
-            NotifyCommandExecuted(CommandType.MediaChanged, refreshImage: true);
+            OnCompleteCommand(CommandType.MediaChanged, true);
         }
 
         /// <summary>
@@ -817,7 +816,7 @@ namespace CircuitToolsV3.Implementations.Classes
                     Media?.Key,
                     $"SetTimeImmediate Time={target}ms");
 
-                NotifyCommandExecuted(CommandType.Seek, refreshImage: true);
+                OnCompleteCommand(CommandType.Seek, true);
             }
             catch (Exception ex)
             {
@@ -866,7 +865,7 @@ namespace CircuitToolsV3.Implementations.Classes
                 // The cache holds the final target, not the pre-target, so Time and a later Play
                 // refer to the position that was asked for.
                 _cachedTime = targetMs;
-                NotifyCommandExecuted(CommandType.Seek, refreshImage:true);
+                OnCompleteCommand(CommandType.Seek, true);
 
                 uint voutAfterSet = GetVoutCount();
 
@@ -988,7 +987,7 @@ namespace CircuitToolsV3.Implementations.Classes
             // step is scheduled.
             MediaPlayer.Time = targetMs;
             _cachedTime = targetMs;
-            NotifyCommandExecuted(CommandType.Seek, refreshImage:true);
+            OnCompleteCommand(CommandType.Seek, true);
 
             uint voutAfterSimple = GetVoutCount();
             VideoDiagnostics.Log("VLC.UpdateTime", Media?.Key,
@@ -1080,7 +1079,7 @@ namespace CircuitToolsV3.Implementations.Classes
             }
             catch (AccessViolationException ex)
             {
-                LogPlayerEvent("ERROR", ex.ToString());
+                SetDisplayText("ERROR", ex.ToString());
             }
             catch (Exception ex)
             {
@@ -1088,7 +1087,7 @@ namespace CircuitToolsV3.Implementations.Classes
             }
             finally
             {
-                LogPlayerEvent("CACHE UPDATE", $"State: {_cachedState} | Time: {_cachedTime} | FPS: {_cachedFps} | Muted: {_cachedMuted} | Media: {_cachedMedia?.Mrl ?? "N/A"}");
+                SetDisplayText("CACHE UPDATE", $"State: {_cachedState} | Time: {_cachedTime} | FPS: {_cachedFps} | Muted: {_cachedMuted} | Media: {_cachedMedia?.Mrl ?? "N/A"}");
             }
         }
 
@@ -1139,12 +1138,12 @@ namespace CircuitToolsV3.Implementations.Classes
             // change is reported as a Seek so the shown frame refreshes.
             if (Initialising || State == PlayerState.Playing) return;
 
-            NotifyCommandExecuted(CommandType.Seek, refreshImage: true);
+            OnCompleteCommand(CommandType.Seek, true);
         }
 
         private void MediaPlayer_Buffering(object sender, MediaPlayerBufferingEventArgs e)
         {
-            OnMediaPlayerBuffering(e.Cache);
+            OnBuffering(e.Cache);
         }
 
         /// <summary>
@@ -1172,8 +1171,8 @@ namespace CircuitToolsV3.Implementations.Classes
             // then replace it with VLC's own reported state.
             _cachedState = VLCState.Playing;
             UpdateCachedMediaPlayerInfoSafe();
-            NotifyCommandExecuted(CommandType.Play, refreshImage: true);
-            OnMediaPlayerStateChanged();
+            OnCompleteCommand(CommandType.Play, true);
+            OnStateChanged();
         }
 
         /// <summary>
@@ -1197,8 +1196,8 @@ namespace CircuitToolsV3.Implementations.Classes
             // Set directly before the refresh for the same reason as in the Playing handler.
             _cachedState = VLCState.Paused;
             UpdateCachedMediaPlayerInfoSafe();
-            NotifyCommandExecuted(CommandType.Pause, refreshImage: true);
-            OnMediaPlayerStateChanged();
+            OnCompleteCommand(CommandType.Pause, true);
+            OnStateChanged();
         }
 
         /// <summary>
@@ -1220,8 +1219,8 @@ namespace CircuitToolsV3.Implementations.Classes
             VideoDiagnostics.Log("VLC.Event", Media?.Key, "Stopped");
             _cachedState = VLCState.Stopped;
             UpdateCachedMediaPlayerInfoSafe();
-            NotifyCommandExecuted(CommandType.Stop, refreshImage: true);
-            OnMediaPlayerStateChanged();
+            OnCompleteCommand(CommandType.Stop, true);
+            OnStateChanged();
         }
 
         private void MediaPlayer_MediaChanged(object sender, MediaPlayerMediaChangedEventArgs e)
@@ -1238,7 +1237,7 @@ namespace CircuitToolsV3.Implementations.Classes
             // through these handlers instead of calling VLC.
             _cachedState = VLCState.Ended;
             UpdateCachedMediaPlayerInfoSafe();
-            OnMediaPlayerEndReached();
+            OnEndReached();
         }
 
         /// <summary>

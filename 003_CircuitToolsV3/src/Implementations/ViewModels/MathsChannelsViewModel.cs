@@ -10,7 +10,6 @@ using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Interfaces.Classes;
-using CircuitToolsV3.Interfaces.Messages;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;

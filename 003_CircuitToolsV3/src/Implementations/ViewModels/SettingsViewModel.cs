@@ -13,8 +13,6 @@ using CircuitToolsV3.Implementations.Services;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
-using CircuitToolsV3.Presentations.UserControls;
-using CircuitToolsV3.Presentations.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Melmevo.DataSource;
 using Enums = CircuitToolsV3.Implementations.Enums;
