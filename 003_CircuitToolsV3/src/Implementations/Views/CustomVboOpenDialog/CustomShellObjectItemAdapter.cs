@@ -17,7 +17,7 @@ using ActiproSoftware.Windows.Controls.Grids;
 using ActiproSoftware.Windows.Controls.Shell;
 using CircuitToolsV3.Implementations.Services;
 using CircuitToolsV3.Implementations.ViewModels;
-using CircuitToolsV3.Implementations.Views.Common;
+using Melmevo.Utilities.Win;
 using CircuitToolsV3.Properties;
 using Melmevo.Utilities;
 using System;
