@@ -126,7 +126,7 @@ public class BackgroundLibVLC
 
     private static string ReadLastLibVLCVersion()
     {
-        string versionFilePath = GeneralAppInfoHelper.VlcVersionPath;
+        string versionFilePath = AppPaths.VlcVersionPath;
 
         string directory = Path.GetDirectoryName(versionFilePath);
         if (!string.IsNullOrEmpty(directory))
@@ -145,7 +145,7 @@ public class BackgroundLibVLC
         // then sees the old or empty value and resets the cache again.
         try
         {
-            string versionFilePath = GeneralAppInfoHelper.VlcVersionPath;
+            string versionFilePath = AppPaths.VlcVersionPath;
 
             string directory = Path.GetDirectoryName(versionFilePath);
             if (!string.IsNullOrEmpty(directory))

@@ -326,7 +326,7 @@ namespace CircuitToolsV3.Implementations.Classes
             // monitor already exists; the token is read inside the lambda so disposal can cancel
             // that same source.
             if (!_stallDetectionEnabled) return;
-            if (string.Equals(Media.Path, VideoFileManager.PlaceholderVideoPath)) return;
+            if (string.Equals(Media.Path, AppPaths.PlaceholderVideoPath)) return;
             if (_stallMonitorTask != null) return;
             _stallMonitorCts = new CancellationTokenSource();
             _stallMonitorTask = Task.Run(() => StallMonitorLoopAsync(_stallMonitorCts.Token));
@@ -572,7 +572,7 @@ namespace CircuitToolsV3.Implementations.Classes
         {
             // Skips the placeholder video and runs once, like the stall monitor, but does not
             // depend on the frame-recovery setting.
-            if (string.Equals(Media.Path, VideoFileManager.PlaceholderVideoPath)) return;
+            if (string.Equals(Media.Path, AppPaths.PlaceholderVideoPath)) return;
             if (_surfaceTickleTask != null) return;
             _surfaceTickleCts = new CancellationTokenSource();
             _surfaceTickleTask = Task.Run(() => SurfaceTickleLoopAsync(_surfaceTickleCts.Token));
