@@ -116,9 +116,20 @@ public partial class MainView : Window
         IServiceHelper.Send(CursorUpdateMessage.Create(CursorUpdateMessage.UpdateState.Start));
     }
 
+    /// <summary>
+    /// Insights are worked out for the first selected lap; the insights service then asks for its
+    /// window. Without a selected lap the user is told to select one.
+    /// </summary>
     private void OnInsightsClick(object sender, RoutedEventArgs e)
     {
-        IServiceHelper.Send(RequestShow2dInsightsMessage.Create());
+        var lapModel = IServiceHelper.GetService<ISessionService>().GetAllSelectedLapModelsAndLapViewModels().Item1.FirstOrDefault();
+        if (lapModel is null)
+        {
+            MessageBox.Show(this, Properties.Resources.InsightsNoSelectedLapsPrompt, Properties.Resources.InsightsNoSelectedLapsTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        IServiceHelper.GetService<IInsightsService>().GenerateInsights(lapModel.Session, lapModel);
     }
 
     private void OnTrackReportClick(object sender, RoutedEventArgs e)
