@@ -100,6 +100,26 @@ public partial class MainView : Window
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>
+    /// The reference lap is written to the chosen file.
+    /// </summary>
+    private void OnExportReferenceLapClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog { Filter = "All files (*.*)|*.*" };
+        if (dialog.ShowDialog(this) == true)
+        {
+            IServiceHelper.Send(SaveFileMessage.Create(dialog.FileName));
+        }
+    }
+
+    /// <summary>
+    /// Cuts a video clip for each selected lap of the selected sessions.
+    /// </summary>
+    private void OnExportLapVideosClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(LapKeyMessage.Create());
+    }
+
+    /// <summary>
     /// The menu item's Tag names the pane (a member of Enums.Views); the handler of the message
     /// toggles it, and Reset restores the default layout.
     /// </summary>
