@@ -20,6 +20,7 @@ using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using Melmevo.DataSource;
 
@@ -89,7 +90,8 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
             return;
         }
 
-        IServiceHelper.GetService<ITrackReportService>().ShowTrackReport(sessionModel, selectedLapViewModels.FirstOrDefault());
+        // The track report service may be missing from the container; the request is then dropped.
+        Ioc.Default.GetService<ITrackReportService>()?.ShowTrackReport(sessionModel, selectedLapViewModels.FirstOrDefault());
     }
 
     public void Receive(ReportSetupFinishedMessage message)
