@@ -15,7 +15,8 @@ using Melmevo.Utilities;
 
 namespace CircuitToolsV3.Implementations.Services;
 
-public class FileTransferService(IFileTransferViewModel fileTransferViewModel) : ServiceBase, IFileTransferService
+public class FileTransferService(IFileTransferViewModel fileTransferViewModel) : ServiceBase, IFileTransferService,
+    IRecipient<FolderPathChangedMessage>, IRecipient<PingMessage>
 {
     private static readonly string[] DataExtensions = [".vbo", ".dbn"];
     private static readonly string[] VideoExtensions = [".avi", ".mp4"];

@@ -27,7 +27,11 @@ using Melmevo.DataSource;
 namespace CircuitToolsV3.Implementations.Services;
 
 public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsViewModel reportSettingsViewModel, ISessionsModel sessionsModel)
-    : ServiceBase, IReportsService
+    : ServiceBase, IReportsService,
+    IRecipient<ShowReportAccelerationAnalysisMessage>, IRecipient<ShowReportDecelerationAnalysisMessage>,
+    IRecipient<ShowReportGforceAnalysisMessage>, IRecipient<ShowReportSpeedProfileMessage>,
+    IRecipient<ShowReportTroubleshootingMessage>, IRecipient<ShowReportTrackReportMessage>,
+    IRecipient<ReportSetupFinishedMessage>
 {
     /// <summary>
     /// Used when the settings leave the number of ranges unset.
