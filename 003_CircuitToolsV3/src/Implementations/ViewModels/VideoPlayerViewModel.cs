@@ -389,7 +389,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                     }
                     else
                     {
-                        PlayerDiagnostics.Log("PlayerVM.EndReached", Key, $"compare player finished its last file ({CurrentFile}): parking combinedCurrent at combinedEnd={CombinedEndTimeMilliseconds}ms and pausing this player only");
+                        VideoDiagnostics.Log("PlayerVM.EndReached", Key, $"compare player finished its last file ({CurrentFile}): parking combinedCurrent at combinedEnd={CombinedEndTimeMilliseconds}ms and pausing this player only");
                         // Park the combined time at the end of the range and pause this player only.
                         CombinedCurrentTimeMilliseconds = CombinedEndTimeMilliseconds;
                         await MediaPlayer.PauseAsync();
@@ -415,7 +415,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         /// </summary>
         private void OnRestartRequested(object? sender, EventArgs e)
         {
-            PlayerDiagnostics.Log("PlayerVM.Restart", Key, $"-> Send ReloadMediaPlayerMessage combinedTime={CombinedCurrentTimeMilliseconds}ms isCtl={IsControllingPlayer}");
+            VideoDiagnostics.Log("PlayerVM.Restart", Key, $"-> Send ReloadMediaPlayerMessage combinedTime={CombinedCurrentTimeMilliseconds}ms isCtl={IsControllingPlayer}");
             IServiceHelper.Send(ReloadMediaPlayerMessage.Create(this));
         }
 

@@ -406,7 +406,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
         // leaves 1200 as the only seek applied.
         lastSeekPosition = Math.Max(0, timeMilliseconds);
 
-        PlayerDebugLog.Log("Player.SetTime", Media?.Key, $"req={lastSeekPosition}ms prevPending={(previousPendingMs < 0 ? "-" : $"{previousPendingMs:F0}ms")} state={State}");
+        VideoDiagnostics.Log("Player.SetTime", Media?.Key, $"req={lastSeekPosition}ms prevPending={(previousPendingMs < 0 ? "-" : $"{previousPendingMs:F0}ms")} state={State}");
         SetDisplayText("SET TIME", $"requested {lastSeekPosition}ms");
     }
 
@@ -456,7 +456,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
         // one.
         if (PendingMediaChange != null && !ChangingMedia)
         {
-            PlayerDebugLog.Log("Player.AutoUpd", Media?.Key, $"applying media change -> {Path.GetFileName(PendingMediaChange.Path)}");
+            VideoDiagnostics.Log("Player.AutoUpd", Media?.Key, $"applying media change -> {Path.GetFileName(PendingMediaChange.Path)}");
             // Set and announced before the await so that listeners and overlapping ticks see the
             // change in progress; the finally block clears it even if the change throws.
             ChangingMedia = true;
@@ -472,7 +472,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
                 OnStateChanged();
             }
             var changeMs = (DateTime.Now.Ticks - changeStartTicks) / TimeSpan.TicksPerMillisecond;
-            PlayerDebugLog.Log("Player.AutoUpd", Media?.Key, $"media change done in {changeMs}ms pendingSeek={(lastSeekPosition < 0 ? "-" : lastSeekPosition + "ms")}");
+            VideoDiagnostics.Log("Player.AutoUpd", Media?.Key, $"media change done in {changeMs}ms pendingSeek={(lastSeekPosition < 0 ? "-" : lastSeekPosition + "ms")}");
             // A seek requested before or during the change is kept for the next tick; its
             // timestamp is reset so its queue age is measured from the end of the media change.
             if (lastSeekPosition >= 0) lastSeekTime = DateTime.Now;
@@ -483,7 +483,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
             // seek is applied to the new media on a later tick.
             if (ChangingMedia)
             {
-                PlayerDebugLog.Log("Player.AutoUpd", Media?.Key, "skip: ChangingMedia still true");
+                VideoDiagnostics.Log("Player.AutoUpd", Media?.Key, "skip: ChangingMedia still true");
                 return;
             }
 
@@ -493,7 +493,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
                 // SetTime stored in the meantime.
                 var seekPos = lastSeekPosition;
                 var seekQueuedMs = (DateTime.Now - lastSeekTime).TotalMilliseconds;
-                PlayerDebugLog.Log("Player.AutoUpd", Media?.Key, $"applying seek={seekPos}ms queued {seekQueuedMs:F0}ms ago");
+                VideoDiagnostics.Log("Player.AutoUpd", Media?.Key, $"applying seek={seekPos}ms queued {seekQueuedMs:F0}ms ago");
                 SetDisplayText("AUTO UPDATE", $"applying pending seek to {seekPos}ms (queued {seekQueuedMs:F0}ms ago)");
                 var seekStartTicks = DateTime.Now.Ticks;
                 bool previewStillRequested = false;
@@ -514,7 +514,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
                     }
                 }
                 var seekMs = (DateTime.Now.Ticks - seekStartTicks) / TimeSpan.TicksPerMillisecond;
-                PlayerDebugLog.Log("Player.AutoUpd", Media?.Key, $"seek done in {seekMs}ms cleared={previewStillRequested} newPending={(lastSeekPosition < 0 ? "-" : $"{lastSeekPosition}ms")}");
+                VideoDiagnostics.Log("Player.AutoUpd", Media?.Key, $"seek done in {seekMs}ms cleared={previewStillRequested} newPending={(lastSeekPosition < 0 ? "-" : $"{lastSeekPosition}ms")}");
             }
         }
     }
@@ -588,7 +588,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
 
         var queuedTicks = DateTime.Now.Ticks;
         if (commandSemaphore.CurrentCount == 0)
-            PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) waiting on semaphore (contended)");
+            VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) waiting on semaphore (contended)");
         // The wait for the semaphore has no limit; timeoutMs only starts after the action has run.
         await commandSemaphore.WaitAsync();
 
@@ -648,14 +648,14 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
             bool success = await tcs.Task;
             bool wasTimeout = timeoutCts.IsCancellationRequested;
             if (wasTimeout)
-                PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) TIMED OUT after {timeoutMs}ms");
+                VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) TIMED OUT after {timeoutMs}ms");
             else if (commandType == CommandType.Seek || commandType == CommandType.MediaChanged)
             {
                 // Only seeks and media changes are timed, measured from queuing so the semaphore
                 // wait is included, and only those over 100 ms or those that failed are logged.
                 var elapsedMs = (DateTime.Now.Ticks - queuedTicks) / TimeSpan.TicksPerMillisecond;
                 if (elapsedMs > 100 || !success)
-                    PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) done in {elapsedMs}ms result={success}");
+                    VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} (async) done in {elapsedMs}ms result={success}");
             }
             return success;
         }
@@ -693,7 +693,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
         // Sampled before waiting so the log records whether this command had to queue.
         bool contended = commandSemaphore.CurrentCount == 0;
         if (contended)
-            PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} waiting on semaphore (contended)");
+            VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} waiting on semaphore (contended)");
         await commandSemaphore.WaitAsync(); // waiting for earlier commands (or media changes) to finish
 
         // The same disposal re-check as in the asynchronous overload.
@@ -705,7 +705,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
 
         var queueWaitMs = (DateTime.Now.Ticks - queuedTicks) / TimeSpan.TicksPerMillisecond;
         if (contended || queueWaitMs > 50)
-            PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} entered semaphore after {queueWaitMs}ms");
+            VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} entered semaphore after {queueWaitMs}ms");
 
         // The same condition as before the wait: a seek to the time the player already reports
         // does not post the overlay text.
@@ -775,14 +775,14 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
             // Check if it was a timeout vs actual completion
             if (timeoutCts.IsCancellationRequested)
             {
-                PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} TIMED OUT after {timeoutMs}ms");
+                VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} TIMED OUT after {timeoutMs}ms");
                 SetDisplayText("EXECUTE COMMAND", $"{commandType} timed out");
             }
             else if (commandType == CommandType.Seek || commandType == CommandType.MediaChanged)
             {
                 var elapsedMs = (DateTime.Now.Ticks - queuedTicks) / TimeSpan.TicksPerMillisecond;
                 if (elapsedMs > 100 || !success)
-                    PlayerDebugLog.Log("Player.ExecCmd", Media?.Key, $"{commandType} done in {elapsedMs}ms result={success}");
+                    VideoDiagnostics.Log("Player.ExecCmd", Media?.Key, $"{commandType} done in {elapsedMs}ms result={success}");
             }
 
             return success;
@@ -865,7 +865,7 @@ public abstract class BaseMediaPlayer : ServiceBase, IMediaPlayer
     /// </summary>
     protected void Restart()
     {
-        PlayerDebugLog.Log("Player.Restart", Media?.Key, $"restart requested state={State} lastSeekPosition={(lastSeekPosition < 0 ? "-" : lastSeekPosition + "ms")} pendingMediaChange={(PendingMediaChange == null ? "no" : "yes")} changingMedia={ChangingMedia}");
+        VideoDiagnostics.Log("Player.Restart", Media?.Key, $"restart requested state={State} lastSeekPosition={(lastSeekPosition < 0 ? "-" : lastSeekPosition + "ms")} pendingMediaChange={(PendingMediaChange == null ? "no" : "yes")} changingMedia={ChangingMedia}");
         SetDisplayText("RESTARTING", "Requesting a restart of the media player");
 
         AwaitingRestart = true; // Disable frame advancing until player is ready again
