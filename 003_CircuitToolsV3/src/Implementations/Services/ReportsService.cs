@@ -20,13 +20,18 @@ using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using Melmevo.DataSource;
 
 namespace CircuitToolsV3.Implementations.Services;
 
 public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsViewModel reportSettingsViewModel, ISessionsModel sessionsModel)
-    : ServiceBase, IReportsService
+    : ServiceBase, IReportsService,
+    IRecipient<ShowReportAccelerationAnalysisMessage>, IRecipient<ShowReportDecelerationAnalysisMessage>,
+    IRecipient<ShowReportGforceAnalysisMessage>, IRecipient<ShowReportSpeedProfileMessage>,
+    IRecipient<ShowReportTroubleshootingMessage>, IRecipient<ShowReportTrackReportMessage>,
+    IRecipient<ReportSetupFinishedMessage>
 {
     /// <summary>
     /// Used when the settings leave the number of ranges unset.
@@ -89,7 +94,8 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
             return;
         }
 
-        IServiceHelper.GetService<ITrackReportService>().ShowTrackReport(sessionModel, selectedLapViewModels.FirstOrDefault());
+        // The track report service may be missing from the container; the request is then dropped.
+        Ioc.Default.GetService<ITrackReportService>()?.ShowTrackReport(sessionModel, selectedLapViewModels.FirstOrDefault());
     }
 
     public void Receive(ReportSetupFinishedMessage message)

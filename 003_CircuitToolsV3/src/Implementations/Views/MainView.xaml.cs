@@ -100,6 +100,26 @@ public partial class MainView : Window
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>
+    /// The reference lap is written to the chosen file.
+    /// </summary>
+    private void OnExportReferenceLapClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog { Filter = "All files (*.*)|*.*" };
+        if (dialog.ShowDialog(this) == true)
+        {
+            IServiceHelper.Send(SaveFileMessage.Create(dialog.FileName));
+        }
+    }
+
+    /// <summary>
+    /// Cuts a video clip for each selected lap of the selected sessions.
+    /// </summary>
+    private void OnExportLapVideosClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(LapKeyMessage.Create());
+    }
+
+    /// <summary>
     /// The menu item's Tag names the pane (a member of Enums.Views); the handler of the message
     /// toggles it, and Reset restores the default layout.
     /// </summary>
@@ -116,9 +136,20 @@ public partial class MainView : Window
         IServiceHelper.Send(CursorUpdateMessage.Create(CursorUpdateMessage.UpdateState.Start));
     }
 
+    /// <summary>
+    /// Insights are worked out for the first selected lap; the insights service then asks for its
+    /// window. Without a selected lap the user is told to select one.
+    /// </summary>
     private void OnInsightsClick(object sender, RoutedEventArgs e)
     {
-        IServiceHelper.Send(RequestShow2dInsightsMessage.Create());
+        var lapModel = IServiceHelper.GetService<ISessionService>().GetAllSelectedLapModelsAndLapViewModels().Item1.FirstOrDefault();
+        if (lapModel is null)
+        {
+            MessageBox.Show(this, Properties.Resources.InsightsNoSelectedLapsPrompt, Properties.Resources.InsightsNoSelectedLapsTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        IServiceHelper.GetService<IInsightsService>().GenerateInsights(lapModel.Session, lapModel);
     }
 
     private void OnTrackReportClick(object sender, RoutedEventArgs e)
