@@ -140,7 +140,7 @@ public class LazyLibVLC
 
     private static string GetLastVlcVersion()
     {
-        var path = Settings.VlcVersionPath;
+        var path = AppPaths.VlcVersionPath;
         var directory = Path.GetDirectoryName(path);
         // Unlike saving, IO errors here are not caught, so they fail initialization and are
         // cached.
@@ -157,7 +157,7 @@ public class LazyLibVLC
     {
         try
         {
-            var path = Settings.VlcVersionPath;
+            var path = AppPaths.VlcVersionPath;
             var directory = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);
