@@ -56,7 +56,7 @@ public class LibraryItemModel : ObservableObject
             // value twice sends no refresh message.
             if (SetProperty(ref isCheckedBackingField, value))
             {
-                IServiceHelper.Send(CheckStateChangedMessage.Create(value, false));
+                IServiceHelper.Send(RefreshMathsChannels.Create(value, false));
             }
         }
     }

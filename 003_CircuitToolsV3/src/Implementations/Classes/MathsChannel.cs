@@ -72,7 +72,7 @@ public partial class MathsChannel : ObservableObject, IExpressionBuilderChannelI
                 // still notified, but no refresh message is sent.
                 if (!SuppressShowOnGraphRefresh)
                 {
-                    IServiceHelper.Send(CheckStateChangedMessage.Create(value, false));
+                    IServiceHelper.Send(RefreshMathsChannels.Create(value, false));
                 }
             }
         }

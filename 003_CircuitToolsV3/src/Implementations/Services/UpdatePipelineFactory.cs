@@ -38,7 +38,7 @@ namespace CircuitToolsV3.Implementations.Services
         public IUpdateDialogService GetCircuitDatabaseDialogService()
         {
             return circuitDatabaseDialogService ??= CreateDialogService(
-                AutoAutoUpdateProducts.CircuitDatabase(),
+                AutoUpdateProducts.CircuitDatabase(),
                 "Start Finish DataBase",
                 new CircuitDatabaseVersionScanner(),
                 useRestartingLauncher: false);

@@ -136,14 +136,14 @@ namespace CircuitToolsV3.Implementations.ViewModels
 				// the new item is a maths channel; clearing the selection to null sends nothing.
 				if (SetProperty(ref selectedItemBackingField, value) && value?.IsMathsChannel == true)
 				{
-					IServiceHelper.Send(LibraryChannelSelectedMessage.Create(value));
+					IServiceHelper.Send(SelectMathsChannel.Create(value));
 				}
 				// Sent on every assignment, even when the same item is set again, as long as the
 				// item is an internal maths channel with a value. One item can pass both checks
 				// and send both messages.
 				if (value != null && value.IsInternalMathsChannel && value.InternalMathsChannel.HasValue)
 				{
-					IServiceHelper.Send(KeyValueMessage.Create(value.InternalMathsChannel.Value));
+					IServiceHelper.Send(SelectInternalMathsChannel.Create(value.InternalMathsChannel.Value));
 				}
 			}
 		}
