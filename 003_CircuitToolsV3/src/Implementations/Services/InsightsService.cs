@@ -801,7 +801,7 @@ public class InsightsService : IInsightsService
 
         // The message carries the target corner name so the view can open at that corner.
         if (showView)
-            IServiceHelper.Send(new InsightsViewMessage(targetCornerName));
+            IServiceHelper.Send(RequestShow2dInsightsMessage.Create(targetCornerName));
     }
 
     /// <summary>

@@ -156,7 +156,7 @@ namespace CircuitToolsV3.Implementations.Services
             this.RecomputeRacingLine(iTrackReportViewModel);
 
             // The message is sent last, so the window opens on a fully populated view model.
-            IServiceHelper.Send(ShowTrackReportMessage.Create());
+            IServiceHelper.Send(RequestShowTrackReportMessage.Create());
         }
 
         /// <summary>
