@@ -48,6 +48,18 @@ namespace Melmevo.DataSource
 
         public LongitudeMinutes LongitudeMinutesMinus10 { get; private set; }
 
+        /// <summary>
+        /// The gate's place in a circuit's definition: 1 for the start (start/finish) line, 2 for a
+        /// separate finish line, 0 for any other gate.
+        /// </summary>
+        public int PointNumber => this.Type switch
+        {
+            SplitType.StartFinish or SplitType.Start or SplitType.StartFinishStartOnly or SplitType.StartFinishLine
+                or SplitType.AutoStartFinish or SplitType.CircuitStartFinish or SplitType.StartLoop => 1,
+            SplitType.Finish or SplitType.FinishLine or SplitType.StartFinishSeparate => 2,
+            _ => 0,
+        };
+
         /// <summary>Gate width in metres.</summary>
         public double GateWidth { get; private set; }
 
@@ -117,8 +129,9 @@ namespace Melmevo.DataSource
         }
 
         /// <summary>
-        /// Places the gate ends for a width in metres. Without an earlier position the direction of
-        /// travel is taken as north (the gate runs west to east).
+        /// Places the gate ends for a width in metres. Without an earlier position (none given, the
+        /// same as the gate's, or 0, 0) the direction of travel is taken as north (the gate runs
+        /// west to east).
         /// </summary>
         internal void CalculateGate(double gateWidthMetres)
         {
@@ -129,7 +142,8 @@ namespace Melmevo.DataSource
             var east = centre.East - before.East;
             var north = centre.North - before.North;
             var length = Math.Sqrt((east * east) + (north * north));
-            this.Direction = length > 1e-6 ? new GatePoint(east / length, north / length) : new GatePoint(0.0, 1.0);
+            var hasEarlier = this.LatitudeMinutesMinus10 != 0.0 || this.LongitudeMinutesMinus10 != 0.0;
+            this.Direction = hasEarlier && length > 1e-6 ? new GatePoint(east / length, north / length) : new GatePoint(0.0, 1.0);
             this.Centre = centre;
 
             // Left of the direction of travel is the direction turned a quarter anticlockwise.
