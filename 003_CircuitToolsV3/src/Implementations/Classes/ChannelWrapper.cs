@@ -59,6 +59,13 @@ public class ChannelWrapper : ObservableObject, IChannelWrapper
         ChannelType = Enums.ChannelTypes.Can;
     }
 
+    public ChannelWrapper(MathsChannel mathsChannel)
+    {
+        // A maths channel has no data channel of its own; DisplayName reads the maths channel's name.
+        MathsChannel = mathsChannel;
+        ChannelType = Enums.ChannelTypes.Maths;
+    }
+
     public ChannelWrapper(MelmevoChannel melmevoChannel, Enums.ChannelTypes channelType)
     {
         Channel = melmevoChannel;
