@@ -55,14 +55,14 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             {
                 return;
             }
-            await ChangeSectorGenerationMode(SectorGenerationModeMessage.Create(SectorGenerationMode.UserDefined));
+            await ChangeSectorGenerationModeAsync(SectorGenerationModeMessage.Create(SectorGenerationMode.UserDefined));
             if (sessionsModel.StartFinish != userStartFinish || sessionsModel.Finish != userFinish)
             {
                 sessionsModel.StartFinish = userStartFinish;
                 sessionsModel.Finish = userFinish;
                 foreach (ISessionModel sessionModel in sessionsModel.SessionModels)
                 {
-                    await GenerateLapDataInBackground(sessionModel, sessionsModel.StartFinish, sessionsModel.Finish);
+                    await RegenerateSessionModelsAsync(sessionModel, sessionsModel.Finish, sessionsModel.StartFinish);
                 }
             }
             List<ILapViewModel> currentlySelectedLaps = [.. sessionsViewModel.SessionViewModels
@@ -71,7 +71,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
             if (sessionsViewModel.ReferenceLapViewModel?.IsSelected == true)
             {
-                await ContinueOnUiThreadAsync(ReferenceLapChanged(currentlySelectedLaps));
+                await ContinueOnUiThreadAsync(ReloadLapsAsync(currentlySelectedLaps));
             }
 
             IServiceHelper.Send(SessionModeChangedMessage.Create(sessionsViewModel.SessionViewModels

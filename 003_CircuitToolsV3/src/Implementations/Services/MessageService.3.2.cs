@@ -124,7 +124,7 @@ public partial class MessageService : ServiceBase, IMessageService
         sortedLaps[newIndex].IsSelected = true;
     }
 
-    public void Receive(RefreshSignalMessage message)
+    public void SelectFastestLapOfSelectedSession(RefreshSignalMessage message)
     {
         if (!sessionsViewModel.SessionViewModels.Any())
         {

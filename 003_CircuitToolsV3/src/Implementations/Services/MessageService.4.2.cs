@@ -98,7 +98,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
                 .ToList();
             foreach (ILapViewModel lapViewModel in selectedLaps)
             {
-                await AddLapAsync(lapViewModel, 0L);
+                await UpdateSelectedLapAsync(lapViewModel, 0L);
             }
 
             List<ILapViewModel> idealLaps = sessionsViewModel.SessionViewModels
@@ -117,7 +117,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
                     continue;
                 }
 
-                await AddLapAsync(idealLap, 0L);
+                await UpdateSelectedLapAsync(idealLap, 0L);
             }
 
             sessionService.UpdateLapDeltasForSessionView();

@@ -101,7 +101,7 @@ namespace CircuitToolsV3.Implementations.Services
 				{
 					if (string.IsNullOrEmpty(this.sessionsModel.CircuitName) || !string.Equals(this.sessionsModel.CircuitName, circuitModel.Name))
 					{
-						this.ResetCircuitSectors();
+						this.ResetUserDefinedSectors();
 						this.sessionsModel.CircuitName = circuitModel.Name;
 						this.Messenger.Send(Messages.SectorGenerationModeMessage.Create(this.generalSettingsModel.SectorGenerationMode));
 					}
@@ -129,7 +129,7 @@ namespace CircuitToolsV3.Implementations.Services
 					if (iLapViewModel.IsSelected)
 					{
 						sessionViewModel.IdealLapViewModel.IsSelected = false;
-						await UpdateLapSelectionAsync(sessionViewModel.IdealLapViewModel, 0);
+						await UpdateSelectedLapAsync(sessionViewModel.IdealLapViewModel, 0);
 					}
 				}
 			}
@@ -151,7 +151,7 @@ namespace CircuitToolsV3.Implementations.Services
 				var iLapViewModel = message.Value;
 				if (this.generalSettingsModel.SessionMode is Enums.SessionMode.All || iLapViewModel.Key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
 				{
-					await UpdateLapSelectionAsync(iLapViewModel, message.NewTimeMilliseconds);
+					await UpdateSelectedLapAsync(iLapViewModel, message.NewTimeMilliseconds);
 				}
 				else
 				{

@@ -88,7 +88,7 @@ namespace CircuitToolsV3.Implementations.Services
             }
 
             await await Application.Current.Dispatcher.InvokeAsync(
-                () => HandleLapSelectionChangedOnUiThreadAsync(iLapViewModel, newCurrentCombinedTimeMilliseconds));
+                () => UpdateSelectedLapAsync(iLapViewModel, newCurrentCombinedTimeMilliseconds));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace CircuitToolsV3.Implementations.Services
                 sessionModel.CustomLapData = null;
             }
 
-            await RecreateLapsAsync(newStartFinish, newFinish, forceLapRecreation);
+            await CommonProcessSessionChanged(newStartFinish, newFinish, forceLapRecreation);
             OnSplitPointsChanged();
         }
 
@@ -125,7 +125,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// </summary>
         private async Task ClearAllLapsAsync()
         {
-            await InvokeOnUiThreadAsync(ClearAllLapsOnUiThread);
+            await InvokeOnUiThreadAsync(ClearAllLaps);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             if (lastProcessedSessionMode == message.Value) return;
             await Application.Current.Dispatcher.Invoke(async () =>
             {
-                await ResetBrakeToReleaseStateAsync();
+                await ChangeSessionModeAsync(message);
             });
 
             lastProcessedSessionMode = message.Value;
@@ -96,7 +96,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             }
             else if (message.Split != null)
             {
-                (start, end) = ConvertSplitToStartAndFinish(message.Split);
+                (start, end) = GetStartAndFinish(message.Split);
             }
             else
             {
@@ -105,7 +105,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
                 var split = mapService.GetSplitPoint(graphViewModel.CursorValue, splitType, splitName);
 
-                (start, end) = ConvertSplitToStartAndFinish(split);
+                (start, end) = GetStartAndFinish(split);
             }
 
             await ApplySplitPointsAsync(start, end, true);
@@ -169,7 +169,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
     {
         try
         {
-            await RefreshGraphViewModelLoadData(message);
+            await ChangeSectorGenerationModeAsync(message);
         }
         catch (Exception e)
         {
@@ -184,7 +184,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             var isVisible = message.Value;
             var (processingChanged, mapChanged, sectorsChanged, lapsChanged, timingChanged, drawOptionsChanged) = GetSettingsChanges();
 
-            SetSettingsOpen(isVisible);
+            ShowSettingsView(isVisible);
 
             if (isVisible)
             {
@@ -195,12 +195,12 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
             if (processingChanged)
             {
-                await RebuildEntireGraphAsync(null, null, true);
+                await CommonProcessSessionChanged(null, null, true);
             }
 
             if (sectorsChanged)
             {
-                await RefreshGraphViewModelLoadData(
+                await ChangeSectorGenerationModeAsync(
                     SectorGenerationModeMessage.Create(generalSettingsModel.SectorGenerationMode));
             }
 
@@ -209,7 +209,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             // If the circuit map needs to be updated, then refresh map
             if (mapChanged && referenceLap != null)
             {
-                await HighlightLapInViewAsync(referenceLap);
+                await UpdateReferenceLapAsync(referenceLap);
 
                 await InvokeOnUiThreadAsync(RefreshMapLayer);
 

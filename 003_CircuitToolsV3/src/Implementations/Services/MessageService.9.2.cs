@@ -64,7 +64,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
   {
     try
     {
-      await this.HandleFolderPath(message);
+      await this.LoadUserDefinedCircuitLayoutAsync(message);
     }
     catch (Exception ex)
     {
@@ -74,7 +74,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
   async void IRecipient<LapTimeEditMessage>.Receive(LapTimeEditMessage message)
   {
-    await Application.Current.Dispatcher.InvokeAsync(() => this.HandleResetReferenceLap(message.Value));
+    await Application.Current.Dispatcher.InvokeAsync(() => this.Receive(message));
   }
 
   async void IRecipient<VideoPlayerChangedMessage>.Receive(VideoPlayerChangedMessage message)
@@ -115,9 +115,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
     {
       await Application.Current.Dispatcher.InvokeAsync(async () =>
       {
-        message.Value.IsSelected = false;
-        this.sessionService.SelectFastestLap(message.Value);
-        await this.videoService.HandleLapSelectableChangeState(message.Value);
+        await this.ExecuteAsync(message);
       });
     }
     catch (Exception ex)
@@ -150,7 +148,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
       if (this.sessionsViewModel.SessionViewModels.Count < 2 && this.sessionsViewModel.IdealLapViewModel?.IsSelected == true)
       {
         this.sessionsViewModel.IdealLapViewModel.IsSelected = false;
-        await this.HandleChangeSelectableLap(this.sessionsViewModel.IdealLapViewModel);
+        await this.UpdateSelectedLapAsync(this.sessionsViewModel.IdealLapViewModel, 0);
       }
 
       // Remove all the lap data - we want to recalculate everything without including the removed session.

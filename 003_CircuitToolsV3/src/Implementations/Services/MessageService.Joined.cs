@@ -1,0 +1,206 @@
+// Handlers and helpers of MessageService that the MessageService.13/.N.2 set calls or needs and that it
+// lacks: the insights and track report windows joined from MessageService.cs (left out of the build),
+// the handler of ToggleRequestMessage, and the private helpers no file of the first commit holds.
+using System.Windows;
+using System.Windows.Threading;
+using CircuitToolsV3.Implementations.Extensions;
+using CircuitToolsV3.Implementations.Messages;
+using CircuitToolsV3.Implementations.Views;
+using CircuitToolsV3.Interfaces.Classes;
+using CircuitToolsV3.Interfaces.ViewModels;
+using CommunityToolkit.Mvvm.Messaging;
+
+namespace CircuitToolsV3.Implementations.Services;
+
+public partial class MessageService : IRecipient<InsightsViewMessage>, IRecipient<ShowTrackReportMessage>
+{
+    #region Show Windows (joined from MessageService.cs)
+
+    public void Receive(InsightsViewMessage message) => ShowInsightsView(message);
+
+    // Keeps at most one insights window open: an existing one is brought forward and retargeted,
+    // otherwise a new one is created.
+    private static void ShowInsightsView(InsightsViewMessage message)
+    {
+        InsightsView? insightsView = MiscellaneousExtensions.FindWindow<InsightsView>();
+        if (insightsView is not null)
+        {
+            insightsView.BringToFront();
+            // The requested corner is passed to the open window only when a name was given.
+            if (!string.IsNullOrEmpty(message.TargetCornerName))
+            {
+                string target = message.TargetCornerName;
+                insightsView.Dispatcher.BeginInvoke(() => insightsView.NavigateToCorner(target), DispatcherPriority.Background);
+            }
+
+            return;
+        }
+        // A new window gets the corner through PendingTargetCorner instead, since it has not
+        // loaded yet; its owner is the main window.
+        new InsightsView
+        {
+            Owner = Application.Current.MainWindow,
+            PendingTargetCorner = message.TargetCornerName
+        }.Show();
+    }
+
+    public void Receive(ShowTrackReportMessage message) => ShowTrackReportView();
+
+    // Same single-instance rule as the insights window, but with no target to pass on.
+    private static void ShowTrackReportView()
+    {
+        TrackReportView? existingWindow = MiscellaneousExtensions.FindWindow<TrackReportView>();
+        if (existingWindow is not null)
+        {
+            existingWindow.BringToFront();
+            return;
+        }
+        new TrackReportView
+        {
+            Owner = Application.Current.MainWindow
+        }.Show();
+    }
+
+    #endregion
+
+    /// <summary>
+    /// Sent when a sector display setting changes (highlighting, corner labels, palette) or lap timing
+    /// settings change: the sector colours are assigned again and the sector bar and map redrawn.
+    /// </summary>
+    public async void Receive(ToggleRequestMessage message)
+    {
+        try
+        {
+            sessionService.AssignColoursToSectors();
+            graphService.UpdateSectorBarItems();
+            await mapService.RedrawMapAsync(false);
+        }
+        catch (Exception exception)
+        {
+            Melmevo.Utilities.RLLogger.GetLogger().LogException(exception, false);
+        }
+    }
+
+    /// <summary>
+    /// A position packed as degrees and minutes (DDDMM.mmmm, as the pit lane gates store it) in decimal
+    /// minutes: 5130.5 (51 degrees 30.5 minutes) gives 3090.5. The sign is kept.
+    /// </summary>
+    private static (double, double) ConvertPackedDecimalToDecimalMinutes(double latitudePacked, double longitudePacked)
+    {
+        static double toMinutes(double packed)
+        {
+            double magnitude = Math.Abs(packed);
+            double degrees = Math.Truncate(magnitude / 100.0);
+            double minutes = magnitude - (degrees * 100.0);
+            return Math.Sign(packed) * ((degrees * 60.0) + minutes);
+        }
+
+        return (toMinutes(latitudePacked), toMinutes(longitudePacked));
+    }
+
+    #region Lap tables
+
+    /// <summary>
+    /// The summary table lists the ideal laps and the reference lap; a new reference lap takes the
+    /// place of the previous one there.
+    /// </summary>
+    private async Task HandleSummaryTableSelectionLogicAsync(ILapViewModel referenceLapViewModel)
+    {
+        await InvokeOnUiThreadAsync(() =>
+        {
+            var summaryLaps = sessionsViewModel.SummaryLapViewModels;
+            foreach (ILapViewModel lap in summaryLaps.Where(l => !l.IsIdealLap && !ReferenceEquals(l, referenceLapViewModel)).ToList())
+            {
+                summaryLaps.Remove(lap);
+            }
+
+            if (!summaryLaps.Contains(referenceLapViewModel))
+            {
+                summaryLaps.Add(referenceLapViewModel);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Takes laps that are no longer selected out of the summary table.
+    /// </summary>
+    private void ClearSelection()
+    {
+        var summaryLaps = sessionsViewModel.SummaryLapViewModels;
+        foreach (ILapViewModel lap in summaryLaps.Where(l => !l.IsSelected && !l.IsReferenceLap).ToList())
+        {
+            summaryLaps.Remove(lap);
+        }
+    }
+
+    private static bool SessionHasIdealLap(ISessionViewModel iSessionViewModel) => iSessionViewModel.IdealLapViewModel != null;
+
+    private static ILapViewModel GetIdealLapViewModel(ISessionViewModel iSessionViewModel) => iSessionViewModel.IdealLapViewModel;
+
+    private void RefreshLapTable()
+    {
+        foreach (ISessionViewModel iSessionViewModel in sessionsViewModel.SessionViewModels)
+        {
+            iSessionViewModel.RefreshLaps();
+        }
+    }
+
+    private void RefreshSummaryTable() => sessionsViewModel.RaisePropertyChanged(nameof(ISessionsViewModel.SummaryLapViewModels));
+
+    #endregion
+
+    #region Split points, sectors, settings
+
+    /// <summary>
+    /// Before the gates move, the cursor's spot on the track is kept so that it can be put back on
+    /// the same spot of the laps made from the new gates.
+    /// </summary>
+    private void OnSplitPointsChanging() => graphService.BeginPreserveCursorAcrossReferenceChange();
+
+    private void OnSplitPointsChanged()
+    {
+        graphService.RestorePreservedCursorAcrossReferenceChange();
+        graphService.EnsureXAxisValueDisplayed();
+    }
+
+    /// <summary>
+    /// Sectors are generated again for every session in the current mode, then the lap deltas and
+    /// the sector bar follow them.
+    /// </summary>
+    private async Task RegenerateSectorsAsync()
+    {
+        await Task.Run(() => IServiceHelper.GetService<ISectorGenerator>().ForAllSessions());
+        sessionService.UpdateLapDeltasForSessionView();
+        sessionService.AssignColoursToSectors();
+        graphService.UpdateSectorBar();
+    }
+
+    /// <summary>
+    /// The settings window's change flags, saved and reset, in the order the settings handler reads
+    /// them: processing, map, sectors, laps, timing, draw options.
+    /// </summary>
+    private (bool, bool, bool, bool, bool, bool) GetSettingsChanges()
+    {
+        var flags = SaveSettingsAndResetRefreshFlags();
+        return (flags.IsRebuildRecommended, flags.IsMapRefreshRequired, flags.IsSectorRegenerationRequested,
+                flags.IsLapRealignmentRequested, flags.IsChartRefreshRequired, flags.IsVideoRefreshRequired);
+    }
+
+    private void RefreshMapLayer()
+    {
+        mapViewModel.UpdateMapVisibility();
+        mapViewModel.UpdateMapContextInfo();
+    }
+
+    /// <summary>
+    /// Loads the chosen files as sessions, then runs the steps that follow a file load.
+    /// </summary>
+    private async Task HandleLoadSelectedFiles(FileOpenRequestMessage message)
+    {
+        await IServiceHelper.GetService<ISessionFromVboSync>().AddSessions(message);
+        await HandleFileLoad(message);
+        message.FileLoadCompleted?.Invoke();
+    }
+
+    #endregion
+}
