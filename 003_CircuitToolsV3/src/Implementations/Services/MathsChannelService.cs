@@ -35,7 +35,7 @@ namespace CircuitToolsV3.Implementations.Services;
 /// <summary>
 /// Service for maths channels.
 /// </summary>
-public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializeService, IRecipient<AddMathsChannel>, IRecipient<SaveMathsChannels>, IRecipient<CancelMathsChannels>, IRecipient<FilterMathsChannels>, IRecipient<DeleteMathsChannel>, IRecipient<CommitMathsChannel>, IRecipient<SelectInternalMathsChannel>, IRecipient<SelectMathsChannel>, IRecipient<CloseMathsChannelsView>, IRecipient<ApplyMathsChannels>, IRecipient<RefreshMathsChannels>, IRecipient<ShowMathsChannelsView>
+public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializeService, IRecipient<AddMathsChannel>, IRecipient<SaveMathsChannels>, IRecipient<CancelMathsChannels>, IRecipient<TextMessage>, IRecipient<DeleteMathsChannel>, IRecipient<CommitMathsChannel>, IRecipient<KeyValueMessage>, IRecipient<LibraryChannelSelectedMessage>, IRecipient<CloseMathsChannelsView>, IRecipient<ObjectKeyRequestMessage>, IRecipient<CheckStateChangedMessage>, IRecipient<ShowMathsChannelsView>
 {
     #region Private fields
 
@@ -157,7 +157,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Applies the library filter.
     /// </summary>
     /// <param name="message">The message.</param>
-    public void Receive(FilterMathsChannels message)
+    public void Receive(TextMessage message)
     {
         this.OnFilterChanged(message.Value);
     } // Receive()
@@ -186,7 +186,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Handles the selection of an internal maths channel.
     /// </summary>
     /// <param name="message">The message.</param>
-    public void Receive(SelectInternalMathsChannel message)
+    public void Receive(KeyValueMessage message)
     {
         this.HandleInternalMathsChannelSelected(message);
     } // Receive()
@@ -204,7 +204,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Applies the maths channels and mappings.
     /// </summary>
     /// <param name="message">The message.</param>
-    public void Receive(ApplyMathsChannels message)
+    public void Receive(ObjectKeyRequestMessage message)
     {
         this.HandleApplyMessage(message);
     } // Receive()
@@ -213,7 +213,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Refreshes the maths channels.
     /// </summary>
     /// <param name="message">The message.</param>
-    public void Receive(RefreshMathsChannels message)
+    public void Receive(CheckStateChangedMessage message)
     {
         // ForceUpdate only decides whether the expression builder's channel dropdown is replaced.
         // The graph update and series refresh run either way.
@@ -233,7 +233,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Handles a change of the selected maths channel.
     /// </summary>
     /// <param name="message">The message.</param>
-    public void Receive(SelectMathsChannel message)
+    public void Receive(LibraryChannelSelectedMessage message)
     {
         this.HandleSelectedChannelChanged(message);
     } // Receive()
@@ -526,7 +526,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Handles a change of the selected maths channel - commits the previous channel and loads the new one into the expression builder.
     /// </summary>
     /// <param name="message">The message.</param>
-    private void HandleSelectedChannelChanged(SelectMathsChannel message)
+    private void HandleSelectedChannelChanged(LibraryChannelSelectedMessage message)
     {
         var libraryChannel = message.Value;
         // A null selection is ignored and the current editing state is kept.
@@ -655,7 +655,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Handles the apply message - applies the mappings, triggers a graph update and replies to the sender.
     /// </summary>
     /// <param name="message">The message.</param>
-    private void HandleApplyMessage(ApplyMathsChannels message)
+    private void HandleApplyMessage(ObjectKeyRequestMessage message)
     {
         // Mappings are pushed into the named channels and the parameter library before the
         // recalculation, so the new data uses them. Nothing is written to file here.
@@ -924,7 +924,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     /// Handles the selection of an internal maths channel - loads its required channel and parameter mappings.
     /// </summary>
     /// <param name="message">The message.</param>
-    private void HandleInternalMathsChannelSelected(SelectInternalMathsChannel message)
+    private void HandleInternalMathsChannelSelected(KeyValueMessage message)
     {
         // The value is a key and text pair. The key must match a field name on MathsChannels.
         var channelName = message.Value;

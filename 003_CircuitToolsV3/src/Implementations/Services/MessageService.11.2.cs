@@ -95,7 +95,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         SplitPoint prevFinish = sessionsModel.Finish;
         newStartFinish ??= prevStartFinish;
         newFinish ??= prevFinish;
-        await ClearAllLaps();
+        await ClearAllLapsAsync();
         double gateWidthMetres = generalSettingsModel.GateWidthMetres;
         if (newStartFinish != null)
         {

@@ -264,7 +264,7 @@ public partial class MessageService : ServiceBase,
     }
     public void Receive(SaveFileMessage message)
     {
-        ILapExporter iLapExporter = IServiceHelper.GetService<ILapExporter>();
+        IExportService iLapExporter = IServiceHelper.GetService<IExportService>();
         iLapExporter.ExportReferenceLap(message.Value);
     }
     public void Receive(ViewDisplayStateMessage message)

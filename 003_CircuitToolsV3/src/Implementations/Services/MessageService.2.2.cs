@@ -286,7 +286,7 @@ namespace CircuitToolsV3.Implementations.Services
         {
             foreach (var session in new ConcurrentQueue<ISessionViewModel>(sessionsViewModel.SessionViewModels))
             {
-                Receive(SessionViewModelChangedMessage.Create(session));
+                ((IRecipient<SessionViewModelChangedMessage>)this).Receive(SessionViewModelChangedMessage.Create(session));
             }
 
             graphService.ClearChannelsAndGraph();
