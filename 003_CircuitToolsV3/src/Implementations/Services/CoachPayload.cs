@@ -77,7 +77,7 @@ public sealed record CoachBraking(
     [property: JsonProperty("consistency_target_s")] int    ConsistencyTargetS,
     [property: JsonProperty("lat_during_lift_g")]   double  LatDuringLiftG,
     [property: JsonProperty("wheel_lift_lat_g")]    double  WheelLiftLatG,
-    [property: JsonProperty("no_braking_zone")]     [property: JsonConverter(typeof(StringEnumConverter))] NoGoBrakingZone NoBrakingZone
+    [property: JsonProperty("no_braking_zone")]     bool NoBrakingZone
 );
 
 public sealed record CoachPeakGContext(

@@ -244,7 +244,7 @@ namespace CircuitToolsV3.Implementations.Services
                 // In sector-editing mode the whole event args object is forwarded so the receiver
                 // can build sectors from the loaded points, and the split list is left unchanged.
                 IServiceHelper.Send(SplitEditCommandMessage.Create(
-                    SplitEditCommandMessage.SplitEditCommandType.MapPinEditing,
+                    SplitEditCommandMessage.SplitEditCommandType.Load,
                     null,
                     eventArgs));
                 return;
@@ -714,7 +714,7 @@ namespace CircuitToolsV3.Implementations.Services
             // view always has at least one panel when nothing usable is stored.
             var defaultPanels = new List<GraphChannelDto>
             {
-                GraphChannelDto.Create(string.Empty)
+                GraphChannelDto.Create(string.Empty, null, null, null, false)
             };
 
             if (!File.Exists(this.GraphChannelsPath))

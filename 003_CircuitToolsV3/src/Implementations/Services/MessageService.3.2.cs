@@ -34,20 +34,20 @@ public partial class MessageService : ServiceBase, IMessageService
     private async Task sendLapsToGraphVideoMap(ILapViewModel iLapViewModel, long newCurrentCombinedTimeMilliseconds = 0)
     {
         //Add the lap data to the framework
-        graphService.AddLapToGraph(lapModel: (ILapModel)iLapViewModel.Model);
-        videoService.AddPlayer(videoService.ReferenceLapModel, iLapViewModel);
+        graphService.AddLapToGraph(sessionService.GetLapModel(iLapViewModel.Key));
+        videoService.AddPlayer(sessionService.GetLapModel(iLapViewModel.Key), iLapViewModel, sessionService.GetAviTimesFromSessionContainingLap(iLapViewModel.Key), newCurrentCombinedTimeMilliseconds);
 
         //Add the lap line to the map
-        mapService.AddLapToMap((ILapModel)iLapViewModel.Model, iLapViewModel);
+        mapService.AddLapToMap(sessionService.GetLapModel(iLapViewModel.Key), iLapViewModel);
 
         //Update the maths channles on the graph channel list:
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.GetService<IMathsChannelService>()
-                                                        .UpdateMathsChannelsOnGraphMenu(graphViewModel.ChannelListRoot, forceUpdate: true);
+                                                        .UpdateMathsChannelsOnGraphMenu(graphViewModel.ChannelListRoot, true);
     }
 
     public void AddWholeSessionModelToGraphVideoMap(ISessionModel iSessionModel, int colourIndex)
     {
-        ISessionViewModel? selectedSessionVM = sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.SessionModel == iSessionModel);
+        ISessionViewModel? selectedSessionVM = sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.Key == iSessionModel.Key);
         if (selectedSessionVM == null)
         {
             return;
@@ -62,7 +62,7 @@ public partial class MessageService : ServiceBase, IMessageService
         selectedSessionVM.WholeSessionViewModel.IsSelected = true;
 
         //Add the lap data to the framework
-        graphService.AddLapToGraph(lapModel: iSessionModel.WholeSessionModel);
+        graphService.AddLapToGraph(iSessionModel.WholeSessionModel);
         videoService.AddPlayer(iSessionModel.WholeSessionModel, selectedSessionVM.WholeSessionViewModel, aviStartTimes, 0L);
 
         //Add the lap line to the map
@@ -70,7 +70,7 @@ public partial class MessageService : ServiceBase, IMessageService
 
         //Update the maths channels on the graph channel list:
         CircuitToolsV3.Interfaces.Classes.IServiceHelper.GetService<IMathsChannelService>()
-                                                        .UpdateMathsChannelsOnGraphMenu(graphViewModel.ChannelListRoot, forceUpdate: true);
+                                                        .UpdateMathsChannelsOnGraphMenu(graphViewModel.ChannelListRoot, true);
     }
 
     public void Receive(StepChangeMessage message)
@@ -131,7 +131,7 @@ public partial class MessageService : ServiceBase, IMessageService
             return;
         }
 
-        var selectedSessionVM = sessionsViewModel.SessionViewModels.First(s => s.SessionModel.IsSelected);
+        var selectedSessionVM = sessionsViewModel.SessionViewModels.First(s => s.IsSelected);
         sessionService.SelectFastestLap(selectedSessionVM);
     }
 

@@ -155,7 +155,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     iSessionModel.IdealLapModel.VideoFilenames[0] = ChannelNameResolver.IdealPlaceholderPath;
 
-                    ISessionViewModel sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(svm => svm.SessionModel == iSessionModel);
+                    ISessionViewModel sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(svm => svm.Key == iSessionModel.Key);
                     ILapViewModel idealLapViewModel = sessionViewModel?.IdealLapViewModel;
                     if (idealLapViewModel == null || !idealLapViewModel.IsSelected)
                     {

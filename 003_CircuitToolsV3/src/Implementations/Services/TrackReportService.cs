@@ -1211,7 +1211,7 @@ namespace CircuitToolsV3.Implementations.Services
                 .ToHashSet();
 
             // Braking events are analysed on the best lap only.
-            var analysis = InsightsService.AnalyseBrakingAndCornering(iSessionModel, bestLap, null, null);
+            var analysis = InsightsService.Analyse(iSessionModel, bestLap, null, null);
 
             foreach (var turn in analysis.BrakingEvents)
             {
@@ -1221,7 +1221,7 @@ namespace CircuitToolsV3.Implementations.Services
                 var sampleLat = sample.GetChannelValue(VBoxChannel.Latitude);
                 var sampleLon = sample.GetChannelValue(VBoxChannel.Longitude);
 
-                var sampleIndex = InsightsService.FindClosestOutlineSampleIndex(outline, sampleLat, sampleLon);
+                var sampleIndex = InsightsService.FindNearestOutlineIndex(outline, sampleLat, sampleLon);
                 // HashSet.Add returns false for an index already present, which skips it; when it
                 // returns true, it also reserves the index for the note added below.
                 if (sampleIndex is not { } index || !existingAtIndex.Add(index))
