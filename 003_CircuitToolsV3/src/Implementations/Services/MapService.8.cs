@@ -9,6 +9,7 @@ using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Implementations.Messages;
+using CommunityToolkit.Mvvm.Messaging;
 using CircuitToolsV3.Implementations.Views;
 using Melmevo.MapsLibrary.Model;
 using Melmevo.MapsLibrary.Win.ViewModels;

@@ -719,7 +719,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         if (!this.mathsChannelsViewModel.ChannelsLoaded)
         {
             var userChannelsSection = this.mathsChannelsViewModel.LibraryRoot.Children.OfType<LibrarySectionModel>()
-                .FirstOrDefault(c => string.Equals(c.Name, Resources.MyMathsChannels)) ?? new LibrarySectionModel(Resources.MyMathsChannels, isExpanded: true);
+                .FirstOrDefault(c => string.Equals(c.Name, Resources.MyMathsChannels)) ?? new LibrarySectionModel(Resources.MyMathsChannels);
             // The file service receives the current loaded flag and returns the channels together
             // with the new flag.
             var (channels, channelsLoaded) = this.fileService.LoadMathsChannels(this.mathsChannelsViewModel.ChannelsLoaded);

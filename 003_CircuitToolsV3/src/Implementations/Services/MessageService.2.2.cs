@@ -240,7 +240,7 @@ namespace CircuitToolsV3.Implementations.Services
         private void UpdateSelectedChannels()
         {
             channelSettingsModel.SelectedChannels = graphViewModel.ChannelListRoot.GetChannels().Where(s => s.IsSelected)
-                                                                  .Select(s => new ChannelSettingsChannelModel(s.Channel.Name, s.IsSelected)).ToList();
+                                                                  .Select(s => new ChannelSettingsChannelModel { ChannelName = s.Channel.Channel.Name }).ToList();
             fileService.SaveChannelSettings();
         }
 

@@ -65,7 +65,7 @@ public partial class SessionService : ServiceBase, ISessionService
         // ...if it's 1 we need to remove the IdealLap viewmodel ...
         if (sessionsModel.SessionModels.Count == 1)
         {
-            var summaryIdealLapViewModel = sessionsViewModel.SummaryLapViewModels.FirstOrDefault(x => x.LapType == LapType.Ideal);
+            var summaryIdealLapViewModel = sessionsViewModel.SummaryLapViewModels.FirstOrDefault(x => x.IsIdealLap);
 
             if (summaryIdealLapViewModel != null)
                 sessionsViewModel.SummaryLapViewModels.Remove(summaryIdealLapViewModel);
@@ -100,7 +100,7 @@ public partial class SessionService : ServiceBase, ISessionService
             if (iSessionModel == null) 
                 continue;
 
-            var includeTimeDiff = iSessionViewModel.LapViewModels.Any(x => x.LapType == LapType.Normal);
+            var includeTimeDiff = iSessionViewModel.LapViewModels.Any(x => !x.IsIdealLap && !x.IsMultiLap);
 
             // First update the iReferenceLapViewModel (It's also contained in Sessions ViewModel) so that the
             // deltas are relative to the new reference lap.
@@ -201,7 +201,7 @@ public partial class SessionService : ServiceBase, ISessionService
         sessionViewModel.DisplayName = iSessionModel.DisplayName;
         sessionViewModel.Key = iSessionModel.Key;
         
-        var lapViewModels = iSessionModel.LapModels.Select(x => x.ToViewModel()).ToList();
+        var lapViewModels = iSessionModel.LapModels.Select(x => x.ToViewModel(LapType.Normal)).ToList();
 
         sessionViewModel.LapViewModels = new(lapViewModels);
         sessionViewModel.IdealLapViewModel = iSessionModel.IdealLapModel?.ToViewModel(LapType.Ideal);
@@ -230,10 +230,10 @@ public partial class SessionService : ServiceBase, ISessionService
         var iSessionModel = sessionsModel.SessionModels.FirstOrDefault(x => x.Key == iSessionViewModel.Key);
 
         // Get fastest Lap...
-        if (iSessionModel == null || iSessionModel.LapModels.All(x => x.LapType != LapType.Normal))
+        if (iSessionModel == null || iSessionModel.LapModels.All(x => x.IsWholeSession()))
             return;
 
-        var iLapModel = iSessionModel.LapModels.Where(x => x.LapType == LapType.Normal).MinBy(x => x.Duration);
+        var iLapModel = iSessionModel.LapModels.Where(x => !x.IsWholeSession()).MinBy(x => x.Duration);
         var lapViewModels = new ConcurrentQueue<ILapViewModel>(iSessionViewModel.LapViewModels);
 
         // Select it in sessions
@@ -314,7 +314,7 @@ public partial class SessionService : ServiceBase, ISessionService
             .SelectMany(x => x.LapViewModels)
             .ToList();
 
-        var idealLaps = sessionsViewModel.SummaryLapViewModels.Where(x => x.LapType == LapType.Ideal).ToList();
+        var idealLaps = sessionsViewModel.SummaryLapViewModels.Where(x => x.IsIdealLap).ToList();
 
         var selectedLaps = normalLaps
             .Where(x => x.IsSelected)
