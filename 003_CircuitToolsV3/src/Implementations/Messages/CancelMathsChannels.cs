@@ -1,5 +1,5 @@
 /*
- * Written for this project: asks MathsChannelService to drop the edits made to the maths channels and close the editor. It carries no value.
+ * Written for this project: asks MathsChannelService to revert the user channels to their state when the maths channels window opened. It carries no value.
  */
 namespace CircuitToolsV3.Implementations.Messages;
 

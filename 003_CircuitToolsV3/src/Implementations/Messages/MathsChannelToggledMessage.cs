@@ -1,6 +1,6 @@
 /*
- * Written for this project: sent by MathsChannelService when a maths channel is shown on or hidden
- * from the graph channel list; it carries that channel.
+ * Written for this project: sent by MathsChannelService when a maths channel's check state on the
+ * graph menu is set; it carries the channel.
  */
 using CircuitToolsV3.Implementations.Classes;
 using CommunityToolkit.Mvvm.Messaging.Messages;
@@ -9,12 +9,12 @@ namespace CircuitToolsV3.Implementations.Messages;
 
 public class MathsChannelToggledMessage : ValueChangedMessage<ChannelWrapper>
 {
-    private MathsChannelToggledMessage(ChannelWrapper channelWrapper) : base(channelWrapper)
+    private MathsChannelToggledMessage(ChannelWrapper channel) : base(channel)
     {
     }
 
-    public static MathsChannelToggledMessage GenerateMessage(ChannelWrapper channelWrapper)
+    public static MathsChannelToggledMessage GenerateMessage(ChannelWrapper channel)
     {
-        return new(channelWrapper);
+        return new(channel);
     }
 }

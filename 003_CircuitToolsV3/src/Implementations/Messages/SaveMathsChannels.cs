@@ -1,5 +1,5 @@
 /*
- * Written for this project: asks MathsChannelService to save the maths channels being edited and close the editor. It carries no value.
+ * Written for this project: asks MathsChannelService to save all maths channels and mappings. It carries no value.
  */
 namespace CircuitToolsV3.Implementations.Messages;
 

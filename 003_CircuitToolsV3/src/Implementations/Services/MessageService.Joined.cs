@@ -12,15 +12,15 @@ using CommunityToolkit.Mvvm.Messaging;
 
 namespace CircuitToolsV3.Implementations.Services;
 
-public partial class MessageService : IRecipient<InsightsViewMessage>, IRecipient<ShowTrackReportMessage>
+public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, IRecipient<RequestShowTrackReportMessage>
 {
     #region Show Windows (joined from MessageService.cs)
 
-    public void Receive(InsightsViewMessage message) => ShowInsightsView(message);
+    public void Receive(RequestShow2dInsightsMessage message) => ShowInsightsView(message);
 
     // Keeps at most one insights window open: an existing one is brought forward and retargeted,
     // otherwise a new one is created.
-    private static void ShowInsightsView(InsightsViewMessage message)
+    private static void ShowInsightsView(RequestShow2dInsightsMessage message)
     {
         InsightsView? insightsView = MiscellaneousExtensions.FindWindow<InsightsView>();
         if (insightsView is not null)
@@ -44,7 +44,7 @@ public partial class MessageService : IRecipient<InsightsViewMessage>, IRecipien
         }.Show();
     }
 
-    public void Receive(ShowTrackReportMessage message) => ShowTrackReportView();
+    public void Receive(RequestShowTrackReportMessage message) => ShowTrackReportView();
 
     // Same single-instance rule as the insights window, but with no target to pass on.
     private static void ShowTrackReportView()
