@@ -88,7 +88,7 @@ namespace CircuitToolsV3.Implementations.Services
             }
 
             await await Application.Current.Dispatcher.InvokeAsync(
-                () => HandleLapSelectionChangedOnUiThreadAsync(iLapViewModel, newCurrentCombinedTimeMilliseconds));
+                () => UpdateSelectedLapAsync(iLapViewModel, newCurrentCombinedTimeMilliseconds));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace CircuitToolsV3.Implementations.Services
                 sessionModel.CustomLapData = null;
             }
 
-            await RecreateLapsAsync(newStartFinish, newFinish, forceLapRecreation);
+            await CommonProcessSessionChanged(newStartFinish, newFinish, forceLapRecreation);
             OnSplitPointsChanged();
         }
 
@@ -125,7 +125,7 @@ namespace CircuitToolsV3.Implementations.Services
         /// </summary>
         private async Task ClearAllLapsAsync()
         {
-            await InvokeOnUiThreadAsync(ClearAllLapsOnUiThread);
+            await InvokeOnUiThreadAsync(ClearAllLaps);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     iSessionModel.IdealLapModel.VideoFilenames[0] = ChannelNameResolver.IdealPlaceholderPath;
 
-                    ISessionViewModel sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(svm => svm.SessionModel == iSessionModel);
+                    ISessionViewModel sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(svm => svm.Key == iSessionModel.Key);
                     ILapViewModel idealLapViewModel = sessionViewModel?.IdealLapViewModel;
                     if (idealLapViewModel == null || !idealLapViewModel.IsSelected)
                     {
