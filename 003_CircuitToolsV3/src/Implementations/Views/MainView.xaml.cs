@@ -100,6 +100,36 @@ public partial class MainView : Window
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>
+    /// Copies a session from the logger's media: the chosen folder is scanned, the counts and the
+    /// target folder are shown, and on confirmation the files are copied (the sources stay).
+    /// </summary>
+    private void OnTransferFilesClick(object sender, RoutedEventArgs e)
+    {
+        var sourceDialog = new OpenFolderDialog();
+        if (sourceDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        var transferViewModel = IServiceHelper.GetService<IFileTransferViewModel>();
+        var transferService = IServiceHelper.GetService<IFileTransferService>();
+        transferViewModel.SourceFolderPath = sourceDialog.FolderName;
+        transferService.SeedDestinationFolderPathIfEmpty();
+        transferService.ScanFiles(null);
+        if (!transferViewModel.FileGroupDataCollected || transferViewModel.FileGroupData.Count == 0)
+        {
+            return;
+        }
+
+        var target = Path.Combine(transferViewModel.DestinationFolderPath, transferViewModel.TodaysFolderName, transferViewModel.SessionFolderName);
+        var summary = $"{transferViewModel.VboFileCount} .vbo, {transferViewModel.DbnFileCount} .dbn, {transferViewModel.AviFileCount} .avi, {transferViewModel.Mp4FileCount} .mp4 ({transferViewModel.TotalFileSize / (1024 * 1024)} MB)\n→ {target}";
+        if (MessageBox.Show(this, summary, Title, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
+        {
+            transferService.TransferFiles();
+        }
+    }
+
+    /// <summary>
     /// The reference lap is written to the chosen file.
     /// </summary>
     private void OnExportReferenceLapClick(object sender, RoutedEventArgs e)
