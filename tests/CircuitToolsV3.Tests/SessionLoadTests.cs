@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.Services;
 using CircuitToolsV3.Interfaces.Models;
