@@ -2,10 +2,12 @@
 // (the other copies of this class, left out of the build) with their fields renamed to the ones of GraphService.7.cs.
 using System.Windows;
 using System.Windows.Threading;
+using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
+using Infralution.Localization.Wpf;
 using Melmevo.Charts;
 using Melmevo.DataSource;
 using Melmevo.Utilities;

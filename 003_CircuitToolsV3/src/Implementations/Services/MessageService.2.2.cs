@@ -3,7 +3,6 @@ using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Implementations.Models;
-using CircuitToolsV3.Implementations.Utilities;
 using CircuitToolsV3.Implementations.Views;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;

@@ -16,6 +16,7 @@ namespace CircuitToolsV3.Implementations.Services
     using ActiproSoftware.Windows.Themes;
     using CircuitToolsV3.Implementations.Enums;
     using CircuitToolsV3.Implementations.Messages;
+    using CircuitToolsV3.Implementations.Themes;
     using CircuitToolsV3.Interfaces.Models;
     using CircuitToolsV3.Interfaces.Services;
     using CommunityToolkit.Mvvm.Messaging;
