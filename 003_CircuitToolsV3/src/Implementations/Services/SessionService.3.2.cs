@@ -42,7 +42,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     /// <param name="lapKey">Key for Lap to search</param>
     /// <returns>Session and Lap model not null if results found, null otherwise</returns>
-    public (ISessionModel?, ILapModel?) GetSessionModelAndLapModelMatchingKey(
+    public (ISessionModel? sessionModel, ILapModel? lapModel) GetSessionModelAndLapModelMatchingKey(
         string? lapKey)
     {
         if (sessionsModel.SessionModels.Any() is not true)
@@ -136,7 +136,6 @@ public partial class SessionService : ServiceBase, ISessionService
             return sessionsModel.SessionModels.First(x => x.Key == key).WholeSessionModel;
         }
         return sessionsModel.SessionModels.SelectMany(x => x.LapModels)
-            .Where(x => x.InvalidReason is LapValid.Valid).ToList()
             .FirstOrDefault(x => x.Key == key);
     }
 
@@ -178,7 +177,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// Returns the Reference Lap Model and View Model if found
     /// </summary>
     /// <returns>Result (or default)</returns>
-    public (ILapModel?, ILapViewModel?) GetReferenceLapModelAndViewModel()
+    public (ILapModel? iLapModel, ILapViewModel? iLapViewModel) GetReferenceLapModelAndViewModel()
     {
         if (sessionsViewModel.SessionViewModels.Any() is not true)
         {

@@ -96,7 +96,7 @@ namespace CircuitToolsV3.Interfaces.Services
         /// <summary>
         /// Gets the reference lap and reference lap view models within this session collection
         /// </summary>
-        (ILapModel, ILapViewModel) GetReferenceLapModelAndViewModel();
+        (ILapModel iLapModel, ILapViewModel iLapViewModel) GetReferenceLapModelAndViewModel();
 
         /// <summary>
         /// Obtains a set of lap view models that are both selected in a session and enabled by the parent lap view model
@@ -128,7 +128,7 @@ namespace CircuitToolsV3.Interfaces.Services
         /// <summary>
         /// Obtains the session and the lap model corresponding to a lap key
         /// </summary>
-        (ISessionModel, ILapModel) GetSessionModelAndLapModelMatchingKey(string lapKey);
+        (ISessionModel sessionModel, ILapModel lapModel) GetSessionModelAndLapModelMatchingKey(string lapKey);
 
         /// <summary>
         /// Gets the session and lap view models matching a lap key
