@@ -152,7 +152,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
         RemoveMarkerOverlay(key, lapCursors);
         RemoveMarkerOverlay(key, lapRouteSamples);
         RemoveRouteOverlay(key, lap);
-        _mapViewModel.LapModels.RemoveAll(l => string.Equals(l.lapModel.Key, key));
+        _mapViewModel.LapModels.RemoveAll(l => string.Equals(l.Item1.Key, key));
         _mapViewModel.Map.ResetMap();
     }
 
@@ -364,7 +364,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
     public MapDataPoint? GetLocation(int positionIndex)
     {
         var referenceLap = GetMapDataViewModel();
-        var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.lapModel.Key == referenceLap?.Key).lapModel;
+        var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.Item1.Key == referenceLap?.Key).Item1;
         var mapDataViewModel = _mapViewModel.LapData.FirstOrDefault(x => x.Key == iLapModel.Key);
 
         if (mapDataViewModel == null)
@@ -448,7 +448,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
         else
         {
             var referenceLap = GetMapDataViewModel();
-            var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.lapModel.Key == referenceLap?.Key).lapModel;
+            var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.Item1.Key == referenceLap?.Key).Item1;
             if (iLapModel != null && _graphViewModel.XAxis != null)
             {
                 var minElapsedTime = _graphViewModel.CursorValueToElapsedTime(iLapModel, _graphViewModel.XAxis.ActualRange.Min);

@@ -85,7 +85,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
     internal async Task CommonProcessSessionChanged(SplitPoint newStartFinish = null, SplitPoint newFinish = null, bool forceLapRecreation = false)
     {
-        foreach (string lapId in mapViewModel.LapModels.Select(x => x.Item1.LapId).ToList())
+        foreach (string lapId in mapViewModel.LapModels.Select(x => x.Item1.Key).ToList())
         {
             mapService.RemoveLapFromMap(lapId);
         }

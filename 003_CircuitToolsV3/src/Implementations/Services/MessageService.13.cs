@@ -314,7 +314,7 @@ public partial class MessageService : ServiceBase,
             return;
         }
 
-        ICircuitModel? iCircuitModel = sessionsModel.CircuitModels.FirstOrDefault(p => p.Type == this.generalSettingsModel.Circuit);
+        ICircuitModel? iCircuitModel = sessionsModel.CurrentCircuit;
         string type = iCircuitModel != null ? iCircuitModel.Name! : "Unrecognised";
 
         if (sessionsModel.PitEntrance == null || sessionsModel.PitExit == null)

@@ -183,7 +183,7 @@ namespace CircuitToolsV3.Implementations.Services
 
 		private async Task ReplacePlayerAsync(Messages.VideoPlayerUpdateMessage message, Interfaces.Models.ILapModel iLapModel, Interfaces.ViewModels.ILapViewModel iLapViewModel, List<double> aviTimes, long currentCombinedTimeMilliseconds)
 		{
-			if (this.videoViewModel.Players.Any(p => p.IsPlaying))
+			if (this.videoViewModel.Players.Any(p => p.MediaPlayer?.State == Enums.PlayerState.Playing))
 			{
 				await this.videoService.HandleChangePlayerState(Messages.PlayerStateChangeMessage.Create(Enums.PlayerState.Paused));
 			}

@@ -109,13 +109,13 @@ public partial class SessionService : ServiceBase, ISessionService
         }
 
         // If there are no existing circuits found we use "Not Recognized" as existing circuit name
-        List<string> existingCircuitDisplayNames = [.. sessionsModel.CircuitModels.Select(x => x.DisplayName).Distinct()];
+        List<string> existingCircuitDisplayNames = [.. sessionsModel.CircuitModels.Select(x => x.Name).Distinct()];
         if (existingCircuitDisplayNames.Count == 0)
         {
             existingCircuitDisplayNames.Add(Resources.NotRecognized);
         }
 
-        List<string> newCircuitDisplayNames = [.. sessionCircuitModels.Select(x => x.DisplayName)];
+        List<string> newCircuitDisplayNames = [.. sessionCircuitModels.Select(x => x.Name)];
 
         bool isCircuitCompatible = existingCircuitDisplayNames.Intersect(newCircuitDisplayNames).Any();
 
@@ -323,7 +323,7 @@ public partial class SessionService : ServiceBase, ISessionService
         List<ICircuitModel> nearbyCircuits = circuitsService.GetCircuitsNear(parsedData.Data.LatitudeMinutes[fastestSampleIndex], parsedData.Data.LongitudeMinutes[fastestSampleIndex], false);
 
         // If none of the nearby circuits match the circuits of the existing sessions, return them as they are
-        if (sessionsModel.SessionModels.Count > 0 && !nearbyCircuits.IntersectBy(sessionsModel.CircuitModels.Select(c => c.DisplayName), c => c.DisplayName).Any())
+        if (sessionsModel.SessionModels.Count > 0 && !nearbyCircuits.IntersectBy(sessionsModel.CircuitModels.Select(c => c.Name), c => c.Name).Any())
         {
             return nearbyCircuits;
         }
@@ -401,7 +401,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// <returns>Returns the single ISessionModel or null.</returns>
     public ISessionModel? GetSelectedSession()
     {
-        ISessionViewModel? iSessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(sm => sm.IsSelected && (sm.LapViewModels.FirstOrDefault(i => i.IsSelected) != null || sm.IsIdealSelected));
+        ISessionViewModel? iSessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(sm => sm.IsSelected && (sm.LapViewModels.FirstOrDefault(i => i.IsSelected) != null || sm.IdealLapViewModel?.IsSelected == true));
 
         if (iSessionViewModel != null)
         {
@@ -449,7 +449,7 @@ public partial class SessionService : ServiceBase, ISessionService
     public int GetSelectedLapCount()
     {
         int lapCount = sessionsViewModel.SessionViewModels.SelectMany(x => x.LapViewModels).Count(y => y.IsSelected);   // Selected laps in sessions in View Model. 
-        int sessionCount = sessionsViewModel.SessionViewModels.Count(x => x.IsIdealSelected); // Selected ideal laps in sessions in View Model. 
+        int sessionCount = sessionsViewModel.SessionViewModels.Count(x => x.IdealLapViewModel?.IsSelected == true); // Selected ideal laps in sessions in View Model. 
         int multiLapCount = sessionsViewModel.IdealLapViewModel?.IsSelected == true ? 1 : 0; // Multi lap selected.
         return lapCount + sessionCount + multiLapCount;
     }

@@ -24,8 +24,8 @@ public partial class SessionService : ServiceBase, ISessionService
         if (lapKey.EndsWithToken("|Multi", StringComparison.InvariantCultureIgnoreCase))
         {
             return sessionsViewModel.SessionViewModels.FirstOrDefault(x =>
-                x.Laps.Count > 0 &&
-                x.Laps.Any(y => new[] { -3L, -2L, -1L }.Contains(y.LapNumber)));
+                x.LapViewModels.Count > 0 &&
+                x.LapViewModels.Any(y => new[] { -3L, -2L, -1L }.Contains(y.LapNumber)));
         }
 
         // Search for a matching Session View Model

@@ -360,7 +360,7 @@ public partial class SessionService : ServiceBase, ISessionService
             {
 
                 selectedIdealLaps[i1].ColourIndex = -1;
-                selectedIdealLaps[i1].Colour = colour;
+                selectedIdealLaps[i1].DisplayColour = colour;
             });
         }
         
