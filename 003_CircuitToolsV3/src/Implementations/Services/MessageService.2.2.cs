@@ -92,7 +92,7 @@ namespace CircuitToolsV3.Implementations.Services
             var lapViewModels = new List<ILapViewModel>();
             if (generalSettingsModel.SessionMode == SessionMode.All)
             {
-                lapViewModels.AddRange(sessionsModel.SessionModels.Select(s => s.FastestLapViewModel));
+                lapViewModels.AddRange(sessionsViewModel.SessionViewModels.Select(s => s.WholeSessionViewModel).Where(l => l != null));
             }
             else
             {
@@ -146,7 +146,7 @@ namespace CircuitToolsV3.Implementations.Services
             var sessions = sessionService.GetAviTimesFromSessionContainingLap(iLapViewModel.Key);
             var currentCombinedTimeMilliseconds = message.Value.CombinedCurrentTimeMilliseconds;
 
-            Task.Factory.StartNew(() => graphViewModel.UpdateCursorPosition(currentCombinedTimeMilliseconds));
+            Task.Factory.StartNew(() => graphService.SetControllingPlayerCursorPosition(currentCombinedTimeMilliseconds / 1000m));
         }
 
         public void Receive(SessionViewMessage message)
@@ -197,7 +197,7 @@ namespace CircuitToolsV3.Implementations.Services
             var relativeGraphNumber = seekMode switch
             {
                 GraphMode.Distance => graphViewModel.DistanceCursorToVideoCursor(),
-                GraphMode.Position => lapModel.SampleModels[Math.Min(lapModel.GetIndexOfDistance(cursorValue), lapModel.SampleModels.Count - 1)].GetChannelValue(channelName) -
+                GraphMode.Position => lapModel.SampleModels[Math.Min((int)lapModel.FindPositionAtDistance(cursorValue), lapModel.SampleModels.Count - 1)].GetChannelValue(channelName) -
                                       lapModel.SampleModels[0].GetChannelValue(channelName),
                 _ => cursorValue,
             };
