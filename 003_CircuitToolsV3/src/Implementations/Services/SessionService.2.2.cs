@@ -32,7 +32,7 @@ public partial class SessionService : ServiceBase, ISessionService
         if (generalSettingsModel.SessionMode != SessionMode.Laps)
         {
             // Once other sessions are imported that have more sectors, we should colour accordingly
-            sectorCount = sessionsModel.SessionModels.Max(x => x.SectorTimes.Count) + 2;
+            sectorCount = sessionsModel.SessionModels.Max(x => x.LapModels.FirstOrDefault()?.SectorTimesSectorToSector?.Count ?? 0) + 2;
         }
         else
         {
@@ -291,7 +291,7 @@ public partial class SessionService : ServiceBase, ISessionService
             int[] sectors = new int[splits.Count + 1];
             for (int p = 0; p < splits.Count; p++)
             {
-                List<(ISampleModel, double)> distancesFromSplit = [.. lapModel.SampleModels.Take((lastSectorIndex + 1)..).Select(x => (x, Math.Abs(x.OriginalDistanceFromReference - x.OriginalGateInformations[p].DistanceFromRefKm * 1000))).ToList()];
+                List<(ISampleModel, double)> distancesFromSplit = [.. lapModel.SampleModels.Take((lastSectorIndex + 1)..).Select(x => (x, splits[p].DistanceBetween(x))).ToList()];
                 double lowest = double.MaxValue;
                 for (int i = 0; i < distancesFromSplit.Count; i++)
                 {
