@@ -153,14 +153,14 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
       // Remove all the lap data - we want to recalculate everything without including the removed session.
       foreach (var mapDataModel in this.mapViewModel.LapModels
-                                      .Where(m => m.Lap.SessionIndex == sessionToRemove.SessionIndex)
-                                      .Select(m => m.Lap.Key)
+                                      .Where(m => m.Item1.Key.StartsWith(sessionToRemove.Key + "|", StringComparison.Ordinal))
+                                      .Select(m => m.Item1.Key)
                                       .ToList())
       {
         this.mapService.RemoveLapFromMap(mapDataModel);
       }
 
-      this.mapViewModel.LapModels.RemoveAll(m => m.Lap.SessionIndex == sessionToRemove.SessionIndex);
+      this.mapViewModel.LapModels.RemoveAll(m => m.Item1.Key.StartsWith(sessionToRemove.Key + "|", StringComparison.Ordinal));
       this.mapViewModel.LapData.RemoveAll(m => !m.ReferenceKeys.Any());
 
       this.dataService.Remove(sessionToRemove.Key);
