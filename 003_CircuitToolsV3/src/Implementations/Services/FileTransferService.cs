@@ -27,7 +27,6 @@ public class FileTransferService(IFileTransferViewModel fileTransferViewModel) :
     public void Initialize()
     {
         Messenger.RegisterAll(this);
-        SeedDestinationFolderPathIfEmpty();
     }
 
     /// <summary>
