@@ -92,6 +92,20 @@ public partial class MainView : Window
         }
     }
 
+    /// <summary>
+    /// Keys pressed in the window go to the graph's shortcuts (cursor moves and the like), unless a
+    /// dialog has suspended the key preview or the user is typing in a text or combo box.
+    /// </summary>
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (DataContext is not IMainViewModel { SuspendMainViewKeyPreview: false } || Keyboard.FocusedElement is TextBox or ComboBox)
+        {
+            return;
+        }
+
+        IServiceHelper.Send(KeyPressMessage.Create(e.Key, Keyboard.Modifiers));
+    }
+
     private static void OpenFiles(string[] files)
     {
         IServiceHelper.Send(FileOpenRequestMessage.Create(files));
