@@ -9,7 +9,11 @@ using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Implementations.Messages;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using Melmevo.Utilities;
+using System.Windows;
 using CircuitToolsV3.Implementations.Views;
 using Melmevo.MapsLibrary.Model;
 using Melmevo.MapsLibrary.Win.ViewModels;
@@ -148,7 +152,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
         RemoveMarkerOverlay(key, lapCursors);
         RemoveMarkerOverlay(key, lapRouteSamples);
         RemoveRouteOverlay(key, lap);
-        _mapViewModel.LapModels.RemoveAll(l => string.Equals(l.lapModel.Key, key));
+        _mapViewModel.LapModels.RemoveAll(l => string.Equals(l.Item1.Key, key));
         _mapViewModel.Map.ResetMap();
     }
 
@@ -199,7 +203,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
             {
 
                 //It's possible the user hasn't selected a session, so we need to check for this
-                if (_generalSettingsModel.AlwaysShowTrackOutline || _mapViewModel.MapProvider == MapProviderEnum.None)
+                if (_generalSettingsModel.AlwaysShowTrackOutline || _mapViewModel.MapProvider == MapProviderType.None)
                 {
 
                     List<System.Windows.Point>? trackOutline = new();
@@ -360,7 +364,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
     public MapDataPoint? GetLocation(int positionIndex)
     {
         var referenceLap = GetMapDataViewModel();
-        var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.lapModel.Key == referenceLap?.Key).lapModel;
+        var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.Item1.Key == referenceLap?.Key).Item1;
         var mapDataViewModel = _mapViewModel.LapData.FirstOrDefault(x => x.Key == iLapModel.Key);
 
         if (mapDataViewModel == null)
@@ -444,7 +448,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
         else
         {
             var referenceLap = GetMapDataViewModel();
-            var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.lapModel.Key == referenceLap?.Key).lapModel;
+            var iLapModel = _mapViewModel.LapModels.FirstOrDefault(x => x.Item1.Key == referenceLap?.Key).Item1;
             if (iLapModel != null && _graphViewModel.XAxis != null)
             {
                 var minElapsedTime = _graphViewModel.CursorValueToElapsedTime(iLapModel, _graphViewModel.XAxis.ActualRange.Min);
