@@ -1,3 +1,3 @@
-// Written for this project: the tests in tests/CircuitToolsV3.Tests read the lap data the program
-// keeps internal (LapData).
+// Written for this project: the tests in tests/CircuitToolsV3.Tests read what the program keeps
+// internal (LapData, SessionService.ToEcefSplitPoint).
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CircuitToolsV3.Tests")]
