@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CircuitToolsV3.Implementations.Classes;
+using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.Services;
 using Melmevo.DataSource;
@@ -65,6 +66,29 @@ namespace CircuitToolsV3.Tests
             Assert.Equal(3, runs.LapCount);
             double[] expected = [2.356, 2.142, 1.885];
             Assert.All(expected.Zip(runs.Time), p => Assert.Equal(p.First, p.Second, 0.02));
+        }
+
+        [Fact]
+        public void EqualSectorsPutAGateAThirdAndTwoThirdsRoundTheLap()
+        {
+            var data = this.Load(Program003.TrackVbo);
+            var laps = TimeLaps(data, FileStartFinish(data));
+            // The first lap's samples, from crossing to crossing (LapService fills a lap the same way).
+            var lap = new LapModel();
+            foreach (var s in data.SamplesAsDictionary.Take(laps.EndIndex[0] + 1).Skip(laps.StartIndex[0]))
+            {
+                var sample = new SampleModel { StandardChannels = s.StandardChannels };
+                sample.CalculatedChannels["Distance"] = s.CalculatedChannels["Distance"];
+                lap.SampleModels.Add(sample);
+            }
+
+            var gates = new SectorGenerationService().GenerateSectors(lap, SectorGenerationMode.Equal, 25.0, 3);
+
+            Assert.Equal(["Equal 1", "Equal 2"], gates.Select(g => g.Name));
+            // Degrees anticlockwise round the circle from the start/finish, at the first sample past
+            // each third of the distance (samples are 10 degrees apart).
+            var degrees = gates.Select(g => (Math.Atan2(((double)g.LatitudeMinutes - 3000.0) * 1853.8, ((double)g.LongitudeMinutes + 60.0) * 1194.9) * 180 / Math.PI + 360) % 360);
+            Assert.All(degrees.Zip([120.0, 240.0]), p => Assert.InRange(p.First, p.Second, p.Second + 11));
         }
 
         [Fact]
