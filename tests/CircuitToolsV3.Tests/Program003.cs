@@ -3,6 +3,10 @@
 
 namespace CircuitToolsV3.Tests
 {
+    /// <summary>
+    /// FileService is given no general settings model: GeneralSettingsModel has WPF-typed properties
+    /// (WindowState) and cannot load on Linux, and the paths tested here do not read it.
+    /// </summary>
     internal static class Program003
     {
         public static string TrackVbo { get; } = Path.Combine(AppContext.BaseDirectory, "Data", "track.vbo");
