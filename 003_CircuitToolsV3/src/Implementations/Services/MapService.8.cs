@@ -9,6 +9,7 @@ using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
 using CircuitToolsV3.Implementations.Messages;
+using CommunityToolkit.Mvvm.Messaging;
 using CircuitToolsV3.Implementations.Views;
 using Melmevo.MapsLibrary.Model;
 using Melmevo.MapsLibrary.Win.ViewModels;
@@ -714,7 +715,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
     private void UpdatePrimaryLaps()
     {
         List<ILapViewModel?> selectedLaps = [];
-        if (_generalSettingsModel.SessionMode == SessionMode.Single)
+        if (_generalSettingsModel.SessionMode == SessionMode.Laps)
         {
             var lapViewModelMessage = LapListRequestMessage.Create();
             Messenger.Send(lapViewModelMessage);

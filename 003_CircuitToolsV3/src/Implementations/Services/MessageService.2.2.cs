@@ -240,7 +240,7 @@ namespace CircuitToolsV3.Implementations.Services
         private void UpdateSelectedChannels()
         {
             channelSettingsModel.SelectedChannels = graphViewModel.ChannelListRoot.GetChannels().Where(s => s.IsSelected)
-                                                                  .Select(s => new ChannelSettingsChannelModel(s.Channel.Name, s.IsSelected)).ToList();
+                                                                  .Select(s => new ChannelSettingsChannelModel { ChannelName = s.Channel.Channel.Name }).ToList();
             fileService.SaveChannelSettings();
         }
 
@@ -286,7 +286,7 @@ namespace CircuitToolsV3.Implementations.Services
         {
             foreach (var session in new ConcurrentQueue<ISessionViewModel>(sessionsViewModel.SessionViewModels))
             {
-                Receive(SessionViewModelChangedMessage.Create(session));
+                ((IRecipient<SessionViewModelChangedMessage>)this).Receive(SessionViewModelChangedMessage.Create(session));
             }
 
             graphService.ClearChannelsAndGraph();

@@ -1,3 +1,4 @@
+using System.IO;
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;
@@ -28,7 +29,7 @@ public partial class SessionService : ServiceBase, ISessionService
         // Ensure there are sectors before proceeding
         int sectorCount;
 
-        if (generalSettingsModel.SessionMode != SessionMode.Single)
+        if (generalSettingsModel.SessionMode != SessionMode.Laps)
         {
             // Once other sessions are imported that have more sectors, we should colour accordingly
             sectorCount = sessionsModel.SessionModels.Max(x => x.SectorTimes.Count) + 2;
@@ -389,7 +390,7 @@ public partial class SessionService : ServiceBase, ISessionService
         bool isIdeal = key.EndsWithToken("|Ideal", StringComparison.InvariantCultureIgnoreCase);
 
         return
-            generalSettingsModel.SessionMode != SessionMode.Single
+            generalSettingsModel.SessionMode != SessionMode.Laps
                 ? sessionsModel.SessionModels.FirstOrDefault(x => x.IdealLapModel == null && isIdeal || x.LapModels.Exists(y => y.Key == key))?.AviStartTimes ?? []
                 : sessionsModel.SessionModels.FirstOrDefault(sm => (sm.IdealLapModel == null && isIdeal || sm.LapModels.Exists(lap => lap.Key == key)))?.AviStartTimes ?? [];
     }
@@ -418,7 +419,7 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     /// <param name="sessionKey">Key of the session.</param>
     /// <returns>Session Model matching the given key.</returns>
-    public (ISessionModel? sessionModel, ISessionViewModel? sessionViewModel) GetSessionModelAndSessionViewModelMatchingKey(string sessionKey)
+    public (ISessionModel?, ISessionViewModel?) GetSessionModelAndSessionViewModelMatchingKey(string sessionKey)
     {
         ISessionModel? sessionModel = sessionsModel.SessionModels.FirstOrDefault(s => s.Key == sessionKey);
         ISessionViewModel? sessionViewModel = sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.Key == sessionKey);
