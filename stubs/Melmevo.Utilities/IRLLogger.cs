@@ -26,7 +26,7 @@ namespace Melmevo.Utilities
         /// <summary>Writes a message that may span several lines.</summary>
         void LogMessage(string message);
 
-        /// <summary>Writes an exception with its inner exceptions and stack traces.</summary>
-        void LogException(Exception exception, bool showMessageBox = false, bool isFatal = false, bool forRethrow = false);
+        /// <summary>Writes an exception with its inner exceptions and stack traces, and returns it (for a caller that rethrows it).</summary>
+        Exception LogException(Exception exception, bool showMessageBox = false, bool isFatal = false, bool forRethrow = false);
     }
 }

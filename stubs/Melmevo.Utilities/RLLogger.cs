@@ -95,11 +95,11 @@ namespace Melmevo.Utilities
 
         public void LogMessage(string message) => this.Write(message ?? string.Empty);
 
-        public void LogException(Exception exception, bool showMessageBox = false, bool isFatal = false, bool forRethrow = false)
+        public Exception LogException(Exception exception, bool showMessageBox = false, bool isFatal = false, bool forRethrow = false)
         {
             if (exception == null)
             {
-                return;
+                return null;
             }
 
             var heading = isFatal ? "Fatal exception" : forRethrow ? "Exception (rethrown)" : "Exception";
@@ -109,6 +109,7 @@ namespace Melmevo.Utilities
             }
 
             this.Write(heading + Environment.NewLine + this.provider.Serialize(exception).TrimEnd());
+            return exception;
         }
 
         private void Write(string message)

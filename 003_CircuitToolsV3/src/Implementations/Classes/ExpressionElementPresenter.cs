@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Melmevo.Core;
-using Melmevo.Core.Units;
 using Melmevo.DataTypes;
 using Melmevo.WPF.Controls;
 using Melmevo.WPF.Utilities;

@@ -20,7 +20,7 @@ using Melmevo.DataTypes;
 using Melmevo.LapTiming;
 using Melmevo.Utilities;
 using Melmevo.FileRoutines;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;

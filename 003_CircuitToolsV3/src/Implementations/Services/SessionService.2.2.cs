@@ -11,7 +11,7 @@ using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;
 using Melmevo.DataModelling;
 using Melmevo.DataSource;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 using Melmevo.LapTiming;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;

@@ -4,8 +4,7 @@ using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;
 using Melmevo.DataSource;
-using Melmevo.DataSource.SplitPointCrossingAlgorithm;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 using Melmevo.Maths;
 using Melmevo.Utilities;
 using System;
@@ -15,7 +14,6 @@ using System.Resources;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Linq;
-using Melmevo.DataSource.SplitPointPath;
 
 namespace CircuitToolsV3.Implementations.Services
 {
@@ -230,7 +228,7 @@ namespace CircuitToolsV3.Implementations.Services
 
 		private static (SplitPoint?, SplitPoint?) ReadSplitPoints(ParsedData parsedData)
 		{
-			File.Section? lapTimingSection = parsedData.Details.ExtraSections?.FirstOrDefault(s => s.StartOfLine == Melmevo.Common.Definitions.Lap_Timing);
+			Melmevo.FileRoutines.MelmevoDataFile.File.Section? lapTimingSection = parsedData.Details.ExtraSections?.FirstOrDefault(s => s.StartOfLine == Melmevo.Common.Definitions.Lap_Timing);
 			if (lapTimingSection is null || lapTimingSection.Lines.Count == 0)
 			{
 				return (null, null);

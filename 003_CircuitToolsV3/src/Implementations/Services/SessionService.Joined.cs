@@ -11,7 +11,7 @@ using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
 using CircuitToolsV3.Properties;
 using Melmevo.DataSource;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 
 namespace CircuitToolsV3.Implementations.Services;
 

@@ -6,7 +6,7 @@
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Interfaces.Models;
 using Melmevo.DataSource;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 
 namespace CircuitToolsV3.Interfaces.Services;
 public interface ICircuitService

@@ -5,7 +5,7 @@
 using CircuitTools;
 using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;
-using Melmevo.FileRoutines.MelmevoDataFile.File;
+using static Melmevo.FileRoutines.MelmevoDataFile.File;
 
 namespace CircuitToolsV3.Interfaces.Services;
 public interface ICustomVboOpenDialogueService : IInitializeService

@@ -3,7 +3,7 @@
  * index by key.
  */
 using CircuitToolsV3.Interfaces.Classes;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 
 namespace CircuitToolsV3.Interfaces.Services;
 public interface IDataService

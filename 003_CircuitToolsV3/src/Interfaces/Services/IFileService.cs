@@ -7,7 +7,7 @@
  */
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Interfaces.Models;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 
 namespace CircuitToolsV3.Interfaces.Services;
 

@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 using Melmevo.DataSource;
-using Melmevo.FileRoutines.MelmevoDataFile;
+using static Melmevo.FileRoutines.MelmevoDataFile;
 using CircuitToolsV3.Interfaces.Models;
 
 namespace CircuitToolsV3.Interfaces.Services {
