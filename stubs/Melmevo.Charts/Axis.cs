@@ -60,6 +60,16 @@ public class Axis : Control
         }
     }
 
+    public static readonly DependencyProperty CursorValueToDisplayProperty = DependencyProperty.Register(
+        nameof(CursorValueToDisplay), typeof(double), typeof(Axis), new PropertyMetadata(0.0));
+
+    /// <summary>The cursor position on this axis, in axis units, that the axis labels.</summary>
+    public double CursorValueToDisplay
+    {
+        get => (double)GetValue(CursorValueToDisplayProperty);
+        set => SetValue(CursorValueToDisplayProperty, value);
+    }
+
     public void SetRanges(Range<double> absoluteRange, Range<double> displayedRange)
     {
         AbsoluteRange = absoluteRange;

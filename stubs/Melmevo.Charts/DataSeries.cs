@@ -48,7 +48,7 @@ public enum LabelMode
     MinMax,
 }
 
-public interface IDataSeries : INotifyPropertyChanged
+public interface IDataSeries : INotifyPropertyChanged, IDisposable
 {
     /// <summary>The points; each item is an IDataPoint.</summary>
     IList Data { get; }

@@ -160,7 +160,7 @@ namespace CircuitToolsV3.Implementations.Classes
                             // from FailureMessages after Send returns.
                             result = await dispatcher.InvokeAsync(() =>
                             {
-                                ShowCircuitFileMessage message = new(new[] { filePath }, true);
+                                FileOpenRequestMessage message = FileOpenRequestMessage.Create(new[] { filePath }, true);
                                 IServiceHelper.Send(message);
                                 if (message.FailureMessages.Count > 0)
                                 {

@@ -13,7 +13,7 @@ using CircuitToolsV3.Properties;
 using Melmevo.Core;
 using Melmevo.DataSource;
 using Melmevo.DataTypes;
-using static Melmevo.FileRoutines.MelmevoDataFile;
+using ParsedData = Melmevo.FileRoutines.MelmevoDataFile.ParsedData;
 using Melmevo.LapTiming;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;

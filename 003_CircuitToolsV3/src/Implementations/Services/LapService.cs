@@ -20,7 +20,7 @@ using Melmevo.DataTypes;
 using Melmevo.LapTiming;
 using Melmevo.Utilities;
 using Melmevo.FileRoutines;
-using static Melmevo.FileRoutines.MelmevoDataFile;
+using ParsedData = Melmevo.FileRoutines.MelmevoDataFile.ParsedData;
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Extensions;

@@ -262,7 +262,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                 // call, so the service sees the new SelectedLap when it reads this instance.
                 if (!SetProperty(ref selectedLapBackingField, value)) return;
                 if (value is null) return;
-                IServiceHelper.GetService<ITrackManagementService>().OnSelectedLapChanged(this);
+                IServiceHelper.GetService<ITrackReportService>().OnSelectedLapChanged(this);
             }
         }
 
@@ -323,7 +323,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                 // The name is recorded before RecomputeRacingLineValues runs, so the service sees
                 // the current name if it reads it from this instance.
                 LastSelectedChannelName = value.ChannelName;
-                IServiceHelper.GetService<ITrackManagementService>().RecomputeRacingLineValues(this);
+                IServiceHelper.GetService<ITrackReportService>().RecomputeRacingLineValues(this);
             }
         }
 
@@ -375,7 +375,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                 // Only an actual change from true to false or back recomputes the racing-line
                 // values. Assigning the current value does nothing.
                 if (!SetProperty(ref useAbsoluteValuesBackingField, value)) return;
-                IServiceHelper.GetService<ITrackManagementService>().RecomputeRacingLineValues(this);
+                IServiceHelper.GetService<ITrackReportService>().RecomputeRacingLineValues(this);
             }
         }
 

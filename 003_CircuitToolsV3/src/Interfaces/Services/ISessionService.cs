@@ -18,7 +18,7 @@ namespace CircuitToolsV3.Interfaces.Services
 {
     public interface ISessionService
     {
-        (ISessionModel, List<ICircuitModel>) CreateSessionModel(Melmevo.FileRoutines.MelmevoDataFile.ParsedData parsedData);
+        (ISessionModel iSessionModel, List<ICircuitModel> circuitModels) CreateSessionModel(Melmevo.FileRoutines.MelmevoDataFile.ParsedData parsedData);
         void PropagateCircuitNoteLabelOverrides(ISessionModel sessionModel);
         /// <summary>
         /// Asynchronous. It receives the split points that session generation produced, so it can
