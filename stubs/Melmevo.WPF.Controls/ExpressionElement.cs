@@ -41,7 +41,16 @@ public class ExpressionElement
     public string InsertText => ElementPrefixFromMode(Mode) + InnerTextWithoutMode;
 
     /// <summary>The channel a Channel or Parameter element reads; null when none is bound.</summary>
-    public MelmevoChannel Channel { get; }
+    public MelmevoChannel Channel { get; private set; }
+
+    /// <summary>The name of the channel or parameter as written, without its mode prefix.</summary>
+    public string ChannelName => InnerTextWithoutMode;
+
+    /// <summary>The units of the bound channel; empty when none is bound.</summary>
+    public string ChannelUnit => Channel?.Units ?? string.Empty;
+
+    /// <summary>Binds the element to a channel found for its name.</summary>
+    public void SetChannel(MelmevoChannel channel) => Channel = channel;
 
     public static string ElementPrefixFromMode(ElementMode mode) => mode switch
     {

@@ -1061,7 +1061,7 @@ public class InsightsService : IInsightsService
         var settings = IServiceHelper.GetService<IGeneralSettingsModel>();
         return settings.SessionHullAlgorithm switch
         {
-            SessionHullAlgorithms.AlphaShape => BuildAlphaShapeHull(iSessionModel, accSmoothWindow, maxPlausibleRadius),
+            SessionHullAlgorithm.Cardioid => BuildAlphaShapeHull(iSessionModel, accSmoothWindow, maxPlausibleRadius),
             _ => BuildOccupancyHull(iSessionModel, accSmoothWindow, settings.SessionHullCellSize,
                 settings.SessionHullDilateRadius, maxPlausibleRadius)
         };

@@ -203,7 +203,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
             {
 
                 //It's possible the user hasn't selected a session, so we need to check for this
-                if (_generalSettingsModel.AlwaysShowTrackOutline || _mapViewModel.MapProvider == MapProviderEnum.None)
+                if (_generalSettingsModel.AlwaysShowTrackOutline || _mapViewModel.MapProvider == MapProviderType.None)
                 {
 
                     List<System.Windows.Point>? trackOutline = new();

@@ -1025,7 +1025,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         // standard channel name when it is not Invalid, then the raw channel name.
         var name = channelWrapper.MathsChannel is not null ? channelWrapper.MathsChannel.ChannelName : channelWrapper.Channel.StandardChannel != VBoxChannel.Invalid ? channelWrapper.Channel.StandardChannel.LocalisedString() : channelWrapper.Channel.Name;
         // The conversion is run on an empty data list only to obtain the channel's base units.
-        var units = UnitConversion.ConvertChannel(new(), channelWrapper.Channel).BaseUnit.Units;
+        var units = UnitConversion.ConvertChannel(new(), channelWrapper.Channel).melmevoChannel.Units;
         // Non-maths channels get an empty expression.
         var expression = channelWrapper.MathsChannel?.Expression ?? string.Empty;
         var channelType = channelWrapper.ChannelType;
@@ -1750,7 +1750,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
                 // error generation on.
                 if (HasNoChannel(channelsWithPrefixAndSuffix))
                 {
-                    var channel = VBoxChannelParser.Parse(channelsWithPrefixAndSuffix.ChannelName, ExtensionMethods.ExtractOriginalChannelNameFromSafe, generateErrors: true);
+                    var channel = VBoxChannelParser.Parse(channelsWithPrefixAndSuffix.ChannelName, ExtensionMethods.ExtractOriginalChannelNameFromSafe);
                     channelsWithPrefixAndSuffix.SetChannel(new MelmevoChannel(string.Empty, 0, channel, channelsWithPrefixAndSuffix.ChannelUnit));
                 }
 
@@ -1805,11 +1805,11 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         }
 
         // This prepares the sample models as needed.
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.PreviousSampleModel, copyMathsChannels: true);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.PreviousSampleModel, preserveValues: true);
         // The integration and accumulation samples start from this sample without its maths
         // channel values. The previous sample keeps them.
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.IntegrationSampleModel, copyMathsChannels: false);
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.AccumulationSampleModel, copyMathsChannels: false);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.IntegrationSampleModel, preserveValues: false);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.AccumulationSampleModel, preserveValues: false);
         iMathsChannelsProcessingData.IsInitialised = true;
     } // InitialiseSampleProcessingData()
 
@@ -1996,7 +1996,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
             }
 
             // The value is converted through the channel's unit conversion before use.
-            value = UnitConversion.ConvertChannel(new List<double> { value }, expressionElement.Channel).ConvertedData[0];
+            value = UnitConversion.ConvertChannel(new List<double> { value }, expressionElement.Channel).data[0];
 
             // See if it contains the prefix (to get these values correctly).
             var inputText = expressionElement.InnerTextWithoutMode;
