@@ -205,7 +205,7 @@ public partial class MessageService : ServiceBase,
 
         this.isExportingSessionVideo = true;
 
-        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.Checked).ToList();
+        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.IsSelected).ToList();
 
         if (!iSessionViewModels.Any())
         {
@@ -221,7 +221,7 @@ public partial class MessageService : ServiceBase,
         }
 
         // Get a combination of all the checked laps within all the selected sessions
-        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.Checked).Select(r => r.ListViewItem.Tag.ToString())).ToList();
+        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.IsSelected).Select(r => r.Key)).ToList();
 
         if (!selectedLaps.Any())
         {
@@ -234,8 +234,9 @@ public partial class MessageService : ServiceBase,
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
             exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames.ToArray(), iSessionModel.Key, iSessionModel.SampleInterval);
+            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
             
-            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains($"{p.LapNumber};{p.StartTime}"));
+            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
             foreach (var iLapModel in iLapModels)
             {
                 var lapInfo = IServiceHelper.GetService<ILapInfo>();
@@ -258,8 +259,8 @@ public partial class MessageService : ServiceBase,
         var taskFactory = new TaskFactory();
         taskFactory.StartNew(() =>
         {
-            var video = new Video();
-            video.ExportVideo(exportSettings, this);
+            try { exportSettings.ForEach(IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo); }
+            finally { this.isExportingSessionVideo = false; }
         });
     }
     public void Receive(SaveFileMessage message)

@@ -232,7 +232,6 @@ namespace CircuitToolsV3.Implementations.Services
         public void Receive(ChannelsSelectionMessage message)
         {
             message.Value.ForEach(graphService.AddRemoveChannel);
-            Application.Current.Dispatcher.Invoke(() => mapViewModel.UpdateMapChannels());
             UpdateSelectedChannels();
         }
 

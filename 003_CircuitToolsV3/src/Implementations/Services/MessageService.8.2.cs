@@ -65,7 +65,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
                 {
                     var circuits = mainViewModel.AvailableCircuitLayouts;
 
-                    var matchedCircuit = circuits?.FirstOrDefault(c => c.IsMatchForFile(firstSession.File));
+                    var matchedCircuit = circuits?.FirstOrDefault(c => c.IsMatchForFile(firstSession.FileStartFinish));
 
                     if (matchedCircuit != null)
                     {

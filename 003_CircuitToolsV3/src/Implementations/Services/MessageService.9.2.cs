@@ -84,7 +84,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
       // Have to find the session which should control playback state.
       var playerViewModel = (IVideoPlayerViewModel)message.Value;
       var playerKey = this.sessionsViewModel.SessionViewModels
-                             .SelectMany(s => s.LapViewModels).FirstOrDefault(l => l.VideoPlayerPanelViewModels.Contains(playerViewModel))?.Key
+                             .SelectMany(s => s.LapViewModels).FirstOrDefault(l => l.Key == playerViewModel.Key)?.Key
                       ?? playerViewModel.Key.TrimFull();
       await this.videoService.SetControllingPlayer(playerKey);
       await Task.Delay(25);
@@ -131,7 +131,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
       var sessionToRemove = message.Value;
       // The session we are removing might be the reference, so we want to go back to the lap fastest mode
       if (sessionToRemove.LapViewModels.Any(l =>
-            this.mapViewModel.LapData.FirstOrDefault(d => d.ReferenceKeys.Contains(l.Key))?.ReferenceKeys.Count >= 2)
+            this.mapViewModel.LapData.Any(d => d.IsReferenceLap && d.Key == l.Key))
           || this.sessionsViewModel.SessionViewModels.Count == 1)
       {
         this.sessionsViewModel.ReferenceLapAlwaysFastest = true;
@@ -161,7 +161,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
       }
 
       this.mapViewModel.LapModels.RemoveAll(m => m.Item1.Key.StartsWith(sessionToRemove.Key + "|", StringComparison.Ordinal));
-      this.mapViewModel.LapData.RemoveAll(m => !m.ReferenceKeys.Any());
+      this.mapViewModel.LapData.RemoveAll(m => m.Key.StartsWith(sessionToRemove.Key + "|", StringComparison.Ordinal));
 
       this.dataService.Remove(sessionToRemove.Key);
 

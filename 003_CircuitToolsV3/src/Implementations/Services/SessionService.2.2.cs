@@ -197,7 +197,6 @@ public partial class SessionService : ServiceBase, ISessionService
 
                 iSessionModel.LapModels = [.. session.LapModels];
                 iSessionModel.IdealLapModel = session.IdealLapModel;
-                iSessionModel.CorrelatedSectors = session.CorrelatedSectors;
             }).ConfigureAwait(false);
 
             splits = Global.Instance.Splits.ToList();
@@ -240,7 +239,7 @@ public partial class SessionService : ServiceBase, ISessionService
                     continue;
                 }
 
-                tasks.Add(Task.Run(lapViewModel.NotifyAlignmentChanged));
+                tasks.Add(Task.Run(lapViewModel.RefreshSectors));
             }
         }
         Task.WaitAll([.. tasks]);
@@ -259,7 +258,7 @@ public partial class SessionService : ServiceBase, ISessionService
         (SplitPoint? fileStartFinish, SplitPoint? fileFinish) = ReadSplitPoints(parsedData);
 
         var previousCircuits = circuitsFound
-            .Where(x => x.PreviousSessionFinishLineSafe())
+            .Where(x => x.OriginalSplits?.Any(s => s.Type == SplitType.StartFinish) == true)
             .ToList();
 
         ICircuitModel? circuitToSelect = null;

@@ -318,8 +318,8 @@ public partial class SessionService : ServiceBase, ISessionService
 
         var selectedLaps = normalLaps
             .Where(x => x.IsSelected)
-            .OrderBy(x => x.ColourIndex)
-            .ThenBy(x => x.DisplayInternalOrder)
+            .OrderBy(x => x.LapNumber)
+            .ThenBy(x => x.Duration)
             .ToList();
 
         var unselectedLaps = normalLaps.Except(selectedLaps).ToList();
@@ -330,7 +330,7 @@ public partial class SessionService : ServiceBase, ISessionService
         InvokeOnUiThreadAsync(() =>
         {
             // Clear any previously assigned colours
-            sessionsViewModel.CustomColours.Clear();
+            unselectedLaps.ForEach(x => x.DisplayColour = Colors.Transparent);
         });
 
         for (int i = 0; i < selectedLaps.Count; i++)
@@ -340,11 +340,7 @@ public partial class SessionService : ServiceBase, ISessionService
 
             InvokeOnUiThreadAsync(() =>
             {
-                selectedLaps[i1].ColourIndex = i1;
-                selectedLaps[i1].Colour = IConstants.Colours[colour];
-                
-                sessionsViewModel.CustomColours.Add(selectedLaps[i1].LapType, (selectedLaps[i1].Key, colour));
-                sessionsViewModel.CustomColours.Add(selectedLaps[i1].LapType, (unselectedLaps[i1].Key, colour));
+                selectedLaps[i1].DisplayColour = (Color)ColorConverter.ConvertFromString(IConstants.Colours[colour]);
             });
         } // for (int i = 0; i < laps.Count; i++)
 
@@ -359,7 +355,6 @@ public partial class SessionService : ServiceBase, ISessionService
             InvokeOnUiThreadAsync(() =>
             {
 
-                selectedIdealLaps[i1].ColourIndex = -1;
                 selectedIdealLaps[i1].DisplayColour = colour;
             });
         }
