@@ -1750,7 +1750,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
                 // error generation on.
                 if (HasNoChannel(channelsWithPrefixAndSuffix))
                 {
-                    var channel = VBoxChannelParser.Parse(channelsWithPrefixAndSuffix.ChannelName, ExtensionMethods.ExtractOriginalChannelNameFromSafe, generateErrors: true);
+                    var channel = VBoxChannelParser.Parse(channelsWithPrefixAndSuffix.ChannelName, ExtensionMethods.ExtractOriginalChannelNameFromSafe);
                     channelsWithPrefixAndSuffix.SetChannel(new MelmevoChannel(string.Empty, 0, channel, channelsWithPrefixAndSuffix.ChannelUnit));
                 }
 
@@ -1805,11 +1805,11 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         }
 
         // This prepares the sample models as needed.
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.PreviousSampleModel, copyMathsChannels: true);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.PreviousSampleModel, preserveValues: true);
         // The integration and accumulation samples start from this sample without its maths
         // channel values. The previous sample keeps them.
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.IntegrationSampleModel, copyMathsChannels: false);
-        iSampleModel.CopyTo(iMathsChannelsProcessingData.AccumulationSampleModel, copyMathsChannels: false);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.IntegrationSampleModel, preserveValues: false);
+        iSampleModel.CopyTo(iMathsChannelsProcessingData.AccumulationSampleModel, preserveValues: false);
         iMathsChannelsProcessingData.IsInitialised = true;
     } // InitialiseSampleProcessingData()
 
