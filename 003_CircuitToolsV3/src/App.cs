@@ -251,6 +251,7 @@ namespace CircuitToolsV3
             services.AddSingleton<ISettingsService, SettingsService>();
             services.AddSingleton<IStatusService, StatusService>();
             services.AddSingleton<IThemeService, ThemeService>();
+            services.AddSingleton<ITrackReportService, TrackReportService>();
             services.AddSingleton<IVideoGenerationService, VideoGenerationService>();
             services.AddSingleton<IVideoService, VideoService>();
 

@@ -27,6 +27,8 @@ public partial class MainView : Window
         DataContext = IServiceHelper.GetService<IMainViewModel>();
         SessionsPane.DataContext = IServiceHelper.GetService<ISessionsViewModel>();
         RestoreLayout(IServiceHelper.GetService<IGeneralSettingsModel>(), (IMainViewModel)DataContext);
+        // The automatic update check runs once the window is first shown, so its dialogs have an owner.
+        ContentRendered += (_, _) => IServiceHelper.Send(UserInitiatedChangeMessage.Create(false));
     }
 
     /// <summary>

@@ -155,6 +155,7 @@ namespace CircuitToolsV3.Implementations.Views
             // reads this flag there.
             this.closeHandled = true;
 
+            IServiceHelper.Send(SaveMathsChannels.Create());
             IServiceHelper.Send(CloseMathsChannelsView.Create());
             e.Handled = true;
 
@@ -174,7 +175,7 @@ namespace CircuitToolsV3.Implementations.Views
                 return;
             }
 
-            IServiceHelper.Send(CommitMathsChannel.Create());
+            IServiceHelper.Send(SaveMathsChannels.Create());
             e.Handled = true;
         }
 
@@ -206,7 +207,7 @@ namespace CircuitToolsV3.Implementations.Views
             // Setting the flag stops OnWindowClosing from sending a CloseSender for this close.
             this.closeHandled = true;
 
-            IServiceHelper.Send(CommitMathsChannel.Create());
+            IServiceHelper.Send(CancelMathsChannels.Create());
             e.Handled = true;
 
             this.Close();
@@ -273,6 +274,18 @@ namespace CircuitToolsV3.Implementations.Views
 
             // Every edit to the name, including each keystroke, sends the full current text.
             IServiceHelper.Send(TextMessage.Create(textbox.Text));
+        }
+
+        /// <summary>
+        /// The library tree's selection becomes the view model's selected item, which loads a maths
+        /// channel into the editor.
+        /// </summary>
+        private void OnLibrarySelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (this.DataContext is IMathsChannelsViewModel mathsChannelViewModel && e.NewValue is LibraryChannelModel channel)
+            {
+                mathsChannelViewModel.SelectedItem = channel;
+            }
         }
 
         /// <summary>
