@@ -205,10 +205,11 @@ public partial class MessageService : ServiceBase,
 
         this.isExportingSessionVideo = true;
 
-        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.Checked).ToList();
+        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.IsSelected).ToList();
 
         if (!iSessionViewModels.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -217,14 +218,16 @@ public partial class MessageService : ServiceBase,
 
         if (!selectedSessions.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
         // Get a combination of all the checked laps within all the selected sessions
-        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.Checked).Select(r => r.ListViewItem.Tag.ToString())).ToList();
+        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.IsSelected).Select(r => r.Key)).ToList();
 
         if (!selectedLaps.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -234,15 +237,17 @@ public partial class MessageService : ServiceBase,
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
             exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames.ToArray(), iSessionModel.Key, iSessionModel.SampleInterval);
+            // The clips go beside the session file.
+            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key);
             
-            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains($"{p.LapNumber};{p.StartTime}"));
+            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
             foreach (var iLapModel in iLapModels)
             {
                 var lapInfo = IServiceHelper.GetService<ILapInfo>();
                 lapInfo.SetInitialValues($"{Resources.Lap} {iLapModel.LapNumber}", 
-                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.FileNumber),
-                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.FileNumber));
 
                 exportSetting.LapInfo.Add(lapInfo);
@@ -258,8 +263,14 @@ public partial class MessageService : ServiceBase,
         var taskFactory = new TaskFactory();
         taskFactory.StartNew(() =>
         {
-            var video = new Video();
-            video.ExportVideo(exportSettings, this);
+            try
+            {
+                exportSettings.ForEach(IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo);
+            }
+            finally
+            {
+                this.isExportingSessionVideo = false;
+            }
         });
     }
     public void Receive(SaveFileMessage message)

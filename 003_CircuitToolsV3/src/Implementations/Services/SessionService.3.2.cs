@@ -206,6 +206,10 @@ public partial class SessionService : ServiceBase, ISessionService
 
     private static List<double> GetAviSyncOffsets(ref MelmevoDataFile.ParsedData iParsedData)
     {
+        // CAN channel names come from the configuration beside the file, with or without video.
+        var attributes = new HdLiteMetadataMapper(new FileSystem());
+        attributes.ApplyCanSignalMetadata(ref iParsedData);
+
         if (iParsedData.Data.AviFiles == null || iParsedData.Details.LineCount <= 0 ||
             iParsedData.CalculatedData.ElapsedTimeSeconds == null || iParsedData.CalculatedData.ElapsedTimeSeconds.Count == 0)
         {
@@ -215,9 +219,6 @@ public partial class SessionService : ServiceBase, ISessionService
         NormalizeFileIndexFromOne(ref iParsedData);
         ClearLateSyncTimes(ref iParsedData);
         ShiftSyncTimesForComments(ref iParsedData);
-
-        var attributes = new HdLiteMetadataMapper(new FileSystem());
-        attributes.ApplyCanSignalMetadata(ref iParsedData);
 
         return ComputeAviSyncOffsets(ref iParsedData);
     }
