@@ -249,6 +249,9 @@ public partial class MessageService : ServiceBase,
                     (int)iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.FileNumber),
                     iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.FileNumber));
+                // The lap's rows in the session file are found by the same video sync times.
+                lapInfo.StartKeyTime = lapInfo.StartSyncTime;
+                lapInfo.EndKeyTime = lapInfo.EndSyncTime;
 
                 exportSetting.LapInfo.Add(lapInfo);
             }
@@ -265,7 +268,12 @@ public partial class MessageService : ServiceBase,
         {
             try
             {
-                exportSettings.ForEach(IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo);
+                // Each lap gets its clip and a data file of its own that points at that clip.
+                foreach (var exportSetting in exportSettings)
+                {
+                    IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo(exportSetting);
+                    IServiceHelper.GetService<IExportService>().ExportLapVbos(exportSetting);
+                }
             }
             finally
             {

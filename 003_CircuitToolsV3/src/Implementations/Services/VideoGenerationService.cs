@@ -116,7 +116,8 @@ public class VideoGenerationService : IVideoGenerationService
                 continue;
             }
 
-            var destination = Path.Combine(settings.DestinationFolder, $"{sessionTitle} {lapInfo.Name}.mp4");
+            // Named as the lap's exported data file expects its first video: <session>-<lap>_0001.
+            var destination = Path.Combine(settings.DestinationFolder, $"{sessionTitle}-{lapInfo.Name}_0001{Path.GetExtension(sourceFile)}");
             var length = lapInfo.EndAviIndex == lapInfo.StartAviIndex ? $"-t {(lapInfo.EndSyncTime - lapInfo.StartSyncTime).ToString("0.000", CultureInfo.InvariantCulture)} " : string.Empty;
             var arguments = $"-y -ss {lapInfo.StartSyncTime.ToString("0.000", CultureInfo.InvariantCulture)} {length}-i \"{sourceFile}\" -c copy \"{destination}\"";
             RunFfmpeg(settings.FfmpegPath, arguments).GetAwaiter().GetResult();

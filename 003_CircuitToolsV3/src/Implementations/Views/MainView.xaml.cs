@@ -158,11 +158,20 @@ public partial class MainView : Window
     }
 
     /// <summary>
-    /// Cuts a video clip for each selected lap of the selected sessions.
+    /// Cuts a video clip and writes a data file for each selected lap of the selected sessions.
     /// </summary>
     private void OnExportLapVideosClick(object sender, RoutedEventArgs e)
     {
         IServiceHelper.Send(LapKeyMessage.Create());
+    }
+
+    /// <summary>
+    /// Writes every sample of each open session, all channels and the lap number, to
+    /// session-export-NN.csv beside the session file.
+    /// </summary>
+    private void OnExportAllSamplesClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.GetService<IExportService>().ExportAllLapsAndChannels();
     }
 
     /// <summary>
