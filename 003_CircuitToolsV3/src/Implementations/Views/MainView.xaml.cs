@@ -146,6 +146,29 @@ public partial class MainView : Window
     }
 
     /// <summary>
+    /// Edits the driver, vehicle, weather, notes and circuit written in the file of the first
+    /// selected lap's session (or the first session); OK writes them back into that file.
+    /// </summary>
+    private void OnSessionInformationClick(object sender, RoutedEventArgs e)
+    {
+        var session = IServiceHelper.GetService<ISessionService>().GetAllSelectedLapModelsAndLapViewModels().Item1.FirstOrDefault()?.Session
+                      ?? IServiceHelper.GetService<ISessionsModel>().SessionModels.FirstOrDefault();
+        if (session is null || !File.Exists(session.Key))
+        {
+            return;
+        }
+
+        var dialogueService = IServiceHelper.GetService<ICustomVboOpenDialogueService>();
+        var information = new CircuitTools.SessionInformationViewModel { FileName = Path.GetFileNameWithoutExtension(session.Key) };
+        dialogueService.ReadSessionInformation(information, Melmevo.FileRoutines.MelmevoDataFile.ReadFileSection(session.Key, "[session data]").FirstOrDefault());
+        Implementations.Services.CustomVboOpenDialogueService.ReadCircuitDetails(information, Melmevo.FileRoutines.MelmevoDataFile.ReadFileSection(session.Key, "[circuit details]").FirstOrDefault());
+        if (new CircuitTools.SessionInformationEditor(information) { Owner = this }.ShowDialog() == true)
+        {
+            dialogueService.SaveSessionInformation(session.Key, information);
+        }
+    }
+
+    /// <summary>
     /// The reference lap is written to the chosen file.
     /// </summary>
     private void OnExportReferenceLapClick(object sender, RoutedEventArgs e)
