@@ -386,7 +386,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
                 {
                     graphViewModelLookupChannel.IsChecked = desiredChecked;
                     graphViewModelLookupChannel.Channel.IsChecked = desiredChecked;
-                    this.Messenger.Send(MathsChannelToggledMessage.GenerateMessage(graphViewModelLookupChannel.Channel));
+                    this.Messenger.Send(ChannelSelectedMessage.Create(graphViewModelLookupChannel.Channel));
                 }
             }
         }
