@@ -236,9 +236,9 @@ public partial class MessageService : ServiceBase,
         foreach (var iSessionModel in selectedSessions)
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
-            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames.ToArray(), iSessionModel.Key, iSessionModel.SampleInterval);
+            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames?.ToArray() ?? Array.Empty<string>(), iSessionModel.Key, iSessionModel.SampleInterval);
             // The clips go beside the session file.
-            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key);
+            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
             
             var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
             foreach (var iLapModel in iLapModels)
