@@ -209,6 +209,7 @@ public partial class MessageService : ServiceBase,
 
         if (!iSessionViewModels.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -217,6 +218,7 @@ public partial class MessageService : ServiceBase,
 
         if (!selectedSessions.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -225,6 +227,7 @@ public partial class MessageService : ServiceBase,
 
         if (!selectedLaps.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -233,7 +236,8 @@ public partial class MessageService : ServiceBase,
         foreach (var iSessionModel in selectedSessions)
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
-            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames.ToArray(), iSessionModel.Key, iSessionModel.SampleInterval);
+            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames?.ToArray() ?? Array.Empty<string>(), iSessionModel.Key, iSessionModel.SampleInterval);
+            // The clips go beside the session file.
             exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
             
             var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
@@ -241,10 +245,13 @@ public partial class MessageService : ServiceBase,
             {
                 var lapInfo = IServiceHelper.GetService<ILapInfo>();
                 lapInfo.SetInitialValues($"{Resources.Lap} {iLapModel.LapNumber}", 
-                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.FileNumber),
-                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.FileNumber));
+                // The lap's rows in the session file are found by the same video sync times.
+                lapInfo.StartKeyTime = lapInfo.StartSyncTime;
+                lapInfo.EndKeyTime = lapInfo.EndSyncTime;
 
                 exportSetting.LapInfo.Add(lapInfo);
             }
@@ -259,8 +266,19 @@ public partial class MessageService : ServiceBase,
         var taskFactory = new TaskFactory();
         taskFactory.StartNew(() =>
         {
-            try { exportSettings.ForEach(IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo); }
-            finally { this.isExportingSessionVideo = false; }
+            try
+            {
+                // Each lap gets its clip and a data file of its own that points at that clip.
+                foreach (var exportSetting in exportSettings)
+                {
+                    IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo(exportSetting);
+                    IServiceHelper.GetService<IExportService>().ExportLapVbos(exportSetting);
+                }
+            }
+            finally
+            {
+                this.isExportingSessionVideo = false;
+            }
         });
     }
     public void Receive(SaveFileMessage message)

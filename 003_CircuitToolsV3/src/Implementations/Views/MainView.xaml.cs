@@ -27,6 +27,8 @@ public partial class MainView : Window
         DataContext = IServiceHelper.GetService<IMainViewModel>();
         SessionsPane.DataContext = IServiceHelper.GetService<ISessionsViewModel>();
         RestoreLayout(IServiceHelper.GetService<IGeneralSettingsModel>(), (IMainViewModel)DataContext);
+        // The automatic update check runs once the window is first shown, so its dialogs have an owner.
+        ContentRendered += (_, _) => IServiceHelper.Send(UserInitiatedChangeMessage.Create(false));
     }
 
     /// <summary>
@@ -144,6 +146,29 @@ public partial class MainView : Window
     }
 
     /// <summary>
+    /// Edits the driver, vehicle, weather, notes and circuit written in the file of the first
+    /// selected lap's session (or the first session); OK writes them back into that file.
+    /// </summary>
+    private void OnSessionInformationClick(object sender, RoutedEventArgs e)
+    {
+        var session = IServiceHelper.GetService<ISessionService>().GetAllSelectedLapModelsAndLapViewModels().Item1.FirstOrDefault()?.Session
+                      ?? IServiceHelper.GetService<ISessionsModel>().SessionModels.FirstOrDefault();
+        if (session is null || !File.Exists(session.Key))
+        {
+            return;
+        }
+
+        var dialogueService = IServiceHelper.GetService<ICustomVboOpenDialogueService>();
+        var information = new CircuitTools.SessionInformationViewModel { FileName = Path.GetFileNameWithoutExtension(session.Key) };
+        dialogueService.ReadSessionInformation(information, Melmevo.FileRoutines.MelmevoDataFile.ReadFileSection(session.Key, "[session data]").FirstOrDefault());
+        Implementations.Services.CustomVboOpenDialogueService.ReadCircuitDetails(information, Melmevo.FileRoutines.MelmevoDataFile.ReadFileSection(session.Key, "[circuit details]").FirstOrDefault());
+        if (new CircuitTools.SessionInformationEditor(information) { Owner = this }.ShowDialog() == true)
+        {
+            dialogueService.SaveSessionInformation(session.Key, information);
+        }
+    }
+
+    /// <summary>
     /// The reference lap is written to the chosen file.
     /// </summary>
     private void OnExportReferenceLapClick(object sender, RoutedEventArgs e)
@@ -156,11 +181,20 @@ public partial class MainView : Window
     }
 
     /// <summary>
-    /// Cuts a video clip for each selected lap of the selected sessions.
+    /// Cuts a video clip and writes a data file for each selected lap of the selected sessions.
     /// </summary>
     private void OnExportLapVideosClick(object sender, RoutedEventArgs e)
     {
         IServiceHelper.Send(LapKeyMessage.Create());
+    }
+
+    /// <summary>
+    /// Writes every sample of each open session, all channels and the lap number, to
+    /// session-export-NN.csv beside the session file.
+    /// </summary>
+    private void OnExportAllSamplesClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.GetService<IExportService>().ExportAllLapsAndChannels();
     }
 
     /// <summary>
