@@ -205,10 +205,11 @@ public partial class MessageService : ServiceBase,
 
         this.isExportingSessionVideo = true;
 
-        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.Checked).ToList();
+        List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.IsSelected).ToList();
 
         if (!iSessionViewModels.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -217,14 +218,16 @@ public partial class MessageService : ServiceBase,
 
         if (!selectedSessions.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
         // Get a combination of all the checked laps within all the selected sessions
-        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.Checked).Select(r => r.ListViewItem.Tag.ToString())).ToList();
+        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.IsSelected).Select(r => r.Key)).ToList();
 
         if (!selectedLaps.Any())
         {
+            this.isExportingSessionVideo = false;
             return;
         }
 
@@ -233,17 +236,22 @@ public partial class MessageService : ServiceBase,
         foreach (var iSessionModel in selectedSessions)
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
-            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames.ToArray(), iSessionModel.Key, iSessionModel.SampleInterval);
+            exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames?.ToArray() ?? Array.Empty<string>(), iSessionModel.Key, iSessionModel.SampleInterval);
+            // The clips go beside the session file.
+            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
             
-            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains($"{p.LapNumber};{p.StartTime}"));
+            var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
             foreach (var iLapModel in iLapModels)
             {
                 var lapInfo = IServiceHelper.GetService<ILapInfo>();
                 lapInfo.SetInitialValues($"{Resources.Lap} {iLapModel.LapNumber}", 
-                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[0].GetChannelValue(VBoxChannel.FileNumber),
-                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.TimeOfDay),
+                    iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.CombinedTime) / 1000.0,
                     (int)iLapModel.SampleModels[^1].GetChannelValue(VBoxChannel.FileNumber));
+                // The lap's rows in the session file are found by the same video sync times.
+                lapInfo.StartKeyTime = lapInfo.StartSyncTime;
+                lapInfo.EndKeyTime = lapInfo.EndSyncTime;
 
                 exportSetting.LapInfo.Add(lapInfo);
             }
@@ -258,8 +266,19 @@ public partial class MessageService : ServiceBase,
         var taskFactory = new TaskFactory();
         taskFactory.StartNew(() =>
         {
-            var video = new Video();
-            video.ExportVideo(exportSettings, this);
+            try
+            {
+                // Each lap gets its clip and a data file of its own that points at that clip.
+                foreach (var exportSetting in exportSettings)
+                {
+                    IServiceHelper.GetService<IVideoGenerationService>().ExportLapVideo(exportSetting);
+                    IServiceHelper.GetService<IExportService>().ExportLapVbos(exportSetting);
+                }
+            }
+            finally
+            {
+                this.isExportingSessionVideo = false;
+            }
         });
     }
     public void Receive(SaveFileMessage message)
