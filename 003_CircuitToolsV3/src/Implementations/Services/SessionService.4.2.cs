@@ -336,6 +336,10 @@ namespace CircuitToolsV3.Implementations.Services
 			{
 				return SplitType.StartFinish;
 			}
+			if (splitType == SplitType.Finish)
+			{
+				return SplitType.Finish;
+			}
 			return SplitType.Split;
 		}
     }
