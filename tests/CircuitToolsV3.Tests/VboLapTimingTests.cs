@@ -57,9 +57,8 @@ namespace CircuitToolsV3.Tests
         public void WithAFinishLineEachRunEndsAtTheFinish()
         {
             var data = this.Load(Program003.TrackVbo);
-            // At the north point of the circle, a quarter lap after the start.
-            var finish = SplitPoint.GetEcefSplitPoint(new LatitudeMinutes(3000.01618), new LongitudeMinutes(-60.0),
-                new LatitudeMinutes(3000.01529), new LongitudeMinutes(-59.99179), 25.0, SplitType.Finish, "Finish");
+            // At the north point of the circle, a quarter lap after the start, read as a [laptiming] line is.
+            var finish = SessionService.ToEcefSplitPoint(SplitPoint.Parse("Finish +00060.00000 +03000.01618 +00059.99179 +03000.01529 Finish"));
 
             var runs = TimeLaps(data, finish, FileStartFinish(data));
 
