@@ -5,11 +5,14 @@
  * check) or open the about window. Window geometry and the view state are sent when the window
  * closes, so the settings keep them.
  */
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using ActiproSoftware.Windows.DocumentManagement;
+using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
@@ -26,7 +29,153 @@ public partial class MainView : Window
         InitializeComponent();
         DataContext = IServiceHelper.GetService<IMainViewModel>();
         SessionsPane.DataContext = IServiceHelper.GetService<ISessionsViewModel>();
+        ChannelsMenu.DataContext = IServiceHelper.GetService<IGraphViewModel>();
+        OperationProgress.DataContext = IServiceHelper.GetService<IOperationProgressViewModel>();
         RestoreLayout(IServiceHelper.GetService<IGeneralSettingsModel>(), (IMainViewModel)DataContext);
+
+        // The saved lap order is applied to each session's laps, including sessions opened later.
+        var sessionsViewModel = IServiceHelper.GetService<ISessionsViewModel>();
+        ApplyLapSort(IServiceHelper.Send(SortDescriptionRequestMessage.Create()));
+        sessionsViewModel.SessionViewModels.CollectionChanged += (_, _) => Dispatcher.InvokeAsync(() => ApplyLapSort(null));
+    }
+
+    /// <summary>
+    /// Keeps the order the request was answered with (or the current one when none is given) and
+    /// sorts every session's laps by it.
+    /// </summary>
+    private static void ApplyLapSort(SortDescriptionRequestMessage? request)
+    {
+        var sessionsViewModel = IServiceHelper.GetService<ISessionsViewModel>();
+        if (request is { HasReceivedResponse: true })
+        {
+            sessionsViewModel.SessionSortDescriptions.Clear();
+            sessionsViewModel.SessionSortDescriptions.Add(request.Response);
+        }
+
+        foreach (var sessionViewModel in sessionsViewModel.SessionViewModels)
+        {
+            var view = CollectionViewSource.GetDefaultView(sessionViewModel.LapViewModels);
+            view.SortDescriptions.Clear();
+            foreach (var sortDescription in sessionsViewModel.SessionSortDescriptions)
+            {
+                view.SortDescriptions.Add(sortDescription);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The Tag names the lap property to sort by; choosing the current one again reverses it.
+    /// </summary>
+    private void OnSortLapsClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: string propertyName })
+        {
+            return;
+        }
+
+        var current = IServiceHelper.GetService<ISessionsViewModel>().SessionSortDescriptions.FirstOrDefault();
+        var direction = current.PropertyName == propertyName && current.Direction == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending;
+        ApplyLapSort(IServiceHelper.Send(SortDescriptionRequestMessage.Create(new SortDescription(propertyName, direction))));
+    }
+
+    private void OnSessionModeClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string tag } && Enum.TryParse(tag, out Enums.SessionMode sessionMode))
+        {
+            IServiceHelper.Send(SessionModeChangedMessage.Create(sessionMode));
+        }
+    }
+
+    /// <summary>
+    /// Moves the single selected lap to the next or previous one in the current sort order.
+    /// </summary>
+    private void OnStepLapClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string tag } && int.TryParse(tag, out var step))
+        {
+            IServiceHelper.Send(StepChangeMessage.Create(step));
+        }
+    }
+
+    private void OnResetReferenceLapClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(ResetReferenceLapMessage.Create());
+    }
+
+    /// <summary>
+    /// Lists the circuit layouts found near the loaded data; choosing one re-times the laps with
+    /// its start/finish.
+    /// </summary>
+    private void OnCircuitLayoutSubmenuOpened(object sender, RoutedEventArgs e)
+    {
+        if (!ReferenceEquals(e.OriginalSource, CircuitLayoutMenu))
+        {
+            return;
+        }
+
+        CircuitLayoutMenu.Items.Clear();
+        foreach (var circuitModel in IServiceHelper.GetService<ISessionsModel>().CircuitModels ?? [])
+        {
+            var item = new MenuItem { Header = circuitModel.Name, IsChecked = circuitModel.IsSelected, Tag = circuitModel };
+            item.Click += OnCircuitLayoutClick;
+            CircuitLayoutMenu.Items.Add(item);
+        }
+
+        if (CircuitLayoutMenu.Items.Count == 0)
+        {
+            CircuitLayoutMenu.Items.Add(new MenuItem { Header = "-", IsEnabled = false });
+        }
+    }
+
+    private void OnCircuitLayoutClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: ICircuitModel circuitModel })
+        {
+            ((IMainViewModel)DataContext).CurrentCircuit = circuitModel;
+            IServiceHelper.Send(CircuitChangedMessage.Create(circuitModel));
+        }
+    }
+
+    /// <summary>
+    /// A channel (not a section) is put on the graph or taken off it.
+    /// </summary>
+    private void OnChannelClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { DataContext: LibraryChannelModel channelModel } && ReferenceEquals(e.OriginalSource, sender))
+        {
+            channelModel.IsChecked = channelModel.Channel.IsChecked = !channelModel.Channel.IsChecked;
+            IServiceHelper.Send(ChannelSelectedMessage.Create(channelModel.Channel));
+        }
+    }
+
+    private void OnCloseSessionClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { DataContext: ISessionViewModel sessionViewModel })
+        {
+            IServiceHelper.Send(SessionViewModelChangedMessage.Create(sessionViewModel));
+        }
+    }
+
+    /// <summary>
+    /// The session is closed and its file (and videos) renamed; the renamed file is opened again
+    /// once the renamer finishes.
+    /// </summary>
+    private async void OnRenameSessionClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { DataContext: ISessionViewModel sessionViewModel })
+        {
+            return;
+        }
+
+        var renamer = new SessionRenamer();
+        renamer.Finished += (_, _) =>
+        {
+            if (!string.IsNullOrEmpty(renamer.NewSessionKey))
+            {
+                OpenFiles([renamer.NewSessionKey]);
+            }
+        };
+        await renamer.RenameSession(sessionViewModel.Key);
     }
 
     /// <summary>
