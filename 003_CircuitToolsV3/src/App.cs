@@ -135,11 +135,9 @@ namespace CircuitToolsV3
 
                 // This method will return true if another instance exists and we forward the startup args to it.
                 // This new instance will then close.
-                bool shouldShutdown = false;
-                if (e.Args.Length > 0)
-                {
-                    shouldShutdown = await this.instanceService.TryActivateExistingInstance(e.Args);
-                }
+                // Every launch asks: the first copy takes the mutex and starts the pipe server, so a
+                // later copy launched with files can forward them; a later copy without files starts.
+                bool shouldShutdown = await this.instanceService.TryActivateExistingInstance(e.Args);
 
                 if (shouldShutdown)
                 {
