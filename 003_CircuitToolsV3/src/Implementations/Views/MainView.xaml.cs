@@ -137,6 +137,18 @@ public partial class MainView : Window
     }
 
     /// <summary>
+    /// A circuit outline file drawn on the map as the user's own layout.
+    /// </summary>
+    private void OnLoadCircuitOutlineClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "CIR (*.cir)|*.cir" };
+        if (dialog.ShowDialog(this) == true)
+        {
+            IServiceHelper.Send(FolderPathMessage.Create(dialog.FileName));
+        }
+    }
+
+    /// <summary>
     /// A channel (not a section) is put on the graph or taken off it.
     /// </summary>
     private void OnChannelClick(object sender, RoutedEventArgs e)
