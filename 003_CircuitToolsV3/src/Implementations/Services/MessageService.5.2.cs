@@ -74,7 +74,7 @@ namespace CircuitToolsV3.Implementations.Services
 				try
 				{
 					RecentDocumentManager recentDocumentManager = this.mainViewModel.RecentFilesManager;
-					foreach (var value in message.Value.Where(static f => !f.EndsWith(".vbo", StringComparison.InvariantCultureIgnoreCase)))
+					foreach (var value in message.Value.Where(static f => f.EndsWith(".vbo", StringComparison.InvariantCultureIgnoreCase)))
 					{
 						for (int i = recentDocumentManager.Documents.Count - 1; i >= 0; i--)
 						{
