@@ -215,14 +215,17 @@ public partial class MainView : Window
         }
     }
 
+    /// <summary>
+    /// The open dialog starts in the folder of the most recent file.
+    /// </summary>
     private void OnOpenExecuted(object sender, ExecutedRoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog
-        {
-            Filter = "VBO (*.vbo)|*.vbo",
-            Multiselect = true,
-        };
-        if (dialog.ShowDialog(this) == true)
+        var recentFile = (DataContext as IMainViewModel)?.RecentFilesManager?.Documents.FirstOrDefault()?.Location.LocalPath;
+        var folder = Path.GetDirectoryName(recentFile) is { Length: > 0 } recentFolder && Directory.Exists(recentFolder)
+            ? recentFolder
+            : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var dialog = new CustomVboOpenDialog.VboOpenDialog(folder) { Owner = this };
+        if (dialog.ShowDialog() == true)
         {
             OpenFiles(dialog.FileNames);
         }

@@ -1,0 +1,110 @@
+/*
+ * The open dialog for data files. It lists the .vbo files of a folder and hands each one to a
+ * VboMetadataProcessor, which fills the row's circuit, lap count, best lap and session length in
+ * the background (rows already read are taken from CustomShellService's cache). The window size,
+ * position and column widths come from the saved open-dialog settings and are saved again when the
+ * dialog closes. FileNames holds the chosen files after an OK.
+ */
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using CircuitToolsV3.Implementations.Messages;
+using CircuitToolsV3.Implementations.Models;
+using CircuitToolsV3.Implementations.ViewModels;
+using CircuitToolsV3.Interfaces.Classes;
+using CircuitToolsV3.Interfaces.Models;
+using Microsoft.Win32;
+
+namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog;
+
+public partial class VboOpenDialog : Window
+{
+    private readonly VboMetadataProcessor processor = new();
+    private readonly IVboOpenDialogueSettings? settings;
+
+    public ObservableCollection<FileOpenAndTransferFileViewModel> Files { get; } = new();
+
+    public string[] FileNames { get; private set; } = [];
+
+    public VboOpenDialog(string folder)
+    {
+        InitializeComponent();
+        DataContext = this;
+
+        settings = IServiceHelper.Send(VboOpenDialogSettingsRequest.Create()) is { HasReceivedResponse: true } request ? request.Response : null;
+        if (settings != null)
+        {
+            Width = settings.WindowWidth;
+            Height = settings.WindowHeight;
+            foreach (var column in Columns.Columns)
+            {
+                if (settings.VboOpenDialogueColumnsSettings.TryGetValue((string)column.Header, out var columnSettings) && columnSettings is { Width: > 0 })
+                {
+                    column.Width = columnSettings.Width;
+                }
+            }
+        }
+
+        ShowFolder(folder);
+    }
+
+    private void ShowFolder(string folder)
+    {
+        Files.Clear();
+        if (!Directory.Exists(folder))
+        {
+            return;
+        }
+
+        FolderPath.Text = folder;
+        foreach (var path in Directory.EnumerateFiles(folder, "*.vbo").OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
+        {
+            if (CustomShellService.VboMetadataCache.TryGetValue(path, out var cachedRow))
+            {
+                Files.Add(cachedRow);
+                continue;
+            }
+
+            var row = new FileOpenAndTransferFileViewModel(Path.GetFileName(path), path, File.GetLastWriteTime(path), false, false, null);
+            Files.Add(row);
+            processor.EnqueueFile(path, row);
+        }
+    }
+
+    private void OnBrowseClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFolderDialog { InitialDirectory = FolderPath.Text };
+        if (dialog.ShowDialog(this) == true)
+        {
+            ShowFolder(dialog.FolderName);
+        }
+    }
+
+    private void OnOpenClick(object sender, RoutedEventArgs e)
+    {
+        FileNames = FileList.SelectedItems.Cast<FileOpenAndTransferFileViewModel>().Select(f => f.FullPath).ToArray();
+        if (FileNames.Length > 0)
+        {
+            DialogResult = true;
+        }
+    }
+
+    private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        processor.StopProcessing();
+        if (settings == null)
+        {
+            return;
+        }
+
+        settings.WindowWidth = ActualWidth;
+        settings.WindowHeight = ActualHeight;
+        foreach (var column in Columns.Columns)
+        {
+            settings.VboOpenDialogueColumnsSettings[(string)column.Header] = new VboOpenDialogueColumnSettings { ColumnName = (string)column.Header, Width = column.ActualWidth };
+        }
+
+        IServiceHelper.Send(VboOpenDialogueSettingsMessage.Create(settings));
+    }
+}
