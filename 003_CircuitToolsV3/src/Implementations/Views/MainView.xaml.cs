@@ -160,6 +160,11 @@ public partial class MainView : Window
         }
     }
 
+    private void OnCloseAllSessionsClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(CancelSignalMessage.Create());
+    }
+
     private void OnCloseSessionClick(object sender, RoutedEventArgs e)
     {
         if (sender is MenuItem { DataContext: ISessionViewModel sessionViewModel })
