@@ -48,7 +48,7 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
         private void ProcessQueue()
         {
             TrackDatabase.TrackFinder trackFinder =
-                new TrackDatabase.TrackFinder("C:\\ProgramData\\ExampleVendor\\Start Finish Database\\StartFinishDataBase.xml");
+                new TrackDatabase.TrackFinder(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Melmevo", "Start Finish DataBase", "StartFinishDataBase.xml"));
             while (isRunning)
             {
                 try
