@@ -160,6 +160,33 @@ public partial class MainView : Window
         }
     }
 
+    /// <summary>
+    /// Plays or pauses every player together, as a click on a video does; on pause the graph and
+    /// map cursors follow the video.
+    /// </summary>
+    private void OnPlayPauseClick(object sender, RoutedEventArgs e)
+    {
+        var isPlaying = IServiceHelper.GetService<IVideoViewModel>().IsPlaying;
+        IServiceHelper.Send(PlayerStateChangeMessage.Create(isPlaying ? Enums.PlayerState.Paused : Enums.PlayerState.Playing));
+        if (isPlaying)
+        {
+            IServiceHelper.Send(SyncTokenMessage.Create(nameof(MainView), true));
+        }
+    }
+
+    private void OnStepFrameClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(UnitSignalMessage.Create());
+    }
+
+    private void OnPlaybackRateClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string tag } && int.TryParse(tag, out var step))
+        {
+            IServiceHelper.Send(IncrementOrDecrementMessage.Create(step));
+        }
+    }
+
     private void OnCloseAllSessionsClick(object sender, RoutedEventArgs e)
     {
         IServiceHelper.Send(CancelSignalMessage.Create());
