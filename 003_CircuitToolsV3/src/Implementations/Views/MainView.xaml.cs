@@ -78,6 +78,19 @@ public partial class MainView : Window
         ApplyLapSort(IServiceHelper.Send(SortDescriptionRequestMessage.Create(new SortDescription(propertyName, direction))));
     }
 
+    /// <summary>
+    /// The graph's x-axis mode is kept in the settings and the graph redraws for it.
+    /// </summary>
+    private void OnGraphModeClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string tag } && Enum.TryParse(tag, out Enums.GraphMode graphMode))
+        {
+            IServiceHelper.GetService<IGeneralSettingsModel>().GraphMode = graphMode;
+            IServiceHelper.GetService<IFileService>().SaveSettings();
+            IServiceHelper.GetService<IGraphViewModel>().GraphMode = graphMode;
+        }
+    }
+
     private void OnSessionModeClick(object sender, RoutedEventArgs e)
     {
         if (sender is MenuItem { Tag: string tag } && Enum.TryParse(tag, out Enums.SessionMode sessionMode))
