@@ -161,6 +161,8 @@ public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, 
     {
         graphService.RestorePreservedCursorAcrossReferenceChange();
         graphService.EnsureXAxisValueDisplayed();
+        // The new gates are kept with the active session's settings.
+        Messenger.Send(SessionModelChangedMessage.Create(null));
     }
 
     /// <summary>
