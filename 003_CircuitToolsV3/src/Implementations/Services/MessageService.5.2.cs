@@ -149,7 +149,7 @@ namespace CircuitToolsV3.Implementations.Services
 			try
 			{
 				var iLapViewModel = message.Value;
-				if (this.generalSettingsModel.SessionMode is Enums.SessionMode.All || iLapViewModel.Key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
+				if (this.generalSettingsModel.SessionMode is Enums.SessionMode.Laps || iLapViewModel.Key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
 				{
 					await UpdateSelectedLapAsync(iLapViewModel, message.NewTimeMilliseconds);
 				}
