@@ -137,6 +137,7 @@ public partial class MessageService : ServiceBase, IMessageService
 
     public void Receive(ResetReferenceLapMessage message)
     {
+        sessionsViewModel.ReferenceLapAlwaysFastest = true;
         sessionService.SetReferenceLap(null);
     }
 

@@ -45,6 +45,8 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         // Handle change of reference lap
         if (message.Value is not null)
         {
+            // A chosen reference lap stays until it is reset or deselected.
+            sessionsViewModel.ReferenceLapAlwaysFastest = false;
             sessionService.SetReferenceLap(message.Value);
         }
 

@@ -100,11 +100,13 @@ public partial class MainView : Window
     }
 
     /// <summary>
-    /// Moves the single selected lap to the next or previous one in the current sort order.
+    /// Moves the single selected lap to the next or previous one in the current sort order; the
+    /// handler needs a session with a selected lap.
     /// </summary>
     private void OnStepLapClick(object sender, RoutedEventArgs e)
     {
-        if (sender is MenuItem { Tag: string tag } && int.TryParse(tag, out var step))
+        var hasSelectedLap = IServiceHelper.GetService<ISessionsViewModel>().SessionViewModels.Any(s => s.LapViewModels.Any(l => l.IsSelected));
+        if (hasSelectedLap && sender is MenuItem { Tag: string tag } && int.TryParse(tag, out var step))
         {
             IServiceHelper.Send(StepChangeMessage.Create(step));
         }
