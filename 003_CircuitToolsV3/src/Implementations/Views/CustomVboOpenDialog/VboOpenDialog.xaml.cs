@@ -2,13 +2,16 @@
  * The open dialog for data files. It lists the .vbo files of a folder and hands each one to a
  * VboMetadataProcessor, which fills the row's circuit, lap count, best lap and session length in
  * the background (rows already read are taken from CustomShellService's cache). The window size,
- * position and column widths come from the saved open-dialog settings and are saved again when the
- * dialog closes. FileNames holds the chosen files after an OK.
+ * position, column widths and sort column come from the saved open-dialog settings and are saved
+ * again when the dialog closes; a column header click sorts by that column (again: reversed).
+ * FileNames holds the chosen files after an OK.
  */
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.ViewModels;
@@ -22,6 +25,19 @@ public partial class VboOpenDialog : Window
 {
     private readonly VboMetadataProcessor processor = new();
     private readonly IVboOpenDialogueSettings? settings;
+
+    /// <summary>
+    /// The row property each column header sorts by.
+    /// </summary>
+    private static readonly Dictionary<string, string> SortProperties = new()
+    {
+        ["Name"] = nameof(FileOpenAndTransferFileViewModel.DisplayName),
+        ["Circuit"] = nameof(FileOpenAndTransferFileViewModel.CircuitName),
+        ["Laps"] = nameof(FileOpenAndTransferFileViewModel.LapCount),
+        ["Best lap"] = nameof(FileOpenAndTransferFileViewModel.BestLap),
+        ["Length"] = nameof(FileOpenAndTransferFileViewModel.SessionLength),
+        ["Date modified"] = nameof(FileOpenAndTransferFileViewModel.DateModified),
+    };
 
     public ObservableCollection<FileOpenAndTransferFileViewModel> Files { get; } = new();
 
@@ -44,9 +60,45 @@ public partial class VboOpenDialog : Window
                     column.Width = columnSettings.Width;
                 }
             }
+
+            if (!string.IsNullOrEmpty(settings.SortColumn))
+            {
+                Sort(settings.SortColumn, string.Equals(settings.SortDirection, nameof(ListSortDirection.Descending)) ? ListSortDirection.Descending : ListSortDirection.Ascending);
+            }
         }
 
         ShowFolder(folder);
+    }
+
+    private void OnColumnHeaderClick(object sender, RoutedEventArgs e)
+    {
+        if ((e.OriginalSource as GridViewColumnHeader)?.Column?.Header is not string header)
+        {
+            return;
+        }
+
+        var current = CollectionViewSource.GetDefaultView(Files).SortDescriptions.FirstOrDefault();
+        var direction = current.PropertyName == SortProperties.GetValueOrDefault(header) && current.Direction == ListSortDirection.Ascending
+            ? ListSortDirection.Descending
+            : ListSortDirection.Ascending;
+        Sort(header, direction);
+        if (settings != null)
+        {
+            settings.SortColumn = header;
+            settings.SortDirection = direction.ToString();
+        }
+    }
+
+    private void Sort(string header, ListSortDirection direction)
+    {
+        if (!SortProperties.TryGetValue(header, out var propertyName))
+        {
+            return;
+        }
+
+        var view = CollectionViewSource.GetDefaultView(Files);
+        view.SortDescriptions.Clear();
+        view.SortDescriptions.Add(new SortDescription(propertyName, direction));
     }
 
     private void ShowFolder(string folder)
