@@ -203,8 +203,6 @@ public partial class MessageService : ServiceBase,
             return;
         }
 
-        this.isExportingSessionVideo = true;
-
         List<ISessionViewModel> iSessionViewModels = this.sessionsViewModel.SessionViewModels.Where(p => p.IsSelected).ToList();
 
         if (!iSessionViewModels.Any())
@@ -254,6 +252,8 @@ public partial class MessageService : ServiceBase,
                 exportSettings.Add(exportSetting);
             }
         }
+
+        this.isExportingSessionVideo = true;
 
         // Create the separate thread, this is responsible for kicking off the ffmpeg exports.
         var taskFactory = new TaskFactory();
