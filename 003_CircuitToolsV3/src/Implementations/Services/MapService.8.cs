@@ -25,7 +25,7 @@ using static Melmevo.Utilities.Win.StaticHelpers;
 
 namespace CircuitToolsV3.Implementations.Services;
 #pragma warning disable CS8602, CS8600, CS8629
-public class MapService : ServiceBase, IMapService, IInitializeService, IRecipient<SyncTokenMessage>, IRecipient<SplitEditCommandMessage>, IRecipient<FlagChangedMessage>, IRecipient<BareSignalMessage>, IRecipient<PlayerStateChangedMessage2>, IRecipient<StateChangedMessage>
+public partial class MapService : ServiceBase, IMapService, IInitializeService, IRecipient<SyncTokenMessage>, IRecipient<SplitEditCommandMessage>, IRecipient<FlagChangedMessage>, IRecipient<BareSignalMessage>, IRecipient<PlayerStateChangedMessage2>, IRecipient<StateChangedMessage>
 {
     #region Private Fields
 
@@ -283,6 +283,7 @@ public class MapService : ServiceBase, IMapService, IInitializeService, IRecipie
 
                     _mapViewModel.Map.UpdateMarkersOverlay(sessionSplitPointLines.Tags[sessionModel.Key], sectorSplits.Select(m => new MarkerOverlayPosition(m.Location, m.Heading)));
                 }
+                UpdateCornerLabelsAndNotes(sessionModel);
             }
             //Update sectors
             if (referenceLapViewModel != null)
