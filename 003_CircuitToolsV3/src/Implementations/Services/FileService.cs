@@ -273,6 +273,20 @@ namespace CircuitToolsV3.Implementations.Services
         }
 
         /// <inheritdoc />
+        public void ExportChannels(string filename, string sessionKey, int lapNumber)
+        {
+            // The lap's samples, as loaded, are written one row per sample with every channel, in
+            // the columns of the all-samples export; an unknown session or lap writes nothing.
+            var lap = IServiceHelper.GetService<ISessionsModel>().SessionModels.FirstOrDefault(s => s.Key == sessionKey)?
+                .LapModels.FirstOrDefault(l => l.LapNumber == lapNumber);
+            if (lap is null || lap.SampleModels.Count == 0) return;
+            var csvContent = new System.Text.StringBuilder();
+            ExportService.AddCSVChannelHeader(csvContent, lap.SampleModels[0]);
+            lap.SampleModels.ForEach(sample => ExportService.AddCSVChannelEntry(csvContent, sample));
+            File.WriteAllText(filename, csvContent.ToString());
+        }
+
+        /// <inheritdoc />
         public MelmevoDataFile.ParsedData LoadVbo(string filename)
         {
             // Load the vbo file

@@ -409,6 +409,26 @@ public partial class MainView : Window
     }
 
     /// <summary>
+    /// Writes every channel of the reference lap, one row per sample, to the chosen CSV file.
+    /// </summary>
+    private void OnExportChannelsClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog { Filter = "CSV files (*.csv)|*.csv", DefaultExt = ".csv" };
+        if (dialog.ShowDialog(this) == true)
+        {
+            IServiceHelper.Send(ExportChannelsMessage.Create(dialog.FileName));
+        }
+    }
+
+    /// <summary>
+    /// Saves the graph pane as a PNG image (the handler asks for the file).
+    /// </summary>
+    private void OnExportGraphImageClick(object sender, RoutedEventArgs e)
+    {
+        IServiceHelper.Send(ExportMenuStateMessage.Create(Enums.ExportMenuOptions.Graph));
+    }
+
+    /// <summary>
     /// The menu item's Tag names the pane (a member of Enums.Views); the handler of the message
     /// toggles it, and Reset restores the default layout.
     /// </summary>

@@ -26,6 +26,7 @@ public interface IFileService
     void ExportSplits();
     void ImportSplits();
     void ExportPitLane(string filename, string circuitName, List<(double Lat, double Lon)> data);
+    void ExportChannels(string filename, string sessionKey, int lapNumber);
     (List<MathsChannel> Channels, bool ChannelsLoaded) LoadMathsChannels(bool channelsLoaded);
     void SaveMathsChannels(List<MathsChannel> mathsChannels);
     void SaveChannelSettings();
