@@ -1,19 +1,12 @@
 /*
- * Written for this project: the export choices that MessageService.10.cs's ExportMenuStateMessage
- * handler switches on (image of the graph, map or session map, or a video with graph and/or map).
+ * Written for this project: the export choice that the ExportMenuStateMessage handler (joined from
+ * MessageService.10.cs) switches on. Only the graph image is here; the left-out switch's map image
+ * and video options have no export behind them in any file.
  */
 namespace CircuitToolsV3.Implementations.Enums
 {
 	public enum ExportMenuOptions
 	{
 		Graph,
-		Video,
-		GraphVideo,
-		FullGraphVideo,
-		FullGraphMapVideo,
-		Map,
-		SessionMap,
-		MapVideo,
-		GraphMapVideo,
 	}
 }

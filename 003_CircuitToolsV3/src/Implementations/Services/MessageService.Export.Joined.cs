@@ -31,8 +31,8 @@ public partial class MessageService : IRecipient<ExportChannelsMessage>, IRecipi
     {
         try
         {
-            // Only the graph image is joined: the map images and the videos need windows and
-            // services that no file holds, so those options do nothing.
+            // Only the graph image is joined: the map image and video cases of MessageService.10.cs
+            // call VisualExportService members and windows that no file holds.
             switch (message.Value)
             {
                 case ExportMenuOptions.Graph:
