@@ -298,6 +298,7 @@ public partial class MessageService : ServiceBase,
                 break;
             case Enums.Views.Video:
                 mainViewModel.DisplayVideoView = !mainViewModel.DisplayVideoView;
+                Messenger.Send(StateToggledMessage.Create(mainViewModel.DisplayVideoView));
                 break;
             case Enums.Views.Map:
                 mainViewModel.DisplayMapView = !mainViewModel.DisplayMapView;
@@ -315,6 +316,7 @@ public partial class MessageService : ServiceBase,
                 mainViewModel.PreFullScreenViewState[Enums.Views.Video] = true;
                 mainViewModel.PreFullScreenViewState[Enums.Views.Map] = true;
                 mapViewModel.UpdateMapVisibility();
+                Messenger.Send(StateToggledMessage.Create(true));
                 break;
         }
     }
