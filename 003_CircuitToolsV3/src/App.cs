@@ -232,7 +232,7 @@ namespace CircuitToolsV3
             services.AddSingleton<ICustomVboOpenDialogueService, CustomVboOpenDialogueService>();
             services.AddSingleton<IDataService, DataService>();
             services.AddSingleton<IInsightsService, InsightsService>();
-            services.AddSingleton<IDialogService, DialogService>();
+            services.AddSingleton<VBoxHdLite.IDialogService, DialogService>();
             services.AddSingleton<IExportService, ExportService>();
             services.AddSingleton<IFileService, FileService>();
             services.AddSingleton<IFileTransferService, FileTransferService>();

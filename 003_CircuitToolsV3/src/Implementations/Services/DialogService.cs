@@ -1,9 +1,10 @@
 /*
  * Shows errors and messages in WPF message boxes, owned by the main window when there is one.
+ * It implements the device-settings library's dialog contract (004, VBoxHdLite.IDialogService).
  */
 using System;
 using System.Windows;
-using CircuitToolsV3.Interfaces.Services;
+using VBoxHdLite;
 
 namespace CircuitToolsV3.Implementations.Services;
 
