@@ -6,6 +6,7 @@
  * unregisters.
  */
 using ActiproSoftware.Windows.Controls.Charts;
+using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.ViewModels;
@@ -27,6 +28,7 @@ namespace CircuitToolsV3.Implementations.Views
         {
             this.InitializeComponent();
             this.DataContext = IServiceHelper.GetService<IReportsViewModel>();
+            SettingsPanel.DataContext = IServiceHelper.GetService<IReportSettingsViewModel>();
             // RegisterAll subscribes every IRecipient interface this window implements, here only
             // ChartRequestMessage; Window_Closing undoes it.
             WeakReferenceMessenger.Default.RegisterAll(this);
@@ -41,6 +43,14 @@ namespace CircuitToolsV3.Implementations.Views
         {
             IServiceHelper.Send(ReportSetupFinishedMessage.Create());
             e.Handled = true;
+        }
+
+        private void ChannelTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (e.NewValue is LibraryChannelModel channel)
+            {
+                IServiceHelper.GetService<IReportSettingsViewModel>().SelectedChannelModel = channel;
+            }
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
