@@ -30,7 +30,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
     /// Implements IRecipient for FontSizeChangedMessage so that a change to the shared font sizes
     /// makes this document refresh its own bindings.
     /// </summary>
-    internal class TrackReportViewModel : ObservableRecipient, ITrackReportViewModel, IFontSize, IServiceHelper, IRecipient<FontSizeChangedMessage>
+    internal class TrackReportViewModel : ObservableRecipient, IMainDocumentViewModel, ITrackReportViewModel, IFontSize, IServiceHelper, IRecipient<FontSizeChangedMessage>
     {
         /// <summary>
         /// Unlike the other list fields, this has no initial value, so TrackOutline is null until

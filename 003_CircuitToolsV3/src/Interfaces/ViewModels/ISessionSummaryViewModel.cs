@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 namespace CircuitToolsV3.Interfaces.ViewModels
 {
-    internal interface ISessionSummaryViewModel : IFontSize, System.ComponentModel.INotifyPropertyChanged
+    public interface ISessionSummaryViewModel : IFontSize, System.ComponentModel.INotifyPropertyChanged
     {
         ISessionModel CurrentSession { get; set; }
 
