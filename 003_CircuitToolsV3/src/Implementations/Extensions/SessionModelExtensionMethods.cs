@@ -46,7 +46,7 @@ namespace CircuitToolsV3.Implementations.Extensions
                     }
 
                     iMainViewModel.CurrentCircuit = circuitToSelect;
-                    iSessionsModel.StartFinish ??= circuitToSelect.OriginalSplits.FirstOrDefault(x => x.Type is SplitType.Auto or SplitType.Start);
+                    iSessionsModel.StartFinish ??= circuitToSelect.OriginalSplits.FirstOrDefault(x => x.Type is SplitType.Auto or SplitType.Start or SplitType.StartFinish);
                     iSessionsModel.Finish ??= circuitToSelect.OriginalSplits.FirstOrDefault(x => x.Type is SplitType.Finish);
                 }
             }

@@ -196,7 +196,13 @@ public partial class MessageService : ServiceBase,
         generalSettingsModel.ViewState = viewState;
         fileService.SaveSettings();
     }
-    public void Receive(LapKeyMessage message)
+    public void Receive(LapKeyMessage message) => ExportLapVideos(message.LapKey, null);
+
+    /// <summary>
+    /// Cuts a clip and writes a data file for each selected lap of the selected sessions (only the lap of
+    /// lapKey when one is given), beside each session file or into destinationFolder when one is given.
+    /// </summary>
+    private void ExportLapVideos(string? lapKey, string? destinationFolder)
     {
         if(this.isExportingSessionVideo)
         {
@@ -221,7 +227,7 @@ public partial class MessageService : ServiceBase,
         }
 
         // Get a combination of all the checked laps within all the selected sessions
-        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.IsSelected).Select(r => r.Key)).ToList();
+        var selectedLaps = iSessionViewModels.SelectMany(p => p.LapViewModels.Where(q => q.IsSelected).Select(r => r.Key)).Where(k => lapKey is null || k == lapKey).ToList();
 
         if (!selectedLaps.Any())
         {
@@ -235,8 +241,8 @@ public partial class MessageService : ServiceBase,
         {
             var exportSetting = IServiceHelper.GetService<ILapExportSettings>();
             exportSetting.SetInitialValues(ChannelNameResolver.FfprobePath, ChannelNameResolver.FfmpegPath, iSessionModel.LapModels[0].VideoFilenames?.ToArray() ?? Array.Empty<string>(), iSessionModel.Key, iSessionModel.SampleInterval);
-            // The clips go beside the session file.
-            exportSetting.DestinationFolder = System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
+            // The clips go into the chosen folder, else beside the session file.
+            exportSetting.DestinationFolder = destinationFolder ?? System.IO.Path.GetDirectoryName(iSessionModel.Key) ?? string.Empty;
             
             var iLapModels = iSessionModel.LapModels.Where(p => selectedLaps.Contains(p.Key));
             foreach (var iLapModel in iLapModels)
@@ -345,10 +351,10 @@ public partial class MessageService : ServiceBase,
 
         List<(double, double)> pitLaneLocationsInDecimalMinutes = new List<(double, double)>()
         {
-            ConvertPackedDecimalToDecimalMinutes(sessionsModel.PitEntrance.LatitudeMinutes, sessionsModel.PitEntrance.LongitudeMinutes),
-            ConvertPackedDecimalToDecimalMinutes(sessionsModel.PitEntrance.LatitudeMinutesMinus10, sessionsModel.PitEntrance.LongitudeMinutesMinus10),
-            ConvertPackedDecimalToDecimalMinutes(sessionsModel.PitExit.LatitudeMinutes, sessionsModel.PitExit.LongitudeMinutes),
-            ConvertPackedDecimalToDecimalMinutes(sessionsModel.PitExit.LatitudeMinutesMinus10, sessionsModel.PitExit.LongitudeMinutesMinus10),
+            (sessionsModel.PitEntrance.LatitudeMinutes, sessionsModel.PitEntrance.LongitudeMinutes),
+            (sessionsModel.PitEntrance.LatitudeMinutesMinus10, sessionsModel.PitEntrance.LongitudeMinutesMinus10),
+            (sessionsModel.PitExit.LatitudeMinutes, sessionsModel.PitExit.LongitudeMinutes),
+            (sessionsModel.PitExit.LatitudeMinutesMinus10, sessionsModel.PitExit.LongitudeMinutesMinus10),
         };
 
         this.fileService.ExportPitLane(message.Value, type, pitLaneLocationsInDecimalMinutes);

@@ -81,23 +81,6 @@ public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, 
         }
     }
 
-    /// <summary>
-    /// A position packed as degrees and minutes (DDDMM.mmmm, as the pit lane gates store it) in decimal
-    /// minutes: 5130.5 (51 degrees 30.5 minutes) gives 3090.5. The sign is kept.
-    /// </summary>
-    private static (double, double) ConvertPackedDecimalToDecimalMinutes(double latitudePacked, double longitudePacked)
-    {
-        static double toMinutes(double packed)
-        {
-            double magnitude = Math.Abs(packed);
-            double degrees = Math.Truncate(magnitude / 100.0);
-            double minutes = magnitude - (degrees * 100.0);
-            return Math.Sign(packed) * ((degrees * 60.0) + minutes);
-        }
-
-        return (toMinutes(latitudePacked), toMinutes(longitudePacked));
-    }
-
     #region Lap tables
 
     /// <summary>
