@@ -6,7 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CircuitToolsV3.Implementations.Enums;
+using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
+using CircuitToolsV3.Interfaces.Services;
 using Melmevo.Geodetics;
 using Melmevo.MapsLibrary.Win.ViewModels;
 using Melmevo.Utilities;
@@ -42,7 +44,7 @@ public partial class MapService
         // A note sits at its saved label position when it has one, otherwise at its end point.
         foreach (var note in notes)
         {
-            ShowMapLabel(circuitNoteMarkers, sessionModel.Key + "::note::" + note.Id, note.Text, note.LabelLat ?? note.EndpointLat, note.LabelLon ?? note.EndpointLon);
+            ShowMapLabel(circuitNoteMarkers, sessionModel.Key + "::note::" + note.Id, note.Id, note.Text, note.LabelLat ?? note.EndpointLat, note.LabelLon ?? note.EndpointLon);
         }
         if (display != CornerLabelDisplay.All)
         {
@@ -55,15 +57,26 @@ public partial class MapService
             if (!string.IsNullOrWhiteSpace(corner.Name) && !notes.Any(n => n.Id == corner.Name))
             {
                 // The anchor is the midpoint of entry and exit.
-                ShowMapLabel(cornerMarkers, $"Corner_{i}", corner.Name, (corner.EntryLatMinutes + corner.ExitLatMinutes) / 2, (corner.EntryLonMinutes + corner.ExitLonMinutes) / 2);
+                ShowMapLabel(cornerMarkers, $"Corner_{i}", corner.Name, corner.Name, (corner.EntryLatMinutes + corner.ExitLatMinutes) / 2, (corner.EntryLonMinutes + corner.ExitLonMinutes) / 2);
             }
         }
     }
 
-    /// <summary>Registers a text label under the key and places it at the position given in minutes, as lap samples are.</summary>
-    private void ShowMapLabel(MapOverlayData data, string key, string text, double latitudeMinutes, double longitudeMinutes)
+    /// <summary>
+    /// Registers a text label under the key and places it at the position given in minutes, as lap samples are.
+    /// The label is tinted by the Insights severity of its corner (a corner's name, a note's Id), as the left-out
+    /// MapService.3.cs/.5.cs showed it, and a click opens Insights at that corner (MapService.5.cs/.6.cs).
+    /// </summary>
+    private void ShowMapLabel(MapOverlayData data, string key, string cornerName, string text, double latitudeMinutes, double longitudeMinutes)
     {
-        RegisterTraceRenderers(key, data, () => new TextBlock { Text = text, Background = Brushes.White, Padding = new Thickness(3, 1, 3, 1) });
+        var severity = IServiceHelper.GetService<IInsightsService>().GetCornerSeverities().GetValueOrDefault(cornerName, CornerInsightSeverity.None);
+        var tint = severity switch { CornerInsightSeverity.Red => Brushes.LightCoral, CornerInsightSeverity.Amber => Brushes.Orange, _ => Brushes.White };
+        RegisterTraceRenderers(key, data, () =>
+        {
+            var label = new TextBlock { Text = text, Background = tint, Padding = new Thickness(3, 1, 3, 1) };
+            label.MouseLeftButtonUp += (_, _) => IServiceHelper.GetService<IInsightsService>().OpenInsightsAtCorner(cornerName);
+            return label;
+        });
         var location = new Geodetic((latitudeMinutes * LatitudeArcMinuteInDegrees).ToRadians(), (longitudeMinutes * LongitudeArcMinuteInDegrees).ToRadians(), 0);
         _mapViewModel.Map.UpdateMarkerOverlay(data.Tags[key], new MarkerOverlayPosition(location, 0));
     }

@@ -150,6 +150,11 @@ public partial class SessionService : ServiceBase, ISessionService
         iSessionModel.SampleInterval = Math.Round(1 / iParsedData.Details.LogRateHz, 2, MidpointRounding.AwayFromZero);
         iSessionModel.AviStartTimes = GetAviSyncOffsets(ref iParsedData);
 
+        // Notes are read before the circuit is determined (their labels belong to particular gates),
+        // then duplicate labels take the overrides of the other sessions.
+        iSessionModel.CircuitNotes = IServiceHelper.GetService<IFileService>().LoadCircuitNotes(key);
+        PropagateCircuitNoteLabelOverrides(iSessionModel);
+
         var (circuitsFound, fileStartFinish, fileFinish) = DetermineCircuitToSelect(iParsedData);
 
         iSessionModel.FileStartFinish = fileStartFinish;
