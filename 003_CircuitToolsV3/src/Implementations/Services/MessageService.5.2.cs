@@ -137,6 +137,7 @@ namespace CircuitToolsV3.Implementations.Services
 			{
 				await this.mapService.RefreshMapAsync();
 			}
+			SendSessionsChanged();
 		}
 		#endregion
 

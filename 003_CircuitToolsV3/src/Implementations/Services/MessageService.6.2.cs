@@ -133,6 +133,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         graphService.RefreshDataSeries(null);
 
         await mapService.RefreshMapAsync();
+        SendSessionsChanged();
     }
 
     private async Task ReloadLapsAsync(List<ILapViewModel> currentlySelectedLaps)

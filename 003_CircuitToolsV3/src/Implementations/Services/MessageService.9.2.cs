@@ -201,6 +201,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
       IServiceHelper.GetService<ISectorGenerator>().ForAllSessions();
       this.sessionService.UpdateLapDeltasForSessionView();
       await this.mapService.RedrawMapAsync(false);
+      await InvokeOnUiThreadAsync(RefreshIndependentViews);
     }
     catch (Exception ex)
     {

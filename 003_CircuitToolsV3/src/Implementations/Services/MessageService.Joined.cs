@@ -61,6 +61,28 @@ public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, 
         }.Show();
     }
 
+    // Runs after a session has closed (joined from MessageService.cs): the insights and track report
+    // windows stay open and each refreshes its own content.
+    private static void RefreshIndependentViews()
+    {
+        MiscellaneousExtensions.FindWindow<InsightsView>()?.RefreshAfterSessionClosed();
+        TrackReportView? trackReportView = MiscellaneousExtensions.FindWindow<TrackReportView>();
+        if (trackReportView?.DataContext is ITrackReportViewModel trackReportViewModel)
+        {
+            IServiceHelper.GetService<Interfaces.Services.ITrackReportService>().RefreshAfterSessionClosed(trackReportViewModel);
+        }
+    }
+
+    /// <summary>
+    /// The selected laps or the open sessions changed: the insights lap list and the laps the track
+    /// report offers are rebuilt.
+    /// </summary>
+    private static void SendSessionsChanged()
+    {
+        IServiceHelper.Send(SessionsChangedMessage.Create());
+        IServiceHelper.Send(RefreshAvailableLapsMessage.Create());
+    }
+
     #endregion
 
     /// <summary>

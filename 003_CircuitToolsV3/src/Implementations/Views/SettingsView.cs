@@ -32,6 +32,8 @@ public partial class SettingsView : Window
         // The Closed handler later reads this back as ISettingsViewModel to decide on a restart.
         DataContext = IServiceHelper.GetService<ISettingsService>().GetSettingsViewModel();
         Owner = Application.Current.MainWindow;
+        // The track report holds its lap selection while the settings are open.
+        IServiceHelper.Send(PreventLapSelectionMessage.Create(true));
     }
 
     private void CloseSettingsCommand_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -43,6 +45,7 @@ public partial class SettingsView : Window
     private void MainControl_Closed(object? sender, EventArgs e)
     {
         IServiceHelper.Send(SettingsVisibilityMessage.Create(false));
+        IServiceHelper.Send(PreventLapSelectionMessage.Create(false));
 
         if (DataContext is ISettingsViewModel viewModel && viewModel.IsRestartRecommended)
         {
