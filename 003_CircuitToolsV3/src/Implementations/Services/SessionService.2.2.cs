@@ -146,6 +146,11 @@ public partial class SessionService : ServiceBase, ISessionService
         ISessionModel iSessionModel = IServiceHelper.GetService<ISessionModel>();
         iSessionModel.Key = key;
         iSessionModel.DisplayName = Path.GetFileNameWithoutExtension(iParsedData.Details.TheFile.Name);
+        // Driver, vehicle, weather and notes come from the file's [session data] section.
+        var information = new CircuitTools.SessionInformationViewModel();
+        IServiceHelper.GetService<ICustomVboOpenDialogueService>().ReadSessionInformation(information, iParsedData.Details.ExtraSections?.FirstOrDefault(s => string.Equals(s.Title, "session data", StringComparison.OrdinalIgnoreCase)));
+        (iSessionModel.Driver, iSessionModel.Vehicle, iSessionModel.Notes) = (information.DriverName, information.VehicleName, information.Notes);
+        iSessionModel.Weather = information.Weather == WeatherTypes.Undefined ? null : information.Weather.ToString();
         iSessionModel.SampleRate = Convert.ToInt32(iParsedData.Details.LogRateHz);
         iSessionModel.SampleInterval = Math.Round(1 / iParsedData.Details.LogRateHz, 2, MidpointRounding.AwayFromZero);
         iSessionModel.AviStartTimes = GetAviSyncOffsets(ref iParsedData);
