@@ -31,7 +31,7 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
     IRecipient<ShowReportAccelerationAnalysisMessage>, IRecipient<ShowReportDecelerationAnalysisMessage>,
     IRecipient<ShowReportGforceAnalysisMessage>, IRecipient<ShowReportSpeedProfileMessage>,
     IRecipient<ShowReportTroubleshootingMessage>, IRecipient<ShowReportTrackReportMessage>,
-    IRecipient<ReportSetupFinishedMessage>
+    IRecipient<ReportSetupFinishedMessage>, IRecipient<TriggerSignalMessage>, IRecipient<NotifySignalMessage>
 {
     /// <summary>
     /// Used when the settings leave the number of ranges unset.
@@ -50,6 +50,11 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
 
     private ValueSign valueSign = ValueSign.Any;
     private ReportsView? reportsView;
+
+    /// <summary>
+    /// Set while PopulateReportSettings fills the trees, whose ticks then rebuild nothing.
+    /// </summary>
+    private bool isPopulating;
 
     public void Initialize()
     {
@@ -118,11 +123,30 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
     }
 
     /// <summary>
+    /// A lap or session was ticked or unticked in the sources tree: the open report is rebuilt.
+    /// </summary>
+    public void Receive(TriggerSignalMessage message) => RebuildAfterTick();
+
+    /// <summary>
+    /// A sector was ticked or unticked: the open report is rebuilt.
+    /// </summary>
+    public void Receive(NotifySignalMessage message) => RebuildAfterTick();
+
+    private void RebuildAfterTick()
+    {
+        if (!isPopulating)
+        {
+            Receive(ReportSetupFinishedMessage.Create());
+        }
+    }
+
+    /// <summary>
     /// Fills the channel tree, the sources (one heading per session with its laps; the selected
     /// laps checked) and the sectors (all checked) from the open sessions.
     /// </summary>
     public void PopulateReportSettings()
     {
+        isPopulating = true;
         var sourceChannels = new ObservableCollection<ChannelWrapper>();
         sourceChannels.SetAvailableChannels();
         reportSettingsViewModel.ChannelsRoot = sourceChannels.SetSectionedChannelList(false);
@@ -167,6 +191,7 @@ public class ReportsService(IReportsViewModel reportsViewModel, IReportSettingsV
         }
 
         reportSettingsViewModel.ReportSectorRoot = sectorRoot;
+        isPopulating = false;
     }
 
     /// <summary>
