@@ -2,10 +2,12 @@
 namespace Melmevo.DataSource
 {
     using System;
+    using Melmevo.Core;
 
     /// <summary>
     /// One channel of a session: its name, units, the standard channel it is (or
     /// <see cref="VBoxChannel.Unknown"/> for calculated and CAN channels) and a current value.
+    /// A standard channel made without a name is named by its channel's localised name.
     /// </summary>
     public class MelmevoChannel : IEquatable<MelmevoChannel>
     {
@@ -16,7 +18,7 @@ namespace Melmevo.DataSource
 
         public MelmevoChannel(string name, double value, VBoxChannel standardChannel, string units = null)
         {
-            this.Name = name ?? string.Empty;
+            this.Name = string.IsNullOrEmpty(name) && standardChannel != VBoxChannel.Unknown ? standardChannel.LocalisedString() : name ?? string.Empty;
             this.Value = value;
             this.StandardChannel = standardChannel;
             this.Units = units ?? string.Empty;

@@ -53,6 +53,15 @@ namespace Melmevo.FileRoutines
 
             /// <summary>Metres travelled over the ground since the first sample.</summary>
             Distance = 2,
+
+            /// <summary>Acceleration along the direction of travel in g (braking negative).</summary>
+            LongitudinalAcceleration = 4,
+
+            /// <summary>Acceleration across the direction of travel in g (positive while the heading rises, i.e. turning right).</summary>
+            LateralAcceleration = 8,
+
+            /// <summary>Magnitude of the longitudinal and lateral acceleration in g.</summary>
+            CombinedAcceleration = 16,
         }
 
         /// <summary>Name of the calculated elapsed-time channel (seconds).</summary>
@@ -60,6 +69,15 @@ namespace Melmevo.FileRoutines
 
         /// <summary>Name of the calculated distance channel (metres).</summary>
         public const string DistanceChannelName = "Distance";
+
+        /// <summary>Name of the calculated longitudinal acceleration channel (g).</summary>
+        public const string LongitudinalAccelerationChannelName = "Longitudinal acceleration";
+
+        /// <summary>Name of the calculated lateral acceleration channel (g).</summary>
+        public const string LateralAccelerationChannelName = "Lateral acceleration";
+
+        /// <summary>Name of the calculated combined acceleration channel (g).</summary>
+        public const string CombinedAccelerationChannelName = "Combined acceleration";
 
         /// <summary>Reads the whole file, with every channel, on a worker thread and then calls back.</summary>
         public static void Load(string filename, Action<LoadCompleteEventArgs> loadComplete) =>
@@ -134,7 +152,7 @@ namespace Melmevo.FileRoutines
             Enum.GetValues<RequiredChannel>().Aggregate(RequiredChannel.None, (all, flag) => all | flag);
 
         private static RequiredCalculatedChannel AllCalculatedChannels =>
-            RequiredCalculatedChannel.ElapsedTime | RequiredCalculatedChannel.Distance;
+            Enum.GetValues<RequiredCalculatedChannel>().Aggregate(RequiredCalculatedChannel.None, (all, flag) => all | flag);
 
         /// <summary>A file that cannot be read gives empty parsed data with the error, so a waiting caller is always called back.</summary>
         private static LoadCompleteEventArgs TryRead(string filename, RequiredChannel requiredChannel, RequiredCalculatedChannel requiredCalculatedChannel, bool keepSamples)

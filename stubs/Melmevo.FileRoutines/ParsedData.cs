@@ -55,6 +55,14 @@ namespace Melmevo.FileRoutines
                             sample.CalculatedChannels[DistanceChannelName] = this.CalculatedData.DistanceMetres[i];
                         }
 
+                        foreach (var (name, values) in this.CalculatedData.Accelerations)
+                        {
+                            if (values.Count > i)
+                            {
+                                sample.CalculatedChannels[name] = values[i];
+                            }
+                        }
+
                         for (var c = 0; c < this.Data.Can.Count; c++)
                         {
                             sample.CanChannels[this.Data.Can[c].Name] = this.Data.CanValues[c][i];
@@ -132,6 +140,23 @@ namespace Melmevo.FileRoutines
 
             /// <summary>Metres travelled over the ground since the first sample.</summary>
             public List<double> DistanceMetres { get; internal set; } = new List<double>();
+
+            /// <summary>Acceleration along the direction of travel in g (braking negative).</summary>
+            public List<double> LongitudinalAccelerationG { get; internal set; } = new List<double>();
+
+            /// <summary>Acceleration across the direction of travel in g (turning right positive).</summary>
+            public List<double> LateralAccelerationG { get; internal set; } = new List<double>();
+
+            /// <summary>Magnitude of the longitudinal and lateral acceleration in g.</summary>
+            public List<double> CombinedAccelerationG { get; internal set; } = new List<double>();
+
+            /// <summary>The three acceleration channels with their names.</summary>
+            internal (string Name, List<double> Values)[] Accelerations =>
+            [
+                (LongitudinalAccelerationChannelName, this.LongitudinalAccelerationG),
+                (LateralAccelerationChannelName, this.LateralAccelerationG),
+                (CombinedAccelerationChannelName, this.CombinedAccelerationG),
+            ];
         }
 
         /// <summary>

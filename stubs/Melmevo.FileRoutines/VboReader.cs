@@ -6,6 +6,7 @@ namespace Melmevo.FileRoutines
     using System.Globalization;
     using System.IO;
     using System.Linq;
+    using Melmevo.Core;
     using Melmevo.DataSource;
     using static Melmevo.FileRoutines.MelmevoDataFile;
 
@@ -116,7 +117,7 @@ namespace Melmevo.FileRoutines
                         var values = new List<double>();
                         parsed.Data.StandardColumns[known.Channel] = values;
                         standard[c] = (known.Channel, values);
-                        parsed.StandardChannelList[known.Channel] = new MelmevoChannel(longName, 0, known.Channel, unit ?? DefaultUnits.GetValueOrDefault(known.Channel, string.Empty));
+                        parsed.StandardChannelList[known.Channel] = new MelmevoChannel(known.Channel.LocalisedString(), 0, known.Channel, unit ?? DefaultUnits.GetValueOrDefault(known.Channel, string.Empty));
                     }
                 }
                 else if ((requiredChannel & RequiredChannel.Can) != 0)
@@ -249,6 +250,52 @@ namespace Melmevo.FileRoutines
                 parsed.CalculatedData.DistanceMetres = distance;
                 parsed.CalculatedChannelList[DistanceChannelName] = new MelmevoChannel(DistanceChannelName, 0, "m");
             }
+
+            var (longitudinal, lateral) = Accelerations(parsed);
+            void Keep(RequiredCalculatedChannel flag, string name, List<double> values, Action<List<double>> store)
+            {
+                if ((requiredCalculatedChannel & flag) != 0 && values != null)
+                {
+                    store(values);
+                    parsed.CalculatedChannelList[name] = new MelmevoChannel(name, 0, "g");
+                }
+            }
+
+            Keep(RequiredCalculatedChannel.LongitudinalAcceleration, LongitudinalAccelerationChannelName, longitudinal, v => parsed.CalculatedData.LongitudinalAccelerationG = v);
+            Keep(RequiredCalculatedChannel.LateralAcceleration, LateralAccelerationChannelName, lateral, v => parsed.CalculatedData.LateralAccelerationG = v);
+            Keep(RequiredCalculatedChannel.CombinedAcceleration, CombinedAccelerationChannelName, lateral == null ? null : longitudinal?.Zip(lateral, (x, y) => Math.Sqrt((x * x) + (y * y))).ToList(), v => parsed.CalculatedData.CombinedAccelerationG = v);
+        }
+
+        /// <summary>
+        /// Longitudinal and lateral acceleration of each sample in g: the file's acceleration column
+        /// where it has one, else worked out from GPS speed and heading over time (longitudinal =
+        /// dv/dt, lateral = v × dheading/dt, so a right turn is positive) by central differences,
+        /// one-sided at the ends. Null where neither can be had.
+        /// </summary>
+        private static (List<double> Longitudinal, List<double> Lateral) Accelerations(ParsedData parsed)
+        {
+            const double StandardGravity = 9.80665;
+            var columns = parsed.Data.StandardColumns;
+            var times = parsed.Data.UtcTime;
+            var speeds = parsed.Data.SpeedKilometresPerHour;
+            var headings = parsed.Data.HeadingDegrees;
+            List<double> longitudinal = null, lateral = null;
+            if (times.Count > 1 && speeds.Count == times.Count && headings.Count == times.Count)
+            {
+                longitudinal = new List<double>(times.Count);
+                lateral = new List<double>(times.Count);
+                for (var i = 0; i < times.Count; i++)
+                {
+                    var (before, after) = (Math.Max(i - 1, 0), Math.Min(i + 1, times.Count - 1));
+                    var seconds = WrapDay(times[after] - times[before]);
+                    var turnRadians = Math.IEEERemainder(headings[after] - headings[before], 360.0) * Math.PI / 180.0;
+                    longitudinal.Add(seconds > 0 ? (speeds[after] - speeds[before]) / 3.6 / seconds / StandardGravity : 0.0);
+                    lateral.Add(seconds > 0 ? speeds[i] / 3.6 * turnRadians / seconds / StandardGravity : 0.0);
+                }
+            }
+
+            return (columns.TryGetValue(VBoxChannel.LongitudinalAcceleration, out var fileLongitudinal) ? fileLongitudinal.ToList() : longitudinal,
+                columns.TryGetValue(VBoxChannel.LateralAcceleration, out var fileLateral) ? fileLateral.ToList() : lateral);
         }
 
         /// <summary>

@@ -177,8 +177,9 @@ public static class SampleExtensionMethods
         // don't want to overwrite the session descriptions.
         if (!iSessionModel.StandardChannels.TryGetValue(vBoxChannel, out _))
         {
-            // The placeholder definition has an empty name and zero value; Add cannot meet a
-            // duplicate here because the key was just found absent.
+            // The placeholder definition has zero value and, made without a name, takes the
+            // channel's standard name; Add cannot meet a duplicate here because the key was just
+            // found absent.
             iSessionModel.StandardChannels.Add(vBoxChannel, new MelmevoChannel(string.Empty, 0, vBoxChannel));
         }
     }

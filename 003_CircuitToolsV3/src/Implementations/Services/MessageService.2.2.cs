@@ -237,8 +237,8 @@ namespace CircuitToolsV3.Implementations.Services
 
         private void UpdateSelectedChannels()
         {
-            channelSettingsModel.SelectedChannels = graphViewModel.ChannelListRoot.GetChannels().Where(s => s.IsSelected)
-                                                                  .Select(s => new ChannelSettingsChannelModel { ChannelName = s.Channel.Channel.Name }).ToList();
+            channelSettingsModel.SelectedChannels = graphViewModel.ChannelListRoot.GetChannels().Where(s => s.IsChecked)
+                                                                  .Select(s => new ChannelSettingsChannelModel { ChannelName = s.Channel.Channel.Name, GroupName = s.Channel.ChannelType.ToString(), GraphIndex = s.Channel.GraphIndex }).ToList();
             fileService.SaveChannelSettings();
         }
 

@@ -61,7 +61,7 @@ public class MeasureToolViewModel : ObservableRecipient, IMeasureToolViewModel
         ToggleExpandSelectionCommand = new RelayCommand(ToggleExpandSelection);
         ExportToCsvCommand = new RelayCommand(ExportToCsv);
         CopyCommand = new RelayCommand(() => Clipboard.SetText(GenerateCsvContent()));
-        JumpToCursorValueCommand = new RelayCommand<double?>(v => graphViewModel.SetCursorValue(v!.Value), v => v.HasValue);
+        JumpToCursorValueCommand = new RelayCommand<double?>(v => graphViewModel.CursorValue = v!.Value, v => v.HasValue);
 
         IsActive = true;
         ShowRegion();
@@ -176,7 +176,7 @@ public class MeasureToolViewModel : ObservableRecipient, IMeasureToolViewModel
         var results = new List<MeasurementResult>();
         foreach (var series in GetLapSeries())
         {
-            var channel = series.SeriesKey[(series.SeriesKey.IndexOf('|') + 1)..];
+            var channel = series.SeriesKey[(SelectedLap.Key.Length + 1)..];
             var units = graphViewModel.ChannelUnits.TryGetValue(series.SeriesKey, out var format)
                 ? string.Format(CultureInfo.CurrentCulture, format, string.Empty).Trim()
                 : string.Empty;
