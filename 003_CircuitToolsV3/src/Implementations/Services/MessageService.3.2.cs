@@ -135,10 +135,23 @@ public partial class MessageService : ServiceBase, IMessageService
         sessionService.SelectFastestLap(selectedSessionVM);
     }
 
-    public void Receive(ResetReferenceLapMessage message)
+    public async void Receive(ResetReferenceLapMessage message)
     {
-        sessionsViewModel.ReferenceLapAlwaysFastest = true;
-        sessionService.SetReferenceLap(null);
+        try
+        {
+            sessionsViewModel.ReferenceLapAlwaysFastest = true;
+            sessionService.SetReferenceLap(null);
+
+            // Realign the laps and update the deltas against the fastest lap.
+            if (sessionsViewModel.ReferenceLapViewModel is { } referenceLapViewModel)
+            {
+                await UpdateReferenceLapAsync(referenceLapViewModel);
+            }
+        }
+        catch (Exception exception)
+        {
+            RLLogger.GetLogger().LogException(exception);
+        }
     }
 
     public void Receive(VboOpenDialogSettingsRequest message)

@@ -45,9 +45,18 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         // Handle change of reference lap
         if (message.Value is not null)
         {
-            // A chosen reference lap stays until it is reset or deselected.
-            sessionsViewModel.ReferenceLapAlwaysFastest = false;
-            sessionService.SetReferenceLap(message.Value);
+            // A lap the user chooses stays until it is reset or deselected; the program's own pick
+            // is already the reference lap and leaves "always fastest" on.
+            if (message.Value.IsReferenceLap && !Equals(message.Value, sessionsViewModel.ReferenceLapViewModel))
+            {
+                sessionsViewModel.ReferenceLapAlwaysFastest = false;
+                sessionService.SetReferenceLap(message.Value);
+            }
+
+            if (Equals(message.Value, sessionsViewModel.ReferenceLapViewModel))
+            {
+                await UpdateReferenceLapAsync(message.Value);
+            }
         }
 
         if (sessionsViewModel.ReferenceLapViewModel is { } referenceLapViewModel)

@@ -13,7 +13,7 @@ namespace CircuitToolsV3.Implementations.ViewModels;
 
 public class SessionsViewModel : ObservableObject, ISessionsViewModel
 {
-    private bool referenceLapAlwaysFastestBackingField;
+    private bool referenceLapAlwaysFastestBackingField = true;
     public bool ReferenceLapAlwaysFastest { get => referenceLapAlwaysFastestBackingField; set => SetProperty(ref referenceLapAlwaysFastestBackingField, value); }
 
     public ObservableCollection<ISessionViewModel> SessionViewModels { get; } = new ObservableCollection<ISessionViewModel>();
