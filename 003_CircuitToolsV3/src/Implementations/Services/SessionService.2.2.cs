@@ -229,6 +229,11 @@ public partial class SessionService : ServiceBase, ISessionService
 
         (ILapModel? referenceLapModel, ILapViewModel? referenceLapViewModel) = GetReferenceLapModelAndViewModel();
 
+        if (referenceLapModel is not null)
+        {
+            await AlignLapsToReferenceLapAsync(referenceLapModel);
+        }
+
         foreach (ISessionViewModel sessionViewModel in sessionsViewModel.SessionViewModels)
         {
             foreach (ILapViewModel lapViewModel in sessionViewModel.LapViewModels)

@@ -9,6 +9,7 @@ using CircuitToolsV3.Interfaces;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
 using CircuitToolsV3.Interfaces.Services;
+using CircuitToolsV3.Interfaces.ViewModels;
 using CircuitToolsV3.Properties;
 using Melmevo.DataSource;
 using static Melmevo.FileRoutines.MelmevoDataFile;
@@ -233,5 +234,60 @@ public partial class SessionService
         }).ConfigureAwait(true);
 
         AssignColoursToSectors();
+    }
+
+    /// <summary>
+    /// Aligns every lap and ideal lap to the reference lap by position and fills their Delta channel,
+    /// then lists the Delta channel in the graph's calculated channels when it is missing (joined from
+    /// SessionService.7.cs).
+    /// </summary>
+    private async Task AlignLapsToReferenceLapAsync(ILapModel referenceLapModel)
+    {
+        List<ILapModel> lapModels = sessionsModel.SessionModels
+            .SelectMany(s => s.LapModels.Append(s.IdealLapModel))
+            .Append(sessionsModel.IdealLapModel)
+            .OfType<ILapModel>().ToList();
+
+        // In SessionMode.All, alignment is always time-based, whatever mode the graph is in.
+        GraphMode graphMode = generalSettingsModel.SessionMode == SessionMode.All ? GraphMode.Time : generalSettingsModel.GraphMode;
+
+        await Task.Run(() =>
+        {
+            IServiceHelper.GetService<ILapAlignment>().AlignLaps(lapModels, referenceLapModel, 0, (double)Global.Instance.GateWidthMetres, graphMode);
+            UpdateLapDeltasForGraphView(referenceLapModel, lapModels);
+        });
+
+        await InvokeOnUiThreadAsync(() =>
+        {
+            string deltaChannelName = LocalizationService.Instance["ChannelName_Delta"] ?? string.Empty;
+            IGraphViewModel iGraphViewModel = IServiceHelper.GetService<IGraphViewModel>();
+            MelmevoChannel? deltaChannel = null;
+            if (iGraphViewModel.ChannelListRoot.GetChannels().Any(c => string.Equals(c.Channel.Channel.Name, deltaChannelName, StringComparison.CurrentCultureIgnoreCase))
+                || !(sessionsModel.SessionModels.MaxBy(s => s.LapModels.Count)?.CalculatedChannels.TryGetValue(deltaChannelName, out deltaChannel) ?? false)
+                || deltaChannel is null)
+            {
+                return;
+            }
+
+            string calculatedSectionName = ChannelTypes.Calculated.LocalizedString();
+            LibrarySectionModel? calculatedSection = iGraphViewModel.ChannelListRoot.Children.OfType<LibrarySectionModel>().FirstOrDefault(s => string.Equals(s.Name, calculatedSectionName));
+            if (calculatedSection is null)
+            {
+                return;
+            }
+
+            LibraryChannelModel calculatedChannel = LibraryChannelModel.Create(new ChannelWrapper(deltaChannel));
+            calculatedSection.Children.Add(calculatedChannel);
+
+            // A delta channel the user saved among the selected channels is checked again, at its saved graph index.
+            var savedChannel = IServiceHelper.GetService<IChannelSettingsModel>().SelectedChannels
+                .FirstOrDefault(c => string.Equals(c.ChannelName, deltaChannelName, StringComparison.CurrentCultureIgnoreCase) && string.Equals(c.GroupName, nameof(ChannelTypes.Calculated), StringComparison.OrdinalIgnoreCase));
+            if (savedChannel is not null)
+            {
+                calculatedChannel.IsChecked = true;
+                calculatedChannel.Channel.IsChecked = true;
+                calculatedChannel.Channel.GraphIndex = savedChannel.GraphIndex;
+            }
+        });
     }
 }
