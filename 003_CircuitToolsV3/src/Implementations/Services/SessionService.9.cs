@@ -314,7 +314,7 @@ public partial class SessionService : ServiceBase, ISessionService
             .SelectMany(x => x.LapViewModels)
             .ToList();
 
-        var idealLaps = sessionsViewModel.SummaryLapViewModels.Where(x => x.IsIdealLap).ToList();
+        var idealLaps = GetAllSelectedIdealLapModelsAndIdealLapViewModels().Item2;
 
         var selectedLaps = normalLaps
             .Where(x => x.IsSelected)
