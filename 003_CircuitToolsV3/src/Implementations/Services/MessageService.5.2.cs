@@ -73,19 +73,23 @@ namespace CircuitToolsV3.Implementations.Services
 			{
 				try
 				{
-					RecentDocumentManager recentDocumentManager = this.mainViewModel.RecentFilesManager;
-					foreach (var value in message.Value.Where(static f => f.EndsWith(".vbo", StringComparison.InvariantCultureIgnoreCase)))
+					// Documents is bound to File > Recent files, so it is changed on the UI thread.
+					await InvokeOnUiThreadAsync(() =>
 					{
-						for (int i = recentDocumentManager.Documents.Count - 1; i >= 0; i--)
+						RecentDocumentManager recentDocumentManager = this.mainViewModel.RecentFilesManager;
+						foreach (var value in message.Value.Where(static f => f.EndsWith(".vbo", StringComparison.InvariantCultureIgnoreCase)))
 						{
-							if (value.Equals(recentDocumentManager.Documents[i].Location.LocalPath, StringComparison.InvariantCultureIgnoreCase))
+							for (int i = recentDocumentManager.Documents.Count - 1; i >= 0; i--)
 							{
-								recentDocumentManager.Documents.RemoveAt(i);
+								if (value.Equals(recentDocumentManager.Documents[i].Location.LocalPath, StringComparison.InvariantCultureIgnoreCase))
+								{
+									recentDocumentManager.Documents.RemoveAt(i);
+								}
 							}
+							recentDocumentManager.Documents.Insert(0, new DocumentReference(new Uri(value)));
 						}
-						recentDocumentManager.Documents.Insert(0, new DocumentReference(new Uri(value)));
-					}
-					this.fileService.SaveRecentFiles(recentDocumentManager.Serialize());
+						this.fileService.SaveRecentFiles(recentDocumentManager.Serialize());
+					});
 				}
 				catch (Exception)
 				{
