@@ -200,6 +200,7 @@ public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, 
     private async Task HandleLoadSelectedFiles(FileOpenRequestMessage message)
     {
         await IServiceHelper.GetService<ISessionFromVboSync>().AddSessions(message);
+        message.FailureMessages.ReportToUser();
         await HandleFileLoad(message);
         message.FileLoadCompleted?.Invoke();
     }
