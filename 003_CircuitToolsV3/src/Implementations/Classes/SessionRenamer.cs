@@ -38,8 +38,8 @@
           private readonly List<(string SourceFilename, string DestinationFilename)> renamedFilenames = new();
   
           /// <summary>
-          /// Set to the new session path only on the path that rewrites the [avi] section. It stays
-          /// empty when the user cancels, the name is taken, or the session has no video lines.
+          /// Set to the new session path once the session file is renamed. It stays empty when the
+          /// user cancels or the name is taken.
           /// </summary>
           public string NewSessionKey { get; private set; } = string.Empty;
   
@@ -117,11 +117,12 @@
                   videoLines = videoSectionList[0].Lines;
   
               // With no video lines there are no videos to handle, so the session file is moved
-              // directly and the method ends here.
+              // directly and the rename completes as it does when every video was moved.
               if (videoLines is null || videoLines.Count == 0) {
                   File.Move(sourceFilename, destinationFilename);
                   MoveSidecarIfPresent(sourceFilename, destinationFilename);
-                  MessageBox.Show(LocalizationService.Instance["SessionRenamedText"], LocalizationService.Instance["SessionRenamedTitle"], MessageBoxButton.OK, MessageBoxImage.Information);
+                  this.NewSessionKey = destinationFilename;
+                  this.OnFileCopyCompleted(null, new FileCopyCompletedEventArgs(null, false, string.Empty));
                   return;
               }
   
