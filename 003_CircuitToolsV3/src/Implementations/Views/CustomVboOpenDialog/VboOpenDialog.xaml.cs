@@ -12,11 +12,14 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using ActiproSoftware.Shell;
+using ActiproSoftware.Windows.Controls.Shell;
 using CircuitToolsV3.Implementations.Messages;
 using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.ViewModels;
 using CircuitToolsV3.Interfaces.Classes;
 using CircuitToolsV3.Interfaces.Models;
+using CircuitToolsV3.Interfaces.ViewModels;
 using Microsoft.Win32;
 
 namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog;
@@ -43,16 +46,29 @@ public partial class VboOpenDialog : Window
 
     public string[] FileNames { get; private set; } = [];
 
+    /// <summary>
+    /// Holds the selected file and, once CustomVboOpenDialogueService has read it, its session information.
+    /// </summary>
+    public IFileOpenAndTransferViewModel FileDialogViewModel { get; } = IServiceHelper.GetService<IFileOpenAndTransferViewModel>();
+
     public VboOpenDialog(string folder)
     {
         InitializeComponent();
         DataContext = this;
+        FileDialogViewModel.InformationViewModel = null;
 
         settings = IServiceHelper.Send(VboOpenDialogSettingsRequest.Create()) is { HasReceivedResponse: true } request ? request.Response : null;
         if (settings != null)
         {
             Width = settings.WindowWidth;
             Height = settings.WindowHeight;
+            if (settings.WindowLeft is double left && settings.WindowTop is double top)
+            {
+                WindowStartupLocation = WindowStartupLocation.Manual;
+                Left = left;
+                Top = top;
+            }
+
             foreach (var column in Columns.Columns)
             {
                 if (settings.VboOpenDialogueColumnsSettings.TryGetValue((string)column.Header, out var columnSettings) && columnSettings is { Width: > 0 })
@@ -133,6 +149,18 @@ public partial class VboOpenDialog : Window
         }
     }
 
+    private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (FileList.SelectedItem is not FileOpenAndTransferFileViewModel file)
+        {
+            return;
+        }
+
+        var path = Path.GetFullPath(file.FullPath);
+        FileDialogViewModel.SelectedObject = new ShellObjectViewModel(new FileSystemShellObject(Path.GetFileName(path), ShellObjectKind.File, path));
+        IServiceHelper.Send(FileSystemPathMessage.Create(path));
+    }
+
     private void OnOpenClick(object sender, RoutedEventArgs e)
     {
         FileNames = FileList.SelectedItems.Cast<FileOpenAndTransferFileViewModel>().Select(f => f.FullPath).ToArray();
@@ -150,6 +178,8 @@ public partial class VboOpenDialog : Window
             return;
         }
 
+        settings.WindowLeft = Left;
+        settings.WindowTop = Top;
         settings.WindowWidth = ActualWidth;
         settings.WindowHeight = ActualHeight;
         foreach (var column in Columns.Columns)
