@@ -129,7 +129,7 @@ namespace CircuitToolsV3.Implementations.Services
         }
 
         [ExcludeFromCodeCoverage]
-        public void Receive(VideoPlayerUpdateMessage message)
+        public async void Receive(VideoPlayerUpdateMessage message)
         {
             var iLapModel = sessionService.GetLapModel(message.Value.Key);
             if (iLapModel == null)
@@ -145,6 +145,9 @@ namespace CircuitToolsV3.Implementations.Services
 
             var sessions = sessionService.GetAviTimesFromSessionContainingLap(iLapViewModel.Key);
             var currentCombinedTimeMilliseconds = message.Value.CombinedCurrentTimeMilliseconds;
+
+            // The player is rebuilt so that it takes its lap's current media and draw options.
+            await ReplacePlayerAsync(message, iLapModel, iLapViewModel, sessions, currentCombinedTimeMilliseconds);
 
             Task.Factory.StartNew(() => graphService.SetControllingPlayerCursorPosition(currentCombinedTimeMilliseconds / 1000m));
         }

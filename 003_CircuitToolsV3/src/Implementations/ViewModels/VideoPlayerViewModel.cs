@@ -385,7 +385,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                     if (IsControllingPlayer)
                     {
                         // Tell every player to pause so the whole timeline stops.
-                        Messenger.Send(PlayerStateMessage.Create(PlayerState.Paused));
+                        Messenger.Send(PlayerStateChangeMessage.Create(PlayerState.Paused));
                     }
                     else
                     {
