@@ -35,7 +35,7 @@ namespace CircuitToolsV3.Implementations.Services;
 /// <summary>
 /// Service for maths channels.
 /// </summary>
-public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializeService, IRecipient<AddMathsChannel>, IRecipient<SaveMathsChannels>, IRecipient<CancelMathsChannels>, IRecipient<FilterMathsChannels>, IRecipient<DeleteMathsChannel>, IRecipient<CommitMathsChannel>, IRecipient<SelectInternalMathsChannel>, IRecipient<SelectMathsChannel>, IRecipient<CloseMathsChannelsView>, IRecipient<ApplyMathsChannels>, IRecipient<RefreshMathsChannels>, IRecipient<ShowMathsChannelsView>
+public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializeService, IRecipient<AddMathsChannel>, IRecipient<SaveMathsChannels>, IRecipient<CancelMathsChannels>, IRecipient<FilterMathsChannels>, IRecipient<DeleteMathsChannel>, IRecipient<CommitMathsChannel>, IRecipient<SelectInternalMathsChannel>, IRecipient<SelectMathsChannel>, IRecipient<CloseMathsChannelsView>, IRecipient<ApplyMathsChannels>, IRecipient<RefreshMathsChannels>, IRecipient<ShowMathsChannelsView>, IRecipient<CheckStateChangedMessage>
 {
     #region Private fields
 
@@ -217,6 +217,15 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
     {
         // ForceUpdate only decides whether the expression builder's channel dropdown is replaced.
         // The graph update and series refresh run either way.
+        this.RefreshViewState(message.ForceUpdate);
+    } // Receive()
+
+    /// <summary>
+    /// Recomputes the maths channels after the settings changed (joined from MathsChannelService.2.cs).
+    /// </summary>
+    /// <param name="message">The message.</param>
+    public void Receive(CheckStateChangedMessage message)
+    {
         this.RefreshViewState(message.ForceUpdate);
     } // Receive()
 
@@ -719,7 +728,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         if (!this.mathsChannelsViewModel.ChannelsLoaded)
         {
             var userChannelsSection = this.mathsChannelsViewModel.LibraryRoot.Children.OfType<LibrarySectionModel>()
-                .FirstOrDefault(c => string.Equals(c.Name, Resources.MyMathsChannels)) ?? new LibrarySectionModel(Resources.MyMathsChannels);
+                .FirstOrDefault(c => string.Equals(c.Name, Resources.MyMathsChannels)) ?? new LibrarySectionModel(Resources.MyMathsChannels, true);
             // The file service receives the current loaded flag and returns the channels together
             // with the new flag.
             var (channels, channelsLoaded) = this.fileService.LoadMathsChannels(this.mathsChannelsViewModel.ChannelsLoaded);
@@ -1127,7 +1136,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         // dropped.
         foreach (var method in typeof(MathsChannelLibrary).GetRuntimeMethods())
         {
-            var names = method.GetCustomAttributes<MathsChannelCalculationAttribute>().FirstOrDefault()?.ChannelKeys;
+            var names = method.GetCustomAttributes<MathsChannelOutputAttribute>().FirstOrDefault()?.ChannelKeys;
             if (names is null || !names.Any())
             {
                 continue;
@@ -1444,7 +1453,7 @@ public class MathsChannelService : ServiceBase, IMathsChannelService, IInitializ
         var mathsChannelLibrary = IServiceHelper.GetService<MathsChannelLibrary>();
         foreach (var method in mathsChannelLibrary.GetType().GetRuntimeMethods())
         {
-            var attribute = method.GetCustomAttributes<MathsChannelCalculationAttribute>();
+            var attribute = method.GetCustomAttributes<MathsChannelOutputAttribute>();
             var names = attribute.FirstOrDefault()?.ChannelKeys;
             if (names is null || !names.Any())
             {
