@@ -182,14 +182,17 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         try
         {
             var isVisible = message.Value;
-            var (processingChanged, mapChanged, sectorsChanged, lapsChanged, timingChanged, drawOptionsChanged) = GetSettingsChanges();
 
+            // The window fills the settings view model from the settings as it opens; the changes
+            // are worked out and saved once it closes.
             ShowSettingsView(isVisible);
 
             if (isVisible)
             {
                 return;
             }
+
+            var (processingChanged, mapChanged, sectorsChanged, lapsChanged, timingChanged, drawOptionsChanged) = GetSettingsChanges();
 
             sessionsViewModel.RefreshSessionsAndLaps();
 

@@ -179,13 +179,14 @@ public partial class MessageService : IRecipient<RequestShow2dInsightsMessage>, 
 
     /// <summary>
     /// The settings window's change flags, saved and reset, in the order the settings handler reads
-    /// them: processing, map, sectors, laps, timing, draw options.
+    /// them: processing, map, sectors, laps, timing, draw options. A chart refresh also takes the
+    /// laps branch, the one that rebuilds the graph.
     /// </summary>
     private (bool, bool, bool, bool, bool, bool) GetSettingsChanges()
     {
         var flags = SaveSettingsAndResetRefreshFlags();
         return (flags.IsRebuildRecommended, flags.IsMapRefreshRequired, flags.IsSectorRegenerationRequested,
-                flags.IsLapRealignmentRequested, flags.IsChartRefreshRequired, flags.IsVideoRefreshRequired);
+                flags.IsLapRealignmentRequested || flags.IsChartRefreshRequired, flags.IsChartRefreshRequired, flags.IsVideoRefreshRequired);
     }
 
     private void RefreshMapLayer()
