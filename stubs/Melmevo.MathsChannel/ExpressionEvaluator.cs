@@ -35,9 +35,11 @@ namespace Melmevo.MathsChannel
         {
             this.Expression = expression ?? string.Empty;
             this.nameComparer = ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+            var parser = new Parser(this.Expression);
             try
             {
-                this.root = new Parser(this.Expression).ParseAll();
+                this.root = parser.ParseAll();
+                this.Variables = parser.Variables.Distinct(this.nameComparer).ToList();
             }
             catch (FormatException ex)
             {
@@ -46,6 +48,9 @@ namespace Melmevo.MathsChannel
         }
 
         public string Expression { get; }
+
+        /// <summary>The variable names the expression reads, each once, in order of first use; empty when the expression is faulty.</summary>
+        public IReadOnlyList<string> Variables { get; } = Array.Empty<string>();
 
         /// <summary>The value of the expression (a boxed double) for the given variable values.</summary>
         public object Evaluate(Dictionary<string, double> variableValues)
@@ -264,6 +269,8 @@ namespace Melmevo.MathsChannel
 
             public Parser(string text) => this.text = text;
 
+            public List<string> Variables { get; } = new List<string>();
+
             public Node ParseAll()
             {
                 if (string.IsNullOrWhiteSpace(this.text))
@@ -361,6 +368,7 @@ namespace Melmevo.MathsChannel
 
                     var name = this.text[(this.position + 1)..end];
                     this.position = end + 1;
+                    this.Variables.Add(name);
                     return new VariableNode(name);
                 }
 
@@ -404,6 +412,7 @@ namespace Melmevo.MathsChannel
                         return new NumberNode(Math.E);
                     }
 
+                    this.Variables.Add(name);
                     return new VariableNode(name);
                 }
 

@@ -52,6 +52,14 @@ public class ExpressionElement
     /// <summary>Binds the element to a channel found for its name.</summary>
     public void SetChannel(MelmevoChannel channel) => Channel = channel;
 
+    /// <summary>The channel element a variable name of an expression stands for, e.g. "prev_speed".</summary>
+    public static ExpressionElement FromInsertText(string insertText)
+    {
+        var mode = new[] { ElementMode.Previous, ElementMode.RateOfChange, ElementMode.Accumulate, ElementMode.Integrate }
+            .FirstOrDefault(m => insertText.StartsWith(ElementPrefixFromMode(m), StringComparison.Ordinal) && insertText.Length > ElementPrefixFromMode(m).Length);
+        return new ExpressionElement(ExpressionElementType.Channel, insertText[ElementPrefixFromMode(mode).Length..], mode);
+    }
+
     public static string ElementPrefixFromMode(ElementMode mode) => mode switch
     {
         ElementMode.Previous => "prev_",
