@@ -327,8 +327,8 @@ public partial class MainView : Window
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>
-    /// Copies a session from the logger's media: the chosen folder is scanned, the counts and the
-    /// target folder are shown, and on confirmation the files are copied (the sources stay).
+    /// Copies or moves a session from the logger's media: the chosen folder is scanned and, when it
+    /// holds files to transfer, the transfer panel opens on it.
     /// </summary>
     private void OnTransferFilesClick(object sender, RoutedEventArgs e)
     {
@@ -345,15 +345,11 @@ public partial class MainView : Window
         transferService.ScanFiles(null);
         if (!transferViewModel.FileGroupDataCollected || transferViewModel.FileGroupData.Count == 0)
         {
+            MessageBox.Show(this, CircuitToolsV3.Properties.Resources.FileTransferNoFilesToTransfer, Title, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
-        var target = Path.Combine(transferViewModel.DestinationFolderPath, transferViewModel.TodaysFolderName, transferViewModel.SessionFolderName);
-        var summary = $"{transferViewModel.VboFileCount} .vbo, {transferViewModel.DbnFileCount} .dbn, {transferViewModel.AviFileCount} .avi, {transferViewModel.Mp4FileCount} .mp4 ({transferViewModel.TotalFileSize / (1024 * 1024)} MB)\n→ {target}";
-        if (MessageBox.Show(this, summary, Title, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
-        {
-            transferService.TransferFiles();
-        }
+        new FileTransferView { Owner = this }.ShowDialog();
     }
 
     /// <summary>
