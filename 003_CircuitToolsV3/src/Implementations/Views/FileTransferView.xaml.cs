@@ -35,6 +35,11 @@ namespace CircuitToolsV3.Implementations.Views
 
         private void OnTransferClick(object sender, RoutedEventArgs e)
         {
+            if (string.IsNullOrWhiteSpace(viewModel.DestinationFolderPath))
+            {
+                return;
+            }
+
             var source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(viewModel.SourceFolderPath)) + Path.DirectorySeparatorChar;
             var destination = Path.TrimEndingDirectorySeparator(Path.GetFullPath(viewModel.DestinationFolderPath)) + Path.DirectorySeparatorChar;
             if (source.StartsWith(destination, StringComparison.OrdinalIgnoreCase) || destination.StartsWith(source, StringComparison.OrdinalIgnoreCase))
