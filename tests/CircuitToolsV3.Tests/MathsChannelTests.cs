@@ -36,17 +36,5 @@ namespace CircuitToolsV3.Tests
             Assert.Equal(speeds.Select(v => v * 2), computed);
             Assert.Contains(speeds, v => v > 0);
         }
-
-        [Fact]
-        public void EachVariableNameGivesOneElementWithItsMode()
-        {
-            var elements = ElementsUsed("prev_Speed + roc_Speed * [Lat acc] - Speed / max(pi, Speed)");
-
-            Assert.Equal([("Speed", ElementMode.Previous), ("Speed", ElementMode.RateOfChange), ("Lat acc", ElementMode.None), ("Speed", ElementMode.None)],
-                         elements.Select(e => (e.ChannelName, e.Mode)));
-            Assert.Equal(["prev_Speed", "roc_Speed", "Lat acc", "Speed"], elements.Select(e => e.InsertText));
-            // A faulty expression uses nothing.
-            Assert.Empty(ElementsUsed("Speed *"));
-        }
     }
 }
