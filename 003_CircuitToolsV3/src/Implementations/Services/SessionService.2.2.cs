@@ -220,7 +220,9 @@ public partial class SessionService : ServiceBase, ISessionService
     /// </summary>
     public async Task SessionGenerationFollowOnTasks(List<SplitPoint> splitPoints)
     {
-        Task.WaitAll(
+        // Awaited, not waited on: from the UI thread (start/finish and sector changes) the channel
+        // list and the alignment need that thread themselves.
+        await Task.WhenAll(
             Task.Run(GenerateChannelChartNames),
             Task.Run(AlignLaps)
         );
