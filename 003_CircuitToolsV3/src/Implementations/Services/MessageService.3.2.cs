@@ -135,23 +135,10 @@ public partial class MessageService : ServiceBase, IMessageService
         sessionService.SelectFastestLap(selectedSessionVM);
     }
 
-    public async void Receive(ResetReferenceLapMessage message)
+    public void Receive(ResetReferenceLapMessage message)
     {
-        try
-        {
-            sessionsViewModel.ReferenceLapAlwaysFastest = true;
-            sessionService.SetReferenceLap(null);
-
-            // Realign the laps and update the deltas against the fastest lap.
-            if (sessionsViewModel.ReferenceLapViewModel is { } referenceLapViewModel)
-            {
-                await UpdateReferenceLapAsync(referenceLapViewModel);
-            }
-        }
-        catch (Exception exception)
-        {
-            RLLogger.GetLogger().LogException(exception);
-        }
+        sessionsViewModel.ReferenceLapAlwaysFastest = true;
+        sessionService.SetReferenceLap(null);
     }
 
     public void Receive(VboOpenDialogSettingsRequest message)
