@@ -11,6 +11,11 @@ namespace Melmevo.DataSource
     /// </summary>
     public class MelmevoChannel : IEquatable<MelmevoChannel>
     {
+        public MelmevoChannel()
+            : this(string.Empty, 0)
+        {
+        }
+
         public MelmevoChannel(string name, double value, string units = null)
             : this(name, value, VBoxChannel.Unknown, units)
         {

@@ -10,10 +10,10 @@ using Melmevo.LapTiming;
 namespace CircuitToolsV3.Tests
 {
     /// <summary>
-    /// Lap alignment (LapAlignment, which SessionService.AlignLaps runs against the reference lap) over
-    /// the first two laps of Data/track.vbo: the first at 20 then 22 m/s, the second at 22 then 25 m/s.
-    /// The laps are built as LapService builds them, with two extra samples at each end. (The delta
-    /// needs the lap's session for its elapsed-time units, and SessionModel holds WPF types, so only
+    /// LapAlignment by position over the first two laps of Data/track.vbo, the second the faster and
+    /// the reference: each sample of the slower lap gets, in order, a place on the reference lap
+    /// within a metre of it, the last near the reference lap's end. Each lap holds two extra samples
+    /// at each end. (The delta needs the lap's session, and SessionModel holds WPF types, so only
     /// the alignment is run here.)
     /// </summary>
     public class LapAlignmentTests

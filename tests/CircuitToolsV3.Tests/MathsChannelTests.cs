@@ -1,40 +1,41 @@
+using System.Collections.ObjectModel;
 using CircuitToolsV3.Implementations.Classes;
-using CircuitToolsV3.Implementations.Extensions;
+using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Implementations.Models;
 using CircuitToolsV3.Implementations.Services;
 using Melmevo.DataSource;
-using Melmevo.MathsChannel;
 using Melmevo.WPF.Controls;
 
 namespace CircuitToolsV3.Tests
 {
     /// <summary>
-    /// A user maths channel naming a data channel: the elements the expression editor gives from the
-    /// expression's variable names (as ExpressionBuilder2 does), each resolved to a channel of
-    /// Data/track.vbo as MathsChannelService does for an element without one, and the expression
-    /// evaluated over the file's samples with one value per element. (The service itself reads the
-    /// unit settings, whose model holds WPF types, so it is not run here.)
+    /// My maths channels survive a restart: a user channel whose element is bound to the Speed
+    /// channel of Data/track.vbo (as computing it binds it) is saved by FileService and read back
+    /// by a new FileService over the same settings folder, as the next start does.
     /// </summary>
     public class MathsChannelTests
     {
-        private static List<ExpressionElement> ElementsUsed(string expression) =>
-            new ExpressionEvaluator(expression, true).Variables.Select(ExpressionElement.FromInsertText).ToList();
-
         [Fact]
-        public void AUserChannelNamingSpeedIsComputedOverTheSamples()
+        public void AComputedUserChannelIsReadBackAfterSaving()
         {
-            var data = new FileService(null, new ChannelSettingsModel(), Program003.NewFolder()).LoadVbo(Program003.TrackVbo);
-            var evaluator = new ExpressionEvaluator("Speed * 2", true);
+            var folder = Program003.NewFolder();
+            var fileService = new FileService(null, new ChannelSettingsModel(), folder);
+            var speed = fileService.LoadVbo(Program003.TrackVbo).StandardChannelList[VBoxChannel.Speed];
+            var element = ExpressionElement.FromInsertText("Speed");
+            element.SetChannel(speed);
+            var channel = new MathsChannel("Speed x2", speed.Units, "Speed * 2", ChannelTypes.Maths) { ElementsUsed = new ReadOnlyCollection<ExpressionElement>([element]) };
 
-            var elements = ElementsUsed(evaluator.Expression);
+            fileService.SaveMathsChannels([channel]);
+            var (channels, loaded) = new FileService(null, new ChannelSettingsModel(), folder).LoadMathsChannels(false);
 
-            var element = Assert.Single(elements);
-            Assert.Equal(VBoxChannel.Speed, VBoxChannelParser.Parse(element.ChannelName, ExtensionMethods.ExtractOriginalChannelNameFromSafe));
-
-            var speeds = data.SamplesAsDictionary.Select(s => s.StandardChannels[VBoxChannel.Speed]).ToList();
-            var computed = speeds.Select(v => (double)evaluator.Evaluate(elements.ToDictionary(e => e.InsertText, _ => v))).ToList();
-            Assert.Equal(speeds.Select(v => v * 2), computed);
-            Assert.Contains(speeds, v => v > 0);
+            Assert.True(loaded);
+            var readBack = Assert.Single(channels);
+            Assert.Equal("Speed x2", readBack.ChannelName);
+            Assert.Equal("Speed * 2", readBack.Expression);
+            var readElement = Assert.Single(readBack.ElementsUsed);
+            Assert.Equal("Speed", readElement.ChannelName);
+            Assert.Equal(speed, readElement.Channel);
+            Assert.Empty(Directory.GetFiles(folder, "*.bak", SearchOption.AllDirectories));
         }
     }
 }

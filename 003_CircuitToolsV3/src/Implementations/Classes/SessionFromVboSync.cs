@@ -234,7 +234,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                     {
                         continue;
                     }
-                    var finish = candidate.OriginalSplits.FirstOrDefault();
+                    var finish = candidate.OriginalSplits.FirstOrDefault(x => x.Type is SplitType.Finish);
                     if (probeService.GetLapData(data, start, finish).LapCount > 0)
                     {
                         matchedCircuit = candidate;
@@ -245,12 +245,12 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 if (matchedCircuit != null)
                 {
                     var start = matchedCircuit.OriginalSplits.FirstOrDefault();
-                    var finish = matchedCircuit.OriginalSplits.FirstOrDefault();
+                    var finish = matchedCircuit.OriginalSplits.FirstOrDefault(x => x.Type is SplitType.Finish);
                     // The matched split becomes the shared start/finish and this circuit alone is
                     // marked selected. Laps are then rebuilt from the custom lap data.
                     iSessionsModel.StartFinish = start;
                     iSessionsModel.Finish = finish;
-                    sessionModel.CustomLapData = probeService.GetLapData(data, start!, finish!);
+                    sessionModel.CustomLapData = probeService.GetLapData(data, start!, finish);
                     foreach (var c in circuitModels)
                     {
                         c.IsSelected = c == matchedCircuit;

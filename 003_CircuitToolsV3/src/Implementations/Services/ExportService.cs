@@ -78,7 +78,7 @@ public class ExportService : ServiceBase, IExportService
         {
             Splits = Global.Instance.Splits.ToList(),
             IsFixedReference = false,
-            LapTime = ((uint)iLapModel.Duration * 1000),
+            LapTime = (uint)(iLapModel.Duration * 1000),
             BasePoint = ((long)(int)(BasePoint.Longitude * 100000), (long)(int)(BasePoint.Latitude * 100000), BasePoint.Ratio),
             DataPoints = samples.Select((s, i) =>
             {

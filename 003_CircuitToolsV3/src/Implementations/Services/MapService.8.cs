@@ -281,7 +281,10 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService, 
                         }
                     }
 
-                    _mapViewModel.Map.UpdateMarkersOverlay(sessionSplitPointLines.Tags[sessionModel.Key], sectorSplits.Select(m => new MarkerOverlayPosition(m.Location, m.Heading)));
+                    if (sessionSplitPointLines.Tags.ContainsKey(sessionModel.Key))
+                    {
+                        _mapViewModel.Map.UpdateMarkersOverlay(sessionSplitPointLines.Tags[sessionModel.Key], sectorSplits.Select(m => new MarkerOverlayPosition(m.Location, m.Heading)));
+                    }
                 }
                 UpdateCornerLabelsAndNotes(sessionModel);
             }

@@ -65,6 +65,7 @@ public partial class SessionService : ServiceBase, ISessionService
         }
 
         var sessionModel =
+            sessionsModel.SessionModels.FirstOrDefault(x => x.LapModels.Any(y => y.Key == lapKey)) ??
             sessionsModel.SessionModels.FirstOrDefault(x => x.Key == lapKey) ??
             sessionsModel.SessionModels.FirstOrDefault(x => x.WholeSessionModel?.Key == lapKey) ??
             sessionsModel.SessionModels.FirstOrDefault(x => x.IdealLapModel?.Key == lapKey);
@@ -133,7 +134,12 @@ public partial class SessionService : ServiceBase, ISessionService
         
         if (key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
         {
-            return sessionsModel.SessionModels.First(x => x.Key == key).WholeSessionModel;
+            return sessionsModel.SessionModels.First(x => x.Key == key.TrimToken("|All")).WholeSessionModel;
+        }
+
+        if (key.EndsWithToken("|Ideal", StringComparison.InvariantCultureIgnoreCase))
+        {
+            return sessionsModel.SessionModels.FirstOrDefault(x => x.IdealLapModel?.Key == key)?.IdealLapModel;
         }
         return sessionsModel.SessionModels.SelectMany(x => x.LapModels)
             .FirstOrDefault(x => x.Key == key);
@@ -151,13 +157,13 @@ public partial class SessionService : ServiceBase, ISessionService
 
         if (key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
         {
-            return sessionsViewModel.SessionViewModels.FirstOrDefault(x => x.Key == key)?.WholeSessionViewModel;
+            return sessionsViewModel.SessionViewModels.FirstOrDefault(x => x.Key == key.TrimToken("|All"))?.WholeSessionViewModel;
         }
 
         if (key.EndsWithToken("|Ideal", StringComparison.InvariantCultureIgnoreCase))
         {
             return sessionsViewModel.SessionViewModels.Where(x => string.IsNullOrEmpty(x.WholeSessionViewModel?.Key))
-                .FirstOrDefault(x => x.Key == key)?.IdealLapViewModel;
+                .Select(x => x.IdealLapViewModel).FirstOrDefault(x => x?.Key == key);
         }
 
         return sessionsViewModel.SessionViewModels.SelectMany(x => x.LapViewModels).FirstOrDefault(x => x.Key == key);
