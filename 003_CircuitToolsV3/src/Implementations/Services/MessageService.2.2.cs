@@ -255,7 +255,7 @@ namespace CircuitToolsV3.Implementations.Services
 
             var circuitModel = sessionsModel.CircuitModels.FirstOrDefault(c => c.Name == sessionsModel.CircuitName);
 
-            var listOfSplits = sessionsModel.Splits;
+            var listOfSplits = sessionsModel.Splits.ToList();
 
             if (listOfSplits.Count == 0)
             {

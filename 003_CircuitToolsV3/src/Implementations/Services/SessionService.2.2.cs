@@ -407,8 +407,8 @@ public partial class SessionService : ServiceBase, ISessionService
 
         return
             generalSettingsModel.SessionMode != SessionMode.Laps
-                ? sessionsModel.SessionModels.FirstOrDefault(x => x.IdealLapModel == null && isIdeal || x.LapModels.Exists(y => y.Key == key))?.AviStartTimes ?? []
-                : sessionsModel.SessionModels.FirstOrDefault(sm => (sm.IdealLapModel == null && isIdeal || sm.LapModels.Exists(lap => lap.Key == key)))?.AviStartTimes ?? [];
+                ? sessionsModel.SessionModels.FirstOrDefault(x => isIdeal && x.IdealLapModel?.Key == key || x.LapModels.Exists(y => y.Key == key))?.AviStartTimes ?? []
+                : sessionsModel.SessionModels.FirstOrDefault(sm => (isIdeal && sm.IdealLapModel?.Key == key || sm.LapModels.Exists(lap => lap.Key == key)))?.AviStartTimes ?? [];
     }
 
     /// <summary>
