@@ -75,6 +75,8 @@ internal sealed class Ct3RestartingMsiLauncher : IMsiLauncher
             return false;
         }
 
+        using Process helperProcess = process;
+
         TimeSpan elapsed = TimeSpan.Zero;
         while (elapsed < HelperStartTimeout)
         {
