@@ -138,7 +138,7 @@ namespace CircuitToolsV3.Implementations.Classes
                     (this.iSessionsModel.SessionModels[sessionIndex].IdealLapModel,
                      this.iSessionsModel.SessionModels[sessionIndex].IdealLapSources) = this.iLapService.CreateIdealLap(sessionIndex);
 
-                    if (videoFilenames != null && videoFilenames.Any())
+                    if (videoFilenames != null && videoFilenames.Any() && this.iSessionsModel.SessionModels[sessionIndex].IdealLapModel != null)
                     {
                         this.iSessionsModel.SessionModels[sessionIndex].IdealLapModel.VideoFilenames = videoFilenames; // ... and restore the cached video filenames to the updated ideal lap model
                     }
