@@ -64,7 +64,9 @@ public class CornerDefinition
                          EntryLatMinutes = ParseDouble(entry.Attribute("latitude")?.Value),
                          EntryLonMinutes = ParseDouble(entry.Attribute("longitude")?.Value),
                          ExitLatMinutes = ParseDouble(exit.Attribute("latitude")?.Value),
-                         ExitLonMinutes = ParseDouble(exit.Attribute("longitude")?.Value)
+                         ExitLonMinutes = ParseDouble(exit.Attribute("longitude")?.Value),
+                         MidLatMinutes = ParseDouble(element.Element("Mid")?.Attribute("latitude")?.Value),
+                         MidLonMinutes = ParseDouble(element.Element("Mid")?.Attribute("longitude")?.Value)
                      };
                  })
                  .Where(c => c is not null)
