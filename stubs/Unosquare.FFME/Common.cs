@@ -16,6 +16,22 @@ public class MediaOptions
     public Dictionary<string, string> DecoderParams { get; } = new();
 
     public string VideoFilter { get; set; } = string.Empty;
+
+    /// <summary>The video stream being opened; this stand-in opens none.</summary>
+    public StreamInfo? VideoStream { get; set; }
+
+    /// <summary>The device chosen to decode the video stream, or null to decode in software.</summary>
+    public HardwareDeviceInfo? VideoHardwareDevice { get; set; }
+}
+
+public class StreamInfo
+{
+    /// <summary>The devices that can decode this stream.</summary>
+    public List<HardwareDeviceInfo> HardwareDevices { get; } = new();
+}
+
+public class HardwareDeviceInfo
+{
 }
 
 public class MediaOpeningEventArgs : EventArgs

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 using System.Threading.Tasks;
 using CircuitToolsV3.Implementations.Enums;
 using CircuitToolsV3.Interfaces.Classes;
@@ -136,6 +137,7 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
     e.Options.DecoderParams["lowres"] = "0";
     // Enable hardware acceleration
     e.Options.DecoderParams["hwaccel"] = "auto";
+    e.Options.VideoHardwareDevice = e.Options.VideoStream?.HardwareDevices?.FirstOrDefault();
     // With "auto", FFmpeg selects the device and output format itself.
     e.Options.DecoderParams["hwaccel_device"] = "auto";
     e.Options.DecoderParams["hwaccel_output_format"] = "auto";
