@@ -33,10 +33,10 @@ public class GpuDetector
                 switch (gpu.Vendor)
                 {
                     case GpuVendor.Amd:
-                        if (await IsEncoderAvailableAsync("h264_amf")) bestVendor = GpuVendor.Amd;
+                        if (bestVendor != GpuVendor.Nvidia && await IsEncoderAvailableAsync("h264_amf")) bestVendor = GpuVendor.Amd;
                         break;
                     case GpuVendor.Intel:
-                        if (await IsEncoderAvailableAsync("h264_qsv")) bestVendor = GpuVendor.Intel;
+                        if (bestVendor == GpuVendor.None && await IsEncoderAvailableAsync("h264_qsv")) bestVendor = GpuVendor.Intel;
                         break;
                     case GpuVendor.Nvidia:
                         if (await IsEncoderAvailableAsync("h264_nvenc")) bestVendor = GpuVendor.Nvidia;
