@@ -34,13 +34,13 @@ public static class Interpolators
         var a = referenceSegment.PositionalDistanceTo(currentSegment);
         var tmp = referenceSegment.Longitude - currentSegment.Longitude;
         // When Maths.Compare reports equal latitude/longitude slopes, the three points are
-        // collinear and the plain ratio a / L is used; for example L = 10 and a = 4 with indices
-        // 20 and 21 gives 20.4.
+        // collinear and the ratio a / L is used, negated when the reference lies behind the current
+        // point; for example L = 10 and a = 4 with indices 20 and 21 gives 20.4.
         if (tmp != 0 && otherSegment.Longitude - currentSegment.Longitude != 0 &&
             Maths.Compare(
                 (referenceSegment.Latitude - currentSegment.Latitude) / tmp,
                 (otherSegment.Latitude - currentSegment.Latitude) / (otherSegment.Longitude - currentSegment.Longitude)) == 0)
-            return currentSegment.Index + (otherSegment.Index - currentSegment.Index) * a / CircuitLength;
+            return currentSegment.Index + (otherSegment.Index - currentSegment.Index) * (d > CircuitLength && d > a ? -a : a) / CircuitLength;
 
         return currentSegment.Index + (otherSegment.Index - currentSegment.Index) * (CircuitLength * CircuitLength + a * a - d * d) / (2 * CircuitLength * CircuitLength);
     }
