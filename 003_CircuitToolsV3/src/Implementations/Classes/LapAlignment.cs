@@ -235,7 +235,7 @@ public class LapAlignment : ILapAlignment
                 if (minPos < backwardDistances.Count - 1 && minDist < gateWidthMetres * 2)
                 {
                     if (forwardDistances.Count < 2 || forwardDistances[^1] >= minDist)
-                        return (true, -minPos);
+                        return (true, -(minPos + 1));
                 }
             }
         }
@@ -252,7 +252,7 @@ public class LapAlignment : ILapAlignment
                 return (true, forwardMin.Item2);
 
             if (backwardMin.Item1 < gateWidthMetres * 3)
-                return (true, -backwardMin.Item2);
+                return (true, -(backwardMin.Item2 + 1));
         }
 
         return (false, 0);
