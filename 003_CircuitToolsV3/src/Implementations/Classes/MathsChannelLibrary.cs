@@ -48,9 +48,9 @@ public class MathsChannelLibrary(ILibraryMathsChannelParameters iLibraryMathsCha
             double steeringDelta, brakeDelta, throttleDelta;
             if (lastSampleModel == null)
             {
-                steeringDelta = item.GetChannelValue(NamedChannels.SteeringAngle);
-                brakeDelta = item.GetChannelValue(NamedChannels.BrakePressure);
-                throttleDelta = item.GetChannelValue(NamedChannels.ThrottlePosition);
+                steeringDelta = 0.0;
+                brakeDelta = 0.0;
+                throttleDelta = 0.0;
             }
             else
             {
