@@ -63,13 +63,12 @@ public class MathsChannelLibrary
         {
             double steeringVelocity, brakeVelocity, throttleVelocity;
 
-            // The first sample has no predecessor, so it stores its raw input values rather than a
-            // difference.
+            // The first sample has no predecessor, so it stores zero for each velocity.
             if (previousSampleModel == null)
             {
-                steeringVelocity = sampleModel.GetChannelValue(NamedChannels.SteeringAngle);
-                brakeVelocity = sampleModel.GetChannelValue(NamedChannels.BrakePressure);
-                throttleVelocity = sampleModel.GetChannelValue(NamedChannels.ThrottlePosition);
+                steeringVelocity = 0;
+                brakeVelocity = 0;
+                throttleVelocity = 0;
             }
             else
             {
