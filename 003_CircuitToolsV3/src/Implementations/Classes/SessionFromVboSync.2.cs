@@ -80,6 +80,11 @@ namespace CircuitToolsV3.Implementations.Classes
 
                 if (this.sessionsModel.SessionModels.Any(s => s.Key == filename))
                 {
+                    if (fileNumber + 1 == numberOfFiles)
+                    {
+                        IServiceHelper.Send(PlainSignalMessage.Create());
+                    }
+
                     return IServiceHelper.GetService<IFailureMessage>();
                 }
 
@@ -101,6 +106,8 @@ namespace CircuitToolsV3.Implementations.Classes
                 MelmevoDataFile.ParsedData parsedData = this.dataService.Get(filename, out IFailureMessage failure);
                 if (failure.Nature != FailureNature.Success)
                 {
+                    this.generalSettingsModel.SuppressMathsChannelGeneration = false;
+                    IServiceHelper.Send(SessionModeChangedMessage.Create(mode));
                     IServiceHelper.Send(PlainSignalMessage.Create());
                     return failure;
                 }
@@ -345,6 +352,11 @@ namespace CircuitToolsV3.Implementations.Classes
                             }
                         }
                     }
+                }
+
+                if (sessionModel.LapModels.Any())
+                {
+                    IServiceHelper.Send(SessionModeChangedMessage.Create(mode));
                 }
 
                 if (++fileNumber == numberOfFiles)

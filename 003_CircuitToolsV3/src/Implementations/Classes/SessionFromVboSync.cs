@@ -116,7 +116,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             // Use laps mode while loading.
             var savedSessionMode = iGeneralSettingsModel.SessionMode;
             // Laps mode is forced for the rest of the load. The mode saved just above is sent back
-            // only when the session is incompatible.
+            // when the load fails or the session is incompatible, and after a load that found laps.
             IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.Laps));
 
             // Step 1
@@ -125,6 +125,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
             var data = iDataService.Get(filename, out var failureMessage);
             if (failureMessage.Nature != FailureType.None)
             {
+                IServiceHelper.Send(SessionModeChangedMessage.Create(savedSessionMode));
                 return failureMessage;
             }
 
@@ -391,6 +392,11 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 failureMessage = IServiceHelper.GetService<IFailureMessage>();
                 failureMessage.Populate(sessionModel.Key, FailureType.CircuitNotRecognised);
                 return failureMessage;
+            }
+
+            if (sessionModel.LapModels.Any())
+            {
+                IServiceHelper.Send(SessionModeChangedMessage.Create(savedSessionMode));
             }
 
             return failureMessage;
