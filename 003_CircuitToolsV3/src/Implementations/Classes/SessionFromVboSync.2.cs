@@ -166,7 +166,7 @@ namespace CircuitToolsV3.Implementations.Classes
                     }
                     else
                     {
-                        model = parsedData.Details.VBoxType != Melmevo.DataSource.VBoxType.Unknown ? parsedData.Details.VBoxType.ToString() : parsedData.Details.Comments.Lines.First();
+                        model = parsedData.Details.VBoxType != Melmevo.DataSource.VBoxType.Unknown ? parsedData.Details.VBoxType.ToString() : parsedData.Details.Comments.Lines.FirstOrDefault();
                     }
 
                     if (string.IsNullOrEmpty(model))

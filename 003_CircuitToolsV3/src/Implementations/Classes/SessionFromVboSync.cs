@@ -203,7 +203,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
                 {
                     // When there is no LOG line, the known VBox type name is used. For an unknown
                     // type, the first comment line is used instead.
-                    log = data.Details.VBoxType == VBoxType.Unknown ? data.Details.Comments.Lines.First() : data.Details.VBoxType.ToString();
+                    log = data.Details.VBoxType == VBoxType.Unknown ? data.Details.Comments.Lines.FirstOrDefault() : data.Details.VBoxType.ToString();
                 }
                 if (string.IsNullOrEmpty(log))
                 {
