@@ -32,6 +32,7 @@ namespace CircuitToolsV3.Implementations.Classes
         {
             this.renamedFilenames.Clear();
             this.NewSessionKey = string.Empty;
+            this.progress = null;
 
             string newName = string.Empty;
 
@@ -107,7 +108,8 @@ namespace CircuitToolsV3.Implementations.Classes
                 //No AVI metadata means no companion videos to rename and no stale metadata line to
                 //rewrite. A plain move keeps behaviour speedy and trivially correct.
                 File.Move(sourceFilename, newSessionFileName);
-                MessageBox.Show(LocalizationService.Instance["SessionRenamedText"], LocalizationService.Instance["SessionRenamedTitle"], MessageBoxButton.OK, MessageBoxImage.Information);
+                this.NewSessionKey = newSessionFileName;
+                this.SessionRenamer_Completed(null, new FileCopyCompletedEventArgs(null, false, string.Empty));
                 return;
             }
 
