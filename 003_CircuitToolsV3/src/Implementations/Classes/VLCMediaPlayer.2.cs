@@ -81,7 +81,8 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 	{
 		_libVLC = IServiceHelper.GetService<BackgroundLibVLC>().Instance;
 
-		_mediaPlayer = new MediaPlayer(new Media(_libVLC, media.Path)) { Mute = true };
+		using var initialMedia = new Media(_libVLC, media.Path);
+		_mediaPlayer = new MediaPlayer(initialMedia) { Mute = true };
 		Media = media;
 
 		_mediaPlayer.SetAudioOutput("directsound");
@@ -218,9 +219,9 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 			return;
 		}
 
-		var wasPlaying = MediaPlayer.State == VLCState.Ended;
+		var wasPlaying = MediaPlayer.State == VLCState.Playing || MediaPlayer.State == VLCState.Ended;
 
-		RunAndWaitForChange(() => { MediaPlayer.Media = new Media(_libVLC, media.Path); Media = media; });
+		RunAndWaitForChange(() => { using var vlcMedia = new Media(_libVLC, media.Path); MediaPlayer.Media = vlcMedia; Media = media; });
 		RunAndWaitForChange(() => MediaPlayer.Play());
 		RunAndWaitForChange(() =>
 						{
@@ -230,7 +231,7 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 							}
 							else
 							{
-								_changeMediaTcs?.SetResult();
+								_changeMediaTcs?.TrySetResult();
 							}
 						});
 
@@ -421,7 +422,7 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 	{
 		if (ChangingMedia)
 		{
-			_changeMediaTcs?.SetResult();
+			_changeMediaTcs?.TrySetResult();
 			return;
 		}
 
@@ -434,7 +435,7 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 	{
 		if (ChangingMedia)
 		{
-			_changeMediaTcs?.SetResult();
+			_changeMediaTcs?.TrySetResult();
 			return;
 		}
 
@@ -452,7 +453,7 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 
 	private void MediaPlayer_OnMediaChanged(object sender, MediaPlayerMediaChangedEventArgs e)
 	{
-		_changeMediaTcs?.SetResult();
+		_changeMediaTcs?.TrySetResult();
 	}
 
 	private void MediaPlayer_OnEndReached(object sender, EventArgs e)
