@@ -111,7 +111,7 @@ public partial class VLCMediaPlayer : BaseMediaPlayer
 
 	public override async Task OnInitialisedAsync(bool isFullScreenVideoPlayer = false)
 	{
-		await base.OnInitialisedAsync();
+		await base.OnInitialisedAsync(isFullScreenVideoPlayer);
 	}
 
 	public override bool ShouldAutoUpdateFrame(bool isControllingPlayer, int playerCount, SessionMode sessionMode, TimeSpan timeSinceLastSeek, TimeSpan timeSinceLastAutoUpdate)

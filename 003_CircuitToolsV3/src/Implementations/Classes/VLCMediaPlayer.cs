@@ -313,7 +313,7 @@ namespace CircuitToolsV3.Implementations.Classes
         /// </summary>
         public override async Task OnInitialisedAsync(bool isFullScreenVideoPlayer = false)
         {
-            await base.OnInitialisedAsync();
+            await base.OnInitialisedAsync(isFullScreenVideoPlayer);
             StartStallMonitor();
             WatchForUnexpectedPause();
             StartSurfaceTickle();
