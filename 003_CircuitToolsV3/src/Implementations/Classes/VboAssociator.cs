@@ -65,9 +65,18 @@ namespace CircuitToolsV3.Implementations.Classes
 
                 RLLogger.GetLogger().LogShortMessage("VBO File association done.");
             }
-            catch
+            catch (Exception ex)
             {
                 // Registration failed, but continue
+                RLLogger.GetLogger().LogShortMessage("VBO File association failed: " + ex.Message);
+                try
+                {
+                    // Remove a partly written ProgID so that the next run tries again.
+                    Registry.ClassesRoot.DeleteSubKeyTree("circuitTools3.vbofile", false);
+                }
+                catch
+                {
+                }
             }
         }
     }
