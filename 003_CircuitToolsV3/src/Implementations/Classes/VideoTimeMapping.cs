@@ -36,9 +36,9 @@ public static class VideoTimeMapping
   {
     long startTime = isAllMode ? 0 : Convert.ToInt64(Math.Floor(aviStartTimesMs[fileIndex]));
     // In all mode startTime is 0, so nothing is subtracted here. A time equal to startTime is
-    // passed through unchanged. Otherwise the start is removed unless the caller marks the time as
-    // already file-relative.
-    long result = combinedTimeMs == startTime ? startTime : combinedTimeMs - (combinedIsAbsoluteWithinFile ? 0 : startTime);
+    // mapped to zero unless the caller marks the time as already file-relative. Otherwise the start
+    // is removed unless the caller marks the time as already file-relative.
+    long result = combinedTimeMs == startTime && !combinedIsAbsoluteWithinFile ? 0 : combinedTimeMs - (combinedIsAbsoluteWithinFile ? 0 : startTime);
 
     int firstInBuffer = isAllMode ? startFile : 0;
     if (fileIndex <= firstInBuffer)
