@@ -190,14 +190,14 @@ namespace CircuitToolsV3.Implementations.Classes
 					return null;
 
 				// Create full window bitmap
-				Bitmap fullBitmap = new Bitmap(windowWidth, windowHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				using Bitmap fullBitmap = new Bitmap(windowWidth, windowHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
 				using (Graphics graphics = Graphics.FromImage(fullBitmap))
 				{
 					IntPtr dcScreen = graphics.GetHdc();
 					try
 					{
-						bool success = PrintWindow(windowHandle, dcScreen, PW_RENDERFULLCONTENT);
+						bool success = PrintWindow(windowHandle, dcScreen, PW_CLIENTONLY | PW_RENDERFULLCONTENT);
 
 						if (!success)
 							return null;
