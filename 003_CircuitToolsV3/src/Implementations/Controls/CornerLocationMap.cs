@@ -156,7 +156,7 @@ public class CornerLocationMap : FrameworkElement
             return;
         }
 
-        var markerPoint = Project(corner.X, corner.Y, minLon, maxLat, lonAspect, scale, offsetX, offsetY);
+        var markerPoint = Project(corner.X, -corner.Y, minLon, maxLat, lonAspect, scale, offsetX, offsetY);
         // The same radius of 5 on both axes gives a circle with no stroke.
         dc.DrawEllipse(MarkerBrush, null, markerPoint, 5, 5);
     }
