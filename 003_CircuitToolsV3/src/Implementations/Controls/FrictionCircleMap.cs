@@ -68,8 +68,7 @@ public class FrictionCircleMap : FrameworkElement
 	}
 
 	/// <summary>
-	/// Besides the lap dots, this colour is also used for every cursor style, with alpha overridden
-	/// for AlphaBall.
+	/// This colour is used for the lap dots; the cursor is drawn in CursorColor instead.
 	/// </summary>
 	public static readonly DependencyProperty DotColorProperty =
 		DependencyProperty.Register(nameof(DotColor), typeof(System.Windows.Media.Color), typeof(FrictionCircleMap),
@@ -421,19 +420,19 @@ public class FrictionCircleMap : FrameworkElement
 			switch (CursorStyle)
 			{
 				case FrictionCircleCursorStyle.SimpleBall:
-					SolidColorBrush cursorBrush = new SolidColorBrush(DotColor);
+					SolidColorBrush cursorBrush = new SolidColorBrush(CursorColor);
 					cursorBrush.Freeze();
 					dc.DrawEllipse(cursorBrush, null, new Point(px, py), cursorRadius, cursorRadius);
 					break;
 				case FrictionCircleCursorStyle.AlphaBall:
-					System.Windows.Media.Color c = DotColor;
-					// Alpha is fixed at 128 whatever DotColor's own alpha is.
+					System.Windows.Media.Color c = CursorColor;
+					// Alpha is fixed at 128 whatever CursorColor's own alpha is.
 					SolidColorBrush alphaBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(128, c.R, c.G, c.B));
 					alphaBrush.Freeze();
 					dc.DrawEllipse(alphaBrush, null, new Point(px, py), cursorRadius, cursorRadius);
 					break;
 				case FrictionCircleCursorStyle.Cross:
-					Pen crossPen = new Pen(new SolidColorBrush(DotColor), 2.5);
+					Pen crossPen = new Pen(new SolidColorBrush(CursorColor), 2.5);
 					crossPen.Freeze();
 					// The two diagonals span a square 2 * cursorRadius wide centred on the sample.
 					// An enum value outside these three cases draws no cursor.
