@@ -267,8 +267,13 @@ public partial class InsightsPanel : UserControl
             if (IsEditing)
             {
                 // Clearing IsEditing before pushing means a later LostFocus, which checks it,
-                // returns without pushing or raising again.
+                // returns without pushing or raising again. If the text box has already lost
+                // focus, LostFocus has pushed and raised, so only edit mode ends here.
                 IsEditing = false;
+                if (!TargetValueTextBox.IsFocused)
+                {
+                    return;
+                }
 
                 // UpdateSource converts the text to double and writes it to TargetValue through
                 // the ElementName binding; if the text does not convert, TargetValue keeps its old
