@@ -237,16 +237,17 @@ public partial class SectorBarChartControl : IRecipient<AxesRequestMessage>,
         var waiter = new ManualResetEvent(false);
         Task.Factory.StartNew(() =>
         {
-            SpinWait.SpinUntil(() => Application.Current.Dispatcher.Invoke(() => !ChartControl.IsBusy));
-            waiter.Set();
+            using (waiter)
+            {
+                // The wait is capped at 100 ms; after that the range is applied whether or not the
+                // chart has become idle.
+                SpinWait.SpinUntil(() => Application.Current.Dispatcher.Invoke(() => !ChartControl.IsBusy), 100);
+                waiter.Set();
+            }
+
+            // Restores the x-axis to the range the view model holds as current.
+            Dispatcher.BeginInvoke(new Action(() => ChartControl.GetXAxisControl().DisplayedRange = viewModel.CurrentChartRange));
         });
-
-        // The wait is capped at 100 ms; after that the range is applied whether or not the chart
-        // has become idle.
-        waiter.WaitOne(100);
-
-        // Restores the x-axis to the range the view model holds as current.
-        ChartControl.GetXAxisControl().DisplayedRange = viewModel.CurrentChartRange;
     }
 
     public void Receive(AxesRequestMessage message)
@@ -449,7 +450,7 @@ public partial class SectorBarChartControl : IRecipient<AxesRequestMessage>,
 
     private void OnChartDetailedLegendExecuteColourChange(object sender, RoutedEventArgs routedEventArgs)
     {
-        System.Windows.Forms.ColorDialog colorDialog = new()
+        using System.Windows.Forms.ColorDialog colorDialog = new()
         {
             Site = null, Tag = null, AnyColor = true, Color = new System.Drawing.Color(), FullOpen = false, ShowHelp = false, SolidColorOnly = false,
             CustomColors = IServiceHelper.GetService<IFileService>().LoadColourSettings().ToArray()
@@ -489,8 +490,8 @@ public partial class SectorBarChartControl : IRecipient<AxesRequestMessage>,
     /// <summary>
     /// Each property defaults to 0.0, and the background defaults to null.
     /// </summary>
-    public static readonly DependencyProperty DetailedLegendHeightProperty = DependencyProperty.Register("DetailedLegendHeight", typeof(double), typeof(CtDetailedLegend), new PropertyMetadata(0.00));
-    public static readonly DependencyProperty DetailedLegendWidthProperty = DependencyProperty.Register("DetailedLegendWidth", typeof(double), typeof(CtDetailedLegend), new PropertyMetadata(0.00));
-    public static readonly DependencyProperty DetailedLegendPositionXProperty = DependencyProperty.Register("DetailedLegendPositionX", typeof(double), typeof(CtDetailedLegend), new PropertyMetadata(0.00));
-    public static readonly DependencyProperty DetailedLegendBackgroundProperty = DependencyProperty.Register("DetailedLegendBackground", typeof(Brush), typeof(CtDetailedLegend), new PropertyMetadata(null));
+    public static readonly DependencyProperty DetailedLegendHeightProperty = DependencyProperty.Register("DetailedLegendHeight", typeof(double), typeof(SectorBarChartControl), new PropertyMetadata(0.00));
+    public static readonly DependencyProperty DetailedLegendWidthProperty = DependencyProperty.Register("DetailedLegendWidth", typeof(double), typeof(SectorBarChartControl), new PropertyMetadata(0.00));
+    public static readonly DependencyProperty DetailedLegendPositionXProperty = DependencyProperty.Register("DetailedLegendPositionX", typeof(double), typeof(SectorBarChartControl), new PropertyMetadata(0.00));
+    public static readonly DependencyProperty DetailedLegendBackgroundProperty = DependencyProperty.Register("DetailedLegendBackground", typeof(Brush), typeof(SectorBarChartControl), new PropertyMetadata(null));
 }
