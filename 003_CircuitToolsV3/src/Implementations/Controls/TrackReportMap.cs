@@ -496,8 +496,11 @@ public class TrackReportMap : Canvas
         lonAspect = Math.Cos(referenceLatitude * Math.PI / (180 * 60));
         double metresEastWest = lonSpan * lonAspect;
 
-        double availWidth = w - Padding * 2;
-        double availHeight = h - Padding * 2;
+        // The margin shrinks on a control too small for the full padding, so the fit area never
+        // goes negative.
+        double padding = Math.Min(Padding, Math.Min(w, h) / 4);
+        double availWidth = w - padding * 2;
+        double availHeight = h - padding * 2;
 
         double scaleByHeight = latSpan > 0 ? availHeight / latSpan : double.MaxValue;
         double scaleByWidth = metresEastWest > 0 ? availWidth / metresEastWest : double.MaxValue;
@@ -508,8 +511,8 @@ public class TrackReportMap : Canvas
 
         // Leftover space is split evenly to centre the track: in the example, offsetX = 80 + (640
         // − 406.4) / 2 ≈ 196.8 and offsetY = 80.
-        offsetX = Padding + (availWidth - metresEastWest * scale) / 2;
-        offsetY = Padding + (availHeight - latSpan * scale) / 2;
+        offsetX = padding + (availWidth - metresEastWest * scale) / 2;
+        offsetY = padding + (availHeight - latSpan * scale) / 2;
         hasProjection = true;
         return true;
     }
@@ -810,13 +813,17 @@ public class TrackReportMap : Canvas
         if (!hasProjection)
             return;
 
-        // The delta is applied to the box's logical centre: its saved position or, for a box never
-        // dragged, the automatic centre from CornerLabelCenter.
-        var current = corner.LabelLat is double lat && corner.LabelLon is double lon
-            ? Project(lon, lat)
-            : CornerLabelCenter(corner);
         double halfWidth = ((FrameworkElement)sender).ActualWidth / 2;
         double halfHeight = ((FrameworkElement)sender).ActualHeight / 2;
+        double shownLeft = Canvas.GetLeft((UIElement)sender);
+        double shownTop = Canvas.GetTop((UIElement)sender);
+        // The delta is applied to the box's centre: its saved position or, for a box never
+        // dragged, the centre where it is currently shown (the automatic centre if not yet placed).
+        var current = corner.LabelLat is double lat && corner.LabelLon is double lon
+            ? Project(lon, lat)
+            : !double.IsNaN(shownLeft) && !double.IsNaN(shownTop)
+                ? new Point(shownLeft + halfWidth, shownTop + halfHeight)
+                : CornerLabelCenter(corner);
         // Keeps the centre at least half a box from each edge of the control; Math.Max stops
         // Math.Clamp from throwing when the box is larger than the control.
         double newX = Math.Clamp(current.X + delta.X, halfWidth, Math.Max(halfWidth, ActualWidth - halfWidth));
