@@ -84,11 +84,8 @@ namespace CircuitToolsV3.Implementations.Extensions
             {
                 for (int i = 0; i < sectorCount; i++)
                 {
-                    if (i < referenceSectorTimings?.Count)
-                    {
-                        sectorTimes[i] = listOfSectorTimings[i];
-                        sectorDeltas[i] = sectorTimes[i] - (iLapModelRef != null && iLapModel == iLapModelRef ? 0 : referenceSectorTimings?[i] ?? 0);
-                    }
+                    sectorTimes[i] = listOfSectorTimings[i];
+                    sectorDeltas[i] = sectorTimes[i] - (iLapModelRef != null && iLapModel == iLapModelRef ? 0 : i < referenceSectorTimings.Count ? referenceSectorTimings[i] : 0);
                 }
             }
 

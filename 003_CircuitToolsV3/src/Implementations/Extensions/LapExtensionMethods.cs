@@ -102,16 +102,12 @@ public static class LapExtensionMethods
         {
             for (var i = 0; i < length; i++)
             {
-                // Only indices that the reference lap also has are filled, and the rest stay 0;
-                // with no reference lap the list is empty, so every entry stays 0.
-                if (i < refSectors?.Count)
-                {
-                    sectorTimes[i] = sectors[i];
-                    // The reference lap has 0 subtracted, so its deltas equal its own times; any
-                    // other lap gets its time minus the reference time, e.g. 30.1 against 29.8
-                    // gives 0.3, positive when this lap took longer.
-                    sectorDeltas[i] = sectorTimes[i] - ((referenceLap != null && iLapModel == referenceLap) ? 0 : refSectors?[i] ?? 0);
-                }
+                sectorTimes[i] = sectors[i];
+                // The reference lap has 0 subtracted, so its deltas equal its own times; any
+                // other lap gets its time minus the reference time, e.g. 30.1 against 29.8
+                // gives 0.3, positive when this lap took longer. A sector the reference lap
+                // lacks, or any sector with no reference lap, has 0 subtracted.
+                sectorDeltas[i] = sectorTimes[i] - ((referenceLap != null && iLapModel == referenceLap) ? 0 : i < refSectors.Count ? refSectors[i] : 0);
             }
         }
 
