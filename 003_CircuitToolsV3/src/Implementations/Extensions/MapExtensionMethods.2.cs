@@ -78,7 +78,7 @@ namespace CircuitToolsV3.Implementations.Extensions
         {
             MapDataPoint[] dataPoints = iMapDataViewModel.DataPoints.ToArray();
 
-            if (targetTime <= 0)
+            if (targetTime <= 0 || dataPoints.Length == 0)
             {
                 return 0;
             }
