@@ -24,10 +24,10 @@ namespace CircuitToolsV3.Implementations.Extensions {
         ? value.ToString()
         : attributes[0].Description;
 
-      var foundValue = (Application.Current.Resources.Keys as System.Collections.Generic.List<string>)?
+      var foundValue = Application.Current.Resources.Keys.OfType<string>()
         .FirstOrDefault(k => k.StartsWith($"OverrideDescription_{value.ToString().Replace(' ', '_')}"));
       if (!string.IsNullOrEmpty(foundValue))
-        return foundValue;
+        return Application.Current.Resources[foundValue]?.ToString() ?? description;
 
       return description;
     }
