@@ -88,11 +88,11 @@ public static class MiscellaneousExtensions
             : attributes[0].Description;
 
         // A resource key starting with "OverrideDescription_" plus the member text, spaces turned
-        // into underscores, takes precedence, and the key text itself is what gets returned.
-        var overrideKey = (Application.Current.Resources.Keys as System.Collections.Generic.List<string>)?.FirstOrDefault(k => k.StartsWith("OverrideDescription_" + value.ToString().Replace(' ', '_')));
+        // into underscores, takes precedence, and that resource's value is what gets returned.
+        var overrideKey = Application.Current.Resources.Keys.OfType<string>().FirstOrDefault(k => k.StartsWith("OverrideDescription_" + value.ToString().Replace(' ', '_')));
 
         return !string.IsNullOrEmpty(overrideKey)
-            ? overrideKey
+            ? Application.Current.Resources[overrideKey]?.ToString() ?? description
             : description;
     }
 
