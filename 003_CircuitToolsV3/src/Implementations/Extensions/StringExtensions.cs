@@ -2,7 +2,7 @@
  * Encodes text into identifier-like tokens and decodes it back. Tokenize first replaces every
  * character above code 127 with _u, its decimal code and _, then spells out spaces, dots,
  * backslashes, brackets and a few other symbols as named tokens. Detokenize undoes the code
- * escapes first and the named tokens after.
+ * escapes and the named tokens together, in one left-to-right scan.
  */
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -31,10 +31,8 @@ internal static class StringExtensions
 
     public static string Detokenize(this string tokenized)
     {
-        // Each matched number is parsed and cast back to a single char.
-        var intermediate = Regex.Replace(tokenized, @"_u(\d+)_", m => ((char)int.Parse(m.Groups[1].Value)).ToString());
-
-        return intermediate
+        // Each matched number is parsed and cast back to a single char; named tokens are matched in the same scan and decoded there.
+        return Regex.Replace(tokenized, @"_u(\d+)_|_(?:space|dot|backslash|openbracket|closebracket|comma|hashsymbol|atsymbol|semicolonsymbol|carriagereturn|newline)_", m => m.Groups[1].Success ? ((char)int.Parse(m.Groups[1].Value)).ToString() : m.Value
             .Replace("_space_", " ")
             .Replace("_dot_", ".")
             .Replace("_backslash_", "\\")
@@ -45,6 +43,6 @@ internal static class StringExtensions
             .Replace("_atsymbol_", "@")
             .Replace("_semicolonsymbol_", ";")
             .Replace("_carriagereturn_", "\r")
-            .Replace("_newline_", "\n");
+            .Replace("_newline_", "\n"));
     }
 }
