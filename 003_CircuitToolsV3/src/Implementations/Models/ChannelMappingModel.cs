@@ -15,7 +15,7 @@ namespace CircuitToolsV3.Implementations.Models;
 public class ChannelMappingModel : ObservableObject, IChannelMappingModel
 {
 	private string nameBackingField = string.Empty;
-	private bool isDirtyBackingField = true;
+	private bool isDirtyBackingField = false;
 	private MelmevoChannel? channelBackingField;
 	private NamedChannels keyBackingField;
 
