@@ -85,9 +85,8 @@ public class CircuitModel : ObservableObject, ICircuitModel
 		Length = length;
 		OutlineSamples = samples is null ? [] : samples.ToList();
 		OriginalSplits = splits is null ? [] : splits.ToList();
-		// When country is omitted, Country is set to null. The ! only suppresses the nullable
-		// warning; it doesn't supply a value.
-		Country = country!;
+		// When country is omitted, Country is set to an empty string.
+		Country = country ?? string.Empty;
 		Preview = preview;
 		// Corners keeps the caller's list instance, unlike samples and splits, so later changes to
 		// that list show through the model.
