@@ -18,7 +18,7 @@ public class LapModel : ILapModel
 	/// <summary>
 	/// Internal use only, allows us to distinguish <see cref="LapModel"/>s internally even if they are displayed with the same name.
 	/// </summary>
-	internal readonly string Id = DateTime.Now.Ticks.ToString("X16");
+	internal readonly string Id = Guid.NewGuid().ToString("N");
 
 	public string Key { get; set; } = string.Empty;
 

@@ -54,7 +54,7 @@ public class LapViewModel : ObservableObject, ILapViewModel
     private string displayNameBackingField = string.Empty;
     public string DisplayName { get => displayNameBackingField; set => SetProperty(ref displayNameBackingField, value); }
 
-    private readonly string idBackingField = $"{DateTime.Now.Ticks:X16}";
+    private readonly string idBackingField = Guid.NewGuid().ToString("N");
     public string Id { get => idBackingField; private init => SetProperty(ref idBackingField, value); }
 
     private string keyBackingField = string.Empty;
