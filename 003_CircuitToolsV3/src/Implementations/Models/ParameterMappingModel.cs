@@ -116,6 +116,6 @@ namespace CircuitToolsV3.Implementations.Models
         private IChannelMappingModel? sourceChannelMappingBackingField;
         private double valueBackingField = double.NaN;
         private string nameBackingField = string.Empty;
-        private bool isDirtyBackingField = true ;
+        private bool isDirtyBackingField = false;
     }
 }
