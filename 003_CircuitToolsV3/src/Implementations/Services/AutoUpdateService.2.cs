@@ -71,6 +71,7 @@ namespace CircuitToolsV3.Implementations.Services
                 var circuitToolsResult = await GetCircuitToolsUpdateResult(shouldCheck);
                 if (circuitToolsResult != null && !circuitToolsResult.HasError && !circuitToolsResult.NothingToDo)
                     results.Add((CheckForUpdates.Product.CircuitTools, circuitToolsResult));
+                bool hasError = (circuitDatabaseResult?.HasError ?? false) || (circuitToolsResult?.HasError ?? false);
 
                 foreach (var result in results)
                 {
@@ -92,7 +93,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     var updaterWindow = new UpdaterWindow(circuitToolsResult, Application.Current.MainWindow)
                     {
-                        UpToDate = true,
+                        UpToDate = !hasError,
                         CheckForUpdatesAutomatically = shouldCheck,
                         UpdatesPreChecked = true
                     };
@@ -100,8 +101,8 @@ namespace CircuitToolsV3.Implementations.Services
                         updaterWindow.ShowDialog();
                     shouldCheck = updaterWindow.CheckForUpdatesAutomatically;
                 }
-                SetStatus("None");
                 generalSettingsModel.CheckForUpdatesAutomatically = shouldCheck;
+                SetStatus(hasError ? "Errored" : "None");
             }
             catch (Exception exc)
             {

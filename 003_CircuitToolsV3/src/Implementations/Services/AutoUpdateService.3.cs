@@ -74,7 +74,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     Melmevo.WPF.Controls.UpdaterWindow noActionResult = new Melmevo.WPF.Controls.UpdaterWindow(result, Application.Current.MainWindow)
                     {
-                        UpToDate = true,
+                        UpToDate = !result.HasError,
                         CheckForUpdatesAutomatically = this.iGeneralSettingsModel.CheckForUpdatesAutomatically,
                         UpdatesPreChecked = true
                 };
@@ -99,7 +99,7 @@ namespace CircuitToolsV3.Implementations.Services
                     this.iGeneralSettingsModel.CheckForUpdatesAutomatically = view.CheckForUpdatesAutomatically;
                 }
 
-                this.UpdateStatus("None");
+                this.UpdateStatus(this.CheckStatus("Errored") ? "Errored" : "None");
             }
             catch (Exception ex)
             {

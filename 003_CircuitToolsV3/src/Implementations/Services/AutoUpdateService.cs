@@ -108,7 +108,7 @@ namespace CircuitToolsV3.Implementations.Services
 					(shouldCheck, installed) = await this.CheckForUpdatesMsiAsync(shouldCheck, userInitiated);
 				}
 
-				this.SetStatus("None");
+				if (!this.StatusIs("Errored")) this.SetStatus("None");
 				this.generalSettings.CheckForUpdatesAutomatically = shouldCheck;
 				return installed;
 			}
@@ -140,6 +140,7 @@ namespace CircuitToolsV3.Implementations.Services
 			{
 				checks.Add((CheckForUpdates.Product.CircuitToolsV3, applicationResult));
 			}
+			var hasError = (databaseResult?.HasError ?? false) || (applicationResult?.HasError ?? false);
 
 			foreach (var (product, result) in checks)
 			{
@@ -155,14 +156,15 @@ namespace CircuitToolsV3.Implementations.Services
 				}
 			}
 
-			// Nothing to offer: an up-to-date window is built either way, but it is shown only on
-			// request, so an automatic run reads back the flag it set and it stays unchanged.
+			// Nothing to offer: an up-to-date window, or after an error a failure window, is built
+			// either way, but it is shown only on request, so an automatic run reads back the flag
+			// it set and it stays unchanged.
 			if (checks.Count == 0)
 			{
 				if (!shouldCheck) this.SetStatus("None");
 				var updateWindow = new UpdaterWindow(applicationResult, Application.Current.MainWindow)
 				{
-					UpToDate = true,
+					UpToDate = !hasError,
 					CheckForUpdatesAutomatically = shouldCheck,
 					UpdatesPreChecked = true
 				};
@@ -172,6 +174,8 @@ namespace CircuitToolsV3.Implementations.Services
 				}
 				shouldCheck = updateWindow.CheckForUpdatesAutomatically;
 			}
+
+			if (hasError) this.SetStatus("Errored");
 
 			// The second value is true when at least one offer was shown, whether or not anything
 			// was installed.
