@@ -110,6 +110,7 @@ namespace CircuitToolsV3.Implementations.Services
 
 				if (!this.StatusIs("Errored")) this.SetStatus("None");
 				this.generalSettings.CheckForUpdatesAutomatically = shouldCheck;
+				this.fileService.SaveSettings();
 				return installed;
 			}
 			catch (Exception ex)
