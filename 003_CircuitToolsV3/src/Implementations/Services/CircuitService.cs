@@ -56,10 +56,10 @@ public class CircuitService : ServiceBase, ICircuitService
             parsedData.Data.LongitudeMinutes.FindIndex(l => (double)l != 0.0)
         }.Max();
 
+        if (minIndex < 0 || parsedData.Data.SpeedKilometresPerHour.Count <= minIndex) return -1;
+
         // Find the max speed that's available
         var maxSpeed = parsedData.Data.SpeedKilometresPerHour.Skip(minIndex).Max();
-
-        if (minIndex < 0) return -1;
 
         // Return the first index where the speed is at the maximum.
         return parsedData.Data.SpeedKilometresPerHour.FindIndex(minIndex, s => Maths.Compare(s, maxSpeed, 0.00000000001) == ValueIs.Equal);
@@ -280,7 +280,7 @@ public class CircuitService : ServiceBase, ICircuitService
         }
 
         // Calculate the relative position of the Start/Finish and the Start only points.
-        var startFinishPosition = new Point(
+        var startFinishPosition = startFinish == null ? new Point() : new Point(
             Math.Abs((BasePoint.Longitude - startFinish.LongitudeMinutes) * BasePoint.Ratio * MetresPerMinute),
             Math.Abs((BasePoint.Latitude - startFinish.LatitudeMinutes) * MetresPerMinute));
 
