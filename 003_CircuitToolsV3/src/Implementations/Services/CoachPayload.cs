@@ -161,8 +161,8 @@ public static class CoachPayloadBuilder
 
         // ---- Braking ----
         var braking = new CoachBraking(
-            LongGAvgAbs:        Round3(ev.LongAccAvg),
-            LongGPeakAbs:       Round3(ev.LongAccMax),
+            LongGAvgAbs:        Round3(Math.Abs(ev.LongAccAvg)),
+            LongGPeakAbs:       Round3(Math.Abs(ev.LongAccMax)),
             TargetLongGAbs:     Round3(-ev.BrakingForceTargetValue / accMultiplier),
             GripUsedPct:        ev.BrakingGripValue,
             ConsistencyS:       ev.BrakingConsistencyValue,
