@@ -290,7 +290,7 @@ namespace CircuitToolsV3.Implementations.Services
 
                     else if (!readCircuitSection || !readSessionInformationSection)
                     {
-                        if (line.ToLower().StartsWith("[column names]") || line.ToLower().StartsWith("[sessionInformation]"))
+                        if (line.ToLower().StartsWith("[column names]") || line.ToLower().StartsWith("[sessioninformation]"))
                         {
                             if (!readCircuitSection)
                             {
@@ -339,7 +339,7 @@ namespace CircuitToolsV3.Implementations.Services
 
         private static void WriteCircuitParametersToWriter(TextWriter writer, string countryName, string circuitName)
         {
-            if (string.IsNullOrEmpty(countryName) || string.IsNullOrEmpty(circuitName))
+            if (string.IsNullOrEmpty(countryName) && string.IsNullOrEmpty(circuitName))
             {
                 return;
             }
