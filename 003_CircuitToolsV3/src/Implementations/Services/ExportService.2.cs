@@ -46,7 +46,7 @@ namespace CircuitToolsV3.Implementations.Services
             { 
                 Splits = Global.Instance.Splits.ToList(),
                 IsFixedReference = false,
-                LapTime = ((uint)iLapModel.Duration * 1000),
+                LapTime = (uint)(iLapModel.Duration * 1000),
                 BasePoint = new(
                     (long)(int)((double)BasePoint.Longitude * 100000),
                     (long)(int)((double)BasePoint.Latitude * 100000),
@@ -139,7 +139,7 @@ namespace CircuitToolsV3.Implementations.Services
                     }
                 }
 
-                if (currentPosition >= allines.Count)
+                if (!found)
                 {
                     continue;
                 }
