@@ -127,7 +127,7 @@ public class FileService : ServiceBase, IFileService
     public MelmevoDataFile.ParsedData LoadVbo(string filename)
     {
         MelmevoDataFile.ParsedData parsedData = new();
-        ManualResetEvent waiter = new(false);
+        using ManualResetEvent waiter = new(false);
 
         _ = Task.Factory.StartNew(() =>
         {
