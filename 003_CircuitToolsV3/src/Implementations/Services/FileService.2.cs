@@ -492,17 +492,18 @@ public class FileService : ServiceBase, IFileService
 
     private void CreateJsonTextWriterFile(string filename, object objectToSerialize)
     {
-        StreamWriter sw = File.CreateText(filename);
+        string json = JsonConvert.SerializeObject(objectToSerialize);
+        using StreamWriter sw = File.CreateText(filename);
         sw.AutoFlush = true;
 
-        JsonTextWriter writer = new(sw)
+        using JsonTextWriter writer = new(sw)
         {
             AutoCompleteOnClose = true,
             CloseOutput = true,
         };
 
         // Write JSON object
-        writer.WriteRaw(JsonConvert.SerializeObject(objectToSerialize));
+        writer.WriteRaw(json);
 
         writer.Close();
     }

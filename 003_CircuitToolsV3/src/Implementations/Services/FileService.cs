@@ -903,14 +903,15 @@ namespace CircuitToolsV3.Implementations.Services
                 {
                     // CreateText truncates any existing file, so a failed write can leave it
                     // partly written.
-                    var writer = File.CreateText(filename);
+                    var json = JsonConvert.SerializeObject(objectToSerialize);
+                    using var writer = File.CreateText(filename);
                     writer.AutoFlush = true;
-                    var jWriter = new JsonTextWriter(writer);
+                    using var jWriter = new JsonTextWriter(writer);
                     jWriter.AutoCompleteOnClose = true;
                     jWriter.CloseOutput = true;
                     // The whole object is serialised to a string first and written raw. Closing
                     // the writer also closes the underlying file because CloseOutput is set.
-                    jWriter.WriteRaw(JsonConvert.SerializeObject(objectToSerialize));
+                    jWriter.WriteRaw(json);
                     jWriter.Close();
                     break; // Success
                 }
