@@ -321,11 +321,11 @@ namespace CircuitToolsV3.Implementations.Services
         {
             foreach (var selectedLap in selectedLaps)
             {
-                // A series matches when its LapNumber minus one equals the lap's Key.
+                // A series matches when its LapNumber minus one equals the lap's Number.
                 var channelsInGraph = ob.GraphData
                     .Where(ds =>
                     {
-                        return ds.LapNumber - 1 == selectedLap.Key;
+                        return ds.LapNumber - 1 == selectedLap.Number;
                     }).ToList();
 
                 if (channelsInGraph.Count != 0)
@@ -437,10 +437,10 @@ namespace CircuitToolsV3.Implementations.Services
                     var elapsedSamples = lapSamples.Where(r => r != null &&
                     r.GetChannelValue(VBoxChannel.GPSTimeToSeconds) <= Convert.ToDouble(elapsedSeconds)).ToList();
 
-                    // A time before every sample, or past the elapsed-time value of the lap's last
+                    // A time before every sample, or past the Time value of the lap's last
                     // sample, resets the index to 0 and moves on to the next lap without moving
                     // the cursor.
-                    if (elapsedSamples.Count == 0 || Convert.ToDouble(elapsedSeconds) > lapSamples[^1].GetChannelValue(elapsedTimeChannel))
+                    if (elapsedSamples.Count == 0 || Convert.ToDouble(elapsedSeconds) > lapEnd)
                     {
                         ob.ControllingPlayerIndex = 0;
                         continue;
@@ -707,7 +707,7 @@ namespace CircuitToolsV3.Implementations.Services
                 // Time mode measures from the lap's first Time sample, and other modes use the raw
                 // Time value. A first sample at 500.0 and a match at 532.4 give 32.4 in Time mode.
                 var start = ob.GraphMode == GraphMode.Time ? indexMatch.GetChannelValue(timeChannel) - lapModel.SampleModels[0].GetChannelValue(timeChannel): indexMatch.GetChannelValue(timeChannel);
-                indexMatch = lapModel.SampleModels.First(s => (int)s.GetChannelValue(sectorChannel) == iSectorBarItem.SectorIndex + 1);
+                indexMatch = lapModel.SampleModels.FirstOrDefault(s => (int)s.GetChannelValue(sectorChannel) == iSectorBarItem.SectorIndex + 1) ?? lapModel.SampleModels[^1];
                 var end = ob.GraphMode == GraphMode.Time ? indexMatch.GetChannelValue(timeChannel) - lapModel.SampleModels[0].GetChannelValue(timeChannel): indexMatch.GetChannelValue(timeChannel);
                 // The swap keeps StartPosition no greater than SectorRegionEnd, whichever sector's
                 // samples come first.
