@@ -695,8 +695,9 @@ namespace CircuitToolsV3.Implementations.Services
                 var lastNonZeroChannelIndex = channelDataList.Count - 1;
                 // The loop scans back from the end over zero values. All three lists are then cut
                 // to the same length, and never to fewer than one entry.
-                while (lastNonZeroChannelIndex > 0 && channelDataList[lastNonZeroChannelIndex--] == 0.0)
+                while (lastNonZeroChannelIndex >= 0 && channelDataList[lastNonZeroChannelIndex] == 0.0)
                 {
+                    lastNonZeroChannelIndex--;
                 }
                 lastNonZeroChannelIndex++;
 
