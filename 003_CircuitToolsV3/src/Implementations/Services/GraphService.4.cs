@@ -112,9 +112,9 @@ namespace CircuitToolsV3.Implementations.Services
             int index = lapModel.VideoFilenames.FindIndex(x => x == nz.SelectedVideoFiles[0]);
 
             // The frame rate comes from the session's video file info at the position of the first
-            // selected video file within the lap's file list. A missing session model or a zero
-            // rate falls back to 30 fps; 25 fps would give a period of 0.04 s.
-            double framesPerSecond = sessionModel != null
+            // selected video file within the lap's file list. A missing session model, a file not
+            // in that list or a zero rate falls back to 30 fps; 25 fps would give a period of 0.04 s.
+            double framesPerSecond = sessionModel != null && index >= 0
                 ? sessionModel.VideoFileInfo[index].FramesPerSecond
                 : 30.0;
             if (framesPerSecond == 0.0)

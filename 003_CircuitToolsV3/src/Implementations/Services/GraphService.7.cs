@@ -1783,7 +1783,7 @@ namespace CircuitToolsV3.Implementations.Services
 
             // Advance the cursor by one video frame
             var fovIndex = iLapModelLegacy.VideoFilenames.FindIndex(x => !string.IsNullOrEmpty(x));
-            double setRate = iSessionModel is not null ? iSessionModel.VideoFileInfo[fovIndex].FramesPerSecond : 30;
+            double setRate = iSessionModel is not null && fovIndex >= 0 ? iSessionModel.VideoFileInfo[fovIndex].FramesPerSecond : 30;
             var cursorShift = Math.Round(_iGraphViewModel.ElapsedTimeToCursorValue(iLapModelLegacy, 1 / setRate), 3, MidpointRounding.AwayFromZero);
             _iGraphViewModel.CursorValue += cursorShift;
 
