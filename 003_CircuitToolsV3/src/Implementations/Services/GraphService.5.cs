@@ -212,7 +212,7 @@ namespace CircuitToolsV3.Implementations.Services
                             channelType);
 
                         if (melmevoChannel == null || data == null)
-                            return;
+                            continue;
 
                         // The key is also used by ChannelUnits and is parsed at 128 on the next
                         // update, so "L3|Speed" resolves back to channel "Speed".
