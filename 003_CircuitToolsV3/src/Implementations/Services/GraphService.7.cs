@@ -1555,8 +1555,9 @@ namespace CircuitToolsV3.Implementations.Services
             {
                 var lastIndex = values.Count - 1;
 
-                while (lastIndex > 0 && values[lastIndex--] == 0)
+                while (lastIndex > 0 && values[lastIndex] == 0)
                 {
+                    lastIndex--;
                 }
 
                 var count = Math.Max(1, lastIndex + 1);
