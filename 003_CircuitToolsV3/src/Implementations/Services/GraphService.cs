@@ -316,7 +316,7 @@ public partial class GraphService : ServiceBase, IGraphService, IInitializeServi
             ((IDisposable)dataSerie).Dispose();
         }
 
-        this.iGraphViewModel.LapModels.RemoveAll(t => t.Key == key);
+        this.iGraphViewModel.LapModels.RemoveAll(t => t.Key == key || t.Key?.StartsWith(key + "|", StringComparison.Ordinal) == true);
     }
 
     public void RemoveAllLapsFromGraph()
