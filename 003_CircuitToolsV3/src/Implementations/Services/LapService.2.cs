@@ -330,7 +330,7 @@ public class LapService : ServiceBase, ILapService
         // If the parsed data is missing any of the files we substitute those with the default video
         if (videoFiles != null && (int)maxAviFiles - videoFiles.Count > 0)
         {
-            videoFiles.AddRange([.. Enumerable.Repeat(videoMissing, (int)maxAviFiles)]);
+            videoFiles.AddRange([.. Enumerable.Repeat(videoMissing, (int)maxAviFiles - videoFiles.Count)]);
         }
 
         iLapModel.VideoFilenames = videoFiles ?? new List<string> { videoMissing };
@@ -399,8 +399,8 @@ public class LapService : ServiceBase, ILapService
         var ranges = new List<(int, int)>();
         for (int sectorIndex = 0; sectorIndex < nbSectors; sectorIndex++)
         {
-            int sessionLap = pointerSessionIndex[sectorIndex];
-            int lap = pointerLapIndex[sectorIndex];
+            int sessionLap = sectorIndex < customSessionsAndLapsList.Count ? customSessionsAndLapsList[sectorIndex].sessionModelIndex : pointerSessionIndex[sectorIndex];
+            int lap = sectorIndex < customSessionsAndLapsList.Count ? customSessionsAndLapsList[sectorIndex].lapModelIndex : pointerLapIndex[sectorIndex];
             List<ISampleModel> sectorSamples = this.sessionsModel.SessionModels[sessionLap].LapModels[lap].SampleModels.Where(s => (int)s.GetChannelValue(this.sectorNumberChannel) == sectorIndex + 1).ToList();
             if (sectorSamples.Count != 0)
             {
@@ -579,7 +579,7 @@ public class LapService : ServiceBase, ILapService
                 speed,
                 latitudeNowAndThen,
                 longitudeNowAndThen,
-                unkDataNowAndThen)?.FirstOrDefault(si => si.Split.Type == SplitType.StartFinish);
+                unkDataNowAndThen)?.FirstOrDefault();
 
             if (split is not null)
             {
