@@ -492,7 +492,16 @@ public class LapService : ServiceBase, ILapService
             iLapModel.AlignmentSampleModels.AddRange(samples);
             iLapModel.UpdateSampleModels();
             iLapModel.SectorIndices[sectorIndex] = iLapModel.SampleModels.Count - 1;
-            iLapModel.SectorTimesSectorToSector = tempSectorTimesSectorToSector;
+            iLapModel.SectorTimesSectorToSector = tempSectorTimesSectorToSector.Select((best, k) =>
+            {
+                if (k >= customSessionsAndLapsList.Count)
+                {
+                    return best;
+                }
+
+                var selectedTimes = this.sessionsModel.SessionModels[customSessionsAndLapsList[k].sessionModelIndex].LapModels[customSessionsAndLapsList[k].lapModelIndex].SectorTimesSectorToSector;
+                return k < selectedTimes.Count ? selectedTimes[k] : best;
+            }).ToList();
             iLapModel.SectorTimesStartToSector = Enumerable.Repeat(0.0d, iLapModel.SectorTimesSectorToSector.Count).ToList();
             for (int i = 1; i < iLapModel.SectorTimesSectorToSector.Count; i++)
             {

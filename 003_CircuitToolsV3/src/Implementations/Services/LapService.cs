@@ -454,15 +454,15 @@ public class LapService : ServiceBase, ILapService
 		iLapModelIdeal.SectorIndices = new int[customSecondSessionAndLaps.Count];
 		List<(int start, int end)> ranges = new();
 
-		// Sample ranges always come from the best lap for each sector, whichever laps the
-		// selection names. Each range runs from the first to the last sample number tagged with
+		// Sample ranges come from the lap the selection names for each sector, or from the best
+		// lap when the selection has no entry for it. Each range runs from the first to the last sample number tagged with
 		// that sector, widened by two samples before the first sector and two after the last.
 		// Sectors with no tagged samples add no range, so the stitching loop stops at whichever
 		// list ends first.
 		for (int sectorIndex = 0; sectorIndex < maximumNumberOfSectors; sectorIndex++)
 		{
-			int sessionIndex = bestSectorSessionIndices[sectorIndex];
-			int lapIndex = bestSectorLapIndices[sectorIndex];
+			int sessionIndex = sectorIndex < customSecondSessionAndLaps.Count ? customSecondSessionAndLaps[sectorIndex].sessionIndex : bestSectorSessionIndices[sectorIndex];
+			int lapIndex = sectorIndex < customSecondSessionAndLaps.Count ? customSecondSessionAndLaps[sectorIndex].lapIndex : bestSectorLapIndices[sectorIndex];
 
 			List<ISampleModel> sampleModels = this.sessionsModel.SessionModels[sessionIndex].LapModels[lapIndex].SampleModels
 				.Where(s => (int)s.GetChannelValue(this.sectorNumberChannel) == sectorIndex + 1)
@@ -586,10 +586,19 @@ public class LapService : ServiceBase, ILapService
 			// lap's samples.
 			iLapModelIdeal.SectorIndices[i] = iLapModelIdeal.SampleModels.Count - 1;
 
-			// Sector-to-sector times are always the best times found above, even when the
-			// selection names other laps. Start-to-sector times are their running sum, e.g. 30,
+			// Sector-to-sector times come from the laps the selection names, falling back to the
+			// best times found above. Start-to-sector times are their running sum, e.g. 30,
 			// 25, 40 give 30, 55, 95, and both lists are rebuilt after every stitched sector.
-			iLapModelIdeal.SectorTimesSectorToSector = bestSectorTimes;
+			iLapModelIdeal.SectorTimesSectorToSector = bestSectorTimes.Select((best, k) =>
+			{
+				if (k >= customSecondSessionAndLaps.Count)
+				{
+					return best;
+				}
+
+				var selectedTimes = this.sessionsModel.SessionModels[customSecondSessionAndLaps[k].sessionIndex].LapModels[customSecondSessionAndLaps[k].lapIndex].SectorTimesSectorToSector;
+				return k < selectedTimes.Count ? selectedTimes[k] : best;
+			}).ToList();
 			iLapModelIdeal.SectorTimesStartToSector = Enumerable.Repeat(0.0, iLapModelIdeal.SectorTimesSectorToSector.Count).ToList();
 
 			for (int sector = 1; sector < iLapModelIdeal.SectorTimesSectorToSector.Count; sector++)
