@@ -358,8 +358,8 @@ namespace CircuitToolsV3.Implementations.Services
                 // Unnamed corners get no label, but i still advances, so Corner_ keys and
                 // cornerLabelsByIndex follow positions in the full definition list.
                 if (string.IsNullOrWhiteSpace(def.Name)) continue;
-                // Corners with IsRight set get the red brush, all others the green one.
-                var color = def.IsRight ? brush : brushRight;
+                // Corners with IsRight set get the green brush, all others the red one.
+                var color = def.IsRight ? brushRight : brush;
 
                 // label is placed relative to apex, with a default offset away from the entry-to-exit direction, and a stored CircuitNote.LabelLat/Lon overrides
                 double apexLat = (def.EntryLatMinutes + def.ExitLatMinutes) / 2.0;
