@@ -53,6 +53,9 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
     /// </summary>
     private static readonly TimeSpan MapCursorThrottleInterval = TimeSpan.FromMilliseconds(50);
 
+    private readonly object _mapCursorLock = new();
+    private readonly object _mapCursorApplyLock = new();
+
     /// <summary>
     /// Built once and shared by every note marker, so each draw does not allocate new brushes.
     /// </summary>
@@ -164,31 +167,56 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
     /// </summary>
     private void HandleCursorUpdate(double? overrideElapsedTime)
     {
-        _pendingMapCursorOverride = overrideElapsedTime;
-        var now = DateTime.Now;
-        if (now - _lastMapCursorUpdateAt >= MapCursorThrottleInterval)
+        lock (_mapCursorLock)
         {
-            _lastMapCursorUpdateAt = now;
-            // Raising the generation makes any pending trailing task exit without applying.
-            _mapCursorGen++;
-            // Copied into a local so the task uses the value stored at this moment.
-            var elapsed = _pendingMapCursorOverride;
-            // Runs on another task and is not awaited, so the caller returns at once.
-            Task.Factory.StartNew(() => ApplyMapCursorPositions(elapsed));
-            return;
+            _pendingMapCursorOverride = overrideElapsedTime;
+            var now = DateTime.Now;
+            if (now - _lastMapCursorUpdateAt >= MapCursorThrottleInterval)
+            {
+                _lastMapCursorUpdateAt = now;
+                // Raising the generation makes any pending trailing task exit without applying.
+                var immediateGen = ++_mapCursorGen;
+                // Copied into a local so the task uses the value stored at this moment.
+                var elapsed = _pendingMapCursorOverride;
+                // Runs on another task and is not awaited, so the caller returns at once.
+                Task.Factory.StartNew(() =>
+                {
+                    lock (_mapCursorApplyLock)
+                    {
+                        if (Volatile.Read(ref _mapCursorGen) == immediateGen)
+                            ApplyMapCursorPositions(elapsed);
+                    }
+                });
+                return;
+            }
         }
 
-        var gen = ++_mapCursorGen;
+        int gen;
+        lock (_mapCursorLock)
+        {
+            gen = ++_mapCursorGen;
+        }
         _ = Task.Run(async () =>
         {
             await Task.Delay(MapCursorThrottleInterval);
-            // A later call has scheduled a newer update, so this one gives way to it.
-            if (Volatile.Read(ref _mapCursorGen) != gen)
-                return;
-            _lastMapCursorUpdateAt = DateTime.Now;
-            // Read when the delay ends, so the trailing update uses the newest override.
-            var elapsed = _pendingMapCursorOverride;
-            await Task.Factory.StartNew(() => ApplyMapCursorPositions(elapsed));
+            double? elapsed;
+            lock (_mapCursorLock)
+            {
+                // A later call has scheduled a newer update, so this one gives way to it.
+                if (_mapCursorGen != gen)
+                    return;
+                _lastMapCursorUpdateAt = DateTime.Now;
+                // Read when the delay ends, so the trailing update uses the newest override.
+                elapsed = _pendingMapCursorOverride;
+            }
+            await Task.Factory.StartNew(() =>
+            {
+                lock (_mapCursorApplyLock)
+                {
+                    if (Volatile.Read(ref _mapCursorGen) == gen)
+                        ApplyMapCursorPositions(elapsed);
+                }
+            });
         });
     }
 
