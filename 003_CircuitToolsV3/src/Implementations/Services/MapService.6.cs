@@ -212,6 +212,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
         if (this.VideoPlaybackSyncedCursorValue.HasValue)
           return;
         Task redrawTask = await Task.Factory.StartNew(new Func<Task>(this.htDxNpvlyjynv));
+        await redrawTask;
       }
       catch (Exception ex)
       {

@@ -1104,7 +1104,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService, 
         {
             if (VideoPlaybackSyncedCursorValue == null)
             {
-                await Task.Factory.StartNew(() => UpdateMapPositionAsync());
+                await Task.Factory.StartNew(() => UpdateMapPositionAsync()).Unwrap();
             }
         }
         catch (Exception e)
