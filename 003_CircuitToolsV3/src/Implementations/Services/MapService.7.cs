@@ -82,7 +82,7 @@ namespace CircuitToolsV3.Implementations.Services
                 }
 
                 // View models and lap models are paired only by LapNumber.
-                var referenceLapModel = lapModels.FirstOrDefault(lapModel => lapModel.LapNumber == referenceLapViewModel.LapNumber);
+                var referenceLapModel = referenceLapViewModel == null ? null : lapModels.FirstOrDefault(lapModel => lapModel.LapNumber == referenceLapViewModel.LapNumber);
 
                 // With a NaN cursor, no laps, or no matching reference model, no marker is moved.
                 if (!double.IsNaN(_graphDataService.CursorValue) && mapDataViewModels.Count != 0 && lapModels.Count != 0 && referenceLapViewModel != null && referenceLapModel != null)
