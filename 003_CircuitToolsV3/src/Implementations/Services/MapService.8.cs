@@ -167,6 +167,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService, 
             return;
         }
         var reloadLapDataIfNeeded = refreshMapOnLoaded || _mapViewModel.LapData.Count == 0;
+        refreshMapOnLoaded = false;
         Application.Current.Dispatcher.Invoke(LoadLapData);
         UpdatePrimaryLaps();
         LoadStartFinishLine();
@@ -375,7 +376,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService, 
         {
             return null;
         }
-        positionIndex = Math.Clamp(positionIndex, 0, (iLapModel.AlignmentChannel.Count > 0 ? iLapModel.AlignmentChannel.Count - 2 : iLapModel.SampleModels.Count + 2));  // get maximum position index
+        positionIndex = Math.Clamp(positionIndex, 0, (iLapModel.AlignmentChannel.Count > 0 ? iLapModel.AlignmentChannel.Count - 2 : iLapModel.SampleModels.Count - 1));  // get maximum position index
         return mapDataViewModel.DataPoints[positionIndex];
     }
 
@@ -1332,6 +1333,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService, 
 
             _mapViewModel.Map.PositionSelected += LapDataViewModel_PositionSelected;
 
+            mapLoaded = true;
             if (refreshMapOnLoaded)
             {
                 await RefreshMapAsync();
