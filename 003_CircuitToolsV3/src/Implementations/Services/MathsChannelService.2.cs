@@ -946,7 +946,7 @@ namespace CircuitToolsV3.Implementations.Services
                     else if (double.IsNaN(accumulateValue) is false)
                     {
                         var accumulateChannel = melmevoChannel.Clone();
-                        accumulateChannel.Value = accumulateValue + melmevoChannel.Value;
+                        accumulateChannel.Value = accumulateValue + currentValue;
                         iMathsChannelsProcessingData.AccumulationSampleModel.SetChannel(iSessionModel, accumulateChannel);
                     }
 
