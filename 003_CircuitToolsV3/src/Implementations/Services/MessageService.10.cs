@@ -1732,6 +1732,10 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         {
             // Chart pointer sync needs the sync setting, at least one session, a numeric value and
             // Session mode.
+            if (double.IsNaN(message.Value) && AppSettings.PointerMode == PointerMode.PointOnLapPopup)
+            {
+                MapService.ShowPopup(false);
+            }
             if (AppSettings.MapPointerPositionSync && SessionService.SessionModels.Count > 0 && !double.IsNaN(message.Value) && AppSettings.SessionMode == SessionMode.Session)
             {
                 // Popup information is cleared before the new pointer position is drawn.
@@ -1856,6 +1860,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         // message type.
         Messenger.Unregister<RemoveSessionMessage>(this);
         Messenger.Unregister<SelectedLapsChanged>(this);
+        Messenger.Unregister<ModesChangedMessage>(this);
         Messenger.Unregister<ResetReferenceLapMessage>(this);
         Messenger.Unregister<SetReferenceLapFromIdealLap>(this);
         Messenger.Unregister<MapPointerPositionChangedMessage>(this);
@@ -1920,6 +1925,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         // type is delivered to the matching Receive overload.
         Messenger.Register<RemoveSessionMessage>(this);
         Messenger.Register<SelectedLapsChanged>(this);
+        Messenger.Register<ModesChangedMessage>(this);
         Messenger.Register<ResetReferenceLapMessage>(this);
         Messenger.Register<SetReferenceLapFromIdealLap>(this);
         Messenger.Register<MapPointerPositionChangedMessage>(this);
