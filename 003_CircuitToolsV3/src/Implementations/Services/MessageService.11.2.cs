@@ -127,10 +127,6 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         Global.Instance.Splits = [.. splitPoints];
         Global.Instance.GateWidthMetres = gateWidthMetres;
         LapTiming.CalculateVirtualGateInformation();
-        bool hasStartFinishChanged = prevStartFinish is null 
-            || newStartFinish?.GateStartPoint != prevStartFinish.GateStartPoint 
-            || newStartFinish.GateEndPoint != prevStartFinish.GateEndPoint
-            || forceLapRecreation;
         fileService.SaveSettings();
         // For determining between Create Track and others where a gate isn't defined.
         if (newStartFinish == null)
@@ -145,7 +141,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
 
             await mapService.RefreshMapAsync();
         }
-        else if (hasStartFinishChanged)
+        else
         {
             foreach (ISessionModel item in sessionsModel.SessionModels)
             {

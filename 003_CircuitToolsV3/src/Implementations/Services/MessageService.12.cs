@@ -2,7 +2,7 @@
  * Rebuilds timing gates and laps when the gates change, or when a single session's data is reset.
  * ApplyGateChangesAsync clears every lap from the map and merges the supplied gates with the
  * stored ones. It rebuilds the gates at the configured width, publishes them globally and
- * regenerates all sessions only when the start/finish gate moved or recreation is forced.
+ * regenerates all sessions whenever a start/finish gate exists.
  * ResetSessionModelAsync does the same for one session and then refreshes the graph channels. Both
  * read parsed input from parsedDataCache by session key, and both fall back to whole-session
  * display when no laps result.
@@ -27,7 +27,7 @@ namespace CircuitToolsV3.Implementations.Services
     public partial class MessageService
     {
         /// <summary>
-        /// Applies new start/finish gates and regenerates the laps of every session when the gates have moved.
+        /// Applies new start/finish gates and regenerates the laps of every session.
         /// </summary>
         /// <param name="newStartFinish">The new start/finish gate, or null to keep the current one.</param>
         /// <param name="newFinish">The new finish gate, or null to keep the current one.</param>
@@ -91,13 +91,6 @@ namespace CircuitToolsV3.Implementations.Services
             Global.Instance.GateWidthMetres = this.settingsService.GateWidthMetres;
             LapTiming.CalculateVirtualGateInformation();
 
-            // Only the start/finish gate is compared, so a moved finish alone does not count
-            // unless forceLapRecreation is set; a missing old or new start/finish always counts as
-            // moved.
-            var startMoved = oldStart == null || newStartFinish == null || newStartFinish.GateStartPoint != oldStart.GateStartPoint || newStartFinish.GateEndPoint != oldStart.GateEndPoint;
-            // Check if the start/finish gates have moved by comparing the new SplitPoint gate points against the old ones.
-            var gatesMoved = startMoved || forceLapRecreation;
-
             // Settings are saved whichever branch follows.
             this.configurationService.SaveSettings();
 
@@ -112,7 +105,7 @@ namespace CircuitToolsV3.Implementations.Services
                 await RunOnDispatcherAsync(this.graphService.UpdateGraphChannelSelectionState);
                 await this.mapService.RefreshMapAsync();
             }
-            else if (gatesMoved)
+            else
             {
                 foreach (var iSessionModel in this.dataStore.SessionModels)
                 {
