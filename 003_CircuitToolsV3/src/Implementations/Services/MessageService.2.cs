@@ -154,6 +154,8 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         {
             sessionModel = aap.SessionModels.FirstOrDefault(x => x.Key == aaq.SessionViewModels.FirstOrDefault(x => x.IsSelected)?.Key);
         }
+        if (sessionModel == null)
+            return;
         // The progress message is created empty and filled in field by field; it is sent only once
         // ExportToPdf has returned.
         ExportPdfProgressMessage progress = ExportPdfProgressMessage.Create(null!);
@@ -223,6 +225,8 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
             }
         }
 
+        if (sessionViewModel == null)
+            return;
         aat.ProgressText = $"Exporting PDF: Session {message.Value.Number} Lap {message.Value.Lap} of {sessionViewModel.LapViewModels.Count -1}";
         aat.ProgressCurrentValue = message.Value.Progress;
         // The maximum is the remaining lap view model count minus one; for example, 11 remaining
@@ -309,6 +313,8 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
                 sessionViewModel.LapViewModels.Remove(sessionViewModel.LapViewModels.FirstOrDefault(x => x.Number == message.Value.Lap))?.Dispose();
             });
 
+        if (sessionViewModel == null)
+            return;
         aat.ProgressText = $"Exporting PDF: Session {message.Value.Session} Lap {message.Value.Lap} of {sessionViewModel.LapViewModels.Count}";
         aat.ProgressCurrentValue = message.Value.Progress;
     }
