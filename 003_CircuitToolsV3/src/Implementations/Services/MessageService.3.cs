@@ -266,7 +266,9 @@ namespace CircuitToolsV3.Implementations.Services
             // Only the first session that has laps and an unchecked whole-session view is cycled.
             // If aaq.SessionSortDescriptions is empty, the default SortDescription is passed to
             // SortLaps.
-            ISessionViewModel sessionViewModel = aaq.SessionViewModels.First(x => !x.WholeSessionViewModel.IsChecked && x.LapCount > 0);
+            ISessionViewModel sessionViewModel = aaq.SessionViewModels.FirstOrDefault(x => !x.WholeSessionViewModel.IsChecked && x.LapCount > 0);
+            if (sessionViewModel == null)
+                return;
             SortDescription sortDescription = aaq.SessionSortDescriptions.FirstOrDefault();
 
             ILapViewModel[] selectedLaps = sessionViewModel.LapViewModels.Where(x => x.IsSelected).ToArray();
@@ -310,7 +312,9 @@ namespace CircuitToolsV3.Implementations.Services
 
             // The fastest lap is chosen from the same session that cycling uses: the first one
             // with laps and an unchecked whole-session view.
-            ISessionViewModel sessionViewModel = aaq.SessionViewModels.First(x => !x.WholeSessionViewModel.IsChecked && x.LapCount > 0);
+            ISessionViewModel sessionViewModel = aaq.SessionViewModels.FirstOrDefault(x => !x.WholeSessionViewModel.IsChecked && x.LapCount > 0);
+            if (sessionViewModel == null)
+                return;
             aag.SelectFastestLap(sessionViewModel);
         }
 
