@@ -44,7 +44,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
     /// <returns><see cref="Task"/></returns>
     private async Task ChangeSessionModeAsync(SessionModeChangedMessage message)
     {
-        IServiceHelper.Send(PreserveStateMessage.Create(false));
+        IServiceHelper.Send(PreserveStateMessage.Create(true));
         List<DataSeriesProperties> seriesProperties = graphViewModel.GraphData.Select(DataSeriesProperties.Create).ToList();
         generalSettingsModel.SessionMode = message.Value;
         bool showAllSessions = message.Value == SessionMode.All;
