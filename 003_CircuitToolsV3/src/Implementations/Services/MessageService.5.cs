@@ -73,7 +73,7 @@ namespace CircuitToolsV3.Implementations.Services
         // from the previous mode.
         private async Task ChangeSessionModeAsync(SessionModeChangedMessage message)
         {
-            IServiceHelper.Send(ShowWaitScreenMessage.Create(false));
+            IServiceHelper.Send(ShowWaitScreenMessage.Create(true));
 
             // The properties are captured before any series are removed, because the removals
             // below drop them and they are reapplied at the end of the method.
