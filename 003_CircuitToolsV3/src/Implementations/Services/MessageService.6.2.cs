@@ -150,6 +150,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
         var idealLapViewModels = sessionsViewModel.SessionViewModels
             .Where(SessionHasIdealLap)
             .Select(GetIdealLapViewModel)
+            .Where(x => x.IsSelected)
             .ToList();
 
         // Deselect all laps on screen.

@@ -88,20 +88,22 @@ namespace CircuitToolsV3.Implementations.Services
 
         private async Task RemoveSessions()
         {
-            // Gathers every lap view model of every session, whatever its selection, as a list
-            // taken before any selection changes, so the same laps are reselected below.
+            // Gathers the selected lap view models of every session as a list taken before any
+            // selection changes, so the same laps are reselected below.
             var currentlySelectedLaps = SessionViewModels
                 .ToList()
                 .Select(x => x.LapViewModels)
-                .SelectMany(x => x).ToList();
+                .SelectMany(x => x)
+                .Where(x => x.IsSelected).ToList();
 
             await InvokeAsync(async () =>
             {
-                // Ideal laps are taken only from loaded sessions, and a session without one adds a
-                // null entry, which is skipped below.
+                // Selected ideal laps are taken only from loaded sessions, and a session without
+                // one adds a null entry, which is skipped below.
                 var idealLapViewModels = LapsExplorerViewModel.SessionViewModels
                     .Where(x => x.IsLoaded)
-                    .Select(x => x.IdealLapViewModel).ToList();
+                    .Select(x => x.IdealLapViewModel)
+                    .Where(x => x is null || x.IsSelected).ToList();
 
                 //Hide all selected laps in lap explorer
                 foreach (var iLapViewModel in currentlySelectedLaps)
