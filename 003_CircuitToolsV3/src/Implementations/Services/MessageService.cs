@@ -390,7 +390,7 @@ public partial class MessageService(ISessionService iSessionService, IGraphServi
 		for (int index = 0; index < iSessionsViewModel.SessionViewModels.Count; index++)
 		{
 			ISessionViewModel sessionViewModel = iSessionsViewModel.SessionViewModels[index];
-			ILapViewModel? selectedLapViewModel = sessionViewModel.LapViewModels.SingleOrDefault(item => item.Key == sessionViewModel.SelectedReferenceLap[0]);
+			ILapViewModel? selectedLapViewModel = sessionViewModel.LapViewModels.SingleOrDefault(item => item.Key == sessionViewModel.SelectedReferenceLap.FirstOrDefault());
 			if (selectedLapViewModel is null) continue;
 			for (int sampleIndex = 0; sampleIndex < selectedLapViewModel.SampleViewModels.Count - 1; sampleIndex++)
 			{
@@ -432,11 +432,12 @@ public partial class MessageService(ISessionService iSessionService, IGraphServi
 				{
 					sessionViewModel.LocalTimeDouble = offLineTime;
 				}
-				// Every lap of the session then shows the linearly interpolated time, formatted to
-				// two decimals.
+				// Every lap of the session, except a selected lap timed by the processor, then shows
+				// the linearly interpolated time, formatted to two decimals.
 				for (int lapIndex = 0; lapIndex < sessionViewModel.LapViewModels.Count; lapIndex++)
 				{
 					ILapViewModel lapViewModel = sessionViewModel.LapViewModels[lapIndex];
+					if (lapViewModel == selectedLapViewModel && iSessionModel.FilenameOlcProcessor is not null && iSessionModel.SessionMode is SessionMode.OpenSessions) continue;
 					lapViewModel.CumulativeTime = offLineTime.ToString("N2");
 				}
 				// Only the first bracketing pair is used for each session.
@@ -488,7 +489,7 @@ public partial class MessageService(ISessionService iSessionService, IGraphServi
 				int filesProcessed = (int)iSessionsModel.FilesProcessed;
 				// Remaining time assumes the average time per file so far holds: 30 s for 3 of 10
 				// files gives 30 / 3 × 7 = 70 s.
-				TimeSpan time = TimeSpan.FromSeconds(loadVboStopwatch.Elapsed.TotalSeconds / filesProcessed * (iSessionsModel.TotalFiles - filesProcessed));
+				TimeSpan time = filesProcessed == 0 ? TimeSpan.Zero : TimeSpan.FromSeconds(loadVboStopwatch.Elapsed.TotalSeconds / filesProcessed * (iSessionsModel.TotalFiles - filesProcessed));
 				// Index modulo 4 picks one character of symbolString, so the string needs at least
 				// four characters; index 6 selects the character at position 2.
 				string symbol = symbolString[(index % 4)..(index % 4 + 1)];
