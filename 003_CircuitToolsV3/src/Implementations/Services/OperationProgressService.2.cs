@@ -173,6 +173,7 @@ namespace CircuitToolsV3.Implementations.Services
             timerElapsed = (object sender, ElapsedEventArgs timerElapsedEventArgs) =>
             {
                 timer.Elapsed -= timerElapsed;
+                timer.Dispose();
                 dispatcher.InvokeAsync(() =>
                 {
                     iOperationProgressViewModel.Visibility = Visibility.Collapsed;
@@ -188,6 +189,10 @@ namespace CircuitToolsV3.Implementations.Services
             if (!waiter.WaitOne(2000))
             {
                 timerElapsed(null, null);
+            }
+            else
+            {
+                waiter.Dispose();
             }
         }
 
