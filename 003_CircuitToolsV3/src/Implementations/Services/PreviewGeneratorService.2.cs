@@ -30,7 +30,7 @@ public class PreviewGeneratorService : ServiceBase, IPreviewGeneratorService
         }
     }
     
-    private static string GenerateHashForPath(string path) => Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(path)));
+    private static string GenerateHashForPath(string path) => Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(path)));
     
     private static string SanitizeTextForPath(string path) => new([.. path.Where(ch => !(Path.GetInvalidPathChars().Concat("\\/"))!.Contains(ch))]);
 
@@ -70,7 +70,7 @@ public class PreviewGeneratorService : ServiceBase, IPreviewGeneratorService
         startInfo.ArgumentList.Add(1.ToString());
         startInfo.ArgumentList.Add(previewPath);
         
-        var process = Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
 
         if (process is null)
             return string.Empty;
