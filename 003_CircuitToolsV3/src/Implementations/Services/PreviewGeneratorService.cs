@@ -89,7 +89,7 @@ public class PreviewGeneratorService : ServiceBase, IPreviewGeneratorService
         startInfo.ArgumentList.Add("-frames:v");
         startInfo.ArgumentList.Add("1");
         startInfo.ArgumentList.Add(previewPath);
-        var process = Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
         if (process is null)
         {
             return string.Empty;
