@@ -113,7 +113,7 @@ public partial class MessageService : ServiceBase, IMessageService, IInitializeS
   {
     try
     {
-      await Application.Current.Dispatcher.InvokeAsync(async () =>
+      await await Application.Current.Dispatcher.InvokeAsync(async () =>
       {
         await this.ExecuteAsync(message);
       });

@@ -35,7 +35,7 @@ namespace CircuitToolsV3.Implementations.Services
                 }
                 else
                 {
-                    await dispatcher.InvokeAsync(async () => await task);
+                    await await dispatcher.InvokeAsync<Task>(async () => await task);
                 }
             }
         }
