@@ -244,7 +244,7 @@ public partial class SessionService : ServiceBase, ISessionService
 
         var maxFileIndex = iParsedData.Data.AviFiles.FileIndex.Max();
         var offsetList = new double[(int)maxFileIndex + 1];
-        for (var i = 0; i <= (int)maxFileIndex; i++)
+        for (var i = 1; i <= (int)maxFileIndex; i++)
         {
             var index = iParsedData.Data.AviFiles.FileIndex.FindIndex(x => (int)x == i);
             if (index < 0)
