@@ -134,7 +134,7 @@ public partial class SessionService : ServiceBase, ISessionService
         
         if (key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
         {
-            return sessionsModel.SessionModels.First(x => x.Key == key.TrimToken("|All")).WholeSessionModel;
+            return sessionsModel.SessionModels.FirstOrDefault(x => x.Key == key.TrimToken("|All"))?.WholeSessionModel;
         }
 
         if (key.EndsWithToken("|Ideal", StringComparison.InvariantCultureIgnoreCase))

@@ -144,7 +144,7 @@ public partial class SessionService : ServiceBase, ISessionService
 		}
 		if (key.EndsWithToken("|All", StringComparison.InvariantCultureIgnoreCase))
 		{
-			return ame.SessionModels.First((ISessionModel sessionModel) => sessionModel.SessionId == key.TrimToken("|All")).WholeSessionModel;
+			return ame.SessionModels.FirstOrDefault((ISessionModel sessionModel) => sessionModel.SessionId == key.TrimToken("|All"))?.WholeSessionModel;
 		}
 		// Ordinary lap keys are searched across all sessions' laps, in session order.
 		return ame.SessionModels.SelectMany((ISessionModel sessionModel) => sessionModel.LapModels).FirstOrDefault((ILapModel lapModel) => lapModel.Key == key);
@@ -325,10 +325,10 @@ public partial class SessionService : ServiceBase, ISessionService
 	}
 
 	/// <summary>
-	/// Builds one slot per file index from 0 up to the largest index. Each slot holds the sync time
-	/// of the first row with that index, minus a base that starts as the first sync time. A missing
-	/// index gives 0 and clears the base to 0, so later slots hold raw sync times. If the indices
-	/// still start at 1 after the shift step, slot 0 is always the missing case.
+	/// Builds one slot per file index up to the largest index; slot 0 stays 0, as indices start at
+	/// 1 after the shift step. Each slot holds the sync time of the first row with that index, minus
+	/// a base that starts as the first sync time. A missing index gives 0 and clears the base to 0,
+	/// so later slots hold raw sync times.
 	/// </summary>
 	private static List<double> GetChannelData(ref MelmevoDataFile.ParsedData iParsedData)
 	{
@@ -336,7 +336,7 @@ public partial class SessionService : ServiceBase, ISessionService
 		double num = aviData.ToDouble(CultureInfo.InvariantCulture);
 		Melmevo.DataSource.AviData aviData2 = iParsedData.Data.AviFiles.FileIndex.Max();
 		double[] array = new double[(int)aviData2 + 1];
-		for (int i = 0; i <= (int)aviData2; i++)
+		for (int i = 1; i <= (int)aviData2; i++)
 		{
 			int num2 = iParsedData.Data.AviFiles.FileIndex.FindIndex((Melmevo.DataSource.AviData x) => (int)x == i);
 			if (num2 < 0)
