@@ -27,7 +27,7 @@ namespace CircuitToolsV3.Implementations.Services
         {
             List<ILapViewModel> allSelectedIdealLapModelsAndLapViewModels = sessionsViewModel.SessionViewModels
                 .Select(sessionViewModel => sessionViewModel.IdealLapViewModel)
-                .Where(lapViewModel => lapViewModel is not null)
+                .Where(lapViewModel => lapViewModel is not null && lapViewModel.IsSelected)
                 .ToList();
             List<string> keys = allSelectedIdealLapModelsAndLapViewModels.Select(lapViewModel => lapViewModel.Key).ToList();
             List<ILapModel> allSelectedIdealLapModelsAndLapModels = sessionsModel
