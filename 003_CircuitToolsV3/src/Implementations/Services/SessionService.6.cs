@@ -261,7 +261,7 @@ public partial class SessionService : ServiceBase, ISessionService
             }
             else
             {
-                RunOnUiThread(iSessionViewModel.LapViewModels.Clear);
+                await RunOnUiThread(iSessionViewModel.LapViewModels.Clear);
             }
 
             foreach (ILapModel iLapModel in iSessionModel.LapModels)
@@ -276,7 +276,7 @@ public partial class SessionService : ServiceBase, ISessionService
                     }
                     else
                     {
-                        RunOnUiThread(() => iSessionViewModel.LapViewModels.Add(iLapViewModel));
+                        await RunOnUiThread(() => iSessionViewModel.LapViewModels.Add(iLapViewModel));
                     }
                 }
             }
