@@ -37,12 +37,12 @@ namespace CircuitToolsV3.Implementations.Services
                 // currently in.
                 GraphMode graphMode = aSessionSettings.SessionMode == SessionMode.All ? GraphMode.Time : iGraphViewModel.GraphMode;
                 // The ideal lap is used when it is flagged as the reference. Otherwise this takes
-                // the first entry of all session laps plus the ideal laps of sessions whose key
-                // matches IReferenceLapKey.
+                // the first flagged reference (or else the first entry) of all session laps plus
+                // the ideal laps of sessions whose key matches IReferenceLapKey.
                 ILapViewModel? iReferenceLapViewModel = aWholeSessionViewModel.IdealLapViewModel?.IsReferenceLap == true ?
                 aWholeSessionViewModel.IdealLapViewModel :
                 aWholeSessionViewModel.SessionViewModels.SelectMany(s => s.LapViewModels).Union(aWholeSessionViewModel.SessionViewModels.Where(x => string.Equals(x.Key, IReferenceLapKey, StringComparison.CurrentCultureIgnoreCase)).Select(x => x.IdealLapViewModel)).
-                ToList().FirstOrDefault();
+                ToList().OrderByDescending(l => l?.IsReferenceLap == true).FirstOrDefault();
                 // Returns before any alignment when there is no candidate or its key has no lap
                 // model.
                 if (iReferenceLapViewModel is null || GetLapModel(iReferenceLapViewModel.Key) is not ILapModel iReferenceLapModel)
