@@ -314,7 +314,7 @@ public partial class SessionService : ServiceBase, ISessionService
                     if (distancesFromSplit[i].Item2 < lowest)
                     {
                         lowest = distancesFromSplit[i].Item2;
-                        sectors[p] = i + lastSectorIndex;
+                        sectors[p] = i + lastSectorIndex + 1;
                     }
                 }
                 lastSectorIndex = sectors[p];

@@ -327,7 +327,7 @@ public partial class SessionService
                     }
 
                     currentSmallestDistance = valueTuples[j].distanceInMetres;
-                    ints[i] = j + startIndex;
+                    ints[i] = j + startIndex + 1;
                 }
 
                 // If the window holds no samples, ints[i] stays 0 and the next search restarts
