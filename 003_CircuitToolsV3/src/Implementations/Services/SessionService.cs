@@ -261,9 +261,9 @@ namespace CircuitToolsV3.Implementations.Services
                 {
                     if (iSessionViewModel.IdealLapViewModel != null && _iSessionsViewModel.IdealLapViewModel != null)
                     {
-                        // When both ideal laps exist, the overall ideal duration is added onto the
-                        // session's ideal duration, and each call adds it again.
-                        iSessionViewModel.IdealLapViewModel.Duration += _iSessionsViewModel.IdealLapViewModel.Duration;
+                        // When both ideal laps exist, the session's ideal duration takes the overall
+                        // ideal duration, so repeated calls give the same result.
+                        iSessionViewModel.IdealLapViewModel.Duration = _iSessionsViewModel.IdealLapViewModel.Duration;
                     }
                     else if (iSessionViewModel.IdealLapViewModel == null && _iSessionsViewModel.IdealLapViewModel != null)
                     {
