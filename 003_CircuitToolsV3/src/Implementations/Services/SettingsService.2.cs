@@ -94,6 +94,19 @@ namespace CircuitToolsV3.Implementations.Services
         {
             bool callingFromSessionChanged = !_sessionsModel.SessionModels.Any();
 
+            if (iSessionModel == null)
+            {
+                // Find the session model using the key of the selected session view model.
+                string key = _sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.IsSelected)?.Key ?? string.Empty;
+                iSessionModel = _sessionsModel.SessionModels.FirstOrDefault(s => string.Equals(s.Key, key, StringComparison.InvariantCultureIgnoreCase));
+
+                if (iSessionModel == null)
+                {
+                    // There isn't a corresponding session model in the session model.
+                    return;
+                }
+            }
+
             // Get the settings for the chosen session.
             ISessionSettingsModel? iSessionSettingsModel = _generalSettingsModel.SessionSettings.FirstOrDefault(s => string.Equals(iSessionModel.Key, s.Path, StringComparison.InvariantCultureIgnoreCase));
 
