@@ -242,9 +242,9 @@ public class SettingsService : ServiceBase, ISettingsService
     /// <returns>A list of strings</returns>
     /// <remarks>This returns the data in a form that can be parsed back by ConvertStringToSplitList</remarks>
     private static List<string> ConvertSplitsToStrings(IEnumerable<SplitPoint> splitPoints)
-        => splitPoints.Select(s => $"{s.Type}|\"{s.Name}\"|{s.LatitudeMinutes.ToDouble(CultureInfo.InvariantCulture)}|" +
-                                   $"{s.LatitudeMinutesMinus10.ToDouble(CultureInfo.InvariantCulture)}|{s.LongitudeMinutes.ToDouble(CultureInfo.InvariantCulture)}|" +
-                                   $"{s.LongitudeMinutesMinus10.ToDouble(CultureInfo.InvariantCulture)}").ToList();
+        => splitPoints.Select(s => $"{s.Type}|\"{s.Name}\"|{s.LatitudeMinutes.ToDouble(CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)}|" +
+                                   $"{s.LatitudeMinutesMinus10.ToDouble(CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)}|{s.LongitudeMinutes.ToDouble(CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)}|" +
+                                   $"{s.LongitudeMinutesMinus10.ToDouble(CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)}").ToList();
     
     /// <summary>
     /// Reads strings in the layout that ConvertSplitsToStrings writes: a type, a quoted name and
