@@ -287,7 +287,8 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
 
         var samples = new[] { iLapModel.SampleModels[0], iLapModel.SampleModels[^1] };
         playerViewModel.StartFile = (int)samples[0].GetChannelValue(VBoxChannel.AVIFileFrame);
-        playerViewModel.StartTimeMilliseconds = (long)Math.Max(samples[0].GetChannelValue(VBoxChannel.CombinedTime), 0);
+        var startTimeValue = samples[0].GetChannelValue(VBoxChannel.CombinedTime);
+        playerViewModel.StartTimeMilliseconds = startTimeValue <= long.MinValue ? long.MinValue : (long)Math.Max(startTimeValue, 0);
         playerViewModel.EndFile = (int)samples[^1].GetChannelValue(VBoxChannel.AVIFileFrame);
         playerViewModel.EndTimeMilliseconds = (iGeneralSettingsModel.SessionMode == SessionMode.Single) ?
             (long)samples[^1].GetChannelValue(VBoxChannel.CombinedTime) :
@@ -416,6 +417,7 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
     public void RemoveAllPlayers()
     {
         iVideoViewModel.Players.ToList().ForEach(RemovePlayer);
+        iVideoViewModel.ControllingPlayer = null;
     }
 
     /// <summary>
@@ -925,8 +927,8 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
         }
         catch (Exception)
         {
-            height = 1920;
-            width = 1080;
+            height = 1080;
+            width = 1920;
             frameRate = 0;
             duration = 0;
         }
@@ -954,7 +956,7 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
 
     private async Task ProcessGenerationQueue()
     {
-        while (generationQueue.TryDequeue(out int? sessionIndex))
+        while (TryDequeueGeneration(out int? sessionIndex))
         {
             var settings = IServiceHelper.GetService<IVideoGenerationSettings>();
             settings.SessionIndex = sessionIndex;
@@ -994,7 +996,15 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
             settings.AdditionalFilenameText = circuitRef;
             settings.CircuitName = circuitName;
 
-            await IServiceHelper.GetService<IVideoGenerationService>().Generate(settings);
+            try
+            {
+                await IServiceHelper.GetService<IVideoGenerationService>().Generate(settings);
+            }
+            catch (Exception ex)
+            {
+                RLLogger.GetLogger().LogException(ex);
+                continue;
+            }
 
             if (sessionIndex is not null)
             {
@@ -1024,20 +1034,32 @@ public class VideoService : ServiceBase, IVideoService, IInitializeService, IRec
                 }
             }
         }
+    }
 
-        taskRunning = false;
+    private bool TryDequeueGeneration(out int? sessionIndex)
+    {
+        lock (taskLockObject)
+        {
+            if (generationQueue.TryDequeue(out sessionIndex))
+            {
+                return true;
+            }
+
+            taskRunning = false;
+            return false;
+        }
     }
 
     public void CreateIdealLapVideo(int? sourceSessionIndex)
     {
-        generationQueue.Enqueue(sourceSessionIndex);
-        if (taskRunning)
-        {
-            return;
-        }
-
         lock (taskLockObject)
         {
+            generationQueue.Enqueue(sourceSessionIndex);
+            if (taskRunning)
+            {
+                return;
+            }
+
             taskRunning = true;
 
             _ = Task.Factory.StartNew(ProcessGenerationQueue);

@@ -447,9 +447,11 @@ namespace CircuitToolsV3.Implementations.Services
             ISampleModel[] startAndEndSamples = new[] { iLapModel.SampleModels[0], iLapModel.SampleModels[^1] };
 
             // File_Number of the first and last samples picks the video files the lap spans.
-            // Time_Elapsed of the first sample, clamped to zero, is the start within StartFile.
+            // Time_Elapsed of the first sample, clamped to zero, is the start within StartFile; an
+            // undefined (minimum) value stays long.MinValue so the whole-video fallback below runs.
             playerViewModel.StartFile = (int)startAndEndSamples[0].GetChannelValue(VBoxChannel.File_Number);
-            playerViewModel.StartTimeMilliseconds = (long)Math.Max(startAndEndSamples[0].GetChannelValue(VBoxChannel.Time_Elapsed), 0);
+            double startElapsed = startAndEndSamples[0].GetChannelValue(VBoxChannel.Time_Elapsed);
+            playerViewModel.StartTimeMilliseconds = startElapsed <= long.MinValue ? long.MinValue : (long)Math.Max(startElapsed, 0);
             playerViewModel.EndFile = (int)startAndEndSamples[^1].GetChannelValue(VBoxChannel.File_Number);
 
             // In Lap mode the end is the last sample's Time_Elapsed. In other modes it is the lap
@@ -631,8 +633,9 @@ namespace CircuitToolsV3.Implementations.Services
         public void RemoveAllPlayers()
         {
             // The method group resolves to the private per-instance overload, which does not clear
-            // ControllingPlayer as the key overload does.
+            // ControllingPlayer, so it is cleared here as the key overload does.
             iVideoViewModel.Players.ToList().ForEach(RemovePlayer);
+            iVideoViewModel.ControllingPlayer = null;
         }
 
         private void RemovePlayer(IVideoPlayerViewModel videoPlayerViewModel)
@@ -1442,12 +1445,12 @@ namespace CircuitToolsV3.Implementations.Services
         {
             // Every request is queued, and only the first one starts a dispatcher; that dispatcher
             // then takes later requests from the same queue.
-            generationQueue.Enqueue(sourceSessionIndex);
-
-            if (taskRunning) return;
-
             lock (taskLockObject)
             {
+                generationQueue.Enqueue(sourceSessionIndex);
+
+                if (taskRunning) return;
+
                 taskRunning = true;
                 _ = Task.Run(DispatchVideoGeneration);
             }
@@ -1458,7 +1461,7 @@ namespace CircuitToolsV3.Implementations.Services
             try
             {
                 // Keep dispatching until the queue is empty
-                while (generationQueue.TryDequeue(out int? sourceSessionIndex))
+                while (TryDequeueGeneration(out int? sourceSessionIndex))
                 {
                     // Settings are resolved from the container for each request.
                     IVideoGenerationSettings iVideoGenerationSettings = IServiceHelper.GetService<IVideoGenerationSettings>();
@@ -1541,12 +1544,27 @@ namespace CircuitToolsV3.Implementations.Services
             catch (Exception ex)
             {
                 RLLogger.GetLogger().LogException(ex, false);
+                // An exception ends this run, so the flag is cleared here and the next request
+                // can start a new dispatcher; a normal end clears it in TryDequeueGeneration.
+                lock (taskLockObject)
+                {
+                    taskRunning = false;
+                }
             }
-            finally
+        }
+
+        /// <summary>
+        /// Dequeues under the lock, and clears taskRunning under it when the queue is empty, so a
+        /// request queued while the dispatcher finishes either is taken or starts a new one.
+        /// </summary>
+        private bool TryDequeueGeneration(out int? sourceSessionIndex)
+        {
+            lock (taskLockObject)
             {
-                // The flag is cleared however the loop ends, so the next request can start a new
-                // dispatcher.
+                if (generationQueue.TryDequeue(out sourceSessionIndex)) return true;
+
                 taskRunning = false;
+                return false;
             }
         }
 
