@@ -181,7 +181,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         /// <summary>
         /// Gets the string representation of the <see cref="DateModified"/> property
         /// </summary>
-        public string DateModifiedString => IsFolder ? @"" : DateModified.ToString(@"dd/MM/yy hh:mm");
+        public string DateModifiedString => IsFolder ? @"" : DateModified.ToString(@"dd/MM/yy HH:mm");
 
         public bool CheckboxVisible 
         {

@@ -178,10 +178,10 @@ public class FileOpenAndTransferFileViewModel(TimeSpan sessionLength) : Observab
     }
 
     /// <summary>
-    /// Here hh is the 12-hour clock and no AM/PM marker is printed. The '/' and ':' are replaced by
+    /// Here HH is the 24-hour clock, so no AM/PM marker is needed. The '/' and ':' are replaced by
     /// the current culture's date and time separators.
     /// </summary>
-    public string DateModifiedString => IsFolder ? "" : DateModified.ToString("dd/MM/yy hh:mm");
+    public string DateModifiedString => IsFolder ? "" : DateModified.ToString("dd/MM/yy HH:mm");
 
     public bool CheckboxVisible { get => checkboxVisible; set => SetProperty(ref checkboxVisible, value); }
 }
