@@ -93,7 +93,7 @@ public partial class MainViewModel : ObservableRecipient, IMainViewModel, IIniti
         set
         {
             SetProperty(ref fontSizeBackingField, value - 1);
-            OnPropertyChanged(nameof(FontSizeLarge));
+            OnPropertyChanged(nameof(FontSize));
         }
     }
 
