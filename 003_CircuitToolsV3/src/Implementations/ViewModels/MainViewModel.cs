@@ -123,7 +123,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 			set
 			{
 				SetProperty(ref fontSizeBackingField, value - 1);
-				OnPropertyChanged(nameof(FontSizeLarge));
+				OnPropertyChanged(nameof(FontSize));
 			}
 		}
 		public ICircuitModel CurrentCircuit
