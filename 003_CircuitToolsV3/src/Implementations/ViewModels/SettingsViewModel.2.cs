@@ -692,7 +692,10 @@ namespace CircuitToolsV3.Implementations.ViewModels
 
             set
             {
-                SetProperty(ref showUnfinishedLapsBackingField, value);
+                if (!SetProperty(ref showUnfinishedLapsBackingField, value))
+                {
+                    return;
+                }
 
                 IsRebuildRecommended = true;
                 IsMapRefreshRequired = true;

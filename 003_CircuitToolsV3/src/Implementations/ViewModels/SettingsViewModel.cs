@@ -349,9 +349,11 @@ public class SettingsViewModel : ObservableRecipient, Interfaces.ViewModels.ISet
         get => this.showUnfinishedLapsBackingField;
         set
         {
-            // Unlike the guarded setters, the result is ignored, so both flags below are raised on
-            // every assignment, including one that repeats the current value.
-            this.SetProperty(ref this.showUnfinishedLapsBackingField, value);
+            if (!this.SetProperty(ref this.showUnfinishedLapsBackingField, value))
+            {
+                return;
+            }
+
             this.IsRebuildRecommended = true;
             this.IsMapRefreshRequired = true;
         }
