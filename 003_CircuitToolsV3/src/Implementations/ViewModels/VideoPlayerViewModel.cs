@@ -41,6 +41,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
         }
 
         private bool _disposed = false;
+        private readonly object _disposeLock = new();
 
         ~VideoPlayerViewModel()
         {
@@ -59,12 +60,15 @@ namespace CircuitToolsV3.Implementations.ViewModels
         {
             // Repeated calls, whether from Dispose, Destroy or the finalizer, return here, so the
             // player is disposed at most once.
-            if (_disposed)
+            lock (_disposeLock)
             {
-                return;
-            }
+                if (_disposed)
+                {
+                    return;
+                }
 
-            _disposed = true;
+                _disposed = true;
+            }
 
             Messenger.UnregisterAll(this);
 
