@@ -276,7 +276,7 @@ public class VideoViewModel : ObservableObject, IVideoViewModel
                 TimeSpan? autoUpdateInterval = null;
                 var playerUpdateStatus = new Dictionary<IVideoPlayerViewModel, bool>();
 
-                foreach (IVideoPlayerViewModel player in new ConcurrentQueue<IVideoPlayerViewModel>(Players))
+                foreach (IVideoPlayerViewModel player in new ConcurrentQueue<IVideoPlayerViewModel>(Application.Current.Dispatcher.Invoke(() => Players.ToList())))
                 {
                     if (_autoFrameUpdateCts?.IsCancellationRequested ?? true)
                     {
@@ -308,7 +308,7 @@ public class VideoViewModel : ObservableObject, IVideoViewModel
                     playerUpdateStatus[player] = shouldUpdate;
                 }
 
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     if (_autoFrameUpdateCts?.IsCancellationRequested ?? true)
                     {
