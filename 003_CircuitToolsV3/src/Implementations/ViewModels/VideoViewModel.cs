@@ -383,7 +383,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
 
                     // Iterates over a copy, so changes to Players during this pass don't disturb
                     // the enumeration.
-                    foreach (IVideoPlayerViewModel player in new ConcurrentQueue<IVideoPlayerViewModel>(this.Players))
+                    foreach (IVideoPlayerViewModel player in await Application.Current.Dispatcher.InvokeAsync(() => new ConcurrentQueue<IVideoPlayerViewModel>(this.Players)))
                     {
                         if (this._autoFrameUpdateCts?.IsCancellationRequested ?? true)
                         {
@@ -448,7 +448,7 @@ namespace CircuitToolsV3.Implementations.ViewModels
                                 await Task.WhenAll(frameUpdateTasks);
                             }
                         })
-                        .Task;
+                        .Task.Unwrap();
 
                     // If any player's state does not match the application's play state, pause all players.
                     if (this.IsUpdatingPlayerState == false)
@@ -538,6 +538,11 @@ namespace CircuitToolsV3.Implementations.ViewModels
                 {
                     // Expected when cancellation is requested.
                     break;
+                }
+                catch (Exception ex)
+                {
+                    DebugLogger.Debug("VideoVm.AutoUpdate", $"frame update pass failed: {ex.Message}");
+                    await Task.Delay(TimeSpan.FromMilliseconds(50));
                 }
             }
 
