@@ -45,6 +45,7 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
         {
             Processor = new VboMetadataProcessor();
             Processor.StartProcessing();
+            Application.Current.Exit += (s, e) => ShutdownProcessor();
         }
 
         /// <summary>
@@ -323,6 +324,10 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
                 {
                     isDisposed = true;
                     UnsubscribeFromEvents();
+                    if (Application.Current != null)
+                    {
+                        Application.Current.Exit -= OnApplicationExit;
+                    }
                 }
             }
         }
