@@ -351,7 +351,9 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
         /// </summary>
         private static int CompareCircuitProperty(string circuitName1, string circuitName2)
         {
-            // Handle "Unknown" circuit name
+            // Handle "Unknown" circuit name, including the localised placeholder text
+            if (circuitName1 == CircuitToolsV3.Properties.Resources.Unknown) circuitName1 = "Unknown";
+            if (circuitName2 == CircuitToolsV3.Properties.Resources.Unknown) circuitName2 = "Unknown";
             if (circuitName1 == "Unknown" && circuitName2 == "Unknown")
                 return 0;
             
@@ -444,8 +446,8 @@ namespace CircuitToolsV3.Implementations.Views.CustomVboOpenDialog
             {
                 return fileRow.CircuitName;
             }
-            // Uncached files show the localised resource text; CompareCircuitProperty compares
-            // against the literal text Unknown.
+            // Uncached files show the localised resource text; CompareCircuitProperty treats
+            // that text the same as the literal text Unknown.
             return CircuitToolsV3.Properties.Resources.Unknown;
         }
         #endregion
