@@ -451,7 +451,7 @@ namespace CircuitToolsV3.Implementations.Services
             // whole-session key or any lap key is equal, compared ordinally.
             return string.IsNullOrEmpty(key)
                 ? null
-                : sessions.FirstOrDefault(s => s.WholeSessionModel.Key == key || s.LapModels.Any(l => l.Key == key));
+                : sessions.FirstOrDefault(s => s.WholeSessionModel?.Key == key || s.LapModels.Any(l => l.Key == key));
         }
 
         /// <summary>

@@ -1366,7 +1366,7 @@ public partial class InsightsView : Window, IRecipient<SyncTokenMessage>,
             return;
         }
 
-        if (!(DataContext is IInsightsViewModel vm) || vm.BrakingEvents.Count == 0)
+        if (!(DataContext is IInsightsViewModel vm))
         {
             return;
         }
@@ -1382,7 +1382,7 @@ public partial class InsightsView : Window, IRecipient<SyncTokenMessage>,
         }
 
         // Notes for the outgoing lap are committed before its events are regenerated.
-        if (vm.CurrentSession != null)
+        if (vm.CurrentSession != null && vm.BrakingEvents.Count > 0)
         {
             IServiceHelper.GetService<IInsightsService>().CommitEventNotesToSession(vm.CurrentSession, vm.BrakingEvents);
         }
@@ -1505,7 +1505,7 @@ public partial class InsightsView : Window, IRecipient<SyncTokenMessage>,
             // In All mode a lap key identifies a whole-session model, so the session is found by
             // that key.
             ISessionModel sessionModel = IServiceHelper.GetService<ISessionsModel>().SessionModels
-                .FirstOrDefault(s => s.WholeSessionModel.Key == lapKey);
+                .FirstOrDefault(s => s.WholeSessionModel?.Key == lapKey);
             return (sessionModel, sessionModel?.WholeSessionModel);
         }
 
