@@ -84,6 +84,7 @@ namespace CircuitToolsV3.Implementations.Views
             }
 
             // The sync runs as a separate task, and its result is not awaited here.
+            this.isSyncing = true;
             Task.Factory.StartNew(this.SyncAllColumnWidthsAsync);
         }
 
