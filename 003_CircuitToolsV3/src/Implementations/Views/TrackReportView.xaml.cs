@@ -212,7 +212,16 @@ namespace CircuitToolsV3.Implementations.Views
 
             // The file is written before Explorer is asked to select it, so the selection targets
             // a file that exists.
-            document.Save(saveFileDialog.FileName);
+            try
+            {
+                document.Save(saveFileDialog.FileName);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                RLLogger.GetLogger().LogException(ex, false);
+                return;
+            }
+
             RevealInFileExplorer(saveFileDialog.FileName);
         }
 
@@ -365,7 +374,9 @@ namespace CircuitToolsV3.Implementations.Views
                     return true;
                 }
 
-                current = VisualTreeHelper.GetParent(current);
+                current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
             }
 
             return false;
