@@ -161,6 +161,7 @@ public partial class VideoView
             try
             {
                 _isFullScreenOperationInProgress = true;
+                e.Handled = true;
                 
                 // The video is paused through the service before the full-screen dialog takes
                 // over.
@@ -233,8 +234,8 @@ public partial class VideoView
         }
 
         // After a short delay, focus is handed back to the main window.
-        await Task.Delay(500);
         e.Handled = true;
+        await Task.Delay(500);
         System.Windows.Application.Current.MainWindow?.Focus();
     }
 
