@@ -80,8 +80,9 @@ namespace customDialogueTest
             catch (Exception ex)
             {
                 MessageBox.Show($"Error saving file: {ex.Message}", "Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
-            // Runs after the catch, so the window closes whether or not the save succeeded.
+            // Reached only when the save succeeded, so the window stays open after a failure.
             this.Close();
         }
 
@@ -99,6 +100,7 @@ namespace customDialogueTest
                 catch (Exception ex)
                 {
                     MessageBox.Show($"Error saving file: {ex.Message}", "Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
                 this.Close();
             }
