@@ -11,15 +11,15 @@ namespace VBoxHdLite.EepromModelConverter.LapTiming
         internal static GateConfigEeprom ToEeprom(this SplitPoint splitDomainModel, double gateWidthMetres, int ignoreCount)
         {
             var currentCulture = CultureInfo.CurrentCulture;
-            var longitude = (int)(splitDomainModel.LongitudeMinutes.ToDouble(currentCulture) * Math.Pow(10, 5));
-            var previousLongitude = (int)(splitDomainModel.LongitudeMinutesMinus10.ToDouble(currentCulture) * Math.Pow(10, 5));
-            var latitude = (int)(splitDomainModel.LatitudeMinutes.ToDouble(currentCulture) * Math.Pow(10, 5));
-            var previousLatitude = (int)(splitDomainModel.LatitudeMinutesMinus10.ToDouble(currentCulture) * Math.Pow(10, 5));
+            var longitude = (int)Math.Round(splitDomainModel.LongitudeMinutes.ToDouble(currentCulture) * Math.Pow(10, 5));
+            var previousLongitude = (int)Math.Round(splitDomainModel.LongitudeMinutesMinus10.ToDouble(currentCulture) * Math.Pow(10, 5));
+            var latitude = (int)Math.Round(splitDomainModel.LatitudeMinutes.ToDouble(currentCulture) * Math.Pow(10, 5));
+            var previousLatitude = (int)Math.Round(splitDomainModel.LatitudeMinutesMinus10.ToDouble(currentCulture) * Math.Pow(10, 5));
 
             var gateType = SplitTypeToEnumGateType(splitDomainModel);
             var flags = gateType != EepromGateType.None ? EepromGateFlags.UseWidthDistances | EepromGateFlags.IsRotated : EepromGateFlags.None;
 
-            return new GateConfigEeprom(gateType, (byte)ignoreCount, flags, (int)(gateWidthMetres * 1000), latitude, longitude, previousLatitude, previousLongitude);
+            return new GateConfigEeprom(gateType, (byte)ignoreCount, flags, (int)Math.Round(gateWidthMetres * 1000), latitude, longitude, previousLatitude, previousLongitude);
         }
 
         private static EepromGateType SplitTypeToEnumGateType(SplitPoint splitDomainModel)
