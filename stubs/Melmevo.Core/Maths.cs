@@ -4,13 +4,16 @@ namespace Melmevo.Core
     using System;
     using System.Collections.Generic;
 
-    /// <summary>How one number compares with another within a tolerance.</summary>
+    /// <summary>
+    /// How one number compares with another within a tolerance; Equal is the zero value, as callers
+    /// that test a comparison against 0 read it.
+    /// </summary>
     public enum ValueIs
     {
-        LessThan,
         Equal,
         Match = Equal,
         EqualTo = Equal,
+        LessThan,
         GreaterThan,
     }
 
