@@ -73,5 +73,15 @@ namespace CircuitToolsV3.Tests
             Assert.InRange(slots[^1], reference.SampleModels.Count - 3, reference.SampleModels.Count);
             Assert.True(slots.Count > reference.SampleModels.Count + 2);
         }
+
+        [Fact]
+        public void APointOnTheLineBehindTheCurrentSampleGetsAnIndexBeforeIt()
+        {
+            var current = new Segment2D { Latitude = 0.0, Longitude = 0.0, Index = 20 };
+            var next = new Segment2D { Latitude = 0.001, Longitude = 0.001, Index = 21 };
+            var behind = new Segment2D { Latitude = -0.0004, Longitude = -0.0004 };
+
+            Assert.Equal(19.6, Interpolators.InterpolateValues(behind, current, next), 6);
+        }
     }
 }

@@ -80,6 +80,14 @@ namespace VBoxHdLite.Tests
         }
 
         [Fact]
+        public void AGatesCoordinatesAreStoredToTheNearestUnit()
+        {
+            var gate = _converter.CreateEeproms(Make.Settings(_mapper, Make.Gate(SplitType.StartFinish, -36.8))).Structure.SystemSettings.LapData.StartFinish;
+
+            Assert.Equal((-3680000, -3681000), (gate.LatitudeMinutesx10E5, gate.PreviousLatitudeMinutesx10E5));
+        }
+
+        [Fact]
         public void WithoutGatesTheWidthFallsBackTo25Metres()
         {
             var loaded = RoundTrip(Make.Settings(_mapper)).LapTimingSettings;
