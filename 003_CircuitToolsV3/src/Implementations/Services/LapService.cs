@@ -621,7 +621,7 @@ public class LapService : ServiceBase, ILapService
 				}
 				else
 				{
-					this.sessionsModel.AviStartTimes[0] = 0; // Force start time to 0 based on RTMAPS (see issue #436)
+					this.sessionsModel.AviStartTimes[0] = 0; // Force start time to 0 based on RTMAPS
 				}
 			}
 			else
@@ -632,7 +632,7 @@ public class LapService : ServiceBase, ILapService
 				}
 				else
 				{
-					this.sessionsModel.SessionModels[customSecondSessionAndLaps[i].sessionIndex].AviStartTimes[0] = 0; // Force start time to 0 based on RTMAPS (see issue #436)
+					this.sessionsModel.SessionModels[customSecondSessionAndLaps[i].sessionIndex].AviStartTimes[0] = 0; // Force start time to 0 based on RTMAPS
 				}
 			}
 		}
