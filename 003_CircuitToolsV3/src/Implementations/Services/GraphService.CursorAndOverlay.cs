@@ -1,5 +1,5 @@
-// Members of IGraphService that GraphService.7.cs lacks, joined from GraphService.cs and GraphService.3.cs
-// (the other copies of this class, left out of the build) with their fields renamed to the ones of GraphService.7.cs.
+// Members of IGraphService that GraphService.Core.cs lacks, joined from GraphService.cs and GraphService.3.cs
+// (the other copies of this class, left out of the build) with their fields renamed to the ones of GraphService.Core.cs.
 using System.Windows;
 using System.Windows.Threading;
 using CircuitToolsV3.Implementations.Classes;
