@@ -1,5 +1,5 @@
 // Joined from the left-out MapService.3.cs (UpdateCornerLabels, GetVisibleCircuitNoteIds,
-// UpdateCircuitNoteMarkers), adapted to the names of MapService.8.cs: corner-name labels and
+// UpdateCircuitNoteMarkers), adapted to the names of MapService.Core.cs: corner-name labels and
 // circuit-note labels on the main map, following the CornerLabelDisplay setting. RedrawMapAsync
 // calls it; a change of the setting reaches it through ToggleRequestMessage and RedrawMapAsync.
 using System.Windows;
