@@ -1,4 +1,4 @@
-// Members of ISessionService that the SessionService.9/.2.2/.3.2/.4.2 set lacks, joined from SessionService.cs,
+// Members of ISessionService that the SessionService.Core/.SessionCreation/.LookupsAndAviSync/.LapsAndSplits set lacks, joined from SessionService.cs,
 // SessionService.2.cs and SessionService.3.cs (left out of the build; fields renamed to the set's), and the
 // helpers the set calls that no file of the first commit holds; the alignment to the reference lap is
 // joined from SessionService.7.cs.
