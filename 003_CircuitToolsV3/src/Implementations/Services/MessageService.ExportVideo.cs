@@ -1,6 +1,6 @@
 // The video tile's "Export video..." (VideoView's context menu sends OpenExportWindowMessage): the
 // folder is asked for with FileManager.PickOutputFolder, then the lap video and lap .vbo export of
-// MessageService.13.cs runs for the player's lap into it.
+// MessageService.Core.cs runs for the player's lap into it.
 using CircuitToolsV3.Implementations.Classes;
 using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;

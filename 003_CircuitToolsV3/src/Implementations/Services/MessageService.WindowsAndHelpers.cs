@@ -1,4 +1,4 @@
-// Handlers and helpers of MessageService that the MessageService.13/.N.2 set calls or needs and that it
+// Handlers and helpers of MessageService that the first commit's set (MessageService.Core.cs and the other pieces it came with) calls or needs and that it
 // lacks: the insights and track report windows joined from MessageService.cs (left out of the build),
 // the handler of ToggleRequestMessage, and the private helpers no file of the first commit holds.
 using System.Windows;

@@ -1,4 +1,4 @@
-// Video handler of MessageService that the MessageService.13/.N.2 set lacks: the player reload
+// Video handler of MessageService that the first commit's set (MessageService.Core.cs and the other pieces it came with) lacks: the player reload
 // joined from MessageService.6.cs (left out of the build), adapted to the built names
 // (ReloadPlayerMessage -> ReloadMediaPlayerMessage, ChangePlayerStateMessage -> PlayerStateChangeMessage).
 using CircuitToolsV3.Implementations.Enums;

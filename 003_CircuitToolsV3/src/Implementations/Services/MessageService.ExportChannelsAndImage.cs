@@ -1,4 +1,4 @@
-// Export handlers of MessageService that the MessageService.13/.N.2 set lacks: the channel export
+// Export handlers of MessageService that the first commit's set (MessageService.Core.cs and the other pieces it came with) lacks: the channel export
 // joined from MessageService.cs and the graph image export joined from MessageService.10.cs (both
 // left out of the build), adapted to the built names.
 using CircuitToolsV3.Implementations.Enums;
