@@ -29,11 +29,11 @@ using System.Windows.Input;
 namespace CircuitToolsV3.Implementations.Services;
 
 public partial class MapService : ServiceBase, IMapService, IInitializeService, 
-  IRecipient<g7Ndwbegonsui>,
-  IRecipient<g7Ndwbegonsun>,
+  IRecipient<SyncTokenMessage>,
+  IRecipient<SplitEditCommandMessage>,
   IRecipient<g7Ndwbegonsuu>,
   IRecipient<g7Ndwbegonsvi>,
-  IRecipient<g7Ndwbegonsvs>,
+  IRecipient<BareSignalMessage>,
   IRecipient<g7Ndwbegonsvw>,
   IRecipient<g7Ndwbegonsxb>
 {
@@ -96,7 +96,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
       }
     }
 
-    public async void Receive(g7Ndwbegonsun message)
+    public async void Receive(SplitEditCommandMessage message)
     {
       htDxNuxtdcjyj splitContext = new htDxNuxtdcjyj();
       splitContext.wi = this;
@@ -109,11 +109,11 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
         IServiceHelper.GetService<ISessionsModel>();
         switch (message.Value)
         {
-          case g7Ndwbegonsun.g7Ndwschpnnrj.BeginEdit:
+          case SplitEditCommandMessage.SplitEditCommandType.BeginEdit:
             this.tp.IsEditingSectors = true;
             this.UpdateSectors();
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.AddSplit:
+          case SplitEditCommandMessage.SplitEditCommandType.AddSplit:
             // A split is added only when htDxNpvlyjyml returns a view model, and it is placed at
             // that view model's Cursor.
             IMapDataViewModel splitViewModel = this.htDxNpvlyjyml(true, false);
@@ -123,7 +123,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
               break;
             }
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.RemoveSplit:
+          case SplitEditCommandMessage.SplitEditCommandType.RemoveSplit:
             // Removing from an empty list is a no-op; otherwise the most recently added split is
             // removed, whatever its position on the lap.
             if (this.tp.EditedSectorSplits.Count > 0)
@@ -132,13 +132,13 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
               break;
             }
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.ClearSplits:
+          case SplitEditCommandMessage.SplitEditCommandType.ClearSplits:
             this.tp.EditedSectorSplits = new List<MapDataPoint>();
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.Save:
+          case SplitEditCommandMessage.SplitEditCommandType.Save:
             IServiceHelper.GetService<IFileService>().ExportSplits();
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.Load:
+          case SplitEditCommandMessage.SplitEditCommandType.Load:
             // A null parameter starts an import, and its completion comes back later as a Load
             // message carrying LoadCompleteEventArgs. That second pass drops the in-progress edits
             // and forwards the loaded split points as they are.
@@ -151,28 +151,28 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
             {
               this.tp.EditedSectorSplits = new List<MapDataPoint>();
               this.tp.IsEditingSectors = false;
-              IServiceHelper.Send<g7Ndwbegonsxq>(g7Ndwbegonsxq.g7Ndwpvlykacv(parameter.SplitPoints));
+              IServiceHelper.Send<SplitPointListMessage>(SplitPointListMessage.Create(parameter.SplitPoints));
               break;
             }
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.Clear:
+          case SplitEditCommandMessage.SplitEditCommandType.Clear:
             // The mode is read before Confirm runs, because Confirm sets it to UserDefined.
             // Confirming an empty list sends only the start-finish points. If the earlier mode was
-            // not UserDefined, it is then sent on in a g7Ndwbegonswy message.
+            // not UserDefined, it is then sent on in a SectorGenerationModeMessage message.
             SectorGenerationMode sectorGenerationMode = this.tm.SectorGenerationMode;
             this.tp.EditedSectorSplits = new List<MapDataPoint>();
-            this.Receive(g7Ndwbegonsun.g7Ndwpvlykacv(g7Ndwbegonsun.g7Ndwschpnnrj.Confirm, new double?(), (object) null));
+            this.Receive(SplitEditCommandMessage.Create(SplitEditCommandMessage.SplitEditCommandType.Confirm, new double?(), (object) null));
             if (sectorGenerationMode != SectorGenerationMode.UserDefined)
             {
-              IServiceHelper.Send<g7Ndwbegonswy>(g7Ndwbegonswy.g7Ndwpvlykacv(sectorGenerationMode));
+              IServiceHelper.Send<SectorGenerationModeMessage>(SectorGenerationModeMessage.Create(sectorGenerationMode));
               break;
             }
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.Cancel:
+          case SplitEditCommandMessage.SplitEditCommandType.Cancel:
             this.tp.EditedSectorSplits = new List<MapDataPoint>();
             this.tp.IsEditingSectors = false;
             break;
-          case g7Ndwbegonsun.g7Ndwschpnnrj.Confirm:
+          case SplitEditCommandMessage.SplitEditCommandType.Confirm:
             this.tp.IsEditingSectors = false;
             // Splits are ordered by Cursor and numbered from 1 on fresh copies. For example,
             // cursors 300, 120 and 450 become sectors 1 (120), 2 (300) and 3 (450).
@@ -188,10 +188,10 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
             // sent holds both.
             p1.AddRange(this.tp.StartFinish.Select<MapDataPoint, SplitPoint>((Func<MapDataPoint, SplitPoint>) (p => MapDataPoint.ConvertToSplitPoint(p))));
             this.tm.SectorGenerationMode = SectorGenerationMode.UserDefined;
-            IServiceHelper.Send<g7Ndwbegonsxq>(g7Ndwbegonsxq.g7Ndwpvlykacv(p1.OfType<SplitPoint>().ToList<SplitPoint>()));
+            IServiceHelper.Send<SplitPointListMessage>(SplitPointListMessage.Create(p1.OfType<SplitPoint>().ToList<SplitPoint>()));
             break;
         }
-        bool isSplitChange = message.Value == g7Ndwbegonsun.g7Ndwschpnnrj.AddSplit || message.Value == g7Ndwbegonsun.g7Ndwschpnnrj.RemoveSplit;
+        bool isSplitChange = message.Value == SplitEditCommandMessage.SplitEditCommandType.AddSplit || message.Value == SplitEditCommandMessage.SplitEditCommandType.RemoveSplit;
         // Adding or removing a single split redraws without zoom-and-centre, so the user's current
         // view stays put while editing; every other action refits the view.
         await this.RedrawMapAsync(!isSplitChange);

@@ -19,7 +19,7 @@ using System.Windows;
 
 namespace CircuitToolsV3.Implementations.Services
 {
-    public partial class MapService : ServiceBase, IMapService, IInitializeService, IRecipient<g7Ndwbegonsui>, IRecipient<g7Ndwbegonsun>, IRecipient<g7Ndwbegonsuu>, IRecipient<g7Ndwbegonsvi>, IRecipient<g7Ndwbegonsvs>, IRecipient<g7Ndwbegonsvw>, IRecipient<g7Ndwbegonsxb>
+    public partial class MapService : ServiceBase, IMapService, IInitializeService, IRecipient<SyncTokenMessage>, IRecipient<SplitEditCommandMessage>, IRecipient<g7Ndwbegonsuu>, IRecipient<g7Ndwbegonsvi>, IRecipient<BareSignalMessage>, IRecipient<g7Ndwbegonsvw>, IRecipient<g7Ndwbegonsxb>
     {
         private async Task RefreshMapAsync()
         {

@@ -33,7 +33,7 @@ public partial class MessageService :
    IRecipient<g7Ndwbegonsue>,
    IRecipient<g7Ndwbegonsug>,
    IRecipient<g7Ndwbegonsuh>,
-   IRecipient<g7Ndwbegonsui>,
+   IRecipient<SyncTokenMessage>,
    IRecipient<g7Ndwbegonsum>,
    IRecipient<g7Ndwbegonsva>,
    IRecipient<g7Ndwbegonsxk>,
@@ -42,12 +42,12 @@ public partial class MessageService :
    IRecipient<g7Ndwbegonsuq>,
    IRecipient<g7Ndwbegonsut>,
    IRecipient<g7Ndwbegonsvc>,
-   IRecipient<g7Ndwbegonsvd>,
+   IRecipient<FolderPathMessage>,
    IRecipient<g7Ndwbegonsve>,
    IRecipient<g7Ndwbegonsvf>,
    IRecipient<g7Ndwbegonsvh>,
    IRecipient<g7Ndwbegonsvj>,
-   IRecipient<g7Ndwbegonsvm>,
+   IRecipient<VideoPlayerChangedMessage>,
    IRecipient<g7Ndwbegonsvy>,
    IRecipient<g7Ndwbegonswa>,
    IRecipient<g7Ndwbegonswc>,
@@ -55,21 +55,21 @@ public partial class MessageService :
    IRecipient<ResetReferenceLapMessage>,
    IRecipient<g7Ndwbegonswj>,
    IRecipient<g7Ndwbegonswk>,
-   IRecipient<g7Ndwbegonswm>,
-   IRecipient<g7Ndwbegonswn>,
+   IRecipient<NullableBoolChangedMessage>,
+   IRecipient<SectorClearMessage>,
    IRecipient<g7Ndwbegonswo>,
    IRecipient<g7Ndwbegonswp>,
    IRecipient<g7Ndwbegonsws>,
    IRecipient<g7Ndwbegonswt>,
-   IRecipient<g7Ndwbegonswv>,
-   IRecipient<g7Ndwbegonswx>,
-   IRecipient<g7Ndwbegonswy>,
+   IRecipient<SplitPointMessage>,
+   IRecipient<RegionChangeMessage>,
+   IRecipient<SectorGenerationModeMessage>,
    IRecipient<g7Ndwbegonsxg>,
    IRecipient<g7Ndwbegonsxh>,
    IRecipient<g7Ndwbegonsxi>,
    IRecipient<g7Ndwbegonsxo>,
    IRecipient<g7Ndwbegonsxp>,
-   IRecipient<g7Ndwbegonsxq>,
+   IRecipient<SplitPointListMessage>,
    IRecipient<g7Ndwbegonsxr>,
    IRecipient<g7Ndwbegonsvg>,
    IRecipient<g7Ndwbegonsxs>,
@@ -204,7 +204,7 @@ public partial class MessageService :
         }
     }
 
-    private async Task LoadCircuitLayoutAsync(g7Ndwbegonsvd message)
+    private async Task LoadCircuitLayoutAsync(FolderPathMessage message)
     {
         MelmevoDataFile.ParsedData? parsedFile;
         // If the file does not load, the stored layout is left unchanged but the map is still
@@ -236,7 +236,7 @@ public partial class MessageService :
         await _mapService.RedrawMapAsync(true);
     }
 
-    private async Task ChangeSectorGenerationModeAsync(g7Ndwbegonswy message)
+    private async Task ChangeSectorGenerationModeAsync(SectorGenerationModeMessage message)
     {
         _settingsModel.SectorGenerationMode = message.Value;
         // The new mode is saved before the sectors are regenerated, and the map applies settings

@@ -1,5 +1,5 @@
 /*
- * Checks for updates on request, and also handles g7Ndwbegonsuf messages and an Initialize call.
+ * Checks for updates on request, and also handles UserInitiatedChangeMessage messages and an Initialize call.
  */
 using CircuitToolsV3.Implementations.Messages;
 using CommunityToolkit.Mvvm.Messaging;

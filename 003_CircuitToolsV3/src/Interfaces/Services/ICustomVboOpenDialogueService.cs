@@ -1,6 +1,6 @@
 /*
  * Reads session information from a data-file section into a view model and saves it back to a
- * named data file. It also handles g7Ndwbegonswq messages.
+ * named data file. It also handles FileSystemPathMessage messages.
  */
 using CircuitTools;
 using CircuitToolsV3.Implementations.Messages;
