@@ -158,7 +158,7 @@ public partial class MapService : ServiceBase, IMapService, IInitializeService,
           case SplitEditCommandMessage.SplitEditCommandType.Clear:
             // The mode is read before Confirm runs, because Confirm sets it to UserDefined.
             // Confirming an empty list sends only the start-finish points. If the earlier mode was
-            // not UserDefined, it is then sent on in a SectorGenerationModeMessage message.
+            // not UserDefined, it is then sent on in a SectorGenerationModeMessage.
             SectorGenerationMode sectorGenerationMode = this.tm.SectorGenerationMode;
             this.tp.EditedSectorSplits = new List<MapDataPoint>();
             this.Receive(SplitEditCommandMessage.Create(SplitEditCommandMessage.SplitEditCommandType.Confirm, new double?(), (object) null));
