@@ -11,11 +11,11 @@ public class LibraryChannelModelStringFilter : StringFilterBase
     public override DataFilterResult Filter(object item, object context)
     {
         if (item is not LibraryChannelModel vm)
-            return DataFilterResult.Pass;
+            return DataFilterResult.Included;
 
         if (!FilterByString(vm.ChannelName, Value))
-            return DataFilterResult.Fail;
+            return DataFilterResult.Excluded;
 
-        return DataFilterResult.Pass;
+        return DataFilterResult.Included;
     }
 }
