@@ -5,8 +5,6 @@ public enum DataFilterResult
 {
     Included,
     Excluded,
-    Pass = Included,
-    Fail = Excluded,
 }
 
 public abstract class DataFilterBase
