@@ -232,18 +232,11 @@ public partial class SectorBarChartControl : IRecipient<AxesRequestMessage>,
         if (viewModel is null)
             return;
 
-        // A background task polls the chart's IsBusy flag on the UI dispatcher and signals the
-        // event once the chart is idle.
-        var waiter = new ManualResetEvent(false);
+        // A background task polls the chart's IsBusy flag on the UI dispatcher. The wait is capped
+        // at 100 ms; after that the range is applied whether or not the chart has become idle.
         Task.Factory.StartNew(() =>
         {
-            using (waiter)
-            {
-                // The wait is capped at 100 ms; after that the range is applied whether or not the
-                // chart has become idle.
-                SpinWait.SpinUntil(() => Application.Current.Dispatcher.Invoke(() => !ChartControl.IsBusy), 100);
-                waiter.Set();
-            }
+            SpinWait.SpinUntil(() => Application.Current.Dispatcher.Invoke(() => !ChartControl.IsBusy), 100);
 
             // Restores the x-axis to the range the view model holds as current.
             Dispatcher.BeginInvoke(new Action(() => ChartControl.GetXAxisControl().DisplayedRange = viewModel.CurrentChartRange));
