@@ -455,8 +455,9 @@ public class LapService : ServiceBase, ILapService
 		List<(int start, int end)> ranges = new();
 
 		// Sample ranges come from the lap the selection names for each sector, or from the best
-		// lap when the selection has no entry for it. Each range runs from the first to the last sample number tagged with
-		// that sector, widened by two samples before the first sector and two after the last.
+		// lap when the selection has no entry for it. Each range runs from the first to the last
+		// sample number tagged with that sector, widened by two samples before the first sector
+		// and two after the last.
 		// Sectors with no tagged samples add no range, so the stitching loop stops at whichever
 		// list ends first.
 		for (int sectorIndex = 0; sectorIndex < maximumNumberOfSectors; sectorIndex++)
