@@ -37,5 +37,14 @@ namespace CircuitToolsV3.Tests
             Assert.Equal(speed, readElement.Channel);
             Assert.Empty(Directory.GetFiles(folder, "*.bak", SearchOption.AllDirectories));
         }
+
+        [Fact]
+        public void AMathsChannelInTheGraphChannelListIsShownByItsName()
+        {
+            // The graph's channel list wraps a session's maths channels as ChannelExtensions does.
+            var wrapper = new ChannelWrapper(new MelmevoChannel("Speed x2", 0d), ChannelTypes.Maths);
+
+            Assert.Equal("Speed x2", wrapper.DisplayName);
+        }
     }
 }

@@ -69,7 +69,8 @@ public class ChannelWrapper : ObservableObject, IChannelWrapper
     public ChannelWrapper(MelmevoChannel melmevoChannel, Enums.ChannelTypes channelType)
     {
         Channel = melmevoChannel;
-        // No name substitution here, so DisplayName stays empty unless channelType is Maths.
+        // No name substitution here, so DisplayName stays empty unless channelType is Maths, which
+        // shows the channel's own name.
         ChannelType = channelType;
     }
 
@@ -101,9 +102,9 @@ public class ChannelWrapper : ObservableObject, IChannelWrapper
 
     public string DisplayName
     {
-        // Maths channels take their name from MathsChannel, giving an empty string when it is
+        // Maths channels take their name from MathsChannel, or the channel's name when it is
         // null; other types return the stored name.
-        get => ChannelType != Enums.ChannelTypes.Maths ? _displayNameBackingValue : MathsChannel?.ChannelName ?? "";
+        get => ChannelType != Enums.ChannelTypes.Maths ? _displayNameBackingValue : MathsChannel?.ChannelName ?? Channel.Name;
         private set => SetProperty(ref _displayNameBackingValue, value);
     }
 
