@@ -230,10 +230,11 @@ public partial class GraphService
                 return;
             }
 
-            // The cursor moves only while its value is below the axis's actual max. A NaN cursor
-            // also returns here, because the comparison is false. Without an axis there is no
+            // A cursor at or past the axis's actual max is held there against moves forward; an
+            // unset (NaN) cursor, or a move back, is always made. Without an axis there is no
             // check.
-            if (graphViewModel.XAxis != null && !(graphViewModel.CursorValue < graphViewModel.XAxis.ActualRange.Max))
+            if (graphViewModel.XAxis != null && graphViewModel.CursorValue >= graphViewModel.XAxis.ActualRange.Max
+                && graphViewModel.ElapsedTimeToCursorValue(iLapModel, elapsedSeconds) >= graphViewModel.CursorValue)
             {
                 return;
             }

@@ -747,7 +747,10 @@ namespace CircuitToolsV3.Implementations.Services
                     return;
                 }
 
-                if (_iGraphViewModel.XAxis is not null && !(_iGraphViewModel.CursorValue < _iGraphViewModel.XAxis.ActualRange.Max))
+                // Only a cursor at or past the axis maximum is held there, and only against moves
+                // forward; an unset cursor, or a move back, is always made.
+                if (_iGraphViewModel.XAxis is not null && _iGraphViewModel.CursorValue >= _iGraphViewModel.XAxis.ActualRange.Max
+                    && _iGraphViewModel.ElapsedTimeToCursorValue(iLapModel, elapsedSeconds) >= _iGraphViewModel.CursorValue)
                 {
                     return;
                 }
