@@ -88,9 +88,10 @@ public partial class MessageService : ServiceBase, IMessageService
             return;
         }
 
-        var selectedSessionVM = sessionsViewModel.SessionViewModels.First(s => s.LapViewModels.Any(l => l.IsSelected));
+        var selectedSessionVM = sessionsViewModel.SessionViewModels.FirstOrDefault(s => s.LapViewModels.Any(l => l.IsSelected));
         var currentSortingOrder = sessionsViewModel.SessionSortDescriptions.FirstOrDefault();
-        var laps = selectedSessionVM.LapViewModels.Where(l => l.IsSelected).ToArray();
+        // With no lap selected in any session there is nothing to step from.
+        var laps = selectedSessionVM?.LapViewModels.Where(l => l.IsSelected).ToArray() ?? [];
         if (laps.Length != 1)
         {
             return;
