@@ -336,9 +336,9 @@ public partial class SessionService : ServiceBase, ISessionService
 
         AssignColoursToSectors();
 
-        // With no argument, no lap delta is recalculated here; the call still refreshes the
-        // selected session's fastest lap, the sector page and the timeless mapping.
-        UpdateLapDeltasForSessionView();
+        // The lap deltas are recalculated against the reference lap found above, and the selected
+        // session's fastest lap, the sector page and the timeless mapping are refreshed.
+        UpdateLapDeltasForSessionView(iReferenceLapModel);
 
         if (iReferenceLapModel != null)
         {
