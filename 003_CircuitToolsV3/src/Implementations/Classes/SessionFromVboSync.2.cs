@@ -73,6 +73,7 @@ namespace CircuitToolsV3.Implementations.Classes
 
         private async Task<IFailureMessage> AddSession(string filename, int fileNumber = 0, int numberOfFiles = 1)
         {
+            SessionMode mode = this.generalSettingsModel.SessionMode;
             try
             {
                 string numbering = numberOfFiles > 1 ? string.Format(Properties.Resources.FileXOfY, fileNumber + 1, numberOfFiles) : string.Empty;
@@ -97,7 +98,6 @@ namespace CircuitToolsV3.Implementations.Classes
                 }
 
                 // Temporarily set session to Laps to optimise processing
-                SessionMode mode = this.generalSettingsModel.SessionMode;
                 IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.Laps));
 
                 // Step 1: Loading VBO
@@ -371,6 +371,10 @@ namespace CircuitToolsV3.Implementations.Classes
                 string message = e.GetBaseException().Message;
                 string stackTrace = e.GetBaseException().StackTrace ?? string.Empty;
                 IFailureMessage reason = IServiceHelper.GetService<IFailureMessage>(); // Generic error
+                reason.Populate(filename, message, stackTrace, FailureType.LoadFailed);
+                this.generalSettingsModel.SuppressMathsChannelGeneration = false;
+                IServiceHelper.Send(SessionModeChangedMessage.Create(mode));
+                IServiceHelper.Send(PlainSignalMessage.Create());
                 return reason;
             }
         }

@@ -93,10 +93,12 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
 
     /// <summary>
     /// Returns a failure message for the file. Its Nature is None unless some step reports a
-    /// problem. Any exception is caught and turned into a freshly resolved message.
+    /// problem. Any exception is caught and turned into a LoadFailed message.
     /// </summary>
     private async Task<IFailureMessage> LoadSession(string filename, int fileNumber = 0, int numberOfFiles = 1)
     {
+        // Use laps mode while loading.
+        var savedSessionMode = iGeneralSettingsModel.SessionMode;
         try
         {
             var fileNumberStr = (numberOfFiles > 1 ? string.Format(Resources.FileXOfY, fileNumber + 1, numberOfFiles) : string.Empty);
@@ -113,9 +115,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
 
             // Hold off generating maths channels until graph setup is complete.
             iGeneralSettingsModel.SuppressMathsChannelGeneration = true;
-            // Use laps mode while loading.
-            var savedSessionMode = iGeneralSettingsModel.SessionMode;
-            // Laps mode is forced for the rest of the load. The mode saved just above is sent back
+            // Laps mode is forced for the rest of the load. The mode saved at the start is sent back
             // when the load fails or the session is incompatible, and after a load that found laps.
             IServiceHelper.Send(SessionModeChangedMessage.Create(SessionMode.Laps));
 
@@ -403,11 +403,14 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
         }
         catch (Exception ex)
         {
-            // The exception detail is read but not placed on the message. The caller receives a
-            // freshly resolved failure message.
+            // The loaded mode is restored and the exception detail goes on the message, so the
+            // caller collects the file as failed.
+            IServiceHelper.Send(SessionModeChangedMessage.Create(savedSessionMode));
             var errorMessage = ex.GetBaseException().Message;
             var stackTrace = ex.GetBaseException().StackTrace ?? string.Empty;
-            return IServiceHelper.GetService<IFailureMessage>();
+            var failure = IServiceHelper.GetService<IFailureMessage>();
+            failure.Populate(filename, errorMessage, stackTrace, FailureType.LoadFailed);
+            return failure;
         }
         finally
         {

@@ -1,5 +1,5 @@
 /*
- * Codes why loading a session failed, with explicit values 0 to 7 and None as 0.
+ * Codes why loading a session failed, with explicit values 0 to 8 and None as 0.
  */
 namespace CircuitToolsV3.Implementations.Enums
 {
@@ -13,5 +13,6 @@ namespace CircuitToolsV3.Implementations.Enums
 		FileNotFound				= 5,
 		FileStartFinishNoLaps		= 6,
 		NoValidGpsData				= 7,
+		LoadFailed					= 8,
 	}
 }
