@@ -96,14 +96,17 @@ namespace CircuitToolsV3.Implementations.Services
         /// </summary>
         private async Task ApplySplitPointsAsync(SplitPoint newStartFinish, SplitPoint newFinish, bool forceLapRecreation)
         {
+            // The same split points recreate the laps only when that is forced.
             if (ReferenceEquals(sessionsModel.StartFinish, newStartFinish) && ReferenceEquals(sessionsModel.Finish, newFinish))
             {
                 if (forceLapRecreation)
                 {
                     await mapService.RefreshMapAsync();
                 }
-
-                return;
+                else
+                {
+                    return;
+                }
             }
 
             sessionsModel.StartFinish = newStartFinish;
