@@ -261,7 +261,7 @@ namespace CircuitToolsV3.Implementations.Views
 
         private void OnChannelNameTextBoxLostFocus(object? sender, RoutedEventArgs e)
         {
-            IServiceHelper.Send(OpenHelpFileMessage.Create());
+            IServiceHelper.Send(CommitMathsChannel.Create());
         }
 
         private void OnChannelNameTextBoxTextChanged(object? sender, TextChangedEventArgs e)
