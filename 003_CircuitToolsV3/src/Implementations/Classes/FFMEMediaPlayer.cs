@@ -294,16 +294,17 @@ public partial class FFMEMediaPlayer : Implementations.Classes.MediaPlayers.Base
   /// Updates the media on the media player.
   /// </summary>
   /// <param name="media">The media to use for the media player.</param>
-  protected override Task UpdateMedia(MediaMetadata? media)
+  protected override async Task UpdateMedia(MediaMetadata? media)
   {
     // A null media changes nothing and keeps the current Media.
-    if (media is null) return Task.CompletedTask;
+    if (media is null) return;
 
-    // Open is not awaited, so Media is already the new value while FFME is still opening the file.
-    this.MediaPlayer.Open(new Uri(media.Path));
-    this.Media = media;
-
-    return Task.CompletedTask;
+    // Media becomes the new value only once FFME has opened the file; a failed open keeps the
+    // current Media, and an exception from Open fails the media change.
+    if (await this.MediaPlayer.Open(new Uri(media.Path)))
+    {
+      this.Media = media;
+    }
   }
   /// <summary>
   /// Seeks the media to a specific timespan into the video.
