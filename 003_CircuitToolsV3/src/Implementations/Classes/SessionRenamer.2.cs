@@ -273,6 +273,10 @@ namespace CircuitToolsV3.Implementations.Classes
                         {
                             failed = true;
                         }
+                        catch (UnauthorizedAccessException)
+                        {
+                            break;
+                        }
 
                         if (failed)
                         {

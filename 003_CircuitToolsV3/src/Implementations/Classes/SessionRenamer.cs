@@ -264,12 +264,15 @@
   
                       // A source that stays locked is tried up to 10 times with 250 ms between
                       // tries, about 2.5 seconds per file, and is then left in place. Only
-                      // IOException is retried here.
+                      // IOException is retried here; a denied delete leaves the source at once.
                       for (int attempt = 0; attempt < 10; attempt++) {
                           try {
                               File.Delete(sourceName); 
                               break;
                           } catch (IOException) {
+                          } catch (UnauthorizedAccessException) {
+                              // A read-only or protected source will not free up, so it is left.
+                              break;
                           }
                           await Task.Delay(250);
                       }
