@@ -97,7 +97,7 @@ public class SessionFromVboSync(ISessionService iSessionService, ILapService iLa
     /// </summary>
     private async Task<IFailureMessage> LoadSession(string filename, int fileNumber = 0, int numberOfFiles = 1)
     {
-        // Use laps mode while loading.
+        // The mode in force before the load; laps mode is used while loading.
         var savedSessionMode = iGeneralSettingsModel.SessionMode;
         try
         {

@@ -96,17 +96,11 @@ namespace CircuitToolsV3.Implementations.Services
         /// </summary>
         private async Task ApplySplitPointsAsync(SplitPoint newStartFinish, SplitPoint newFinish, bool forceLapRecreation)
         {
-            // The same split points recreate the laps only when that is forced.
-            if (ReferenceEquals(sessionsModel.StartFinish, newStartFinish) && ReferenceEquals(sessionsModel.Finish, newFinish))
+            // The same split points recreate the laps only when that is forced; the recreation
+            // refreshes the map itself.
+            if (!forceLapRecreation && ReferenceEquals(sessionsModel.StartFinish, newStartFinish) && ReferenceEquals(sessionsModel.Finish, newFinish))
             {
-                if (forceLapRecreation)
-                {
-                    await mapService.RefreshMapAsync();
-                }
-                else
-                {
-                    return;
-                }
+                return;
             }
 
             sessionsModel.StartFinish = newStartFinish;
